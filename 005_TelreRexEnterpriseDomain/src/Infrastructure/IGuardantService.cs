@@ -1,0 +1,48 @@
+using System.Diagnostics.CodeAnalysis;
+using TelreRex.Enterprise.Domain.Reporters;
+
+namespace TelreRex.Enterprise.Domain.Infrastructure;
+
+/// <summary>
+/// Password hashing and encryption through the hardware key; each Try method returns false on
+/// failure and reports the cause.
+/// </summary>
+public interface IGuardantService
+{
+    /// <summary>
+    /// A true return means only that verification ran; whether the password matched comes
+    /// separately in isMatch.
+    /// </summary>
+    bool TryVerifyPassword(string password, Hash passwordHash, 
+        IGuardantDecodeErrorReporter reporter, out bool isMatch);
+        
+    /// <summary>
+    /// The hash is non-null whenever this returns true.
+    /// </summary>
+    bool TryCalcPasswordHash(string password, IGuardantDecodeErrorReporter reporter,
+        [NotNullWhen(true)]out Hash? hash);
+
+    /// <summary>
+    /// The method is optional; passing null leaves the choice to the implementation.
+    /// </summary>
+    bool TryEncodeString(string input, IV iv, IGuardantErrorReporter reporter,
+        [NotNullWhen(true)]out EncryptedValue<string>? result, EncryptMethod? method = null);
+
+    bool TryEncode(byte[] buffer, IV iv, IGuardantErrorReporter reporter, [NotNullWhen(true)]out EncryptedValue<byte[]>? result,
+        EncryptMethod? method = null);
+
+    /// <summary>
+    /// Decoding takes the same IV used at encoding, and a decode reporter, because stored data may
+    /// show a demo or key mode or an unknown method.
+    /// </summary>
+    bool TryDecodeString(EncryptedValue<string> input, IV iv, IGuardantDecodeErrorReporter reporter,
+        [NotNullWhen(true)]out string? result);
+
+    bool TryDecode(EncryptedValue<byte[]> buffer, IV iv, IGuardantDecodeErrorReporter reporter,
+        [NotNullWhen(true)] out byte[]? result);
+
+    /// <summary>
+    /// This has no Try form, so failures go only to the reporter.
+    /// </summary>
+    IV GetRandomIV(IGuardantErrorReporter reporter);
+}

@@ -1,0 +1,9 @@
+namespace TelreRex.Enterprise.Domain.Servers.Connection;
+
+/// <summary>
+/// Reports failures while a token is built.
+/// </summary>
+public interface ICreateTokenReporter : IDisposable
+{
+    void CreateTokenError(Exception ex);
+}

@@ -1,0 +1,33 @@
+using System.Globalization;
+
+using Microsoft.AspNetCore.Http;
+
+namespace TelreRex.Enterprise.Api.Infrastructure;
+
+static class LocalizationHelper
+{
+    public static CultureInfo? DetectCultureOrNull(this HttpRequest request)
+    {
+        // Only the first Accept-Language header value is used, as a whole.
+        var clientCulture = request.Headers.AcceptLanguage.FirstOrDefault();
+
+        var cultureInfo = GetSpecificCultureOrNull();
+
+        return cultureInfo;
+
+        CultureInfo? GetSpecificCultureOrNull()
+        {
+            // A missing header or a value CultureInfo cannot parse yields null, not an exception.
+            try
+            {
+                return clientCulture is not null
+                           ? CultureInfo.CreateSpecificCulture(clientCulture)
+                           : null;
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+    }
+}

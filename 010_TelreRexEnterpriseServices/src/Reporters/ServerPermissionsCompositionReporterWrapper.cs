@@ -1,0 +1,52 @@
+using TelreRex.Enterprise.Domain.Reporters;
+using TelreRex.Enterprise.Domain.Shared;
+using TelreRex.Enterprise.Domain.UsersConfig;
+
+namespace TelreRex.Enterprise.Services.Reporters;
+
+/// <summary>
+/// Композитный метод, включающий в себя все операции
+/// </summary>
+internal sealed class ServerPermissionsCompositionReporterWrapper<TServerId>
+    : ServerPermissionsOperationReporterWrapper<TServerId>,
+    IServerPermissionsCompositionReporter where TServerId : IServerId
+{
+    /// <summary>
+    /// Each method casts this field to a narrower reporter interface, so the object must implement
+    /// every one of them, or the call throws InvalidCastException.
+    /// </summary>
+    private IServersPermissionsCompositionReporter<TServerId> reporter;
+
+    /// <summary>
+    /// Ошибка Guardant
+    /// </summary>
+    public void GuardantError(string error)
+        => ((IGuardantErrorReporter)reporter)
+            .GuardantError(error);
+
+    /// <summary>
+    /// Обнаружены данные демонстративного режима
+    /// </summary>
+    public void DemoModeDataDetected()
+        => ((IGuardantDecodeErrorReporter)reporter)
+            .DemoModeDataDetected();
+
+    /// <summary>
+    /// Обнаружены данные ключевого режима
+    /// </summary>
+    public void KeyModeDataDetected()
+        => ((IGuardantDecodeErrorReporter)reporter)
+            .KeyModeDataDetected();
+
+    /// <summary>
+    /// Неизвестный метод кодирования
+    /// </summary>
+    public void UnknownEncodeMethod(int methodCode) => ((IGuardantDecodeErrorReporter)reporter)
+        .UnknownEncodeMethod(methodCode);
+
+    /// <summary>
+    /// Пользователь не найден
+    /// </summary>
+    public void UserNotFound() => ((IUserOperationReporter)reporter)
+        .UserNotFound();
+}

@@ -1,0 +1,96 @@
+using Npgsql;
+using System;
+using System.Data.Common;
+using System.Threading.Tasks;
+
+namespace SetupServerBootsrapGui.Helpers
+{
+    /// <summary>
+    /// Класс помошник для <c>PotgreSQL</c>
+    /// </summary>
+    class PgsqlHelper
+    {
+        /// <summary>
+        /// Connects to the "postgres" database with a 3-second timeout and reads the role's rights;
+        /// every failure is returned in the result instead of thrown.
+        /// </summary>
+        public static async Task<PGUserInfo> CheckConnection(string host, string user, string pass)
+        {
+            PGUserInfo uerInfo = new PGUserInfo();
+            uerInfo.User = user;
+
+            try
+            {
+                var connectionConfig = new NpgsqlConnectionStringBuilder();
+                connectionConfig.Host = host;
+                connectionConfig.Username = user;
+                connectionConfig.Password = pass;
+                connectionConfig.Database = "postgres";
+                connectionConfig.Timeout = 3;
+
+                using (NpgsqlConnection con = new NpgsqlConnection(connectionConfig.ToString()))
+                {
+                    await con.OpenAsync();
+
+                    var sqlCommand = "SELECT r.rolname, r.rolsuper, r.rolcreatedb, r.rolcanlogin FROM pg_catalog.pg_roles r WHERE r.rolname=@rolname";
+                    DbCommand cmd = (DbCommand)con.CreateCommand();
+                    cmd.CommandText = sqlCommand;
+
+                    var roleParameter = cmd.CreateParameter();
+                    roleParameter.ParameterName = "rolname";
+                    // The role name is passed as a parameter, so it is never spliced into the SQL
+                    // text.
+                    roleParameter.Value = (object)user ?? DBNull.Value;
+                    cmd.Parameters.Add(roleParameter);
+
+                    using (NpgsqlDataReader Reader = (NpgsqlDataReader)await cmd.ExecuteReaderAsync())
+                    {
+                        // Only the first row is read; if no role matches, the rights flags keep
+                        // their defaults while Result is still true.
+                        while (Reader.Read())
+                        {
+                            var isSuperUser = (bool)Reader["rolsuper"];
+                            var isCreateDb = (bool)Reader["rolcreatedb"];
+                            var isCanLogin = (bool)Reader["rolcanlogin"];
+
+                            uerInfo.IsSuperUser = isSuperUser;
+                            uerInfo.IsCreateDb = isCreateDb;
+                            uerInfo.IsCanLogin = isCanLogin;
+                            break;
+                        }
+                    }
+                    con.Close();
+                }
+                uerInfo.Result = true;
+                return uerInfo;
+            }
+            catch (PostgresException ex)
+            {
+                // For any other SQL state ErrorMessage stays unset, so callers see Result false
+                // with no message.
+                switch (ex.SqlState)
+                {
+                    case PostgresErrorCodes.InvalidAuthorizationSpecification:
+                    case PostgresErrorCodes.InvalidPassword:
+                        uerInfo.ErrorMessage = "Не удалось авторизоваться с данными именем пользоваля и паролем";
+                        break;
+                    case PostgresErrorCodes.InvalidCatalogName:
+                        uerInfo.ErrorMessage = "Недействительное имя каталога";
+                        break;
+                    default:
+                        break;
+                }
+
+                uerInfo.Result = false;
+                return uerInfo;
+            }
+            catch(Exception ex)
+            {
+                uerInfo.ErrorMessage = ex.Message;
+
+                uerInfo.Result = false;
+                return uerInfo;
+            }
+        }
+    }
+}
