@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace SetupServerBootsrapGui.Views
+{
+    public partial class DestinationPageView : UserControl
+    {
+        public DestinationPageView()
+        {
+            InitializeComponent();
+        }
+    }
+}

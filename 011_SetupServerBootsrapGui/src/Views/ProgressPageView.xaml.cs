@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace SetupServerBootsrapGui.Views
+{
+    public partial class ProgressPageView : UserControl
+    {
+        public ProgressPageView()
+        {
+            InitializeComponent();
+        }
+    }
+}
