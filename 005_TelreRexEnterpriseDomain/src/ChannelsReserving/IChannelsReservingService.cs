@@ -8,7 +8,7 @@ public interface IChannelsReservingService
     void OnServerConnected(VideoServerId serverId, uint channelsCount);
     void OnServerDisconnected(VideoServerId serverId);
     void OnServerRemoved(VideoServerId serverId);
-    void OnServerStorageRecordRemoved(VideoServerId serverId, System.DateTime trimTime);
+    void OnServerStorageRecordRemoved(VideoServerId serverId, global::System.DateTime trimTime);
     
     void UpdateConfig(IReadOnlyList<ChannelId<VideoServerId>> channelsToReserve);
     /// <summary>

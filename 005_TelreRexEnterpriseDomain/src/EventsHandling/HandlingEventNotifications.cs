@@ -1,4 +1,4 @@
-using Core;
+
 using TelreRex.Enterprise.Domain.Shared;
 using TelreRex.Enterprise.Domain.Shared.EventsHandling;
 using System;

@@ -20,7 +20,7 @@ namespace TelreRex.Enterprise.Domain.EventsHandling;
 public record UpdateAnalyticsEventTriggerRequest(string                                              Name,
                                                  IReadOnlyList<IChannelId>                           Channels,
                                                  AnalyticsEventKind                                  EventKind,
-                                                 Optional<System.Linq.Expressions.Expression>        Expression,
+                                                 Optional<global::System.Linq.Expressions.Expression>        Expression,
                                                  HandlingEventSeverity?                              Severity,
                                                  TimeSpan?                                           SilenceTime,
                                                  Optional<ToDoListId>                                ToDoListId);

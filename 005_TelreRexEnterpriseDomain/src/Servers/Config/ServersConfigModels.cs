@@ -1,0 +1,58 @@
+using TelreRex.Enterprise.Domain.Reporters;
+using TelreRex.Enterprise.Domain.Shared;
+
+namespace TelreRex.Enterprise.Domain.Servers.Config;
+
+/// <summary>
+/// Stored settings of a video server: its public key, the password used to reach it and its
+/// last title.
+/// </summary>
+public record VideoServerConfiguration(VideoServerId ServerId, byte[] PublicKey, string Password, string LastKnownTitle)
+    : IServerConfiguration<VideoServerId>;
+
+/// <summary>
+/// Stored settings of an analytics server, which is reached at Address.
+/// </summary>
+public record AnalyticsServerConfiguration(AnalyticsServerId ServerId, ServerAddress Address, string Password, string LastKnownTitle = "")
+    : IServerConfiguration<AnalyticsServerId>;
+
+/// <summary>
+/// Stored settings of a recorder server, which connects in by itself.
+/// </summary>
+public record NvrServerConfiguration(NvrServerId ServerId, string Password, string LastKnownTitle)
+    : IServerConfiguration<NvrServerId>;
+
+public record AnalyticsServerIdentity(AnalyticsServerId ServerId, ServerAddress Address, string LastKnownTitle)
+    : ServerIdentity<AnalyticsServerId>(ServerId, LastKnownTitle);
+
+public record NvrServerIdentity(NvrServerId ServerId, string LastKnownTitle)
+    : ServerIdentity<NvrServerId>(ServerId, LastKnownTitle);
+
+/// <summary>
+/// Which changes a servers configuration repository allows.
+/// </summary>
+public record RepositoryCapabilities(bool CanUpdateBackupSettings = true, bool CanWrite = true);
+
+/// <summary>
+/// Failures while a stored configuration is moved to a new server id.
+/// </summary>
+public interface IUpdateIdOnExistingConfigurationReporter : IRepositoryReporter
+{
+    /// <summary>
+    /// No configuration is stored for the old id.
+    /// </summary>
+    void ServerNotFound();
+
+    /// <summary>
+    /// A configuration is already stored for the new id.
+    /// </summary>
+    void IdIsBusy();
+}
+
+/// <summary>
+/// Storage of recorder servers' configurations.
+/// </summary>
+public interface INvrServersConfigurationRepository
+    : IServersConfigurationRepository<NvrServerId, NvrServerConfiguration, NvrServerIdentity>
+{
+}
