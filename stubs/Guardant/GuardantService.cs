@@ -1,0 +1,198 @@
+// Stand-in for the Guardant hardware-key library (licence dongle), which can't be had here.
+// It answers as with no key attached: demo mode, every licence count 0, licensed features off,
+// and the "no key" error listed. Hashing and encryption use the demo method, done in software
+// (PBKDF2-SHA256 and AES-256-CBC from System.Security.Cryptography). Values made by the key
+// (EncryptMethod.Key) can't be read or made without it. Nothing here unlocks a licence.
+using System.Diagnostics.CodeAnalysis;
+using System.Security.Cryptography;
+using System.Text;
+using TelreRex.Enterprise.Domain.Infrastructure;
+using TelreRex.Enterprise.Domain.Reporters;
+
+namespace Guardant;
+
+public sealed class GuardantService : IGuardantService
+{
+    public const string NoKeyError = "Guardant key not found: no key is attached.";
+
+    private const int IvLength = 16;
+    private const int HashLength = 32;
+    private const int HashIterations = 10000;
+
+    // The demo method's fixed software secrets: without a key there is nothing else to derive from.
+    private static readonly byte[] DemoKey = SHA256.HashData(Encoding.UTF8.GetBytes("Guardant demo mode key"));
+    private static readonly byte[] DemoSalt = SHA256.HashData(Encoding.UTF8.GetBytes("Guardant demo mode salt"));
+
+    private readonly object _sync = new();
+    private IReadOnlyList<string> _errors = Array.Empty<string>();
+
+    private GuardantService()
+    {
+        CheckKey(null);
+    }
+
+    public static GuardantService Instance { get; } = new();
+
+    /// <summary>Demo mode: true while no key is attached.</summary>
+    public bool IsDemo { get; private set; } = true;
+
+    public uint AuthLicensesCachedValue { get; private set; }
+
+    public uint ChannelReservingLicensesCachedValue { get; private set; }
+
+    public bool UserActionsLoggingCachedValue { get; private set; }
+
+    public bool EventConfirmationCachedValue { get; private set; }
+
+    /// <summary>Errors of the last key check.</summary>
+    public IReadOnlyList<string> Errors
+    {
+        get { lock (_sync) return _errors; }
+    }
+
+    /// <summary>Looks for the key again and re-reads the licence limits from it.</summary>
+    public void UpdateLicenseMaxNum(IGuardantErrorReporter reporter) => CheckKey(reporter);
+
+    /// <summary>Random bytes; without a key they come from the software generator.</summary>
+    public byte[] GetRandomBytes(int count, IGuardantErrorReporter reporter) => RandomNumberGenerator.GetBytes(count);
+
+    public IV GetRandomIV(IGuardantErrorReporter reporter) => new(RandomNumberGenerator.GetBytes(IvLength));
+
+    public bool TryCalcPasswordHash(string password, IGuardantDecodeErrorReporter reporter, [NotNullWhen(true)] out Hash? hash)
+    {
+        hash = new Hash(DemoHash(password), EncryptMethod.Demo);
+        return true;
+    }
+
+    public bool TryVerifyPassword(string password, Hash passwordHash, IGuardantDecodeErrorReporter reporter, out bool isMatch)
+    {
+        isMatch = false;
+        if (!CanRead(passwordHash.EncryptMethod, reporter)) return false;
+        isMatch = CryptographicOperations.FixedTimeEquals(DemoHash(password), passwordHash.Value ?? []);
+        return true;
+    }
+
+    public bool TryEncodeString(string input, IV iv, IGuardantErrorReporter reporter,
+        [NotNullWhen(true)] out EncryptedValue<string>? result, EncryptMethod? method = null)
+    {
+        result = null;
+        if (!TryEncrypt(Encoding.UTF8.GetBytes(input), iv, reporter, method, out var encrypted)) return false;
+        result = new EncryptedValue<string>(Convert.ToBase64String(encrypted), EncryptMethod.Demo);
+        return true;
+    }
+
+    public bool TryEncode(byte[] buffer, IV iv, IGuardantErrorReporter reporter,
+        [NotNullWhen(true)] out EncryptedValue<byte[]>? result, EncryptMethod? method = null)
+    {
+        result = null;
+        if (!TryEncrypt(buffer, iv, reporter, method, out var encrypted)) return false;
+        result = new EncryptedValue<byte[]>(encrypted, EncryptMethod.Demo);
+        return true;
+    }
+
+    public bool TryDecodeString(EncryptedValue<string> input, IV iv, IGuardantDecodeErrorReporter reporter,
+        [NotNullWhen(true)] out string? result)
+    {
+        result = null;
+        byte[] encrypted;
+        try
+        {
+            encrypted = Convert.FromBase64String(input.Value);
+        }
+        catch (FormatException e)
+        {
+            reporter.GuardantError(e.Message);
+            return false;
+        }
+
+        if (!TryDecrypt(encrypted, input.Method, iv, reporter, out var plain)) return false;
+        result = Encoding.UTF8.GetString(plain);
+        return true;
+    }
+
+    public bool TryDecode(EncryptedValue<byte[]> buffer, IV iv, IGuardantDecodeErrorReporter reporter,
+        [NotNullWhen(true)] out byte[]? result) =>
+        TryDecrypt(buffer.Value, buffer.Method, iv, reporter, out result);
+
+    private void CheckKey(IGuardantErrorReporter? reporter)
+    {
+        // No key is ever attached to the stand-in: demo mode, no licences.
+        lock (_sync)
+        {
+            IsDemo = true;
+            AuthLicensesCachedValue = 0;
+            ChannelReservingLicensesCachedValue = 0;
+            UserActionsLoggingCachedValue = false;
+            EventConfirmationCachedValue = false;
+            _errors = new[] { NoKeyError };
+        }
+        reporter?.GuardantError(NoKeyError);
+    }
+
+    private static byte[] DemoHash(string password) =>
+        Rfc2898DeriveBytes.Pbkdf2(password, DemoSalt, HashIterations, HashAlgorithmName.SHA256, HashLength);
+
+    private static bool TryEncrypt(byte[] plain, IV iv, IGuardantErrorReporter reporter, EncryptMethod? method,
+        [NotNullWhen(true)] out byte[]? encrypted)
+    {
+        encrypted = null;
+        if (method is EncryptMethod.Key)
+        {
+            reporter.GuardantError(NoKeyError);
+            return false;
+        }
+        if (method is not null and not EncryptMethod.Demo)
+        {
+            reporter.GuardantError($"Unknown encrypt method {(int)method}.");
+            return false;
+        }
+        if (!IsValid(iv, reporter)) return false;
+
+        using var aes = Aes.Create();
+        aes.Key = DemoKey;
+        encrypted = aes.EncryptCbc(plain, iv.Value);
+        return true;
+    }
+
+    private static bool TryDecrypt(byte[] encrypted, EncryptMethod method, IV iv, IGuardantDecodeErrorReporter reporter,
+        [NotNullWhen(true)] out byte[]? plain)
+    {
+        plain = null;
+        if (!CanRead(method, reporter) || !IsValid(iv, reporter)) return false;
+        try
+        {
+            using var aes = Aes.Create();
+            aes.Key = DemoKey;
+            plain = aes.DecryptCbc(encrypted ?? [], iv.Value);
+            return true;
+        }
+        catch (CryptographicException e)
+        {
+            reporter.GuardantError(e.Message);
+            return false;
+        }
+    }
+
+    private static bool CanRead(EncryptMethod method, IGuardantDecodeErrorReporter reporter)
+    {
+        switch (method)
+        {
+            case EncryptMethod.Demo:
+                return true;
+            case EncryptMethod.Key:
+                // Made by a key; without one it can't be read.
+                reporter.KeyModeDataDetected();
+                return false;
+            default:
+                reporter.UnknownEncodeMethod((int)method);
+                return false;
+        }
+    }
+
+    private static bool IsValid(IV iv, IGuardantErrorReporter reporter)
+    {
+        if (iv?.Value is { Length: IvLength }) return true;
+        reporter.GuardantError($"The initialization vector must be {IvLength} bytes long.");
+        return false;
+    }
+}
