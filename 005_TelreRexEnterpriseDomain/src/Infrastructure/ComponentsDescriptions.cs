@@ -8,4 +8,4 @@ public record UserEventDescription(int EventId, string Name);
 /// <summary>
 /// An output pin of a camera with the messages shown when it is switched on and off.
 /// </summary>
-public record CameraPinDescription(string Name, string MessageOn, string MessageOff);
+public record CameraPinDescription(uint PinId, string Name, string MessageOn, string MessageOff);

@@ -193,4 +193,10 @@ public record SubjectLocalSecurity
 	bool ForbidArchiveExport,
 	bool ForbidReports,
 	bool ForbidSettings
-);
+)
+{
+	/// <summary>
+	/// No restriction set.
+	/// </summary>
+	public static SubjectLocalSecurity Default { get; } = new(false, false, false, false, false);
+}

@@ -11,5 +11,16 @@ public enum ServersListChangedAction
 
     Clear,
 
-    UpdateItem
+    UpdateItem,
+
+    /// <summary>
+    /// The names the recorder servers watcher uses for the same kinds.
+    /// </summary>
+    New = Add,
+
+    Removed = Remove,
+
+    Cleared = Clear,
+
+    Updated = UpdateItem
 }
