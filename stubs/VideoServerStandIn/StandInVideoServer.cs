@@ -11,7 +11,7 @@ namespace VideoServerStandIn;
 
 public sealed class StandInVideoServer : IDisposable
 {
-    public const int AdminAccessLevel = 100;
+    public const int AdminAccessLevel = 11;
 
     private readonly ECDsa _key;
     private readonly object _sync = new();
@@ -65,11 +65,15 @@ public sealed class StandInVideoServer : IDisposable
         hello["inn"] = Inn;
         hello["title"] = Title;
         hello["version"] = "1.0";
+        hello["time"] = DateTime.UtcNow;
         hello["publicKey"] = Convert.ToBase64String(PublicKey);
         hello["channels"] = new JsonArray(Channels.Select((title, i) => (JsonNode)new JsonObject
         {
             ["title"] = title,
-            ["pins"] = new JsonArray(new JsonObject { ["id"] = 0, ["name"] = $"Relay {i + 1}" }),
+            ["pins"] = new JsonArray(new JsonObject
+            {
+                ["id"] = 0, ["name"] = $"Relay {i + 1}", ["messageOn"] = "Relay on", ["messageOff"] = "Relay off",
+            }),
         }).ToArray());
         hello["userEvents"] = new JsonArray(new JsonObject { ["id"] = 1, ["name"] = "Operator alarm" });
         hello["users"] = new JsonArray(Users.Select((login, i) => (JsonNode)new JsonObject

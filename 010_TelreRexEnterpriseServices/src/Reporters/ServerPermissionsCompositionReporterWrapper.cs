@@ -17,6 +17,13 @@ internal sealed class ServerPermissionsCompositionReporterWrapper<TServerId>
     /// </summary>
     private IServersPermissionsCompositionReporter<TServerId> reporter;
 
+    public ServerPermissionsCompositionReporterWrapper(TServerId serverId,
+        IServersPermissionsCompositionReporter<TServerId> reporter)
+        : base(serverId, reporter)
+    {
+        this.reporter = reporter;
+    }
+
     /// <summary>
     /// Ошибка Guardant
     /// </summary>

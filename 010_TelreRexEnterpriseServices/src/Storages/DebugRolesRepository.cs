@@ -73,11 +73,7 @@ public class DebugRolesRepository : IRolesRepository
 	/// All false, matching the mutating methods below, which only report NotImplemented and fail.
 	/// </summary>
 	public RolesRepositoryCapabilities Capabilities { get; } = new(
-		CanCreateRoles: false,
-		CanUpdateRoleRelations: false,
-		CanUpdateRoleProperties: false,
-		CanDeleteRole: false,
-		HasCache: false
+		CanWrite: false
 	);
 
 	private DebugServersRepository ServersRepository { get; }
@@ -95,7 +91,7 @@ public class DebugRolesRepository : IRolesRepository
 		var roleIdentity = new RoleIdentity(roleId, "Role");
 		
 		// One properties instance is shared by both roles.
-		var properties = new SubjectProperties(String.Empty, IsLdapUser: false, SubjectLocalSecurity.Default);
+		var properties = new SubjectProperties(String.Empty, UseAuthServer: false, SubjectLocalSecurity.Default);
 		var rootRoleDescription = new RoleDescription(rootRoleIdentity, properties, Array.Empty<RoleIdentity>());
 		// The root role has no users and lists the child role's identity as its only child.
 		_rootRole = new RoleGraphEntry(rootRoleDescription, Array.Empty<UserIdentity>(), new[] { roleIdentity });
@@ -113,19 +109,19 @@ public class DebugRolesRepository : IRolesRepository
 		);
 		
 		var entry = new ChannelPermissions(
-			CanViewLive: true,
-			CanViewArchive: true,
-			CanViewArchiveExports: true,
-			CanUsePtz: true, 
-			Common: permissions
+			CanConnect: true,
+			CanSetup: true,
+			CanPlayArchive: true,
+			CanControl: true, 
+			AudioPermissions: permissions
 		);
 
 		_allAccessPermissions = new ServerPermissions(
-			Common: permissions,
-			Archive: permissions,
+			Server: permissions,
+			Log: permissions,
 			Channels: Enumerable.Repeat(entry, 128).ToList(),
-			AccessLevel: AccessLevel.MaxUserLevel,
-			SlotsUsageLimit: 0U
+			AccessLevelForEvents: AccessLevel.MaxUserLevel,
+			TxLimit: 0U
 			);
     }
 

@@ -70,7 +70,7 @@ public class DebugServersRepository :
     private readonly byte[] _server107PublicKey = new byte[65];
     private readonly byte[] _server200PublicKey = new byte[65];
 
-    public RepositoryCapabilities Capabilities { get; } = new(false, false, false, false);
+    public RepositoryCapabilities Capabilities { get; } = new(false, false);
 
     #region VideoServer Configuration
 

@@ -1,6 +1,5 @@
 using System.Net;
 using System.Text.Json;
-using TelreRex.Enterprise.Domain.Exceptions;
 using TelreRex.Enterprise.Domain.Reporters;
 using TelreRex.Enterprise.Domain.Shared;
 using TelreRex.Enterprise.Domain.System;

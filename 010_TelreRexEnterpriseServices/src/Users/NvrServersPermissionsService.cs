@@ -1,5 +1,3 @@
-using TelreRex.Enterprise.Commons.Linq;
-using TelreRex.Enterprise.Domain.Exceptions;
 using TelreRex.Enterprise.Domain.Reporters;
 using TelreRex.Enterprise.Domain.Servers.Permissions;
 using TelreRex.Enterprise.Domain.Shared;

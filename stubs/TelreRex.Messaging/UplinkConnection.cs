@@ -1,5 +1,5 @@
 // Stand-in for the TelreRex.Messaging library (the video servers' protocol, not served on NuGet):
-// a video server that connected to the enterprise's uplink listener.
+// the connection of a video server to the enterprise's uplink listener.
 using System.Net;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
@@ -10,7 +10,7 @@ namespace TelreRex.Messaging;
 /// A video server connected over the uplink. Its greeting (id, title, version, public key, channels,
 /// user events and local users) is read before the object is handed out.
 /// </summary>
-public sealed class UplinkedServer : IDisposable
+public sealed class UplinkConnection : IDisposable
 {
     private readonly MessageChannel _channel;
 
@@ -22,6 +22,11 @@ public sealed class UplinkedServer : IDisposable
     public string Title { get; }
 
     public string Version { get; }
+
+    /// <summary>
+    /// The server's own clock at the moment it greeted.
+    /// </summary>
+    public DateTime Time { get; }
 
     /// <summary>
     /// Public key of the server (an uncompressed P-256 point, 65 bytes).
@@ -44,21 +49,23 @@ public sealed class UplinkedServer : IDisposable
     /// <summary>
     /// An approved external user got a session on the server: user guid and the server's number for it.
     /// </summary>
-    public event Action<UplinkedServer, Guid, uint>? ExternalUserAuthentificated;
+    public event Action<UplinkConnection, Guid, uint>? ExternalUserAuthentificated;
 
-    public event Action<UplinkedServer, Exception?>? Disconnected;
+    public event Action<UplinkConnection, Exception?>? Disconnected;
 
-    private UplinkedServer(MessageChannel channel, JsonObject hello, IPEndPoint remoteEndPoint)
+    private UplinkConnection(MessageChannel channel, JsonObject hello, IPEndPoint remoteEndPoint)
     {
         _channel = channel;
         RemoteEndPoint = remoteEndPoint;
         Inn = (string?)hello["inn"] ?? throw new MessagingException("The greeting has no inn");
         Title = (string?)hello["title"] ?? string.Empty;
         Version = (string?)hello["version"] ?? string.Empty;
+        Time = (DateTime?)hello["time"] ?? DateTime.UtcNow;
         PublicKey = Convert.FromBase64String((string?)hello["publicKey"] ?? string.Empty);
         Channels = (hello["channels"]?.AsArray() ?? [])
             .Select(c => new ChannelInfo((string?)c!["title"] ?? string.Empty,
-                (c["pins"]?.AsArray() ?? []).Select(p => new PinInfo((uint)p!["id"]!, (string?)p["name"] ?? string.Empty)).ToList()))
+                (c["pins"]?.AsArray() ?? []).Select(p => new PinInfo((uint)p!["id"]!, (string?)p["name"] ?? string.Empty,
+                    (string?)p["messageOn"] ?? string.Empty, (string?)p["messageOff"] ?? string.Empty)).ToList()))
             .ToList();
         UserEvents = (hello["userEvents"]?.AsArray() ?? [])
             .Select(e => new UserEventInfo((int)e!["id"]!, (string?)e["name"] ?? string.Empty)).ToList();
@@ -69,7 +76,7 @@ public sealed class UplinkedServer : IDisposable
     /// <summary>
     /// Reads the greeting from a freshly accepted connection.
     /// </summary>
-    internal static async Task<UplinkedServer> CreateAsync(Stream stream, IPEndPoint remoteEndPoint,
+    internal static async Task<UplinkConnection> CreateAsync(Stream stream, IPEndPoint remoteEndPoint,
         CancellationToken cancellationToken)
     {
         var channel = new MessageChannel(stream);
@@ -79,7 +86,7 @@ public sealed class UplinkedServer : IDisposable
             if (hello == null || (string?)hello["type"] != "hello")
                 throw new MessagingException("No greeting from the server");
 
-            var server = new UplinkedServer(channel, hello, remoteEndPoint);
+            var server = new UplinkConnection(channel, hello, remoteEndPoint);
             channel.Closed += error => server.Disconnected?.Invoke(server, error);
             channel.StartReading(server.OnMessageAsync);
             return server;
@@ -207,7 +214,7 @@ public sealed class UplinkedServer : IDisposable
 
 public sealed record ChannelInfo(string Title, IReadOnlyList<PinInfo> Pins);
 
-public sealed record PinInfo(uint Id, string Name);
+public sealed record PinInfo(uint Id, string Name, string MessageOn, string MessageOff);
 
 public sealed record UserEventInfo(int Id, string Name);
 
