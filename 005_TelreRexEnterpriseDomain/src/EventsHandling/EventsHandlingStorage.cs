@@ -182,3 +182,22 @@ public interface IEventsHandlingHistoryWriter
 
     Task<bool> TryAddNotification(HandlingEventNotification notification, IRepositoryReporter reporter, CancellationToken cancellationToken);
 }
+
+/// <summary>
+/// The steps of an alarm's handling history as stored; operators are kept by id only.
+/// </summary>
+public record EventMarkedAsFalseAction(DateTime TimeStamp, UserId Operator, string OperatorComment) : HistoryActionBase(TimeStamp);
+
+public record EventMarkedAsDoubleAction(DateTime TimeStamp, UserId Operator, string OperatorComment) : HistoryActionBase(TimeStamp);
+
+public record EventCapturedAction(DateTime TimeStamp, UserId Operator) : HistoryActionBase(TimeStamp);
+
+public record EventReleasedAction(DateTime TimeStamp, UserId Operator, string OperatorComment) : HistoryActionBase(TimeStamp);
+
+public record EventProcessingAction(DateTime TimeStamp, UserId Operator, string OperatorComment) : HistoryActionBase(TimeStamp);
+
+public record EventHandledAction(DateTime TimeStamp, UserId Operator, string OperatorComment) : HistoryActionBase(TimeStamp);
+
+public record EventReleasedBecauseOfExpiredAction(DateTime TimeStamp) : HistoryActionBase(TimeStamp);
+
+public record EventEscalatedAction(DateTime TimeStamp) : HistoryActionBase(TimeStamp);

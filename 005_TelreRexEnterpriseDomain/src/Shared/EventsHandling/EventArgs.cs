@@ -4,6 +4,13 @@ namespace TelreRex.Enterprise.Domain.Shared.EventsHandling;
 // properties (see the type resolvers in Expressions.TypeResolvers).
 
 /// <summary>
+/// Arguments of an event raised by an analytics server.
+/// </summary>
+public interface IAnalyticsEventArgs : IEventArgs
+{
+}
+
+/// <summary>
 /// An event that carries no arguments.
 /// </summary>
 public record EmptyEventArgs : IEventArgs;
@@ -11,7 +18,7 @@ public record EmptyEventArgs : IEventArgs;
 /// <summary>
 /// An analytics event of a kind with no arguments of its own.
 /// </summary>
-public record EmptyAnalyticsEventArgs : IEventArgs;
+public record EmptyAnalyticsEventArgs : IAnalyticsEventArgs;
 
 /// <summary>
 /// An event of a camera (video channel).
@@ -33,56 +40,56 @@ public interface ISensorEventArgs : IEventArgs
 
 public record SensorEventArgs<TValue>(string SensorName, TValue Value) : ISensorEventArgs;
 
-public record MotionDetectedEventArgs(string ZoneName) : IEventArgs;
+public record MotionDetectedEventArgs(string ZoneName) : IAnalyticsEventArgs;
 
 /// <summary>
 /// An object crossed a line.
 /// </summary>
-public record LineEventArgs(string LineName, string Direction, string ObjectClass) : IEventArgs;
+public record LineEventArgs(string LineName, string Direction, string ObjectClass) : IAnalyticsEventArgs;
 
-public record IntrusionEventArgs(string ZoneName, string ObjectClass) : IEventArgs;
+public record IntrusionEventArgs(string ZoneName, string ObjectClass) : IAnalyticsEventArgs;
 
-public record SpeedEventArgs(string ObjectClass, double Speed) : IEventArgs;
+public record SpeedEventArgs(string ObjectClass, double Speed) : IAnalyticsEventArgs;
 
-public record FaceIdentifiedEventArgs(string PersonName, string ListName, double Similarity) : IEventArgs;
+public record FaceIdentifiedEventArgs(string PersonName, string ListName, double Similarity) : IAnalyticsEventArgs;
 
-public record WagonNumberRecognizedEventArgs(string Number) : IEventArgs;
+public record WagonNumberRecognizedEventArgs(string Number) : IAnalyticsEventArgs;
 
-public record ObjectDetectedEventArgs(string ObjectClass, double Confidence) : IEventArgs;
+public record ObjectDetectedEventArgs(string ObjectClass, double Confidence) : IAnalyticsEventArgs;
 
-public record ZoneEventArgs(string ZoneName, string ObjectClass, int ObjectsCount) : IEventArgs;
+public record ZoneEventArgs(string ZoneName, string ObjectClass, int ObjectsCount) : IAnalyticsEventArgs;
 
 /// <summary>
 /// A device attached to the analytics server changed its state.
 /// </summary>
-public record DeviceEventArgs(string DeviceName, string State) : IEventArgs;
+public record DeviceEventArgs(string DeviceName, string State) : IAnalyticsEventArgs;
 
-public record QrVerificationEventArgs(string Code, bool IsValid) : IEventArgs;
+public record QrVerificationEventArgs(string Code, bool IsValid) : IAnalyticsEventArgs;
 
 /// <summary>
 /// A measured value left its allowed range.
 /// </summary>
-public record ValueViolatedEventArgs(string ValueName, double Value, double Threshold) : IEventArgs;
+public record ValueViolatedEventArgs(string ValueName, double Value, double Threshold) : IAnalyticsEventArgs;
 
-public record LicensePlateRecognitionEventArgs(string Number, string Country, string ListName) : IEventArgs;
+public record LicensePlateRecognitionEventArgs(string Number, string Country, string ListName) : IAnalyticsEventArgs;
 
-public record ObjectViolatedEventArgs(string ObjectClass, string Violation) : IEventArgs;
+public record ObjectViolatedEventArgs(string ObjectClass, string Violation) : IAnalyticsEventArgs;
 
-public record CodeRecognizedEventArgs(string Code, string CodeType) : IEventArgs;
+public record CodeRecognizedEventArgs(string Code, string CodeType) : IAnalyticsEventArgs;
 
-public record GestureReactionEventArgs(string Gesture) : IEventArgs;
+public record GestureReactionEventArgs(string Gesture) : IAnalyticsEventArgs;
 
-public record ClassViolatedEventArgs(string ObjectClass, string Violation) : IEventArgs;
+public record ClassViolatedEventArgs(string ObjectClass, string Violation) : IAnalyticsEventArgs;
 
-public record ClassCountingNotifyEventArgs(string ObjectClass, int Count) : IEventArgs;
+public record ClassCountingNotifyEventArgs(string ObjectClass, int Count) : IAnalyticsEventArgs;
 
-public record ClassCountingAlarmEventArgs(string ObjectClass, int Count, int Threshold) : IEventArgs;
+public record ClassCountingAlarmEventArgs(string ObjectClass, int Count, int Threshold) : IAnalyticsEventArgs;
 
-public record PoseDetectedEventArgs(string Pose) : IEventArgs;
+public record PoseDetectedEventArgs(string Pose) : IAnalyticsEventArgs;
 
-public record HumanLoiteringEventArgs(string ZoneName, TimeSpan Duration) : IEventArgs;
+public record HumanLoiteringEventArgs(string ZoneName, TimeSpan Duration) : IAnalyticsEventArgs;
 
-public record NoProtectionDetectedEventArgs(string Equipment) : IEventArgs;
+public record NoProtectionDetectedEventArgs(string Equipment) : IAnalyticsEventArgs;
 
 /// <summary>
 /// The arguments type of each analytics event kind. Kinds are named as the stored events name
