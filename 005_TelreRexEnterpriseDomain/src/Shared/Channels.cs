@@ -11,28 +11,35 @@ public interface IChannelId
 }
 
 /// <summary>
-/// A channel, by server and channel index. The typed subclasses below compare equal to a
-/// ChannelId of the same server type with the same values.
+/// A channel, by server and channel index. Equal server and index make equal channel ids,
+/// whichever of the typed subclasses below made them.
 /// </summary>
-public record ChannelId<TServerId>(TServerId ServerId, uint Index) : IChannelId where TServerId : IServerId
+public class ChannelId<TServerId>(TServerId serverId, uint index) : IChannelId, IEquatable<ChannelId<TServerId>>
+    where TServerId : IServerId
 {
+    public TServerId ServerId { get; } = serverId;
+
+    public uint Index { get; } = index;
+
     IServerId IChannelId.ServerId => ServerId;
 
-    protected virtual Type EqualityContract => typeof(ChannelId<TServerId>);
+    public void Deconstruct(out TServerId serverId, out uint index) => (serverId, index) = (ServerId, Index);
+
+    public bool Equals(ChannelId<TServerId>? other) =>
+        other is not null && Index == other.Index && EqualityComparer<TServerId>.Default.Equals(ServerId, other.ServerId);
+
+    public override bool Equals(object? obj) => Equals(obj as ChannelId<TServerId>);
+
+    public override int GetHashCode() => HashCode.Combine(ServerId, Index);
+
+    public static bool operator ==(ChannelId<TServerId>? left, ChannelId<TServerId>? right) =>
+        left is null ? right is null : left.Equals(right);
+
+    public static bool operator !=(ChannelId<TServerId>? left, ChannelId<TServerId>? right) => !(left == right);
 
     public override string ToString() => $"{ServerId}:{Index}";
 }
 
-public record VideoServerChannelId(VideoServerId ServerId, uint Index) : ChannelId<VideoServerId>(ServerId, Index)
-{
-    protected override Type EqualityContract => typeof(ChannelId<VideoServerId>);
+public class VideoServerChannelId(VideoServerId serverId, uint index) : ChannelId<VideoServerId>(serverId, index);
 
-    public override string ToString() => base.ToString();
-}
-
-public record AnalyticsServerChannelId(AnalyticsServerId ServerId, uint Index) : ChannelId<AnalyticsServerId>(ServerId, Index)
-{
-    protected override Type EqualityContract => typeof(ChannelId<AnalyticsServerId>);
-
-    public override string ToString() => base.ToString();
-}
+public class AnalyticsServerChannelId(AnalyticsServerId serverId, uint index) : ChannelId<AnalyticsServerId>(serverId, index);
