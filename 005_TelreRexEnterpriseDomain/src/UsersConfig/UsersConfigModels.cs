@@ -20,12 +20,12 @@ public record UserPropertiesUpdateRequest
 {
     public UserPropertiesUpdateRequest(UserName? userName, string? password, SubjectPropertiesUpdateRequest? subject)
     {
-        UserName = userName;
+        Login = userName;
         Password = password;
         Properties = subject;
     }
 
-    public UserName? UserName { get; init; }
+    public UserName? Login { get; init; }
 
     public string? Password { get; init; }
 
@@ -43,6 +43,32 @@ public static class SubjectPropertiesHelper
         first.ForbidArchiveExport || second.ForbidArchiveExport,
         first.ForbidReports || second.ForbidReports,
         first.ForbidSettings || second.ForbidSettings);
+
+    /// <summary>
+    /// The local restrictions after an update request: the requested ones when given, else the
+    /// current ones.
+    /// </summary>
+    public static SubjectLocalSecurity With(SubjectLocalSecurity current, SubjectLocalSecurity? requested) =>
+        requested ?? current;
+
+    /// <summary>
+    /// The properties after an update request; null members keep the current value. The flags are
+    /// only ever set: propertiesChanged for another profile or authentication-server use,
+    /// localSecurityChanged for other restrictions.
+    /// </summary>
+    public static SubjectProperties With(this SubjectProperties current, SubjectPropertiesUpdateRequest request,
+        ref bool propertiesChanged, ref bool localSecurityChanged)
+    {
+        var result = current with
+        {
+            ProfileName = request.ProfileName ?? current.ProfileName,
+            UseAuthServer = request.UseAuthServer ?? current.UseAuthServer,
+            LocalSecurity = With(current.LocalSecurity, request.LocalSecurity)
+        };
+        propertiesChanged |= result.ProfileName != current.ProfileName || result.UseAuthServer != current.UseAuthServer;
+        localSecurityChanged |= result.LocalSecurity != current.LocalSecurity;
+        return result;
+    }
 }
 
 /// <summary>
@@ -58,7 +84,10 @@ public record UserGroupProperties(string Name, UserGroupId? ParentGroupId);
 /// <summary>
 /// One level of the users tree: the group (null for the root), its users and its child groups.
 /// </summary>
-public record UserTreeNode(UserGroupDescription? Group, IReadOnlyList<UserDescription> Users, IReadOnlyList<UserGroupDescription> Groups);
+public record UserTreeNode(UserGroupDescription? Group, IReadOnlyList<UserDescription> Users, IReadOnlyList<UserGroupDescription> Groups)
+{
+    public static UserTreeNode Empty { get; } = new(null, [], []);
+}
 
 /// <summary>
 /// An object of the users directory.

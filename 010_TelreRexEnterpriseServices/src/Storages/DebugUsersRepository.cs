@@ -122,7 +122,7 @@ public class DebugUsersRepository : IUsersRepository
                 return Task.FromResult(false);
             }
 
-            if (userProperties.UserName is { } newName && FindByName(newName) is { } other && other != entry)
+            if (userProperties.Login is { } newName && FindByName(newName) is { } other && other != entry)
             {
                 reporter.UserWithTheSameNameAlreadyExist(newName);
                 return Task.FromResult(false);
@@ -135,7 +135,7 @@ public class DebugUsersRepository : IUsersRepository
                 request?.UseAuthServer ?? properties.UseAuthServer,
                 request?.LocalSecurity ?? properties.LocalSecurity);
             var description = new UserDescription(
-                entry.Description.UserIdentity with { UserName = userProperties.UserName ?? entry.Description.UserIdentity.UserName },
+                entry.Description.UserIdentity with { UserName = userProperties.Login ?? entry.Description.UserIdentity.UserName },
                 properties);
             updated = entry with { Description = description, Password = userProperties.Password ?? entry.Password };
             _users[userId] = updated;
