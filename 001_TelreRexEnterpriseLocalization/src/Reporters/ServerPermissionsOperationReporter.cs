@@ -1,0 +1,35 @@
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Logging;
+using TelreRex.Enterprise.Domain.Reporters;
+using TelreRex.Enterprise.Domain.Shared;
+using TelreRex.Enterprise.Domain.UsersConfig;
+using TelreRex.Enterprise.Localization.Properties;
+using System;
+
+namespace TelreRex.Enterprise.Localization.Reporters;
+
+/// <summary>
+/// Adds a missing role to the errors of one server's operation.
+/// </summary>
+internal class ServerPermissionsOperationReporter<TServerId>
+        : ServerOperationReporter<TServerId>,
+          IServerPermissionsOperationReporter
+    where TServerId : IServerId
+{
+    public ServerPermissionsOperationReporter(ILogger logger,
+                                              IErrorsCollector? errors = null,
+                                              LogLevel logLevel = LogLevel.Error,
+                                              IDisposable? logScope = null)
+                                           : base(logger,
+                                                  errors,
+                                                  logLevel,
+                                                  logScope)
+    {
+    }
+
+    public void RoleNotFound(RoleId roleId)
+    {
+        AddError(string.Format(Resource.ParticularRoleNotFound, roleId),
+                 StatusCodes.Status404NotFound);
+    }
+}
