@@ -10,7 +10,6 @@ using Novell.Directory.Ldap;
 using TelreRex.Enterprise.Domain.Reporters;
 using TelreRex.Enterprise.Domain.Shared;
 using TelreRex.Enterprise.Domain.UsersConfig;
-using TelreRex.Enterprise.Domain.UsersConfig.Handlers;
 using TelreRex.Enterprise.Domain.Shared.Security;
 
 namespace AdStorage.AdRepository;
@@ -455,10 +454,10 @@ public partial class AdUsersRepository : IUsersRepository, IRolesRepository, IDi
     /// </summary>
     public static async Task<AdUsersRepository> CreateAsync(DomainConfiguration configuration,
         LDAPAttributesNames ldapAttributesNames, TimeSpan cacheRefreshPeriod, IUserGroupOperationReporter reporter,
-        ILdapLogger logger, CancellationToken cancellationToken)
+        ILdapLogger ldapLogger, CancellationToken cancellationToken = default)
     {
         UserGroupId? rootGroupId = null;
-        var ldapClient = UserPermissionsReaderWriter.Create(configuration, ldapAttributesNames, logger);
+        var ldapClient = UserPermissionsReaderWriter.Create(configuration, ldapAttributesNames, ldapLogger);
         if (!string.IsNullOrEmpty(configuration.RootGroup))
         {
             rootGroupId = await ldapClient.GetGroupIdByNameAsync(configuration.RootGroup, reporter,
@@ -466,7 +465,7 @@ public partial class AdUsersRepository : IUsersRepository, IRolesRepository, IDi
         }
 
         return new AdUsersRepository(ldapClient, rootGroupId, configuration, ldapAttributesNames,
-            cacheRefreshPeriod, logger);
+            cacheRefreshPeriod, ldapLogger);
     }
 
     public async Task<UserTreeNode> GetTreeItemAsync(UserGroupId? groupId, IUserGroupOperationReporter reporter, CancellationToken cancellationToken)

@@ -370,7 +370,7 @@ namespace AdStorage.AdRepository {
                       };
 
             public RolePermissionsDTO<VideoServerPermissionsDTO> ReadRolePermissionsForVideoServers(LdapEntry ldapEntry) {
-                return ReadRolePermissions(ldapEntry, LDAPAttributesNames.VideoServersPermissions, (roleIdentity, serversPermissions) => new (roleIdentity, serversPermissions));
+                return ReadRolePermissions<VideoServerPermissionsDTO>(ldapEntry, LDAPAttributesNames.VideoServersPermissions, (roleIdentity, serversPermissions) => new (roleIdentity, serversPermissions));
             }
 
             public string[] ReadRolePermissionsForAnalyticsServersAttributes =>
@@ -381,7 +381,7 @@ namespace AdStorage.AdRepository {
                       };
 
             public RolePermissionsDTO<AnalyticsServerPermissionsDTO> ReadRolePermissionsForAnalyticsServers(LdapEntry ldapEntry) {
-                return ReadRolePermissions(ldapEntry, LDAPAttributesNames.AnalyticsServersPermissions, (roleIdentity, serversPermissions) => new (roleIdentity, serversPermissions));
+                return ReadRolePermissions<AnalyticsServerPermissionsDTO>(ldapEntry, LDAPAttributesNames.AnalyticsServersPermissions, (roleIdentity, serversPermissions) => new (roleIdentity, serversPermissions));
             }
 
             public string[] ReadRolePermissionsForNvrServersAttributes =>
@@ -392,7 +392,7 @@ namespace AdStorage.AdRepository {
                       };
 
             public RolePermissionsDTO<NvrServerPermissionsDTO> ReadRolePermissionsForNvrServers(LdapEntry ldapEntry) {
-                return ReadRolePermissions(ldapEntry, LDAPAttributesNames.NvrServersPermissions, (roleIdentity, serversPermissions) => new (roleIdentity, serversPermissions));
+                return ReadRolePermissions<NvrServerPermissionsDTO>(ldapEntry, LDAPAttributesNames.NvrServersPermissions, (roleIdentity, serversPermissions) => new (roleIdentity, serversPermissions));
             }
 
             private RolePermissionsDTO<TServerPermissionsDTO> ReadRolePermissions<TServerPermissionsDTO>(LdapEntry ldapEntry, string attrName, Func<RoleIdentity, IReadOnlyList<TServerPermissionsDTO>, RolePermissionsDTO<TServerPermissionsDTO>> createResult) where TServerPermissionsDTO : IServerPermissionsDTO {
@@ -504,7 +504,7 @@ namespace AdStorage.AdRepository {
 
             // If every attempt fails, the result is null despite the non-nullable return type, so
             // callers must handle null.
-            return RequestWithExceptionsHandling(TryGetUsersAsync, () => null!, reporter, cancellationToken);
+            return RequestWithExceptionsHandling<UserTreeNode>(TryGetUsersAsync, () => null!, reporter, cancellationToken);
         }
 
         private async Task<InternalGroupDescription?> GetGroupByIdAsync(UserGroupId groupId, IUserGroupOperationReporter reporter, CancellationToken cancellationToken) {
