@@ -7,18 +7,14 @@ using TelreRex.Enterprise.Domain;
 using TelreRex.Enterprise.Domain.ChannelsReserving;
 using TelreRex.Enterprise.Domain.EventsHandling;
 using TelreRex.Enterprise.Domain.Reporters;
-using TelreRex.Enterprise.Domain.Sdk;
 using TelreRex.Enterprise.Domain.Shared;
 using TelreRex.Enterprise.Domain.Servers;
 using TelreRex.Enterprise.Domain.Servers.Config;
 using TelreRex.Enterprise.Domain.UserActions;
 using TelreRex.Enterprise.Domain.UsersConfig;
 using TelreRex.Enterprise.Storage.Entities;
-using TelreRex.Enterprise.Storage.Entities.ChannelsReserving;
 using TelreRex.Enterprise.Storage.Entities.EventsHandling;
-using TelreRex.Enterprise.Storage.Entities.ServersConfig;
 using TelreRex.Enterprise.Storage.Entities.UserActions;
-using TelreRex.Enterprise.Storage.Entities.UsersConfig;
 
 namespace TelreRex.Enterprise.Storage;
 

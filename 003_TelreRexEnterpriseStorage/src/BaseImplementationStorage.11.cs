@@ -33,10 +33,10 @@ namespace TelreRex.Enterprise.Storage
         /// <summary>
         /// Closes or deletes the one open reservation record held by the backup channel.
         /// </summary>
-        private async Task TrimBackupChannelHistoryAsync(ChannelId<VideoServerId> backupChannel,
-            IChannelReservingReporter reporter,
-            ChannelId<VideoServerId> reservedChannel,
+        public async Task EndReservingRecordAsync(ChannelId<VideoServerId> reservedChannel,
+            ChannelId<VideoServerId> backupChannel,
             DateTime ownTime,
+            IChannelReservingReporter reporter,
             CancellationToken cancellationToken)
         {
             await using var context = GetContext();
@@ -52,7 +52,7 @@ namespace TelreRex.Enterprise.Storage
             switch (all.Count)
             {
                 case 0:
-                    reporter.NoOneReservingRecordFoundError(reservedChannel);
+                    reporter.NoOneReservingRecordFoundError();
                     break;
                 case 1:
                     var last = all[0];
@@ -74,7 +74,7 @@ namespace TelreRex.Enterprise.Storage
                     break;
                 // With several open records, none is trimmed; the ambiguity is only reported.
                 default:
-                    reporter.ManyReservingRecordsFoundError(reservedChannel);
+                    reporter.ManyReservingRecordsFoundError();
                     break;
             }
             // Runs in every branch. Only the single-record branch changes tracked entities, so the
@@ -84,6 +84,7 @@ namespace TelreRex.Enterprise.Storage
 
         #region IVideoServersConfigurationRepository
 
+#if STORAGE_REPEATS // repeat of GetReservingChannelsDescriptionsAsync(videoServerId)
         async Task<IReadOnlyList<ReservingChannelDescription>> IVideoServersConfigurationRepository.GetReservingChannelsAsync(
             VideoServerId videoServerId,
             IRepositoryReporter reporter,
@@ -97,11 +98,13 @@ namespace TelreRex.Enterprise.Storage
             var entities = await query.ToArrayAsync(cancellationToken); ;
             return ConvertToDescriptions(entities, reporter);
         }
+#endif
 
         #endregion
 
         #region IUsersRepository, IRolesRepository
 
+#if STORAGE_REPEATS // repeat of GetRolesAsync in .5
         async Task<IReadOnlyList<RoleDescription>> IRolesRepository.GetRolesAsync(string? filter, CancellationToken cancellationToken)
         {
             var s = Normal(filter);
@@ -122,6 +125,7 @@ namespace TelreRex.Enterprise.Storage
                 return ConvertToDescriptions(set);
             }
         }
+#endif
         #endregion
     }
 }

@@ -4,20 +4,18 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using TelreRex.Enterprise.Domain.ChannelsReserving;
 using TelreRex.Enterprise.Domain.EventsHandling;
-using TelreRex.Enterprise.Domain.Exceptions;
-using TelreRex.Enterprise.Domain.Metrics;
 using TelreRex.Enterprise.Domain.Servers.Config;
 using TelreRex.Enterprise.Domain.Shared;
 using TelreRex.Enterprise.Domain.UserActions;
 using TelreRex.Enterprise.Domain.UsersConfig;
 using TelreRex.Enterprise.Storage.Entities;
-using TelreRex.Enterprise.Storage.Entities.ChannelsReserving;
 using TelreRex.Enterprise.Storage.Entities.EventsHandling;
 
 namespace TelreRex.Enterprise.Storage;
 
 public abstract partial class BaseImplementationStorage : IStorage //-V3073
 {
+#if STORAGE_REPEATS // repeat of GetRolesAsync in .5
     async Task<IReadOnlyList<RoleDescription>> IRolesRepository.Read(string? filter)
     {
         await using var context = GetContext();
@@ -41,8 +39,9 @@ public abstract partial class BaseImplementationStorage : IStorage //-V3073
             throw;
         }
     }
+#endif
     
-    async Task<IEnumerable<TreeItem<Entity>>> IUsersRepository.Read(string? filter, CancellationToken cancellationToken)
+    public async Task<IEnumerable<TreeItem<Entity>>> GetUsersByNameAsync(string filter, IUserGroupOperationReporter reporter, CancellationToken cancellationToken)
     {
         await using var context = GetContext();
 
@@ -70,7 +69,7 @@ public abstract partial class BaseImplementationStorage : IStorage //-V3073
                 .ToArray();
 
             if (systemUsers.Any())
-                items.AddRange(systemUsers.Select(r => r.ToTreeItem(r.ToEntity())));
+                items.AddRange(systemUsers.Select(GetUser));
 
             // Grouping is by the Group instance, so one tracked group yields one bucket.
             var userGroups = users
@@ -92,12 +91,12 @@ public abstract partial class BaseImplementationStorage : IStorage //-V3073
                 {
                     items.Add(new TreeItem<Entity>(
                         new Group(new UserGroupId(userGroup.Key.Id), userGroup.Key.Name, string.Empty, string.Empty),
-                        userGroup.Select(r => r.ToTreeItem(r.ToEntity()))));
+                        userGroup.Select(GetUser)));
 
                     continue;
                 }
 
-                items.Add(CreateUserGroup(userGroup.Key, userGroup
+                items.Add(GetGroupWithParents(userGroup.Key, userGroup
                     .Select(r => r)));
             }
 
@@ -105,11 +104,12 @@ public abstract partial class BaseImplementationStorage : IStorage //-V3073
         }
         catch (Exception ex)
         {
-            m_logger.LogError(ex, "Users read exception");
+            _logger?.LogError(ex, "Users read exception");
             throw;
         }
     }
     
+#if STORAGE_REPEATS // repeat of IEventsHandlingHistoryStorage.RemoveByServer
     async Task IServersConfigurationRepository<VideoServerId, VideoServerConfiguration, VideoServerIdentity>.DeleteHistory(IServerId serverId,
         CancellationToken cancellationToken)
     {
@@ -129,7 +129,9 @@ public abstract partial class BaseImplementationStorage : IStorage //-V3073
             throw;
         }
     }
+#endif
     
+#if STORAGE_REPEATS // a history no interface declares
     async Task IServersConfigurationRepository<VideoServerId, VideoServerConfiguration, VideoServerIdentity>.DeleteHistory(DateTime now,
         CancellationToken cancellationToken)
     {
@@ -148,4 +150,5 @@ public abstract partial class BaseImplementationStorage : IStorage //-V3073
             throw;
         }
     }
+#endif
 }

@@ -4,19 +4,15 @@ using Microsoft.Extensions.Logging;
 using TelreRex.Enterprise.Domain.ChannelsReserving;
 using TelreRex.Enterprise.Domain.EventsHandling;
 using TelreRex.Enterprise.Domain.Reporters;
-using TelreRex.Enterprise.Domain.Security.Authentications;
 using TelreRex.Enterprise.Domain.Servers.Config;
 using TelreRex.Enterprise.Domain.Shared;
 using TelreRex.Enterprise.Domain.UserActions;
 using TelreRex.Enterprise.Domain.UsersConfig;
 using TelreRex.Enterprise.Expressions;
-using TelreRex.Enterprise.Storage.Entities.ChannelsReserving;
 using TelreRex.Enterprise.Storage.Entities.EventsHandling;
-using TelreRex.Enterprise.Storage.Entities.Servers;
 using TelreRex.Enterprise.Storage.Entities.UserActions;
 using NodaTime;
 using NodaTime.Serialization.SystemTextJson;
-using AuthenticationProvider = TelreRex.Enterprise.Domain.Security.Authentications.AuthenticationProvider;
 
 namespace TelreRex.Enterprise.Storage;
 
@@ -37,6 +33,7 @@ public abstract partial class BaseImplementationStorage : IStorage,
 {
     #region PurgeEntities
 
+#if STORAGE_REPEATS // repeat of IUserActionsRepository.RemoveOutdated
     public async Task CleanUserActionHistoryAsync(DateTime now, CancellationToken cancellationToken = default)
     {
         var threshold = now.Subtract(_userActionsArchiveDepth);
@@ -61,7 +58,9 @@ public abstract partial class BaseImplementationStorage : IStorage,
             throw;
         }
     }
+#endif
 
+#if STORAGE_REPEATS // repeat of IUserActionsRepository.RemoveByServer
     /// <summary>
     /// Removes every user action of the server regardless of age. A row matches only if its stored
     /// ServerId equals serverId.ToString() exactly.
@@ -84,7 +83,9 @@ public abstract partial class BaseImplementationStorage : IStorage,
             throw;
         }
     }
+#endif
 
+#if STORAGE_REPEATS // repeat of IEventsHandlingHistoryStorage.RemoveOutdated
     public async Task CleanEventsHandlingHistoryAsync(DateTime now, CancellationToken cancellationToken = default)
     {
         // Computed once outside the query, so it is sent to the database as a single parameter.
@@ -104,13 +105,14 @@ public abstract partial class BaseImplementationStorage : IStorage,
             throw;
         }
     }
+#endif
 
     #endregion
 
     #region IChannelsReservingHistoryStorage
 
-    public async Task<IReadOnlyList<DaysOfChannelHistory>> GetDaysOfChannelHistoryReservedAsync(VideoServerId serverId, IReadOnlyList<uint> channelsIndexes,
-                                                                                                DateTime serverCurrentTime, CancellationToken cancellationToken = default)
+    public async Task<IReadOnlyList<DaysOfChannelHistory>> ReadDaysHistoryAsync(VideoServerId serverId, IReadOnlyList<uint> channelsIndexes,
+                                                                                                DateTime serverCurrentTime, ICommonReporter reporter, CancellationToken cancellationToken)
     {
         try
         {
@@ -161,10 +163,11 @@ public abstract partial class BaseImplementationStorage : IStorage,
             // Logged from finally, so it appears on both success and failure. Exceptions still
             // propagate to the caller.
             _logger?.LogInformation("{Method}({serverId}) execution was finished",
-                                    nameof(GetDaysOfChannelHistoryReservedAsync), serverId);
+                                    nameof(ReadDaysHistoryAsync), serverId);
         }
     }
 
+#if STORAGE_REPEATS // repeat of ReadHistoryAsync
     public async Task<IReadOnlyList<ChannelReservingRecord>> GetChannelReservingRecordsAsync(VideoServerId serverId, IReadOnlyList<uint> channelsIndexes,
                                                                                              TimeRange timeRange, DateTime serverCurrentTime,
                                                                                              IRepositoryReporter? reporter,
@@ -201,6 +204,7 @@ public abstract partial class BaseImplementationStorage : IStorage,
                                     nameof(GetChannelReservingRecordsAsync), serverId);
         }
     }
+#endif
 
     #endregion
 }

@@ -3,14 +3,11 @@ using Microsoft.EntityFrameworkCore.Diagnostics;
 using Microsoft.Extensions.Logging;
 using TelreRex.Enterprise.Domain.Shared;
 using TelreRex.Enterprise.Storage.Entities;
-using TelreRex.Enterprise.Domain.Shared.InternalErrors;
 using TelreRex.Enterprise.Domain.UsersConfig;
 using TelreRex.Enterprise.Domain.ChannelsReserving;
 using TelreRex.Enterprise.Domain.UserActions;
 using TelreRex.Enterprise.Domain.EventsHandling;
-using TelreRex.Enterprise.Domain.EventsHandling.EventsHandlingConfig;
 using TelreRex.Enterprise.Domain.Servers.Config;
-using TelreRex.Enterprise.Domain.Users;
 using NodaTime;
 using Npgsql;
 using System.Linq.Expressions;
@@ -35,6 +32,7 @@ public abstract partial class BaseImplementationStorage
 {
     #region CHANNELS RESERVING HISTORY ACCESS
     
+#if STORAGE_REPEATS // repeat of ReadNearbyHistoryAsync
     /// <inheritdoc/>
     public async Task<IReadOnlyList<ChannelReservingRecord>> GetReservationsForServer(VideoServerId serverId, IReadOnlyList<uint> channelsIndexes, DateTime time, DateTime serverCurrentTime, IRepositoryReporter? reporter, CancellationToken cancellationToken)
     {
@@ -103,9 +101,10 @@ public abstract partial class BaseImplementationStorage
 
         return records.ToList();
     }
+#endif
     
     /// <inheritdoc/>
-    public async Task DeleteReservationHistoryAsync(VideoServerId serverId, CancellationToken cancellationToken)
+    public async Task RemoveBackupsAsync(VideoServerId serverId, ICommonReporter reporter, CancellationToken cancellationToken)
     {
         await using var db = this.GetContext();
 

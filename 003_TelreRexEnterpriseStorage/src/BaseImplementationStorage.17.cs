@@ -1,19 +1,16 @@
 using System.Data;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
-using TelreRex.Enterprise.Core.Shared;
 using TelreRex.Enterprise.Domain.ChannelsReserving;
+using TelreRex.Enterprise.Domain.Reporters;
 using TelreRex.Enterprise.Domain.EventsHandling;
 using TelreRex.Enterprise.Domain.Servers.Config;
 using TelreRex.Enterprise.Domain.Shared;
-using TelreRex.Enterprise.Domain.Shared.CorporateHierarchy;
 using TelreRex.Enterprise.Domain.Shared.EventsHandling;
 using TelreRex.Enterprise.Domain.UserActions;
 using TelreRex.Enterprise.Domain.UsersConfig;
 using TelreRex.Enterprise.Expressions;
-using TelreRex.Enterprise.Expressions.Builder;
 using TelreRex.Enterprise.Storage.Entities;
-using TelreRex.Enterprise.Storage.Entities.Config;
 using TelreRex.Enterprise.Storage.Entities.EventsHandling;
 using NodaTime;
 using NodaTime.Text;
@@ -40,7 +37,7 @@ namespace TelreRex.Enterprise.Storage
         /// Deletes the given server's reservation history entries whose backup channel started
         /// before trimTime, all in one save.
         /// </summary>
-        public async Task TrimReservationHistoryAsync(VideoServerId serverId, DateTime trimTime, CancellationToken cancellationToken = default)
+        public async Task TrimAsync(VideoServerId serverId, DateTime trimTime, ICommonReporter reporter, CancellationToken cancellationToken)
         {
             // trimTime is converted as a local date-time without zone or offset, so its
             // DateTimeKind is not applied to the comparison.
@@ -85,7 +82,7 @@ namespace TelreRex.Enterprise.Storage
         /// Returns null after reporting when the name is blank or already taken; otherwise saves
         /// the group, its roles and found triggers together.
         /// </summary>
-        public async Task<ConfigGroup?> AddGroupAsync(AddGroupRequest request, IAddConfigGroupReporter reporter, CancellationToken cancellationToken = default)
+        public async Task<ConfigGroup?> TryAddGroupAsync(AddGroupRequest request, IAddConfigGroupReporter reporter, CancellationToken cancellationToken)
         {
             // Checked before opening a context, so blank or whitespace-only names cost no database
             // round trip.
@@ -143,7 +140,7 @@ namespace TelreRex.Enterprise.Storage
 
                 // Roles in the result come from the request as given, not from what was stored, so
                 // they still carry the caller's middle values.
-                return new ConfigGroup(new ConfigGroupId(dto.Id), dto.Name, request.Roles, [.. triggers.Select(MapTrigger)]);
+                return new ConfigGroup(new ConfigGroupId(dto.Id), dto.Name, request.Roles, [.. triggers.Select(t => Convert(t, ConvertToIdentityOrNull(t.ToDoList), reporter))]);
                 
 
             }
@@ -154,6 +151,7 @@ namespace TelreRex.Enterprise.Storage
             }
         }
 
+#if STORAGE_REPEATS // repeat of TryAddRoleAsync
         /// <summary>
         /// Returns null after reporting when a role with exactly this name already exists; the name
         /// itself is not checked for blanks.
@@ -186,5 +184,6 @@ namespace TelreRex.Enterprise.Storage
                     await context.DisposeAsync();
             }
         }
+#endif
     }
 }

@@ -7,13 +7,11 @@ using TelreRex.Enterprise.Domain.EventsHandling;
 using TelreRex.Enterprise.Domain.Reporters;
 using TelreRex.Enterprise.Domain.Servers.Config;
 using TelreRex.Enterprise.Domain.Shared;
-using TelreRex.Enterprise.Domain.Shared.Auth;
 using TelreRex.Enterprise.Domain.Shared.EventsHandling;
 using TelreRex.Enterprise.Domain.UserActions;
 using TelreRex.Enterprise.Domain.UsersConfig;
 using TelreRex.Enterprise.Storage.Entities;
 using TelreRex.Enterprise.Storage.Entities.EventsHandling;
-using TelreRex.Enterprise.Storage.Logging;
 using NodaTime;
 
 namespace TelreRex.Enterprise.Storage;
@@ -115,7 +113,7 @@ public abstract partial class BaseImplementationStorage : IStorage, IVideoServer
     {
         await using var context = GetContext();
 
-        return await context.EventsHandlingConfigGroups.AsNoTracking().AsSplitQuery().Select(g => new { g.Id, g.Name }).Select(g => new ConfigGroupIdentity(g.Id, g.Name)).ToArrayAsync();
+        return await context.EventsHandlingConfigGroups.AsNoTracking().AsSplitQuery().Select(g => new { g.Id, g.Name }).Select(g => new ConfigGroupIdentity(new ConfigGroupId(g.Id), g.Name)).ToArrayAsync();
     }
 
     private static IReadOnlyList<ReservingChannelDescription> ConvertToDescriptions(IReadOnlyList<ReservingChannelDTO> dtos, IRepositoryReporter reporter)

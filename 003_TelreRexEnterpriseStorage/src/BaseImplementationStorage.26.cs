@@ -2,25 +2,15 @@ using System.Collections.Immutable;
 using System.Linq.Expressions;
 using Microsoft.EntityFrameworkCore;
 using TelreRex.Enterprise.Domain.ChannelsReserving;
-using TelreRex.Enterprise.Domain.ChannelsReserving.Config;
-using TelreRex.Enterprise.Domain.ChannelsReserving.History;
-using TelreRex.Enterprise.Domain.ChannelsReserving.State;
 using TelreRex.Enterprise.Domain.EventsHandling;
-using TelreRex.Enterprise.Domain.EventsHandling.History;
-using TelreRex.Enterprise.Domain.Pagination;
 using TelreRex.Enterprise.Domain.Reporters;
 using TelreRex.Enterprise.Domain.Servers.Config;
 using TelreRex.Enterprise.Domain.Shared;
-using TelreRex.Enterprise.Domain.Shared.ChannelsReserving;
-using TelreRex.Enterprise.Domain.Shared.ChannelsReserving.Config;
 using TelreRex.Enterprise.Domain.Shared.EventsHandling;
 using TelreRex.Enterprise.Domain.UserActions;
 using TelreRex.Enterprise.Domain.UsersConfig;
 using TelreRex.Enterprise.Expressions;
 using TelreRex.Enterprise.Storage.Entities;
-using TelreRex.Enterprise.Storage.Entities.ChannelsReserving.Config;
-using TelreRex.Enterprise.Storage.Entities.ChannelsReserving.History;
-using TelreRex.Enterprise.Storage.Entities.ChannelsReserving.ReservingState;
 using TelreRex.Enterprise.Storage.Entities.EventsHandling;
 using NodaTime;
 
@@ -46,6 +36,7 @@ public abstract partial class BaseImplementationStorage : IStorage,
 {
     #region IAnalyticsServersConfigurationStorage
 
+#if STORAGE_REPEATS // repeat of TryUpdateUriAsync
     public async Task<bool> CheckAddressAsync(AnalyticsServerId serverId, ServerAddress newServerAddress,
         IServerConfigurationReporter reporter, CancellationToken cancellationToken)
     {
@@ -69,11 +60,12 @@ public abstract partial class BaseImplementationStorage : IStorage,
 
         return true;
     }
+#endif
     #endregion
 
     #region IEventsHandlingConfigStorage
 
-    public async Task<AnalyticsEventTrigger?> UpdateTriggerAsync(
+    public async Task<AnalyticsEventTrigger?> TryUpdateTriggerAsync(
         TriggerId triggerId,
         UpdateAnalyticsEventTriggerRequest request,
         ITriggerOperationReporter reporter,
@@ -115,9 +107,9 @@ public abstract partial class BaseImplementationStorage : IStorage,
             analyticsEventTriggerDto.Channels.AddRange(upaddCh);
         }
 
-        if (request.EventKind != null && analyticsEventTriggerDto.EventKind != request.EventKind.InternalName)
+        if (request.EventKind != null && analyticsEventTriggerDto.EventKind != request.EventKind.Name)
         {
-            analyticsEventTriggerDto.EventKind = request.EventKind.InternalName;
+            analyticsEventTriggerDto.EventKind = request.EventKind.Name;
         }
 
         if (request.Expression.IsDefined)
@@ -174,10 +166,10 @@ public abstract partial class BaseImplementationStorage : IStorage,
 
     #region IRolesRepository
 
-    public async Task<bool> UpdateRolePropertiesAsync(
+    public async Task<bool> TryUpdateRolePropertiesAsync(
         RoleId id,
-        ICreateOrUpdateRoleReporter reporter,
         RolePropertiesUpdateRequest properties,
+        ICreateOrUpdateRoleReporter reporter,
         CancellationToken cancellationToken)
     {
         bool localSecurityChanged = false;
@@ -204,7 +196,7 @@ public abstract partial class BaseImplementationStorage : IStorage,
             roleDto.Name = MethodsHelper.ChangedOrNotValueMethod(ref propertiesChanged, roleDto.Name, properties.RoleName);
             if (properties.Properties != null)
             {
-                SubjectLocalSecurityUpdateRequest? securityRequest = properties.Properties.LocalSecurity;
+                SubjectLocalSecurity? securityRequest = properties.Properties.LocalSecurity;
                 roleDto.ProfileName = MethodsHelper.ChangedOrNotNullableValueMethod(ref propertiesChanged,
                     roleDto.ProfileName, properties.Properties.ProfileName);
                 roleDto.ForbidArchiveExport = MethodsHelper.ChangedOrNotValueMethod(ref localSecurityChanged,
@@ -222,7 +214,7 @@ public abstract partial class BaseImplementationStorage : IStorage,
             // A unique-name violation is reported as RoleWithNameAlreadyExist and makes the method
             // return false. In that case neither event is raised.
             bool isSaved = await SaveChangesAnd(CheckUniqueViolation, context,
-                () => reporter.RoleWithNameAlreadyExist(roleDto.Name), cancellationToken);
+                () => reporter.RoleWithTheSameNameAlreadyExist(roleDto.Name), cancellationToken);
 
             if (!isSaved)
             {

@@ -37,7 +37,7 @@ namespace TelreRex.Enterprise.Storage
         /// Makes the requested servers the only backups, but only when none of them holds reserved
         /// channels. Otherwise it reports each such server and changes nothing.
         /// </summary>
-        async Task IChannelsReservingConfigStorage.LoadReservingChannelsAsync(IReadOnlyList<VideoServerId> backupVideoServers, IChannelReservingConfigReporter reporter, CancellationToken cancellationToken)
+        async Task IChannelsReservingConfigStorage.UpdateBackupVideoServers(IReadOnlyList<VideoServerId> backupVideoServers, IChannelReservingConfigReporter reporter, CancellationToken cancellationToken)
         {
             await using var context = GetContext();
 
@@ -82,7 +82,7 @@ namespace TelreRex.Enterprise.Storage
             }
         }
 
-        async Task IChannelsReservingConfigStorage.SetReservingChannelsAsync(IReadOnlyList<ReservingChannelDescription> reservingChannelsDescriptions, IServersOperationReporter<VideoServerId> reporter, CancellationToken cancellationToken)
+        async Task IChannelsReservingConfigStorage.UpdateReservingChannelsDescriptionsAsync(IReadOnlyList<ReservingChannelDescription> reservingChannelsDescriptions, IServersOperationReporter<VideoServerId> reporter, CancellationToken cancellationToken)
         {
             await using var context = GetContext();
 

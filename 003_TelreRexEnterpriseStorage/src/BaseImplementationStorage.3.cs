@@ -5,10 +5,7 @@ using TelreRex.Enterprise.Domain.Reporters;
 using TelreRex.Enterprise.Domain.Shared;
 using TelreRex.Enterprise.Domain.Shared.EventsHandling;
 using TelreRex.Enterprise.Storage.Entities.EventsHandling;
-using TelreRex.Enterprise.Storage.Entities.UsersConfig;
 using System.Diagnostics.CodeAnalysis;
-using TelreRex.Enterprise.Storage.Entities.ServersConfigurationModels;
-using TelreRex.Enterprise.Storage.Exceptions;
 
 namespace TelreRex.Enterprise.Storage;
 
@@ -64,7 +61,7 @@ public abstract partial class BaseImplementationStorage
 
         var channels = Convert(request.Channels, reporter);
         var triggerDto = AnalyticsEventTriggerDTO.Create(groupDto, channels,
-            request.EventKind.InternalName, Convert(request.Expression),
+            request.EventKind.Name, Convert(request.Expression),
             request.Name, request.Severity, NodaTime.Duration.FromTimeSpan(request.SilenceTime));
 
         // Read through writeContext so the list is tracked and only linked, not inserted again.
@@ -81,6 +78,7 @@ public abstract partial class BaseImplementationStorage
         return trigger;
     }
 
+#if STORAGE_REPEATS // repeat of TryUpdateTriggerAsync in .26
     public async Task<AnalyticsEventTrigger?> TryUpdateTriggerAsync(
         TriggerId triggerId,
         UpdateAnalyticsEventTriggerRequest request,
@@ -276,6 +274,7 @@ public abstract partial class BaseImplementationStorage
 
         return Convert(analyticsDto, ConvertToIdentityOrNull(analyticsDto.ToDoList), reporter);
     }
+#endif
 
     /// <summary>
     /// Removal only detaches the trigger: a null GroupId is what ProcessMarkedAsRemoved later picks

@@ -70,14 +70,18 @@ public abstract partial class BaseImplementationStorage: IStorage
             return false;
         }
 
-        var oldPassword = string.IsNullOrEmpty(cfgRow.Password)
-            ? string.Empty
-            : GuardantService.Decode(new EncryptedValue<string>(cfgRow.Password, cfgRow.EncryptMethod), new IV(cfgRow.Salt));
+        string? oldPassword = string.Empty;
+        if (!string.IsNullOrEmpty(cfgRow.Password) &&
+            !GuardantService.TryDecodeString(new EncryptedValue<string>(cfgRow.Password, cfgRow.EncryptMethod), new IV(cfgRow.Salt), reporter, out oldPassword))
+            return false;
 
-        var encryptedPassword = cfgRow.Salt == default 
-            ? GuardantService.Encrypt(password) // create new with non random init vector
-            : GuardantService.Encrypt(password, new IV(cfgRow.Salt), false); // use existing with random init vector
-        
+        var iv = cfgRow.Salt.Length == 0
+            ? GuardantService.GetRandomIV(reporter) // create new with random init vector
+            : new IV(cfgRow.Salt); // use existing init vector
+        if (!GuardantService.TryEncodeString(password, iv, reporter, out var encryptedPassword))
+            return false;
+
+        cfgRow.Salt = iv.Value;
         cfgRow.Password = encryptedPassword.Value;
         cfgRow.EncryptMethod = encryptedPassword.Method;
         
@@ -87,7 +91,7 @@ public abstract partial class BaseImplementationStorage: IStorage
         
         var oldCfg =  newCfg with
         {
-            PasswordHash = NvrServerConfiguration.ComputePasswordHash(oldPassword)
+            Password = oldPassword
         };
         
         NvrServerUpdated?.Invoke(serverId, oldCfg, newCfg);
@@ -195,16 +199,19 @@ public abstract partial class BaseImplementationStorage: IStorage
             .FirstOrDefaultAsync(r => r.InternalId == cfg.ServerId.InternalId, cancellationToken);
         if (cfgRow != null)
         {
-            reporter.ServerAlreadyExists();
+            reporter.ConfigurationAlreadyExist();
             return false;
         }
 
-        var encryptedPassword = GuardantService.Encrypt(cfg.Password); // create new with non-random init vector
+        var iv = GuardantService.GetRandomIV(reporter);
+        if (!GuardantService.TryEncodeString(cfg.Password, iv, reporter, out var encryptedPassword))
+            return false;
         
         cfgRow = new()
         {
             InternalId = cfg.ServerId.InternalId,
             Username = string.Empty,
+            Salt = iv.Value,
             Password = encryptedPassword.Value,
             EncryptMethod = encryptedPassword.Method,
             LastKnowTitle = cfg.LastKnownTitle,
@@ -212,10 +219,7 @@ public abstract partial class BaseImplementationStorage: IStorage
         await updateContext.NvrServerConfigurations.AddAsync(cfgRow, cancellationToken);
         await updateContext.SaveChangesAsync(cancellationToken);
 
-        var result = cfg with
-        {
-            PasswordHash = NvrServerConfiguration.ComputePasswordHash(cfg.Password)
-        };
+        var result = cfg;
         
         NvrServerAdded?.Invoke(cfg.ServerId, result);
         
@@ -226,7 +230,7 @@ public abstract partial class BaseImplementationStorage: IStorage
         [NotNullWhen(true)] out NvrServerIdentity? identity)
     {
         identity = new(
-            ServerId: new NvrServerId(dto.InternalId),
+            ServerId: new NvrServerId(Guid.Parse(dto.InternalId)),
             LastKnownTitle: dto.LastKnowTitle
         );
         return true;
@@ -391,7 +395,7 @@ public abstract partial class BaseImplementationStorage: IStorage
 
         if (roleDto != null)
         {
-            reporter.NameAlreadyExists(name);
+            reporter.RoleWithTheSameNameAlreadyExist(name);
             return null;
         }
         

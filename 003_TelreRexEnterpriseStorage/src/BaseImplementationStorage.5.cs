@@ -87,6 +87,7 @@ public abstract partial class BaseImplementationStorage :
         return true;
     }
 
+#if STORAGE_REPEATS // repeat of TryUpdateRolePropertiesAsync in .26
     public async Task<bool> TryUpdateRolePropertiesAsync(
         RoleId id,
         RolePropertiesUpdateRequest properties,
@@ -136,6 +137,7 @@ public abstract partial class BaseImplementationStorage :
         return true;
 
     }
+#endif
 
     public async Task<bool> TryDeleteRoleAsync(RoleId id, IRoleOperationReporter reporter, CancellationToken cancellationToken)
     {
@@ -172,7 +174,7 @@ public abstract partial class BaseImplementationStorage :
             // ToRoleDescription reads them.
             var result = await readContext.Roles
                 .Include(user => user.ParentRoles)
-                .Where(r => r.InternalName.ContainsCaseInsensitive(filter))
+                .Where(r => filter == null || EF.Functions.ILike(r.Name, $"%{filter}%"))
                 .ToListAsync()
                 .ConfigureAwait(false);
             return result.Select(r => r.ToRoleDescription()).ToArray();
@@ -317,7 +319,7 @@ public abstract partial class BaseImplementationStorage :
             }
 
             return role.NvrServersPermissions
-                .Select(p => new NvrServerId(p.InternalId))
+                .Select(p => new NvrServerId(Guid.Parse(p.InternalId)))
                 .ToList();
         }
     }

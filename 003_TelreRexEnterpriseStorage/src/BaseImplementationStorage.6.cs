@@ -9,8 +9,6 @@ using TelreRex.Enterprise.Domain.Shared;
 using TelreRex.Enterprise.Domain.Shared.Security;
 using TelreRex.Enterprise.Domain.UserActions;
 using TelreRex.Enterprise.Domain.UsersConfig;
-using TelreRex.Enterprise.Expressions.Nodes;
-using TelreRex.Enterprise.Expressions.Users;
 using TelreRex.Enterprise.Storage.Entities;
 using TelreRex.Enterprise.Storage.Entities.UserActions;
 
@@ -260,7 +258,7 @@ public abstract partial class BaseImplementationStorage :
 
             if (roleDto is null)
             {
-                reporter.RoleNotFound();
+                reporter.RoleNotFound(roleId);
                 return null;
             }
 

@@ -270,17 +270,17 @@ public abstract partial class BaseImplementationStorage : IStorage,
 				userAction = new UserLoggedOutAction(timestamp, videoServerId, userId, dto.UserName, dto.UserAddress);
 				return true;
 			case WatchedChannelsInRealtime watchedInRealtime:
-				TryRestore(watchedInRealtime.Details, out List<ChannelIndexWithAudio>? realtimeChannels);
+				Convert(watchedInRealtime.Details, out List<ChannelIndexWithAudio>? realtimeChannels);
 				userAction = new UserWatchedChannelsInRealtimeAction(timestamp, videoServerId, userId, dto.UserName,
 				                                                     dto.UserAddress, realtimeChannels);
 				return true;
 			case WatchedChannelsInArchive watchedInArchive:
-				TryRestore(watchedInArchive.Details, out List<ChannelIndexWithAudio>? archiveChannels, out var archiveRange);
+				Convert(watchedInArchive.Details, out List<ChannelIndexWithAudio>? archiveChannels, out var archiveRange);
 				userAction = new UserWatchedChannelsInArchiveAction(timestamp, videoServerId, userId, dto.UserName,
 				                                                     dto.UserAddress, archiveRange, archiveChannels);
 				return true;
 			case ExportedChannels exportedChannels:
-				TryRestore(exportedChannels.Details, out List<ChannelIndexWithAudio>? exportedChannelList, out var exportedRange);
+				Convert(exportedChannels.Details, out List<ChannelIndexWithAudio>? exportedChannelList, out var exportedRange);
 				userAction = new UserExportedChannelsAction(timestamp, videoServerId, userId, dto.UserName,
 				                                                     dto.UserAddress, exportedRange, exportedChannelList);
 				return true;
@@ -315,8 +315,8 @@ public abstract partial class BaseImplementationStorage : IStorage,
 			}
 			case GotServersLog gotServersLog:
 			{
-				var range = new TimeRange(ToUtc(gotServersLog.Details.Start),
-				                          ToUtc(gotServersLog.Details.End));
+				var range = new TimeRange(GetDateTime(gotServersLog.Details.Start),
+				                          GetDateTime(gotServersLog.Details.End));
 				userAction = new UserGotServersLogAction(timestamp, videoServerId, userId, dto.UserName,
 				                                         dto.UserAddress, range);
 				return true;
@@ -335,7 +335,7 @@ public abstract partial class BaseImplementationStorage : IStorage,
 
 				userAction = new UserTookSnapshotAction(timestamp, videoServerId, userId, dto.UserName,
 				                                         dto.UserAddress, channelIdUint,
-				                                         ToUtc(details.SnapshootTime), details.Description);
+				                                         GetDateTime(details.SnapshootTime), details.Description);
 				return true;
 			}
 			// Any DTO subtype without a case above is reported by its type name. Adding an action

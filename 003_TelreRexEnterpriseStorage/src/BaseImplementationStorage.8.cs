@@ -3,11 +3,9 @@ using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.Extensions.Logging;
 using TelreRex.Enterprise.Domain.ChannelsReserving;
 using TelreRex.Enterprise.Domain.EventsHandling;
-using TelreRex.Enterprise.Domain.PtzConfig;
 using TelreRex.Enterprise.Domain.Reporters;
 using TelreRex.Enterprise.Domain.Servers.Config;
 using TelreRex.Enterprise.Domain.Shared;
-using TelreRex.Enterprise.Domain.Shared.Entities;
 using TelreRex.Enterprise.Domain.UserActions;
 using TelreRex.Enterprise.Domain.UsersConfig;
 using TelreRex.Enterprise.Expressions;
@@ -141,7 +139,7 @@ public abstract partial class BaseImplementationStorage : IStorage
 
         if (foundUser is not null)
         {
-            reporter.UserAlreadyExist();
+            reporter.UserWithTheSameNameAlreadyExist(name);
 
             return null;
         }
@@ -178,7 +176,7 @@ public abstract partial class BaseImplementationStorage : IStorage
             // rethrown.
             if (message.Contains("UK_Users_Name") || message.Contains("UC_Users_Name"))
             {
-                reporter.UserAlreadyExist();
+                reporter.UserWithTheSameNameAlreadyExist(name);
 
                 return null;
             }
@@ -204,20 +202,20 @@ public abstract partial class BaseImplementationStorage : IStorage
             return false;
         }
 
-        if (userProperties.Password.IsSet)
+        if (userProperties.Password is not null)
         {
             // A new password is hashed with a fresh salt the same way as on creation.
-            foundUser.PasswordHash = GeneratePasswordHashUsingSalt(userProperties.Password.Value);
+            foundUser.PasswordHash = GeneratePasswordHashUsingSalt(userProperties.Password);
         }
 
-        if (userProperties.DisplayName.IsSet)
+        if (userProperties.Properties?.ProfileName is not null)
         {
-            foundUser.DisplayName = userProperties.DisplayName.Value;
+            foundUser.ProfileName = userProperties.Properties.ProfileName;
         }
 
-        if (userProperties.Roles.IsSet)
+        if (userProperties.Login is not null)
         {
-            foundUser.Roles = userProperties.Roles.Value;
+            foundUser.Login = userProperties.Login.Name;
         }
 
         try
@@ -225,7 +223,7 @@ public abstract partial class BaseImplementationStorage : IStorage
             await updateContext.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
 
             // The event is raised only after a successful save.
-            UserUpdated?.Invoke(foundUser.ToUserIdentity());
+            UserPropertiesChanged?.Invoke(foundUser.ToUserDescription());
 
             return true;
         }
@@ -237,7 +235,7 @@ public abstract partial class BaseImplementationStorage : IStorage
             // failures are rethrown.
             if (message.Contains("UK_Users_Name") || message.Contains("UC_Users_Name"))
             {
-                reporter.UserAlreadyExist();
+                reporter.UserWithTheSameNameAlreadyExist(new UserName(string.Empty, foundUser.Login));
 
                 return false;
             }
@@ -285,14 +283,14 @@ public abstract partial class BaseImplementationStorage : IStorage
 
         if (userDto is null)
         {
-            reporter.UserUnknown();
+            reporter.UserNotFound();
 
             return null;
         }
 
         if (!VerifyPassword(password, userDto))
         {
-            reporter.IncorrectPassword();
+            reporter.InvalidPassword();
 
             return null;
         }
@@ -321,7 +319,7 @@ public abstract partial class BaseImplementationStorage : IStorage
 
         if (existGroup is not null)
         {
-            reporter.UserGroupAlreadyExist();
+            reporter.UserGroupWithTheSameNameAlreadyExist(name);
 
             return null;
         }
@@ -347,7 +345,7 @@ public abstract partial class BaseImplementationStorage : IStorage
             // rethrown.
             if (message.Contains("UK_Groups_Name") || message.Contains("UC_Groups_Name"))
             {
-                reporter.UserGroupAlreadyExist();
+                reporter.UserGroupWithTheSameNameAlreadyExist(name);
 
                 return null;
             }
@@ -372,11 +370,10 @@ public abstract partial class BaseImplementationStorage : IStorage
         // ParentGroupId has three states. Unset keeps the parent, set to null moves the group to
         // the root, and set to an id reparents it. When that id is unknown, the method reports and
         // returns before anything is saved.
-        if (properties.ParentGroupId.IsSet)
         {
-            if (properties.ParentGroupId.Value is not null)
+            if (properties.ParentGroupId is not null)
             {
-                var foundParentGroupId = await updateContext.Groups.FirstOrDefaultAsync(r => r.Id == properties.ParentGroupId.Value.Value.InternalId, cancellationToken);
+                var foundParentGroupId = await updateContext.Groups.FirstOrDefaultAsync(r => r.Id == properties.ParentGroupId.Value.InternalId, cancellationToken);
 
                 if (foundParentGroupId is null)
                 {
@@ -393,9 +390,8 @@ public abstract partial class BaseImplementationStorage : IStorage
             }
         }
 
-        if (properties.Name.IsSet)
         {
-            foundGroup.Name = properties.Name.Value;
+            foundGroup.Name = properties.Name;
         }
 
         try
@@ -432,7 +428,7 @@ public abstract partial class BaseImplementationStorage : IStorage
 
         if (foundGroup.Users.Count > 0)
         {
-            reporter.UserGroupHasUsers();
+            reporter.UserGroupContainsChildren();
 
             return false;
         }
@@ -462,6 +458,7 @@ public abstract partial class BaseImplementationStorage : IStorage
         return Task.CompletedTask;
     }
 
+#if STORAGE_REPEATS // repeat of GetUsersByNameAsync in .12, whose tree items are the domain's User and Group
     /// <summary>
     /// Returns users whose login contains the filter. Root users come first, then group nodes built
     /// from the groups of the matched users. Every group is loaded once and scanned in memory.
@@ -613,6 +610,7 @@ public abstract partial class BaseImplementationStorage : IStorage
                                     where !includeId.Contains(r.Key)
                                     select r.Value);
     }
+#endif
 
     public async Task<UserIdentity?> TryGetUserIdentityByIdAsync(UserId userId, IUserOperationReporter reporter, CancellationToken cancellationToken)
     {

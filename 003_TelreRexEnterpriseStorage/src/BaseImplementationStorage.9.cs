@@ -47,7 +47,8 @@ public abstract partial class BaseImplementationStorage
         IServerConfigurationReporter reporter,
         CancellationToken cancellationToken)
     {
-        var dto = await Set.Video
+        await using DBContext context = GetContext();
+        var dto = await context.ServerConfigurations
                            .AsNoTracking()
                            .FirstOrDefaultAsync(s => s.InternalId == serverId.InternalId, cancellationToken);
         if (dto == null)
@@ -86,15 +87,17 @@ public abstract partial class BaseImplementationStorage
         // An empty or null stored password is not decoded and becomes an empty string. Only a
         // nonempty value that fails to decode rejects the row.
         var password = string.Empty;
+        string? decoded = null;
         if (!string.IsNullOrEmpty(dto.Password) &&
             !GuardantService.TryDecodeString(new EncryptedValue<string>(dto.Password, dto.EncryptMethod),
                                              iv,
                                              reporter,
-                                             ref password))
+                                             out decoded))
         {
             result = null;
             return false;
         }
+        password = decoded ?? password;
 
         result = new VideoServerConfiguration(serverId, publicKey, password, dto.LastKnowTitle);
         return true;
@@ -105,18 +108,24 @@ public abstract partial class BaseImplementationStorage
         IAddConfigurationReporter reporter,
         CancellationToken cancellationToken)
     {
+        await using DBContext context = GetContext();
         // The entity is still attached when saving fails, so a later save on the same context
         // would try to insert it again.
         var dto = new Entities.ServerConfigurationDTO(cfg);
-        Set.Video.Add(dto);
+        var iv = GuardantService.GetRandomIV(reporter);
+        if (!GuardantService.TryEncode(cfg.PublicKey, iv, reporter, out var encodedKey) ||
+            !GuardantService.TryEncodeString(cfg.Password, iv, reporter, out var encodedPassword, encodedKey.Method))
+            return false;
+        (dto.Salt, dto.PublicKey, dto.Password, dto.EncryptMethod) = (iv.Value, encodedKey.Value, encodedPassword.Value, encodedKey.Method);
+        context.ServerConfigurations.Add(dto);
         
         try
         {
-            await Set.SaveChangesAsync(cancellationToken);
+            await context.SaveChangesAsync(cancellationToken);
         }
         catch (DbUpdateException e) when (e.InnerException is PostgresException { SqlState: "23505" } pe)
         {
-            pe.Demystify(reporter);
+            reporter.ConfigurationAlreadyExist();
             return false;
         }
 
@@ -129,11 +138,12 @@ public abstract partial class BaseImplementationStorage
         IUpdateIdOnExistingConfigurationReporter reporter,
         CancellationToken cancellationToken)
     {
-        var dto = await Set.Video.FirstOrDefaultAsync(x => x.InternalId == oldServerId.InternalId,
+        await using DBContext context = GetContext();
+        var dto = await context.ServerConfigurations.FirstOrDefaultAsync(x => x.InternalId == oldServerId.InternalId,
                                                       cancellationToken);
         if (dto == null)
         {
-            reporter.UpdateFailed<IUpdateIdOnExistingConfigurationReporter.Reasons.SourceNotFound>();
+            reporter.ServerNotFound();
             return false;
         }
 
@@ -143,11 +153,11 @@ public abstract partial class BaseImplementationStorage
 
         try
         {
-            await Set.SaveChangesAsync(cancellationToken);
+            await context.SaveChangesAsync(cancellationToken);
         }
         catch (DbUpdateException e) when (e.InnerException is PostgresException { SqlState: "23505" } pe)
         {
-            pe.Demystify(reporter);
+            reporter.IdIsBusy();
             return false;
         }
         return true;
@@ -159,13 +169,14 @@ public abstract partial class BaseImplementationStorage
         IServerConfigurationReporter reporter,
         CancellationToken cancellationToken)
     {
+        await using DBContext context = GetContext();
         // SingleOrDefault throws if two rows share the id, while the other lookups here take the
         // first row.
-        var dto = await Set.Video
+        var dto = await context.ServerConfigurations
                            .SingleOrDefaultAsync(x => x.InternalId == serverId.InternalId, cancellationToken);
         if (dto == null)
         {
-            reporter.UpdateFailed<IServerConfigurationReporter.Reasons.NotFount>();
+            reporter.ServerNotFound();
             return false;
         }
 
@@ -173,11 +184,12 @@ public abstract partial class BaseImplementationStorage
         // The stored password was encoded under the previous method, so it is not decoded again
         // here.
         var iv = new IV(dto.Salt);
-        var (value, method) = GuardantService.Encode(publicKey, iv);
-        dto.PublicKey = value;
-        dto.EncryptMethod = method;
+        if (!GuardantService.TryEncode(publicKey, iv, reporter, out var encoded))
+            return false;
+        dto.PublicKey = encoded.Value;
+        dto.EncryptMethod = encoded.Method;
 
-        await Set.SaveChangesAsync(cancellationToken);
+        await context.SaveChangesAsync(cancellationToken);
         return true;
     }
 
@@ -187,22 +199,24 @@ public abstract partial class BaseImplementationStorage
         IServerConfigurationReporter reporter,
         CancellationToken cancellationToken)
     {
-        var dto = await Set.Video
+        await using DBContext context = GetContext();
+        var dto = await context.ServerConfigurations
                            .SingleOrDefaultAsync(x => x.InternalId == serverId.InternalId, cancellationToken);
         if (dto == null)
         {
-            reporter.UpdateFailed<IServerConfigurationReporter.Reasons.NotFount>();
+            reporter.ServerNotFound();
             return false;
         }
 
         var iv = new IV(dto.Salt);
         // The same shared EncryptMethod column is overwritten, which also affects how the stored
         // public key is read back.
-        var (value, method) = GuardantService.EncodeString(password, iv);
-        dto.Password = value;
-        dto.EncryptMethod = method;
+        if (!GuardantService.TryEncodeString(password, iv, reporter, out var encoded))
+            return false;
+        dto.Password = encoded.Value;
+        dto.EncryptMethod = encoded.Method;
 
-        await Set.SaveChangesAsync(cancellationToken);
+        await context.SaveChangesAsync(cancellationToken);
         return true;
     }
 
@@ -212,17 +226,18 @@ public abstract partial class BaseImplementationStorage
         IServerConfigurationReporter reporter,
         CancellationToken cancellationToken)
     {
-        var dto = await Set.Video.FirstOrDefaultAsync(x => x.InternalId == serverId.InternalId,
+        await using DBContext context = GetContext();
+        var dto = await context.ServerConfigurations.FirstOrDefaultAsync(x => x.InternalId == serverId.InternalId,
                                                       cancellationToken);
         if (dto == null)
         {
-            reporter.UpdateFailed<IServerConfigurationReporter.Reasons.NotFount>();
+            reporter.ServerNotFound();
             return false;
         }
 
         dto.LastKnowTitle = title;
         
-        await Set.SaveChangesAsync(cancellationToken);
+        await context.SaveChangesAsync(cancellationToken);
         return true;
     }
 
@@ -231,16 +246,17 @@ public abstract partial class BaseImplementationStorage
         IServerConfigurationReporter reporter,
         CancellationToken cancellationToken)
     {
-        var dto = await Set.Video.FirstOrDefaultAsync(x => x.InternalId == serverId.InternalId,
+        await using DBContext context = GetContext();
+        var dto = await context.ServerConfigurations.FirstOrDefaultAsync(x => x.InternalId == serverId.InternalId,
                                                       cancellationToken);
         if (dto == null)
         {
-            reporter.UpdateFailed<IServerConfigurationReporter.Reasons.NotFount>();
+            reporter.ServerNotFound();
             return false;
         }
 
-        Set.Remove(dto);
-        await Set.SaveChangesAsync(cancellationToken);
+        context.Remove(dto);
+        await context.SaveChangesAsync(cancellationToken);
         return true;
     }
     #endregion

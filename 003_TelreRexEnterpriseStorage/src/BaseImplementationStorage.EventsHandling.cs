@@ -183,7 +183,7 @@ public abstract partial class BaseImplementationStorage : IStorage,
         // serialized payload.
         var eventHistory = AnalyticsServerHandlingEventHistoryDTO.Create(LocalDateTime.FromDateTime(now),
                                                                          @event.ChannelId.ServerId.ToString(), @event.ChannelId.Index,
-                                                                         @event.Id.InternalId, @event.EventKind.InternalName,
+                                                                         @event.Id.InternalId, @event.EventKind.Name,
                                                                          @event.EventArgs is EmptyAnalyticsEventArgs ? null : @event.EventArgs,
                                                                          trigger.Id.InternalId);
         // Each call uses its own context and disposes it in finally, even when the save throws or
@@ -379,7 +379,7 @@ public abstract partial class BaseImplementationStorage : IStorage,
             var timeStamp = analyticsServerEventHistoryDTO.TimeStamp.ToDateTimeUnspecified();
             eventHistory = new HandlingEventHistory<AnalyticsServerId, IAnalyticsEventArgs>(new HandlingEventId(dto.Id), timeStamp, channelId,
                                         new AnalyticsEventId(dto.EventId), new AnalyticsEventKind(dto.EventKind),
-                                        args ?? new EmptyAnalyticsEventArgs(timeStamp), triggerDescription.Identity, triggerDescription.Severity, history);
+                                        args ?? new EmptyAnalyticsEventArgs(), triggerDescription.Identity, triggerDescription.Severity, history);
             return true;
         }
 
@@ -480,6 +480,7 @@ public abstract partial class BaseImplementationStorage : IStorage,
     }
 
     #region INvrServersConfigurationRepository(new)
+#if STORAGE_REPEATS // repeat of the NVR ServerAdded in .4
     /// <summary>
     /// The generic ServerAdded for NVR servers forwards subscriptions to NvrServerAdded, so both
     /// interfaces share one set of handlers.
@@ -489,6 +490,7 @@ public abstract partial class BaseImplementationStorage : IStorage,
         add { NvrServerAdded += value; }
         remove { NvrServerAdded -= value; }
     }
+#endif
 
     #endregion
 }

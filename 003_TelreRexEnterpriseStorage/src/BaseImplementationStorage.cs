@@ -6,13 +6,11 @@ using System.Diagnostics.CodeAnalysis;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
-using TelreRex.Enterprise.Domain.Archiving;
 using TelreRex.Enterprise.Domain.ChannelsReserving;
 using TelreRex.Enterprise.Domain.EventsHandling;
 using TelreRex.Enterprise.Domain.Infrastructure;
 using TelreRex.Enterprise.Domain.Reporters;
 using TelreRex.Enterprise.Domain.Servers.Config;
-using TelreRex.Enterprise.Domain.Servers.Config.Analytics;
 using TelreRex.Enterprise.Domain.Shared;
 using TelreRex.Enterprise.Domain.UserActions;
 using TelreRex.Enterprise.Domain.UsersConfig;
@@ -191,20 +189,19 @@ public abstract partial class BaseImplementationStorage
 
         // Ciphertext, method and IV are written together below. TryConvert needs all three to
         // decrypt, so they must never change separately.
-        if (!GuardantService.TryEncryptString(password,
-                out EncryptedValue<string> encryptedValue,
-                out IV iv))
+        IV iv = GuardantService.GetRandomIV(reporter);
+        if (!GuardantService.TryEncodeString(password, iv, reporter,
+                out EncryptedValue<string>? encryptedValue))
         {
-            reporter.InvalidPassword();
-
             return false;
         }
 
         analyticsServer.Password = encryptedValue.Value;
-        analyticsServer.EncryptMethod = encryptedValue.EncryptMethod;
+        analyticsServer.EncryptMethod = encryptedValue.Method;
         // The IV is kept in the Salt column.
-        analyticsServer.Salt = iv;
+        analyticsServer.Salt = iv.Value;
 
+        await readContext.SaveChangesAsync(cancellationToken);
         return true;
     }
 
@@ -232,6 +229,7 @@ public abstract partial class BaseImplementationStorage
 
         analyticsServer.Url = addressStr;
 
+        await readContext.SaveChangesAsync(cancellationToken);
         return true;
     }
 
@@ -253,6 +251,7 @@ public abstract partial class BaseImplementationStorage
 
         analyticsServer.LastKnowTitle = title;
 
+        await readContext.SaveChangesAsync(cancellationToken);
         return true;
     }
 
@@ -268,7 +267,7 @@ public abstract partial class BaseImplementationStorage
             (toRemoveAnalyticsServerConfiguration,
                     lastServerConfigurationRemoved)
                 = await readContext.AnalyticsServerConfigurations
-                    .ProcessRemoveServerConfiguration(serverId, TryConvertToAnalyticsServerIdentity,
+                    .ProcessRemoveServerConfiguration<AnalyticsServerConfigurationDTO, AnalyticsServerId, AnalyticsServerIdentity>(serverId, TryConvertToAnalyticsServerIdentity,
                         reporter, cancellationToken);
         }
 
@@ -322,12 +321,14 @@ public abstract partial class BaseImplementationStorage
         if (!string.IsNullOrEmpty(dto.Password))
         {
             if (!GuardantService.TryDecodeString(new EncryptedValue<string>(dto.Password, dto.EncryptMethod),
-                    new IV(dto.Salt), reporter, ref password))
+                    new IV(dto.Salt), reporter, out string? decoded))
             {
                 result = null;
 
                 return false;
             }
+
+            password = decoded;
         }
 
         if (!TryConvertToAddress(dto, reporter, out ServerAddress? address))
@@ -404,23 +405,21 @@ public abstract partial class BaseImplementationStorage
     {
         // The password is encrypted before a context is opened, so an encryption failure returns
         // without touching the database.
-        if (!GuardantService.TryEncryptString(cfg.AccessConfiguration.Password, out EncryptedValue<string> encrypted,
-                out IV iv))
+        IV iv = GuardantService.GetRandomIV(reporter);
+        if (!GuardantService.TryEncodeString(cfg.Password, iv, reporter, out EncryptedValue<string>? encrypted))
         {
-            reporter.PasswordEncryptFailure();
-
             return false;
         }
 
-        string urlStr = cfg.AccessConfiguration.Address.Uri.IsAbsoluteUri
-            ? cfg.AccessConfiguration.Address.Uri.AbsoluteUri
-            : cfg.AccessConfiguration.Address.Uri.ToString();
+        string urlStr = cfg.Address.Uri.IsAbsoluteUri
+            ? cfg.Address.Uri.AbsoluteUri
+            : cfg.Address.Uri.ToString();
 
         AnalyticsServerConfigurationDTO dto = new(
-            cfg.Id.ToString(),
+            cfg.ServerId.ToString(),
             encrypted.Value,
-            iv, encrypted.EncryptMethod,
-            urlStr, cfg.State.LastKnownTitle);
+            iv, encrypted.Method,
+            urlStr, cfg.LastKnownTitle);
 
         await using DBContext writeContext = GetContext();
 
@@ -430,7 +429,7 @@ public abstract partial class BaseImplementationStorage
         // false.
         return await SaveChangesAnd(ex => CheckUniqueViolation(ex) || CheckForeignKeyViolation(ex),
             writeContext,
-            reporter.AlreadyExist, cancellationToken);
+            reporter.ConfigurationAlreadyExist, cancellationToken);
     }
 
     #endregion
@@ -438,6 +437,15 @@ public abstract partial class BaseImplementationStorage
     #endregion
 
     #region Конструирование
+
+    protected BaseImplementationStorage(IGuardantService guardantService, ILoggerFactory loggerFactory)
+    {
+        GuardantService = guardantService;
+        LoggerFactory = loggerFactory;
+        _logger = loggerFactory.CreateLogger<BaseImplementationStorage>();
+    }
+
+    private readonly ILogger? _logger;
 
     protected ILoggerFactory LoggerFactory { get; }
 
@@ -451,7 +459,7 @@ public abstract partial class BaseImplementationStorage
     /// Applies pending EF Core migrations, so it must complete before any other call relies on the
     /// schema.
     /// </summary>
-    public Task InitAsync(CancellationToken cancellationToken)
+    public Task InitAsync(CancellationToken cancellationToken = default)
     {
         return GetContext().Database.MigrateAsync(cancellationToken);
     }
@@ -513,13 +521,14 @@ public abstract partial class BaseImplementationStorage
     {
         await using DBContext readContext = GetContext();
 
-        var dtos = await readContext.ReservingChannels.AsNoTracking()
-            .Where(c => c.VideoServerConfiguration.InternalId == videoServerId.ToString())
+        var dtos = await readContext.ReservingChannels.AsNoTracking().Include(c => c.ServerConfiguration)
+            .Where(c => c.ServerConfiguration.InternalId == videoServerId.ToString())
             .ToArrayAsync(cancellationToken);
 
         return ConvertToDescriptions(dtos, reporter);
     }
 
+#if STORAGE_REPEATS // repeat of UpdateReservingChannelsDescriptionsAsync in .28
     /// <summary>
     /// Servers unknown to the database are reported and skipped rather than failing the whole
     /// update. Existing channel and backup rows are reused, missing ones are added, and everything
@@ -656,6 +665,7 @@ public abstract partial class BaseImplementationStorage
         Report(reporter, reservingChannelsDescriptions, NotifyingHandlers);
         Report(reporter, reservingChannelsDescriptions, NotifyingBackupHandlers);
     }
+#endif
 
     public async Task<IReadOnlyList<ChannelReplacement>> ReadStateAsync(IRepositoryReporter reporter,
         CancellationToken cancellationToken)
@@ -704,7 +714,7 @@ public abstract partial class BaseImplementationStorage
             {
                 ChannelReplacement item = domainState[itemIndex];
 
-                // Если отличается - поменять InternalId + StartOwnTime
+                // Если отличается - поменять InternalId + OwnStartTime
                 if (item != currentReplacement)
                 {
                     dto.BackupVideoServerInternalId = item.BackupChannel.ServerId.ToString();
@@ -712,9 +722,9 @@ public abstract partial class BaseImplementationStorage
                     dto.BackupChannelIndex = item.BackupChannel.Index;
 
                     // LocalDateTime.FromDateTime copies the clock fields and ignores
-                    // DateTime.Kind, so StartOwnTime is stored exactly as given, in whatever zone
+                    // DateTime.Kind, so OwnStartTime is stored exactly as given, in whatever zone
                     // it is expressed.
-                    dto.OwnStartTime = LocalDateTime.FromDateTime(item.StartOwnTime);
+                    dto.OwnStartTime = LocalDateTime.FromDateTime(item.OwnStartTime);
                 }
 
                 // Вырезаем, т.к. он уже внесён
@@ -735,7 +745,7 @@ public abstract partial class BaseImplementationStorage
             ChannelReplacementDTO dto = new ChannelReplacementDTO(item.ReservedChannel.ServerId.ToString(),
                 item.ReservedChannel.Index,
                 item.BackupChannel.ServerId.ToString(), item.BackupChannel.Index,
-                LocalDateTime.FromDateTime(item.StartOwnTime));
+                LocalDateTime.FromDateTime(item.OwnStartTime));
 
             writeContext.ChannelsReplacement.Add(dto);
         }
