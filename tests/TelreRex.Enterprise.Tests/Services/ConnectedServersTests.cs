@@ -1,0 +1,189 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using TelreRex.Enterprise.Domain.Reporters;
+using TelreRex.Enterprise.Domain.Servers.Config;
+using TelreRex.Enterprise.Domain.Servers.Connection;
+using TelreRex.Enterprise.Domain.Shared;
+using TelreRex.Enterprise.Domain.Shared.Security;
+using TelreRex.Enterprise.Domain.System;
+using TelreRex.Enterprise.Domain.UsersConfig;
+using TelreRex.Enterprise.Services.Servers;
+using TelreRex.Enterprise.Services.Storages;
+using TelreRex.Enterprise.Services.Users;
+using VideoServerStandIn;
+using Xunit;
+
+namespace TelreRex.Enterprise.Tests.Services;
+
+public class ConnectedServersTests
+{
+    // The debug roles give full rights on this server (DebugServersRepository's "!107").
+    private const string ServerInn = "01801019009B54D84DFC46";
+
+    [Fact]
+    public async Task StandInServerIsRequestedApprovedListedAndKeepsNoLicensedChannelsWithoutKey()
+    {
+        var serverId = VideoServerId.Parse(ServerInn);
+        var configurations = new ConcurrentDictionary<VideoServerId, VideoServerConfiguration>();
+        Action<VideoServerId, VideoServerConfiguration>? serverAdded = null;
+        var repository = Fake.Create<IVideoServersConfigurationRepository>((name, args) => name switch
+        {
+            "add_ServerAdded" => serverAdded += (Action<VideoServerId, VideoServerConfiguration>)args[0]!,
+            "TryGetServerConfigurationAsync" => Task.FromResult(configurations.GetValueOrDefault((VideoServerId)args[0]!)),
+            _ => null,
+        });
+        // No key attached: the licence counts no channels.
+        var licenseInformer = Fake.Create<ILicenseInformer>((name, _) => name == "GetLicenseInfoAsync"
+            ? ValueTask.FromResult(new LicenseInfo(true, 0, 0, null, false, false, ["no key"]))
+            : null);
+
+        var port = FreePort();
+        using var watcher = new ConnectedVideoServersWatcher(new IPEndPoint(IPAddress.Loopback, port), repository,
+            new Lazy<ILicenseInformer>(licenseInformer), () => DateTime.UtcNow, Fake.Create<IReportersFactory>());
+        await watcher.StartAsync(CancellationToken.None);
+
+        using var standIn = new StandInVideoServer(ServerInn, "Stand-in", "masterkey", ["Gate", "Yard", "Hall"], ["operator"]);
+        await standIn.ConnectAsync(new IPEndPoint(IPAddress.Loopback, port), CancellationToken.None);
+
+        var request = await WaitFor(() => watcher.GetRequests().SingleOrDefault(r => r.Id == serverId));
+        Assert.Empty(watcher.GetSnapshot());
+
+        // The administrator approves the request: the configuration is stored with the server's key.
+        var configuration = new VideoServerConfiguration(serverId, request.PublicKey, "masterkey", request.Title);
+        configurations[serverId] = configuration;
+        serverAdded!(serverId, configuration);
+
+        await WaitFor(() => watcher.GetSnapshot().SingleOrDefault(s => s.Id == serverId));
+        Assert.Empty(watcher.GetRequests());
+        Assert.True(watcher.TryGetServerInfo(serverId, out var info));
+        Assert.Equal(3, info.ChannelsCount);
+        Assert.Equal("Yard", watcher.GetChannelTitle(new ChannelId<VideoServerId>(serverId, 1)));
+        Assert.Equal(3u, watcher.GetNecessaryLicenseCount());
+        Assert.True(watcher.TryGetLicenseApprovedChannelsCount(serverId, out var licensed));
+        Assert.Equal(0u, licensed);
+
+        // The debug role reaches every channel, yet without licensed channels none stays open.
+        var users = new DebugUsersRepository();
+        var permissionsService = new VideoServersPermissionsService(
+            new DebugRolesRepository(users, new DebugServersRepository()), watcher.TryGetLicenseApprovedChannelsCount);
+        var permissions = await permissionsService.TryGetServerPermissionsCompositionAsync(users.User.UserIdentity.Id,
+            serverId, Fake.Create<IServerPermissionsCompositionReporter>(), CancellationToken.None);
+        Assert.NotNull(permissions);
+        Assert.All(permissions.Channels, c => Assert.Equal(ChannelPermissions.Empty, c));
+
+        // A user holding a token of the server is let in once; the token is spent then.
+        var token = standIn.IssueToken();
+        Assert.True(await watcher.TrySendApproveUnsafeAsync(serverId, token, users.User.UserIdentity, permissions,
+            CancellationToken.None));
+        Assert.True(standIn.ExternalPermissions.ContainsKey(users.User.UserIdentity.Id.InternalId));
+        Assert.True(watcher.UsersMap.TryGetPermissions(users.User.UserIdentity.Id, serverId, out _));
+        Assert.False(await watcher.TrySendApproveUnsafeAsync(serverId, token, users.User.UserIdentity, permissions,
+            CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task ServerWithWrongPasswordOrOtherKeyIsNotListed()
+    {
+        var calls = new ConcurrentQueue<string>();
+        var port = FreePort();
+        string password = "other";
+        byte[]? key = null;
+        var repository = Fake.Create<IVideoServersConfigurationRepository>((name, args) =>
+            name == "TryGetServerConfigurationAsync"
+                ? Task.FromResult<VideoServerConfiguration?>(new VideoServerConfiguration((VideoServerId)args[0]!, key!, password, "x"))
+                : null);
+        using var watcher = new ConnectedVideoServersWatcher(new IPEndPoint(IPAddress.Loopback, port), repository,
+            new Lazy<ILicenseInformer>(Fake.Create<ILicenseInformer>()), () => DateTime.UtcNow,
+            Fake.Create<IReportersFactory>(calls: calls));
+        await watcher.StartAsync(CancellationToken.None);
+
+        using var standIn = new StandInVideoServer(ServerInn, "Stand-in", "masterkey", ["Gate"], []);
+        key = standIn.PublicKey;
+        await standIn.ConnectAsync(new IPEndPoint(IPAddress.Loopback, port), CancellationToken.None);
+        await WaitFor(() => calls.Contains("UnauthorizedAccess") ? "" : null);
+
+        using var impostor = new StandInVideoServer(ServerInn, "Stand-in", "other", ["Gate"], []);
+        await impostor.ConnectAsync(new IPEndPoint(IPAddress.Loopback, port), CancellationToken.None);
+        await WaitFor(() => calls.Contains("InvalidKey") ? "" : null);
+
+        Assert.Empty(watcher.GetSnapshot());
+        Assert.Empty(watcher.GetRequests());
+    }
+
+    [Fact]
+    public async Task NvrLoginRequestIsQueuedUntilConfiguredThenGivesKey()
+    {
+        var serverId = new NvrServerId(Guid.NewGuid());
+        NvrServerConfiguration? configuration = null;
+        var repository = Fake.Create<INvrServersConfigurationRepository>((name, _) =>
+            name == "TryGetServerConfigurationAsync" ? Task.FromResult(configuration) : null);
+        var calls = new ConcurrentQueue<string>();
+        var reporter = Fake.Create<IServerLoginReporter>(calls: calls);
+        var watcher = new ConnectedNvrServersWatcher(repository, () => DateTime.UtcNow, 32);
+        var request = new NvrServerLoginRequest(serverId, "NVR", DateTime.UtcNow, "secret", new byte[32]);
+
+        Assert.False(await watcher.TryProcessLoginRequestAsync(request with { SecretKey = new byte[8] }, reporter, () => [],
+            CancellationToken.None));
+        Assert.Contains("InvalidKeyLength", calls);
+        Assert.Empty(watcher.GetNewServersRequests());
+
+        Assert.False(await watcher.TryProcessLoginRequestAsync(request, reporter, () => [], CancellationToken.None));
+        Assert.Equal(serverId, Assert.Single(watcher.GetNewServersRequests()).ServerId);
+
+        configuration = new NvrServerConfiguration(serverId, "wrong", "NVR");
+        Assert.False(await watcher.TryProcessLoginRequestAsync(request, reporter, () => [], CancellationToken.None));
+        Assert.Contains("InvalidPassword", calls);
+
+        configuration = new NvrServerConfiguration(serverId, "secret", "NVR");
+        Assert.True(await watcher.TryProcessLoginRequestAsync(request, reporter, () => [], CancellationToken.None));
+        Assert.Empty(watcher.GetNewServersRequests());
+        Assert.False(watcher.TryGetKey(serverId, out _));
+        watcher.OnConnect(serverId);
+        Assert.True(watcher.TryGetKey(serverId, out var key));
+        Assert.Same(request.SecretKey, key);
+        Assert.Equal("NVR", Assert.Single(watcher.GetSnapshot()).Title);
+    }
+
+    [Fact]
+    public async Task DebugRepositoriesAddAndFindUserAndRole()
+    {
+        var users = new DebugUsersRepository();
+        var roles = new DebugRolesRepository(new DebugUsersRepository(), new DebugServersRepository());
+        var reporter = Fake.Create<ICreateOrUpdateUserReporter>();
+
+        var added = await users.TryAddUserAsync(UserName.Parse("ivan"), "pwd", null, "default", reporter, CancellationToken.None);
+        Assert.Null(await users.TryAddUserAsync(UserName.Parse("IVAN"), "x", null, "default", reporter, CancellationToken.None));
+        Assert.Equal(added, await users.TryGetUserByNameAsync(UserName.Parse("ivan"), reporter, CancellationToken.None));
+        Assert.Equal(added.UserIdentity, await users.TryAuthenticateAsync(UserName.Parse("ivan"), "pwd",
+            Fake.Create<IUserLoginReporter>(), CancellationToken.None));
+        Assert.Null(await users.TryAuthenticateAsync(UserName.Parse("ivan"), "bad", Fake.Create<IUserLoginReporter>(),
+            CancellationToken.None));
+
+        // The debug user of any instance is the member of the debug role.
+        var role = Assert.Single((await roles.TryGetDirectRolesForUserAsync(users.User.UserIdentity.Id,
+            Fake.Create<IUserOperationReporter>(), CancellationToken.None))!);
+        Assert.Equal("Role", role.Identity.Name);
+        Assert.Null(await roles.TryGetDirectRolesForUserAsync(added.UserIdentity.Id, Fake.Create<IUserOperationReporter>(),
+            CancellationToken.None));
+    }
+
+    private static int FreePort()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        return ((IPEndPoint)listener.LocalEndpoint).Port;
+    }
+
+    private static async Task<T> WaitFor<T>(Func<T?> probe) where T : class
+    {
+        for (var i = 0; i < 100; i++)
+        {
+            if (probe() is { } value)
+                return value;
+            await Task.Delay(50);
+        }
+
+        throw new TimeoutException();
+    }
+}
