@@ -61,7 +61,7 @@ public interface IWebApiReportersFactory
 
     IServersOperationReporter<TServerId> CreateServersOperationReporter<TServerId>(IErrorsCollector errors, LogLevel logLevel = LogLevel.Error) where TServerId : IServerId;
 
-    IServerPermissionsOperationReporter CreateServerPermissionsOperationReporter<TServerId>(TServerId serverId, IErrorsCollector errors, LogLevel logLevel = LogLevel.Error) where TServerId : IServerId;
+    IServerPermissionsOperationReporter CreateServerPermissionsOperationReporter<TServerId>(TServerId serverId, IErrorsCollector errors = null, LogLevel logLevel = LogLevel.Error) where TServerId : IServerId;
 
     /// <summary>
     /// Overload that also carries the user whose permissions on the server are being changed.
@@ -74,11 +74,11 @@ public interface IWebApiReportersFactory
 
     IServerPermissionsCompositionReporter CreateServerPermissionsCompositionReporter<TServerId>(UserId userId,
                                                                                                TServerId serverId,
-                                                                                               IErrorsCollector errors,
+                                                                                               IErrorsCollector errors = null,
                                                                                                LogLevel logLevel = LogLevel.Error)
         where TServerId : IServerId;
 
-    IServersPermissionsCompositionReporter<TServerId> CreateServersPermissionsCompositionReporter<TServerId>(IErrorsCollector errors, LogLevel logLevel = LogLevel.Error) where TServerId : IServerId;
+    IServersPermissionsCompositionReporter<TServerId> CreateServersPermissionsCompositionReporter<TServerId>(IErrorsCollector errors = null, LogLevel logLevel = LogLevel.Error) where TServerId : IServerId;
 
     IServersPermissionsOperationReporter<TServerId> CreateServersPermissionsOperationReporter<TServerId>(IErrorsCollector errors, LogLevel logLevel = LogLevel.Error) where TServerId : IServerId;
 
@@ -94,7 +94,7 @@ public interface IWebApiReportersFactory
 
     IRemoveToDoListReporter CreateRemoveToDoListReporter(ToDoListId toDoListId, IErrorsCollector errors);
 
-    ISearchAllRolesForUserReporter CreateSearchAllRolesForUserReporter(IErrorsCollector errors, LogLevel logLevel = LogLevel.Error);
+    ISearchAllRolesForUserReporter CreateSearchAllRolesForUserReporter(IErrorsCollector errors = null, LogLevel logLevel = LogLevel.Error);
 
     /// <summary>
     /// Audit variant: it ties the server operation to the acting user, unlike
@@ -108,7 +108,7 @@ public interface IWebApiReportersFactory
 
     IServerConfigurationReporter CreateServerConfigurationReporter<TServerId>(TServerId serverId, IErrorsCollector errors) where TServerId : IServerId;
 
-    IUserOperationReporter CreateUserOperationReporter(UserId userId, IErrorsCollector errors, LogLevel logLevel = LogLevel.Error);
+    IUserOperationReporter CreateUserOperationReporter(UserId userId, IErrorsCollector errors = null, LogLevel logLevel = LogLevel.Error);
 
     /// <summary>
     /// Overload for callers that only have the raw name string, such as before the user is resolved
@@ -128,14 +128,14 @@ public interface IWebApiReportersFactory
     /// <summary>
     /// Accepts a null group id for operations that are not tied to a particular group.
     /// </summary>
-    IUserGroupOperationReporter CreateUserGroupOperationReporter(UserGroupId? userGroupId, IErrorsCollector errors);
+    IUserGroupOperationReporter CreateUserGroupOperationReporter(UserGroupId? userGroupId = null, IErrorsCollector errors = null);
 
     IDeleteUserGroupReporter CreateDeleteUserGroupReporter(UserGroupId userGroupId, IErrorsCollector errors);
 
     /// <summary>
     /// A null user id signals creation of a new user.
     /// </summary>
-    ICreateOrUpdateUserReporter CreateCreateOrUpdateUserReporter(UserId? userId, IErrorsCollector errors);
+    ICreateOrUpdateUserReporter CreateCreateOrUpdateUserReporter(UserId? userId = null, IErrorsCollector errors = null);
 
     IUsersOperationReporter CreateUsersOperationReporter(IErrorsCollector errors);
 

@@ -15,5 +15,16 @@ public enum EnterpriseRoles
     /// <summary>
     /// Сторонний сервис, для внешней аутентификации
     /// </summary>
-    ExternalService
+    ExternalService,
+
+    /// <summary>
+    /// A user with no role of the above; it gets no access until its licence is checked.
+    /// </summary>
+    None,
+
+    // Other names the API uses for the same roles.
+    Administrator = Admin,
+    Client = User,
+    Simple = User,
+    NvrObserver = ExternalService
 }

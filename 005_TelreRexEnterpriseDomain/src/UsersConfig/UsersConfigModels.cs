@@ -11,7 +11,7 @@ public record SubjectProperties(string ProfileName, bool UseAuthServer, SubjectL
 /// <summary>
 /// Changes of SubjectProperties; a null member is left as it is.
 /// </summary>
-public record SubjectPropertiesUpdateRequest(string? ProfileName, bool? UseAuthServer, SubjectLocalSecurity? LocalSecurity);
+public record SubjectPropertiesUpdateRequest(string? ProfileName, bool? UseAuthServer, SubjectLocalSecurity? LocalSecurity = null);
 
 /// <summary>
 /// Changes of a user; a null member is left as it is.

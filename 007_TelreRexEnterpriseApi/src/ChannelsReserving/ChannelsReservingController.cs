@@ -70,7 +70,7 @@ public sealed class ChannelsReservingController : ControllerBase
     public async Task<ActionResult<IReadOnlyList<API.ChannelsReservingApi.ReservingChannelDescription>>> GetReservingChannelsDescriptionsAsync()
     {
         ErrorsList errors   = new ErrorsList();
-        using var  reporter = _reportersFactory.CreateRepositoryReporter(errorsCollector: errors);
+        using var  reporter = _reportersFactory.CreateRepositoryReporter(errors: errors);
         var        reservingChannels 
                             = await _channelsReservingConfigStorage.GetReservingChannelsDescriptionsAsync(reporter, HttpContext.RequestAborted);
         
@@ -106,7 +106,7 @@ public sealed class ChannelsReservingController : ControllerBase
         if (!_connectedServers.TryGetServerInfo(serverId, out var serverInfo)) return Ok(Array.Empty<ChannelDescriptionApi>());
 
         ErrorsList               errors      = new ErrorsList();
-        using REPORTERS.IRepositoryReporter reporter    = _reportersFactory.CreateRepositoryReporter(errorsCollector: errors);
+        using REPORTERS.IRepositoryReporter reporter    = _reportersFactory.CreateRepositoryReporter(errors: errors);
         var reservingChannels = await _channelsReservingConfigStorage.GetReservingChannelsDescriptionsAsync(serverId, reporter, HttpContext.RequestAborted);
 
         if (errors.HasErrors) return errors.BuildResult(0);
@@ -126,7 +126,7 @@ public sealed class ChannelsReservingController : ControllerBase
                 // A missing title leaves null in the result. Unlike the filtered search below, no
                 // default name is substituted here.
                 channelsTitles.TryGetValue(index, out var title);
-                return new ChannelDescriptionApi(ChannelIndex: index, Title: title);
+                return new ChannelDescriptionApi(Index: index, Title: title);
             })
             .ToArray();
            
@@ -138,7 +138,7 @@ public sealed class ChannelsReservingController : ControllerBase
     public async Task<ActionResult<IReadOnlyList<API.VideoServersApi.ServersListEntry>>> GetBackupServersAsync()
     {
         ErrorsList               errors      = new ErrorsList();
-        using REPORTERS.IRepositoryReporter reporter    = _reportersFactory.CreateRepositoryReporter(errorsCollector: errors);
+        using REPORTERS.IRepositoryReporter reporter    = _reportersFactory.CreateRepositoryReporter(errors: errors);
         var                      backupServers
                                              = await _channelsReservingConfigStorage.GetBackupVideoServersAsync(reporter, HttpContext.RequestAborted);
 
@@ -147,7 +147,7 @@ public sealed class ChannelsReservingController : ControllerBase
         // A single snapshot of connected servers is taken per request, so all entries in the list
         // reflect the same connection state.
         var converter = new VideoServerConverter(_connectedServers.GetSnapshot(), _titlesCache, _addressesCache);
-        var result = backupServers.Select(s => converter.ConvertToListElementResult(s));
+        var result = backupServers.Select(s => converter.ToServersListEntry(s, _connectedServers.TryGetLastError));
         
         return Ok(result);
     }
@@ -157,14 +157,14 @@ public sealed class ChannelsReservingController : ControllerBase
     public async Task<ActionResult<IReadOnlyList<API.VideoServersApi.ServersListEntry>>> GetBackupableServersAsync()
     {
         ErrorsList               errors      = new ErrorsList();
-        using REPORTERS.IRepositoryReporter reporter    = _reportersFactory.CreateRepositoryReporter(errorsCollector: errors);
+        using REPORTERS.IRepositoryReporter reporter    = _reportersFactory.CreateRepositoryReporter(errors: errors);
         var                      backupableServers
                                              = await _channelsReservingConfigStorage.GetBackupableVideoServersAsync(reporter, HttpContext.RequestAborted);
 
         if (errors.HasErrors) return errors.BuildResult(0);
 
         var converter = new VideoServerConverter(_connectedServers.GetSnapshot(), _titlesCache, _addressesCache);
-        var result = backupableServers.Select(s => converter.ConvertToListElementResult(s));
+        var result = backupableServers.Select(s => converter.ToServersListEntry(s, _connectedServers.TryGetLastError));
         
         return Ok(result);
     }
@@ -174,7 +174,7 @@ public sealed class ChannelsReservingController : ControllerBase
     public async Task<ActionResult> UpdateBackupVideoServersAsync(IReadOnlyList<VideoServerId> backupVideoServers)
     {
         ErrorsList               errors           = new ErrorsList();
-        using TelreRex.Enterprise.Domain.ChannelsReserving.IChannelReservingConfigReporter reporter = _reportersFactory.CreateChannelReservingConfigReporter(errors);
+        using IChannelReservingConfigReporter reporter = _reportersFactory.CreateChannelReservingConfigReporter(errors);
 
         await _channelsReservingConfigStorage.UpdateBackupVideoServers(backupVideoServers, reporter, HttpContext.RequestAborted);
 
@@ -188,14 +188,14 @@ public sealed class ChannelsReservingController : ControllerBase
     public async Task<ActionResult<IReadOnlyList<API.VideoServersApi.ServersListEntry>>> GetReservableServersAsync()
     {
         ErrorsList               errors      = new ErrorsList();
-        using REPORTERS.IRepositoryReporter reporter    = _reportersFactory.CreateRepositoryReporter(errorsCollector: errors);
+        using REPORTERS.IRepositoryReporter reporter    = _reportersFactory.CreateRepositoryReporter(errors: errors);
         var                      reservableServers
                                              = await _channelsReservingConfigStorage.GetReservableVideoServersAsync(reporter, HttpContext.RequestAborted);
 
         if (errors.HasErrors) return errors.BuildResult(0);
 
         var converter = new VideoServerConverter(_connectedServers.GetSnapshot(), _titlesCache, _addressesCache);
-        var result = reservableServers.Select(s => converter.ConvertToListElementResult(s));
+        var result = reservableServers.Select(s => converter.ToServersListEntry(s, _connectedServers.TryGetLastError));
         
         return Ok(result);
     }
@@ -209,7 +209,7 @@ public sealed class ChannelsReservingController : ControllerBase
         bool IsSubstringOfChannelTitle(ChannelDescriptionApi channel) => channel.Title.Contains(channelTitle);
         
         ErrorsList               errors      = new ErrorsList();
-        using REPORTERS.IRepositoryReporter reporter    = _reportersFactory.CreateRepositoryReporter(errorsCollector: errors);
+        using REPORTERS.IRepositoryReporter reporter    = _reportersFactory.CreateRepositoryReporter(errors: errors);
         
         var reservableServers = await _channelsReservingConfigStorage.GetReservableVideoServersAsync(reporter, HttpContext.RequestAborted);
 
@@ -220,23 +220,21 @@ public sealed class ChannelsReservingController : ControllerBase
         
         foreach (var server in reservableServers)
         {
-            var serverTreeItem = converter.ConvertToListElementResult(server);
-            
-            // The list entry is built before this check, but a server that is not currently
+            // A server that is not currently
             // connected is skipped: without its channel count its channels cannot be listed.
-            if (!_connectedServers.TryGetServerInfo(server.Id, out var serverInfo)) continue;
+            if (!_connectedServers.TryGetServerInfo(server.ServerId, out var serverInfo)) continue;
 
             // Each server gets a fresh error list and reporter. If one server's channel lookup
             // fails, the whole request ends with that error rather than skipping the server.
             errors      = new ErrorsList();
-            using REPORTERS.IRepositoryReporter innerReporter    = _reportersFactory.CreateRepositoryReporter(errorsCollector: errors);
+            using REPORTERS.IRepositoryReporter innerReporter    = _reportersFactory.CreateRepositoryReporter(errors: errors);
             
-            var reservingChannels = await _channelsReservingConfigStorage.GetReservingChannelsDescriptionsAsync(server.Id, innerReporter, HttpContext.RequestAborted);
+            var reservingChannels = await _channelsReservingConfigStorage.GetReservingChannelsDescriptionsAsync(server.ServerId, innerReporter, HttpContext.RequestAborted);
 
             if (errors.HasErrors) return errors.BuildResult(0);
 
             var reservingChannelsIndices = reservingChannels.Select(r => r.Channel.Index).ToList();
-            var channelsTitles = _titlesCache.GetChannelsTitlesCache(server.Id);
+            var channelsTitles = _titlesCache.GetChannelsTitlesCache(server.ServerId);
             
             var channels = Enumerable.Range(0, serverInfo.ChannelsCount)
                 .Select(i => (uint)i)
@@ -248,7 +246,7 @@ public sealed class ChannelsReservingController : ControllerBase
                     // A channel with no cached title gets a name from the localized template
                     // before filtering, so untitled channels can still match a search. The
                     // template receives the one-based number, so index 0 is shown as channel 1.
-                    return new ChannelDescriptionApi(ChannelIndex: index, Title: title ?? string.Format(_reportersFactory.Localization.DefaultChannelNameTemplate, index + 1));
+                    return new ChannelDescriptionApi(Index: index, Title: title ?? string.Format(_reportersFactory.Localization.DefaultChannelNameTemplate, index + 1));
                 })
                 .Where(IsSubstringOfChannelTitle)
                 .ToList();
@@ -256,17 +254,7 @@ public sealed class ChannelsReservingController : ControllerBase
             // Servers with no channels matching the search are left out of the result entirely.
             if(channels.Count == 0) continue;
 
-            var serverTreeItemWithChannels = new API.ChannelsReservingApi.FilteredVideoServersTreeItem(Address: serverTreeItem.Address,
-                       Description: serverTreeItem.Description,
-                       State: serverTreeItem.State,
-                       Id: serverTreeItem.Id,
-                       Name: serverTreeItem.Name,
-                       Transport: serverTreeItem.Transport,
-                       Type: serverTreeItem.Type,
-                       ChannelCount: serverTreeItem.ChannelCount,
-                       Channels: channels,
-                       Guides: serverTreeItem.Guides,
-                       Maps: serverTreeItem.Maps);
+            var serverTreeItemWithChannels = converter.ToFilteredVideoServersTreeItem(server, _connectedServers.TryGetLastError, channels);
             
             results.Add(serverTreeItemWithChannels);
         }
@@ -282,8 +270,8 @@ public sealed class ChannelsReservingController : ControllerBase
                                                                                            [FromQuery] [BindRequired] DateTime        end)
     {
         ErrorsList                         errors   = new ErrorsList();
-        using IAuthorizedUserOperationReporter reporter = _reportersFactory.CreateAuthorizedUserOperationReporter(username:     User.Identity?.Name,
-                                                                                                         errorsCollector: errors,
+        using IAuthorizedUserOperationReporter reporter = _reportersFactory.CreateAuthorizedUserOperationReporter(userName:     User.Identity?.Name,
+                                                                                                         errors: errors,
                                                                                                          logLevel:        LogLevel.Error);
         // The user id must come from the claims before permissions can be checked. On failure the
         // reporter has already filled errors, and the result is 401.
@@ -301,7 +289,7 @@ public sealed class ChannelsReservingController : ControllerBase
         // A new error list is used for the storage read, so only errors from the history read
         // decide the result below.
         errors                            = new ErrorsList();
-        using REPORTERS.IRepositoryReporter repositoryReporter = _reportersFactory.CreateRepositoryReporter(errorsCollector: errors);
+        using REPORTERS.IRepositoryReporter repositoryReporter = _reportersFactory.CreateRepositoryReporter(errors: errors);
         // Only the channels that passed the permission check are read, not everything the caller
         // requested.
         var                             history = await _channelsReservingHistoryStorage.ReadHistoryAsync(serverId,
@@ -324,8 +312,8 @@ public sealed class ChannelsReservingController : ControllerBase
                                                                                                  [FromQuery] [BindRequired] DateTime        time)
     {
         ErrorsList                         errors   = new ErrorsList();
-        using IAuthorizedUserOperationReporter reporter = _reportersFactory.CreateAuthorizedUserOperationReporter(username:     User.Identity?.Name,
-                                                                                                                   errorsCollector: errors,
+        using IAuthorizedUserOperationReporter reporter = _reportersFactory.CreateAuthorizedUserOperationReporter(userName:     User.Identity?.Name,
+                                                                                                                   errors: errors,
                                                                                                                    logLevel:        LogLevel.Error);
         if (!ClaimsIdentityHelper.TryExtractUserId(User, out var userId, reporter)) return errors.BuildResult(StatusCodes.Status401Unauthorized);
     
@@ -339,7 +327,7 @@ public sealed class ChannelsReservingController : ControllerBase
         if (!_timesService.TryGetServerTime(serverId, out DateTime nowTime)) return ErrorsFactory.ServerNotFound(_reportersFactory.Localization);
         
         errors                            = new ErrorsList();
-        using REPORTERS.IRepositoryReporter repositoryReporter = _reportersFactory.CreateRepositoryReporter(errorsCollector: errors);
+        using REPORTERS.IRepositoryReporter repositoryReporter = _reportersFactory.CreateRepositoryReporter(errors: errors);
         var                             history = await _channelsReservingHistoryStorage.ReadNearbyHistoryAsync(serverId,
                                                                                                           checkResult.Channels,
                                                                                                           time: time,
@@ -358,8 +346,8 @@ public sealed class ChannelsReservingController : ControllerBase
                                                                                                          [FromQuery(Name = "c")] [BindRequired] IReadOnlyList<uint> channelsIndexes)
     {
         ErrorsList                         errors   = new ErrorsList();
-        using IAuthorizedUserOperationReporter reporter = _reportersFactory.CreateAuthorizedUserOperationReporter(username:     User.Identity?.Name,
-                                                                                                                   errorsCollector: errors,
+        using IAuthorizedUserOperationReporter reporter = _reportersFactory.CreateAuthorizedUserOperationReporter(userName:     User.Identity?.Name,
+                                                                                                                   errors: errors,
                                                                                                                    logLevel:        LogLevel.Error);
         if (!ClaimsIdentityHelper.TryExtractUserId(User, out var userId, reporter)) return errors.BuildResult(StatusCodes.Status401Unauthorized);
     
@@ -373,11 +361,11 @@ public sealed class ChannelsReservingController : ControllerBase
         if (!_timesService.TryGetServerTime(serverId, out DateTime nowTime)) return ErrorsFactory.ServerNotFound(_reportersFactory.Localization);
         
         errors                            = new ErrorsList();
-        using REPORTERS.IRepositoryReporter repositoryReporter = _reportersFactory.CreateRepositoryReporter(errorsCollector: errors);
+        using REPORTERS.IRepositoryReporter repositoryReporter = _reportersFactory.CreateRepositoryReporter(errors: errors);
         
         var history = await _channelsReservingHistoryStorage.ReadDaysHistoryAsync(serverId,
                                                                                   checkResult.Channels,
-                                                                                  nowTime: nowTime,
+                                                                                  nowTime,
                                                                                   repositoryReporter,
                                                                                   HttpContext.RequestAborted);
 
@@ -394,7 +382,7 @@ public sealed class ChannelsReservingController : ControllerBase
         // An empty channel list is rejected as a bad request before any permission lookup.
         // Otherwise an empty list would come back as zero allowed channels and be reported as
         // Forbidden.
-        if (channelsIndexes.Count == 0) return new(Success: false, Channels: [], ErrorResult: ErrorsFactory.BadRequestResult(error: _reportersFactory.Localization.ChannelsListIsEmptyError));
+        if (channelsIndexes.Count == 0) return new(Success: false, Channels: [], ErrorResult: ErrorsFactory.BadRequestResult(_reportersFactory.Localization.ChannelsListIsEmptyError));
         
         var result = await new PermissionsChecksHelper(userId,
                                                  _authenticationService,

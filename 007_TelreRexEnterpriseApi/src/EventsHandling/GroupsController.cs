@@ -120,7 +120,7 @@ public sealed class GroupsController : ControllerBase
         // Roles or triggers that are left out become empty lists, so a group can be created with a
         // name alone; Priority is not copied, so the domain entry keeps its default.
         Domain.EventsHandling.AddGroupRequest repositoryRequest = new (request.Name,
-            request.Roles?.Select(r => new DomainRoleEntry(r.RoleId, escalateTimes: r.EscalateTimes)).ToList() ?? [],
+            request.Roles?.Select(r => new DomainRoleEntry(r.RoleId, default, r.EscalateTimes)).ToList() ?? [],
             request.Triggers ?? []);
         Domain.EventsHandling.ConfigGroup? group = await _configStorage.TryAddGroupAsync(
             repositoryRequest, reporter, cancellationToken);
@@ -397,7 +397,7 @@ public sealed class GroupsController : ControllerBase
                         kind = trigger.EventKind;
                     }
 
-                    return EventArgsTypeResolversFactory.TryCreateFor(kind);
+                    return EventArgsTypeResolversFactory.TryCreateFor(kind.Value);
                 });
 
                 UpdateAnalyticsEventTriggerRequest domainRequest;

@@ -50,7 +50,7 @@ public sealed class AuthController : Microsoft.AspNetCore.Mvc.ControllerBase
     /// <param name="credentials">Имя и пароль пользователя</param>
     [AllowAnonymous]
     [HttpPost("login")]
-    public async Task<ActionResult<string>> LogInAsync([FromBody][BindRequired] AuthenticationApi.Credentials credentials, CancellationToken cancellationToken)
+    public async Task<ActionResult<string>> LogInAsync([FromBody][BindRequired] SDK.API.AuthenticationApi.Credentials credentials, CancellationToken cancellationToken)
     {
         bool userNotFound = false;
         bool invalidPassword = false;
@@ -143,8 +143,8 @@ public sealed class AuthController : Microsoft.AspNetCore.Mvc.ControllerBase
     {
         // New accounts from the directory get no group and an empty subject, and are signed in
         // with the Simple role.
-        var user = await _usersRepository.TryAddUserAsync(userName, password, userGroupId: null,
-            subject: string.Empty, createUserReporter, cancellationToken);
+        var user = await _usersRepository.TryAddUserAsync(userName, password, groupId: null,
+            profileName: string.Empty, createUserReporter, cancellationToken);
 
         return user is null ? null : new AuthenticatedUser<EnterpriseRoles>(user.UserIdentity, EnterpriseRoles.Simple);
     }

@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using TelreRex.Enterprise.Api.Infrastructure;
+using TelreRex.Enterprise.Api.Providers;
 
 namespace TelreRex.Enterprise.Api.General
 {

@@ -7,7 +7,6 @@ using Microsoft.AspNetCore.Mvc.ModelBinding;
 using Microsoft.Extensions.Logging;
 using Microsoft.FeatureManagement.Mvc;
 using TelreRex.Enterprise.Api.Infrastructure;
-using TelreRex.Enterprise.Domain.Data;
 using TelreRex.Enterprise.Domain.Infrastructure;
 using TelreRex.Enterprise.Domain.Reporters;
 using TelreRex.Enterprise.Domain.Servers.Connection;

@@ -7,7 +7,6 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.FeatureManagement;
 using TelreRex.Enterprise.Api.Infrastructure;
-using TelreRex.Enterprise.Domain.Data;
 using TelreRex.Enterprise.Domain.Reporters;
 using TelreRex.Enterprise.Domain.System;
 using TelreRex.Enterprise.SDK.API.StatusApi;

@@ -145,13 +145,13 @@ internal class UserLoginReporterWrapper : RepositoryReporterWrapper, IUserLoginR
         => _loginReporter.GuardantError(error);
 
     public void DemoModeDataDetected()
-        => _loginReporter.DemoModeDataDetected();
+        => (_loginReporter as IGuardantDecodeErrorReporter)?.DemoModeDataDetected();
 
     public void KeyModeDataDetected()
-        => _loginReporter.KeyModeDataDetected();
+        => (_loginReporter as IGuardantDecodeErrorReporter)?.KeyModeDataDetected();
 
     public void UnknownEncodeMethod(int methodCode)
-        => _loginReporter.UnknownEncodeMethod(methodCode);
+        => (_loginReporter as IGuardantDecodeErrorReporter)?.UnknownEncodeMethod(methodCode);
 
     private IUserLoginReporter _loginReporter;
     private Action<IUserLoginReporter> _userNotFound;

@@ -20,7 +20,7 @@ namespace TelreRex.Enterprise.Api.Notifications;
 /// and forwards changes through SseSender, while subclasses decide which changes this client may
 /// see.
 /// </summary>
-abstract class NotificationsSubscription : IAsyncDisposable
+public abstract class NotificationsSubscription : IAsyncDisposable
 {
 	protected readonly IVideoServersConfigurationRepository VideoServersRepository;
 	protected readonly IAnalyticsServersConfigurationRepository AnalyticsServersRepository;

@@ -22,7 +22,6 @@ namespace TelreRex.Enterprise.Api.Notifications;
 
 using System.Linq;
 using Domain.Servers;
-using Domain.Servers.Connection.Converters;
 using SDK.API.RolesApi;
 using SDK.API.UsersApi;
 
@@ -280,7 +279,7 @@ internal class NotificationsSubscriptionForAdmin : NotificationsSubscription
     /// </summary>
     protected override void OnRoleLocalSecurityChanged(Domain.UsersConfig.RoleLocalSecurity role) => SendRoleLocalSecurityChanged(Convert(role));
     protected override void OnRoleRemoved(RoleIdentity role) => SendRoleRemoved(role);
-    protected override void OnUserPropertiesChanged(UserDescription user) => SendUserProfileChanged(user.UserIdentity);
+    protected override void OnUserPropertiesChanged(Domain.UsersConfig.UserDescription user) => SendUserProfileChanged(user.UserIdentity);
     protected override void OnUserLocalSecurityChanged(Domain.UsersConfig.UserLocalSecurity userLocalSecurity) => SendUserLocalSecurityChanged(Convert(userLocalSecurity));
 
     #region Roles And Users (receiveing only for admins)

@@ -46,7 +46,7 @@ public sealed class AnalyticsServersPermissionAuditController : ControllerBase
         using var compositionReporterWrapper = new ServerPermissionsCompositionReporterWrapper<VideoServerId>(
             _reportersFactory.CreateServerPermissionsCompositionReporter(userId, serverId, errors),
             _reportersFactory.CreateSearchAllRolesForUserReporter(errors),
-            serverOpReporter: _ => serverNotFound = true);
+            serverNotFound: _ => serverNotFound = true);
 
         var res = await _analyticsServersPermissionsService.TryGetServerPermissionsListAsync(userId, serverId, compositionReporterWrapper, HttpContext.RequestAborted);
 

@@ -60,7 +60,7 @@ public class NvrServersController : ControllerBase {
 		}
 
 		ServerConverter<NvrServerId> converter = new(_connectedServers.GetSnapshot());
-		return Ok(servers.Select(converter.Convert).ToList());
+		return Ok(servers.Select(s => converter.ToServersListEntry(s, _connectedServers.TryGetLastError)).ToList());
 	}
 
 	[HttpPost("{serverId}")]

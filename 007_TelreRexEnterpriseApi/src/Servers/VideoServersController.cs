@@ -181,7 +181,7 @@ public sealed class VideoServersController : ControllerBase
         // The Select is lazy and is enumerated when the result is serialized, after the method
         // returns. The converter and caches are read at that time.
         var description = servers
-            .Select(s => converter.CreateLicensedServerDescription(s, false));
+            .Select(s => converter.ToLicensedServersListEntryAsync(s, _connectedServers.TryGetLastError, _connectedServers.TryGetLicenseApprovedChannelsCount));
 
         return Ok(description);
     }
@@ -366,7 +366,7 @@ public sealed class VideoServersController : ControllerBase
         // The earlier reporter stays bound to the previous list until it is disposed.
         errors = new ErrorsList();
 
-        using var reportersReporter = _reportersFactory.CreateServerPropertiesReaderReporter(errors);
+        using var reportersReporter = _reportersFactory.CreateServerPropertiesReaderReporter<VideoServerId>(errors);
 
         // False means the descriptions could not be read; the reader has put the reason into
         // errors.
@@ -415,7 +415,7 @@ public sealed class VideoServersController : ControllerBase
         // Errors from the permissions step are not mixed in.
         errors = new ErrorsList();
 
-        using var reportersReporter = _reportersFactory.CreateServerPropertiesReaderReporter(errors);
+        using var reportersReporter = _reportersFactory.CreateServerPropertiesReaderReporter<VideoServerId>(errors);
 
         var events = await _componentsDescriptionsCache.TryGetUserEventsDescriptionsAsync(
             serverId,

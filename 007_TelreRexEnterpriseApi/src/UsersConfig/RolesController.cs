@@ -95,7 +95,7 @@ namespace TelreRex.Enterprise.Api.UsersConfig
         {
             var errors = new ErrorsList(ErrorsCount);
             using var reporter = _reportersFactory.CreateRolesOperationReporter(errors,
-                level: LogLevel.Error);
+                logLevel: LogLevel.Error);
             var roles = await _rolesRepository.GetRolesAsync(filter, reporter, HttpContext.RequestAborted);
 
             // Errors from the repository abort the request even when it returned a list.
@@ -259,10 +259,10 @@ namespace TelreRex.Enterprise.Api.UsersConfig
             // The request is passed through as given. Which null fields leave a value unchanged is
             // decided by the repository.
             var updateRequest = new RolePropertiesUpdateRequest(
-                roleName: request.RoleName,
-                properties: new SubjectPropertiesUpdateRequest(
-                    profileName: request.ProfileName, 
-                    useAuthServer: request.UseAuthServer));
+                RoleName: request.RoleName,
+                Properties: new SubjectPropertiesUpdateRequest(
+                    ProfileName: request.ProfileName, 
+                    UseAuthServer: request.UseAuthServer));
 
             var succeeded = await _rolesRepository.TryUpdateRolePropertiesAsync(roleId, updateRequest,
                 reporter, HttpContext.RequestAborted);
@@ -335,11 +335,11 @@ namespace TelreRex.Enterprise.Api.UsersConfig
             // Null values leave the role name, profile name and auth server flag unchanged, so
             // only the local security settings are updated.
             var updateRoleRequest = new RolePropertiesUpdateRequest(
-                roleName: null,
-                properties: new SubjectPropertiesUpdateRequest(
-                    profileName: null,
-                    useAuthServer: null,
-                    localSecurity: LocalSecurityConverter.Convert(newLocalSecurity)));
+                RoleName: null,
+                Properties: new SubjectPropertiesUpdateRequest(
+                    ProfileName: null,
+                    UseAuthServer: null,
+                    LocalSecurity: LocalSecurityConverter.Convert(newLocalSecurity)));
             
             var succeeded = await _rolesRepository.TryUpdateRolePropertiesAsync(roleId, updateRoleRequest,
                 reporter, HttpContext.RequestAborted);

@@ -23,6 +23,7 @@ using TelreRex.Enterprise.SDK.Models.LocalSecurityApi;
 using TelreRex.Enterprise.SDK.Models.PermissionsApi;
 using TelreRex.Enterprise.SDK.Models.UsersApi;
 using TelreRex.Enterprise.SDK.SwaggerPublishingAttributes;
+using User = TelreRex.Enterprise.SDK.API.UsersApi.User;
 
 namespace TelreRex.Enterprise.Api.UsersConfig
 {
@@ -149,7 +150,7 @@ namespace TelreRex.Enterprise.Api.UsersConfig
             // Null and empty filters are both rejected before any reporter is created;
             // whitespace-only text is passed through to the search.
             if (string.IsNullOrEmpty(filter))
-                return _reportersFactory.Localization.FilterEmptyError.BadRequestResult();
+                return ErrorsFactory.BadRequestResult(_reportersFactory.Localization.FilterEmptyError);
 
             var errors = new ErrorsList(16);
             using var reporter = _reportersFactory.CreateUserGroupOperationReporter(errors: errors);
@@ -186,7 +187,7 @@ namespace TelreRex.Enterprise.Api.UsersConfig
             if (videoServers == null)
                 return errors.BuildResult();
 
-            using var searchReporter = _reportersFactory.CreateSearchAllRolesForUserReporter(errors, logLevelFallback: LogLevel.Error);
+            using var searchReporter = _reportersFactory.CreateSearchAllRolesForUserReporter(errors, logLevel: LogLevel.Error);
             var roles = await RoleHelper.TryGetAllRolesForUserAsync(_rolesRepository, userId, searchReporter, HttpContext.RequestAborted);
             // Null roles means the search failed; a user with no roles gets a non-null empty
             // collection and every server comes back as not configured.
@@ -249,8 +250,8 @@ namespace TelreRex.Enterprise.Api.UsersConfig
             // failure after the call returns null.
             using var reporter = new ServerPermissionsCompositionReporterWrapper<VideoServerId>(
                                                  _reportersFactory.CreateServerPermissionsOperationReporter<VideoServerId>(
-                                                 serverId, errors, logLevelFallback: LogLevel.Error),
-                                                 _reportersFactory.CreateSearchAllRolesForUserReporter(errors, logLevelFallback: LogLevel.Error),
+                                                 serverId, errors, logLevel: LogLevel.Error),
+                                                 _reportersFactory.CreateSearchAllRolesForUserReporter(errors, logLevel: LogLevel.Error),
                                                  _ => serverNotFound = true);
             var response = await _videoServersPermissionsRepository.TryGetServerPermissionsCompositionAsync(userId, serverId,
                                                                     reporter, HttpContext.RequestAborted);
@@ -289,7 +290,7 @@ namespace TelreRex.Enterprise.Api.UsersConfig
                                                                                                                   IReadOnlyList<VideoServerChannelId> channels)
         {
             var errors = new ErrorsList(16);
-            using var reporter = _reportersFactory.CreateServersPermissionsCompositionReporter<VideoServerId>(errors, logLevelFallback: LogLevel.Error);
+            using var reporter = _reportersFactory.CreateServersPermissionsCompositionReporter<VideoServerId>(errors, logLevel: LogLevel.Error);
             var response = await _videoServersPermissionsRepository.TryGetChannelsPermissionsCompositionAsync(userId,
                                                                      channels, reporter, HttpContext.RequestAborted);
             // A null result means the composition failed and the reporter filled errors; otherwise
@@ -321,8 +322,8 @@ namespace TelreRex.Enterprise.Api.UsersConfig
             var errors = new ErrorsList(16);
             using var reporter = new ServerPermissionsCompositionReporterWrapper<AnalyticsServerId>(
                                                  _reportersFactory.CreateServerPermissionsCompositionReporter<AnalyticsServerId>(
-                                                 userId, serverId, errors, logLevelFallback: LogLevel.Error),
-                                                 _reportersFactory.CreateSearchAllRolesForUserReporter(errors, logLevelFallback: LogLevel.Error),
+                                                 userId, serverId, errors, logLevel: LogLevel.Error),
+                                                 _reportersFactory.CreateSearchAllRolesForUserReporter(errors, logLevel: LogLevel.Error),
                                                  _ => serverNotFound = true);
             var response = await _analyticsServersPermissionsRepository.TryGetServerPermissionsCompositionAsync(userId, serverId,
                                                                         reporter, HttpContext.RequestAborted);
@@ -354,8 +355,8 @@ namespace TelreRex.Enterprise.Api.UsersConfig
             var errors = new ErrorsList(16);
             using var reporter = new ServerPermissionsCompositionReporterWrapper<NvrServerId>(
                                                  _reportersFactory.CreateServerPermissionsCompositionReporter<NvrServerId>(
-                                                 userId, serverId, errors, logLevelFallback: LogLevel.Error),
-                                                 _reportersFactory.CreateSearchAllRolesForUserReporter(errors, logLevelFallback: LogLevel.Error),
+                                                 userId, serverId, errors, logLevel: LogLevel.Error),
+                                                 _reportersFactory.CreateSearchAllRolesForUserReporter(errors, logLevel: LogLevel.Error),
                                                  _ => serverNotFound = true);
             var response = await _nvrServersPermissionsRepository.TryGetServerPermissionsCompositionAsync(userId, serverId,
                                                                   reporter, HttpContext.RequestAborted);
@@ -363,7 +364,7 @@ namespace TelreRex.Enterprise.Api.UsersConfig
             // access to all devices, instead of a null body.
             if (response == null)
                 return serverNotFound
-                        ? Ok(new NvrServerPermissions(default(NvrServerRole), isAllDevicesAccessible: false))
+                        ? Ok(new NvrServerPermissions(default(NvrServerRole), CanCreateOrders: false))
                         : errors.BuildResult();
 
             return Ok(response);
@@ -390,7 +391,7 @@ namespace TelreRex.Enterprise.Api.UsersConfig
                                                                                  IReadOnlyList<UInt32> ids)
         {
             var errors = new ErrorsList(16);
-            using var reporter = _reportersFactory.CreateServerOperationReporter(videoServerId, errors, logLevelFallback: LogLevel.Error);
+            using var reporter = _reportersFactory.CreateServerOperationReporter(videoServerId, errors, logLevel: LogLevel.Error);
             if (!_userIdsMatches.TryGetAllMatches(videoServerId, reporter, out var indexUserMap))
                 return errors.BuildResult();
 
@@ -408,7 +409,7 @@ namespace TelreRex.Enterprise.Api.UsersConfig
                 // Per-user failures are logged at Information level because one unreadable user
                 // does not fail the request while others resolve.
                 using var userReporter = _reportersFactory.CreateUserOperationReporter(userId, errors,
-                                                                                       logLevelFallback: LogLevel.Information);
+                                                                                       logLevel: LogLevel.Information);
                 var identity = await _usersRepository.TryGetUserIdentityByIdAsync(userId, userReporter,
                                                                                   HttpContext.RequestAborted);
                 // TryAdd keeps the first name when the same index appears twice in the query, so
@@ -499,7 +500,7 @@ namespace TelreRex.Enterprise.Api.UsersConfig
         public async Task<IActionResult> DeleteAsync(UserId userId)
         {
             var errors = new ErrorsList(16);
-            using var reporter = _reportersFactory.CreateUserOperationReporter(userId, errors, logLevelFallback: LogLevel.Error);
+            using var reporter = _reportersFactory.CreateUserOperationReporter(userId, errors, logLevel: LogLevel.Error);
             var result = await _usersRepository.TryDeleteUserAsync(userId, reporter, HttpContext.RequestAborted);
             return result ? NoContent() : errors.BuildResult();
         }
@@ -558,7 +559,7 @@ namespace TelreRex.Enterprise.Api.UsersConfig
         public async Task<ActionResult<LocalSecurity>> GetLocalSecurityAsync(UserId userId)
         {
             var errors = new ErrorsList(16);
-            using var reporter = _reportersFactory.CreateUserOperationReporter(userId, errors, logLevelFallback: LogLevel.Error);
+            using var reporter = _reportersFactory.CreateUserOperationReporter(userId, errors, logLevel: LogLevel.Error);
             var user = await _usersRepository.TryGetUserByIdAsync(userId, reporter, HttpContext.RequestAborted);
             if (user == null)
                 return errors.BuildResult();

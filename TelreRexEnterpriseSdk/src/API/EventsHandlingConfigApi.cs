@@ -1,6 +1,7 @@
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 using TelreRex.Enterprise.Domain.Shared;
+using TelreRex.Enterprise.Domain.EventsHandling;
 using TelreRex.Enterprise.Domain.Shared.EventsHandling;
 
 namespace TelreRex.Enterprise.SDK.API.EventsHandlingConfigApi;
@@ -13,7 +14,7 @@ public record Group(ConfigGroupId Id, string Name, IReadOnlyList<RoleEntry> Role
 /// <summary>
 /// Role of a group with its name, priority and escalation times.
 /// </summary>
-public record RoleEntry(RoleId RoleId, string RoleName, int Priority, EscalateTimes EscalateTimes);
+public record RoleEntry(RoleId RoleId, string RoleName, byte Priority, EscalateTimes EscalateTimes);
 
 /// <summary>
 /// New group; roles and triggers left out make empty lists.
@@ -30,7 +31,7 @@ public record AddRoleRequest(RoleId RoleId, EscalateTimes EscalateTimes);
 /// <summary>
 /// Changes of a group's role; null values are kept as they are.
 /// </summary>
-public record UpdateRoleRequest(int? Priority, Domain.EventsHandling.UpdateEscalateTimesRequest? EscalateTimes);
+public record UpdateRoleRequest(uint? Priority, UpdateEscalateTimesRequest? EscalateTimes);
 
 /// <summary>
 /// Channel a trigger listens to.
@@ -56,20 +57,20 @@ public record AnalyticsServerChannelIdentity(AnalyticsServerId ServerId, uint In
 [JsonPolymorphic(TypeDiscriminatorPropertyName = "$type")]
 [JsonDerivedType(typeof(AnalyticsEventTrigger), nameof(AnalyticsEventTrigger))]
 [JsonDerivedType(typeof(InvalidEventTrigger), nameof(InvalidEventTrigger))]
-public abstract record EventTrigger(TriggerIdentity Id, IReadOnlyList<ChannelIdentity> Channels, HandlingEventSeverity Severity, TimeSpan SilenceTime, ToDoListId? ToDoList);
+public abstract record EventTrigger(TriggerIdentity Id, IReadOnlyList<ChannelIdentity> Channels, HandlingEventSeverity Severity, TimeSpan SilenceTime, ToDoListIdentity? ToDoList);
 
 /// <summary>
 /// Trigger on analytics events of one kind, filtered by an expression (null: every event).
 /// </summary>
 public record AnalyticsEventTrigger(TriggerIdentity Id, IReadOnlyList<ChannelIdentity> Channels, AnalyticsEventKind EventKind, JsonNode? Expression,
-                                    HandlingEventSeverity Severity, TimeSpan SilenceTime, ToDoListId? ToDoList)
+                                    HandlingEventSeverity Severity, TimeSpan SilenceTime, ToDoListIdentity? ToDoList)
     : EventTrigger(Id, Channels, Severity, SilenceTime, ToDoList);
 
 /// <summary>
 /// Trigger that could not be read; the error tells why.
 /// </summary>
 public record InvalidEventTrigger(string Error, TriggerIdentity Id, IReadOnlyList<ChannelIdentity> Channels, HandlingEventSeverity Severity,
-                                  TimeSpan SilenceTime, ToDoListId? ToDoList)
+                                  TimeSpan SilenceTime, ToDoListIdentity? ToDoList)
     : EventTrigger(Id, Channels, Severity, SilenceTime, ToDoList);
 
 [JsonPolymorphic(TypeDiscriminatorPropertyName = "$type")]

@@ -6,6 +6,6 @@ namespace TelreRex.Enterprise.SDK.Models.LocalSecurityApi;
 public record LocalSecurity(bool PutWatermark, bool ForbidSnapshots, bool ForbidArchiveExport, bool ForbidReports, bool ForbidSettings);
 
 /// <summary>
-/// Changes of the local restrictions; null values are kept as they are.
+/// New local restrictions, all of them at once.
 /// </summary>
-public record LocalSecurityUpdateRequest(bool? PutWatermark, bool? ForbidSnapshots, bool? ForbidArchiveExport, bool? ForbidReports, bool? ForbidSettings);
+public record LocalSecurityUpdateRequest(bool PutWatermark, bool ForbidSnapshots, bool ForbidArchiveExport, bool ForbidReports, bool ForbidSettings);

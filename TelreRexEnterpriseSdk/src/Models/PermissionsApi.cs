@@ -27,7 +27,7 @@ public record VideoChannelPermissions(long Id, string? Name, ChannelPermissions 
 /// Permissions on a video server, its journal and each of its channels.
 /// </summary>
 public class VideoServerPermissions(VideoServerDescription serverDescription, Permissions server, Permissions log,
-                                    IReadOnlyList<VideoChannelPermissions> channels, int accessLevelForEvents, int txLimit)
+                                    IReadOnlyList<VideoChannelPermissions> channels, int accessLevelForEvents, uint txLimit)
 {
     public VideoServerDescription ServerDescription { get; } = serverDescription;
 
@@ -39,7 +39,7 @@ public class VideoServerPermissions(VideoServerDescription serverDescription, Pe
 
     public int AccessLevelForEvents { get; } = accessLevelForEvents;
 
-    public int TxLimit { get; } = txLimit;
+    public uint TxLimit { get; } = txLimit;
 }
 
 /// <summary>
@@ -50,7 +50,7 @@ public record SetVideoServerPermissionsRequest(
     int? AccessLevelForEvents,
     Permissions? Server,
     Permissions? Log,
-    int? TxLimit);
+    uint? TxLimit);
 
 public record UpdateAnalyticsServerPermissionsRequest(AnalyticsServerPermissions Permissions);
 
