@@ -252,7 +252,7 @@ public abstract partial class BaseImplementationStorage :
 
             RoleDTO? roleDto = await readContext.Roles
                 .AsNoTracking()
-                .Include(r => r.ServerPermissions)
+                .Include(r => r.ServerPermissions).ThenInclude(s => s.ChannelPermissions)
                 .FirstOrDefaultAsync(r => r.Id == roleId.InternalId)
                 ;
 

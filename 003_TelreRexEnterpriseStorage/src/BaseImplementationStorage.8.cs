@@ -164,7 +164,7 @@ public abstract partial class BaseImplementationStorage : IStorage
             // failed to persist.
             UserAdded?.Invoke(userDTO.ToUserIdentity());
 
-            return result;
+            return userDTO.ToUserDescription();
         }
         catch (DbUpdateException ex)
         {

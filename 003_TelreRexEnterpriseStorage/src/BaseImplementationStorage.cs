@@ -814,10 +814,10 @@ public abstract partial class BaseImplementationStorage
              SELECT * FROM channel_reservation_history
                  WHERE ("channel_reservation_history"."reserved_uuid" = {serverIdAsString}
                      OR "channel_reservation_history"."backup_uuid" = {serverIdAsString})
-                 AND (("channel_reservation_history"."reserved_channel_date_time_start" >= {timeRange.Start}
-                     OR "channel_reservation_history"."reserved_channel_date_time_end" >= {timeRange.Start})
-                 AND ("channel_reservation_history"."reserved_channel_date_time_start" <= {timeRange.End}
-                     OR "channel_reservation_history"."reserved_channel_date_time_start" <= {timeRange.End}));
+                 AND (("channel_reservation_history"."reserved_channel_date_time_start" >= {LocalDateTime.FromDateTime(timeRange.Start)}
+                     OR "channel_reservation_history"."reserved_channel_date_time_end" >= {LocalDateTime.FromDateTime(timeRange.Start)})
+                 AND ("channel_reservation_history"."reserved_channel_date_time_start" <= {LocalDateTime.FromDateTime(timeRange.End)}
+                     OR "channel_reservation_history"."reserved_channel_date_time_start" <= {LocalDateTime.FromDateTime(timeRange.End)}));
              """;
 
         var history = await readContext
@@ -858,7 +858,7 @@ public abstract partial class BaseImplementationStorage
              SELECT * FROM channel_reservation_history
                  WHERE ("channel_reservation_history"."reserved_uuid" = {serverIdAsString}
                      OR "channel_reservation_history"."backup_uuid" = {serverIdAsString})
-                 AND ("channel_reservation_history"."reserved_channel_date_time_start" <= {time} AND "channel_reservation_history"."reserved_channel_date_time_end" >= {time})
+                 AND ("channel_reservation_history"."reserved_channel_date_time_start" <= {LocalDateTime.FromDateTime(time)} AND "channel_reservation_history"."reserved_channel_date_time_end" >= {LocalDateTime.FromDateTime(time)})
              ORDER BY "channel_reservation_history"."reserved_channel_date_time_start" DESC
              LIMIT 1;
              """;

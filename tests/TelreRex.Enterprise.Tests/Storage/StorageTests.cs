@@ -1,0 +1,214 @@
+using System.Reflection;
+using Microsoft.Extensions.Logging.Abstractions;
+using Npgsql;
+using TelreRex.Enterprise.Domain.ChannelsReserving;
+using TelreRex.Enterprise.Domain.EventsHandling;
+using TelreRex.Enterprise.Domain.Reporters;
+using TelreRex.Enterprise.Domain.Servers.Config;
+using TelreRex.Enterprise.Domain.Shared;
+using TelreRex.Enterprise.Domain.Shared.EventsHandling;
+using TelreRex.Enterprise.Domain.Shared.Security;
+using TelreRex.Enterprise.Domain.UsersConfig;
+using TelreRex.Enterprise.Storage;
+using Xunit;
+
+namespace TelreRex.Enterprise.Tests.Storage;
+
+/// <summary>
+/// Makes a fresh database of its own and its schema through InitAsync.
+/// </summary>
+public sealed class StorageFixture : IAsyncLifetime
+{
+    public StorageService Storage { get; private set; } = null!;
+
+    public NpgsqlConnectionStringBuilder Database { get; } = new(Environment.GetEnvironmentVariable("TELREREX_TEST_DB")
+        ?? "Host=127.0.0.1;Port=55432;Username=postgres;Database=telrerex_tests") { Database = "telrerex_storage_tests" };
+
+    public async Task InitializeAsync()
+    {
+        await using (var connection = new NpgsqlConnection(new NpgsqlConnectionStringBuilder(Database.ConnectionString) { Database = "postgres" }.ConnectionString))
+        {
+            await connection.OpenAsync();
+            await new NpgsqlCommand("DROP DATABASE IF EXISTS telrerex_storage_tests WITH (FORCE)", connection).ExecuteNonQueryAsync();
+        }
+
+        var configuration = new DataBaseConfiguration
+        {
+            Host = Database.Host!, Port = Database.Port, User = Database.Username!, Password = Database.Password,
+            DataBaseName = Database.Database!,
+        };
+        Storage = new StorageService(configuration, Guardant.GuardantService.Instance, NullLoggerFactory.Instance);
+        await Storage.InitAsync();
+    }
+
+    public Task DisposeAsync() => Task.CompletedTask;
+}
+
+public class StorageTests(StorageFixture fixture) : IClassFixture<StorageFixture>
+{
+    private readonly StorageService _storage = fixture.Storage;
+
+    /// <summary>
+    /// A reporter of any kind that records the names of the calls made to it.
+    /// </summary>
+    public class Recorder : DispatchProxy
+    {
+        public List<string> Calls { get; } = [];
+
+        protected override object? Invoke(MethodInfo? method, object?[]? args)
+        {
+            Calls.Add(method!.Name);
+            return null;
+        }
+    }
+
+    private static T Reporter<T>(out List<string> calls) where T : class
+    {
+        T reporter = DispatchProxy.Create<T, Recorder>();
+        calls = ((Recorder)(object)reporter).Calls;
+        return reporter;
+    }
+
+    private static readonly CancellationToken None = CancellationToken.None;
+
+    [Fact]
+    public async Task User_IsAddedFoundAuthenticatedAndRemoved()
+    {
+        var name = new UserName(string.Empty, "operator1");
+        var added = await _storage.TryAddUserAsync(name, "secret", null, "profile", Reporter<ICreateOrUpdateUserReporter>(out _), None);
+        Assert.NotNull(added);
+
+        var duplicate = await _storage.TryAddUserAsync(name, "other", null, null, Reporter<ICreateOrUpdateUserReporter>(out var duplicateCalls), None);
+        Assert.Null(duplicate);
+        Assert.Contains(nameof(ICreateOrUpdateUserReporter.UserWithTheSameNameAlreadyExist), duplicateCalls);
+
+        var found = await _storage.TryGetUserByNameAsync(name, Reporter<IUserOperationReporter>(out _), None);
+        Assert.Equal(added.UserIdentity, found?.UserIdentity);
+
+        var identity = await _storage.TryAuthenticateAsync(name, "secret", Reporter<IUserLoginReporter>(out _), None);
+        Assert.Equal(added.UserIdentity.Id, identity?.Id);
+        Assert.Null(await _storage.TryAuthenticateAsync(name, "wrong", Reporter<IUserLoginReporter>(out var loginCalls), None));
+        Assert.Contains(nameof(IUserLoginReporter.InvalidPassword), loginCalls);
+
+        Assert.True(await _storage.TryDeleteUserAsync(added.UserIdentity.Id, Reporter<IUserOperationReporter>(out _), None));
+        Assert.False(await _storage.TryDeleteUserAsync(added.UserIdentity.Id, Reporter<IUserOperationReporter>(out var deleteCalls), None));
+        Assert.Contains(nameof(IUserOperationReporter.UserNotFound), deleteCalls);
+    }
+
+    [Fact]
+    public async Task Role_KeepsItsVideoServerPermissions()
+    {
+        var role = await _storage.TryAddRoleAsync("operators", Reporter<ICreateOrUpdateRoleReporter>(out _), None);
+        Assert.NotNull(role);
+        Assert.Null(await _storage.TryAddRoleAsync("operators", Reporter<ICreateOrUpdateRoleReporter>(out var duplicateCalls), None));
+        Assert.Contains(nameof(ICreateOrUpdateRoleReporter.RoleWithTheSameNameAlreadyExist), duplicateCalls);
+
+        var serverId = new VideoServerId(Guid.NewGuid());
+        var channel = new ChannelPermissions(true, false, true, false, new Permissions(true, false, false, false));
+        var permissions = new ServerPermissions(new Permissions(true, true, false, false), new Permissions(true, false, true, false),
+            [channel, channel with { CanControl = true }], new AccessLevel(2), 5);
+        Assert.True(await _storage.TryAddOrUpdateServerPermissionsAsync(role.Id, serverId, _ => permissions,
+            Reporter<IServerPermissionsOperationReporter>(out _), None));
+
+        var read = await _storage.TryGetServerPermissionsAsync(role.Id, serverId, Reporter<IServerPermissionsOperationReporter>(out _), None);
+        Assert.Equal(permissions.Server, read?.Server);
+        Assert.Equal(permissions.Channels, read?.Channels);
+        Assert.Equal((permissions.AccessLevelForEvents, permissions.TxLimit), (read!.AccessLevelForEvents, read.TxLimit));
+        Assert.Equal([serverId], await _storage.TryGetVideoServersAsync(role.Id, Reporter<IRoleOperationReporter>(out _), None));
+
+        Assert.Null(await _storage.TryGetVideoServersAsync(new RoleId(Guid.NewGuid()), Reporter<IRoleOperationReporter>(out var unknownCalls), None));
+        Assert.Contains(nameof(IRoleOperationReporter.RoleNotFound), unknownCalls);
+    }
+
+    [Fact]
+    public async Task VideoServerConfiguration_KeepsItsPasswordEncrypted()
+    {
+        IVideoServersConfigurationRepository repository = _storage;
+        var serverId = new VideoServerId(Guid.NewGuid());
+        var cfg = new VideoServerConfiguration(serverId, [1, 2, 3], "server-password", "Server 1");
+        Assert.True(await repository.TryAddServerConfigurationAsync(cfg, Reporter<IAddConfigurationReporter>(out _), None));
+        Assert.False(await repository.TryAddServerConfigurationAsync(cfg, Reporter<IAddConfigurationReporter>(out var duplicateCalls), None));
+        Assert.Contains(nameof(IAddConfigurationReporter.ConfigurationAlreadyExist), duplicateCalls);
+
+        await using (var connection = new NpgsqlConnection(fixture.Database.ConnectionString))
+        {
+            await connection.OpenAsync();
+            var command = new NpgsqlCommand("""SELECT "Password" FROM "ServerConfigurations" WHERE "InternalId" = @id""", connection);
+            command.Parameters.AddWithValue("id", serverId.ToString());
+            var stored = (string?)await command.ExecuteScalarAsync();
+            Assert.False(string.IsNullOrEmpty(stored));
+            Assert.DoesNotContain("server-password", stored);
+        }
+
+        var read = await repository.TryGetServerConfigurationAsync(serverId, Reporter<IServerConfigurationReporter>(out _), None);
+        Assert.Equal((cfg.Password, cfg.LastKnownTitle), (read?.Password, read?.LastKnownTitle));
+        Assert.Equal(cfg.PublicKey, read!.PublicKey);
+
+        Assert.False(await repository.TryUpdatePasswordAsync(new VideoServerId(Guid.NewGuid()), "x", Reporter<IServerConfigurationReporter>(out var unknownCalls), None));
+        Assert.Contains(nameof(IServerConfigurationReporter.ServerNotFound), unknownCalls);
+    }
+
+    [Fact]
+    public async Task TriggerGroup_HoldsItsTrigger()
+    {
+        var group = await _storage.TryAddGroupAsync(new AddGroupRequest("alarms", [], []), Reporter<IAddConfigGroupReporter>(out _), None);
+        Assert.NotNull(group);
+        Assert.Null(await _storage.TryAddGroupAsync(new AddGroupRequest("alarms", [], []), Reporter<IAddConfigGroupReporter>(out var duplicateCalls), None));
+        Assert.Contains(nameof(IAddConfigGroupReporter.TheSameNameAlreadyExist), duplicateCalls);
+
+        var channel = new AnalyticsServerChannelId(new AnalyticsServerId(Guid.NewGuid()), 3);
+        var request = new AddAnalyticsEventTriggerRequest("motion", [channel], new AnalyticsEventKind("Motion"), null,
+            HandlingEventSeverity.High, TimeSpan.FromSeconds(10), null);
+        var trigger = await _storage.TryAddTriggerToGroupAsync(group.Id, request, Reporter<IAddTriggerReporter>(out _), None);
+        Assert.NotNull(trigger);
+
+        var read = await _storage.TryGetGroupAsync(group.Id, Reporter<IConfigGroupOperationReporter>(out _), None);
+        var readTrigger = Assert.IsType<AnalyticsEventTrigger>(Assert.Single(read!.Triggers));
+        Assert.Equal((trigger.Id, "motion", HandlingEventSeverity.High), (readTrigger.Id, readTrigger.Name, readTrigger.Severity));
+        Assert.Equal([channel], readTrigger.Channels);
+
+        Assert.Null(await _storage.TryAddTriggerToGroupAsync(new ConfigGroupId(Guid.NewGuid()), request, Reporter<IAddTriggerReporter>(out var unknownCalls), None));
+        Assert.Contains(nameof(IAddTriggerReporter.GroupNotFound), unknownCalls);
+    }
+
+    [Fact]
+    public async Task ChannelReservingRecord_IsStartedEndedAndRead()
+    {
+        var reserved = new VideoServerChannelId(new VideoServerId(Guid.NewGuid()), 1);
+        var backup = new VideoServerChannelId(new VideoServerId(Guid.NewGuid()), 7);
+        var start = DateTime.Now.AddHours(-1);
+        await _storage.StartReservingRecordAsync(reserved, backup, start, start.AddMinutes(2), start, Reporter<ICommonReporter>(out _), None);
+        await _storage.EndReservingRecordAsync(reserved, backup, start.AddMinutes(30), Reporter<IChannelReservingReporter>(out _), None);
+
+        var record = Assert.Single(await _storage.ReadHistoryAsync(reserved.ServerId, [1], new TimeRange(start.AddMinutes(-5), DateTime.Now), DateTime.Now,
+            Reporter<IRepositoryReporter>(out _), None));
+        Assert.Equal(((ChannelId<VideoServerId>)reserved, (ChannelId<VideoServerId>)backup), (record.ReservedChannel, record.BackupChannel));
+        Assert.Equal(TimeSpan.FromMinutes(30), record.ReservedChannelRange.End - record.ReservedChannelRange.Start);
+
+        await _storage.EndReservingRecordAsync(reserved, backup, DateTime.Now, Reporter<IChannelReservingReporter>(out var endCalls), None);
+        Assert.Contains(nameof(IChannelReservingReporter.NoOneReservingRecordFoundError), endCalls);
+    }
+
+    [Fact]
+    public async Task EventsHistory_IsFilteredByTriggerAndAction()
+    {
+        var group = await _storage.TryAddGroupAsync(new AddGroupRequest("history", [], []), Reporter<IAddConfigGroupReporter>(out _), None);
+        var channel = new AnalyticsServerChannelId(new AnalyticsServerId(Guid.NewGuid()), 0);
+        var trigger = await _storage.TryAddTriggerToGroupAsync(group!.Id, new AddAnalyticsEventTriggerRequest("line", [channel],
+            new AnalyticsEventKind("Line"), null, HandlingEventSeverity.Low, TimeSpan.Zero, null), Reporter<IAddTriggerReporter>(out _), None);
+        var @event = new AnalyticsEvent<AnalyticsServerId>(new AnalyticsEventId(Guid.NewGuid()), DateTime.Now, channel,
+            new AnalyticsEventKind("Line"), new LineEventArgs("north", "in", "car"));
+        var description = await _storage.TryAddEvent(DateTime.Now, @event, trigger!, null, "Gate", Reporter<IRepositoryReporter>(out _), None);
+        var operatorId = new UserIdentity(new UserId(Guid.NewGuid()), new UserName(string.Empty, "op"));
+        Assert.True(await _storage.TryAddNotification(description.Captured(DateTime.Now, operatorId), Reporter<IRepositoryReporter>(out _), None));
+
+        var byTrigger = await _storage.TryGetHistoryAsync(f => f.FilterByTrigger([trigger!.Id]).FilterByAction(a => a.IncludeCaptured()),
+            Reporter<IQueryBuilderReporter>(out _), None);
+        var history = Assert.IsType<HandlingEventHistory<AnalyticsServerId, IAnalyticsEventArgs>>(Assert.Single(byTrigger!));
+        Assert.Equal(new LineEventArgs("north", "in", "car"), history.EventArgs);
+        Assert.Equal(operatorId.Id, Assert.IsType<EventCapturedAction>(Assert.Single(history.Actions)).Operator);
+
+        Assert.Empty((await _storage.TryGetHistoryAsync(f => f.FilterByTrigger([trigger.Id]).FilterByAction(a => a.IncludeHandled()),
+            Reporter<IQueryBuilderReporter>(out _), None))!);
+    }
+}
