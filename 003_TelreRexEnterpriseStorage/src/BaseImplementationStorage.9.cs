@@ -257,6 +257,7 @@ public abstract partial class BaseImplementationStorage
 
         context.Remove(dto);
         await context.SaveChangesAsync(cancellationToken);
+        VideoServerRemoved?.Invoke(serverId);
         return true;
     }
     #endregion
