@@ -129,6 +129,7 @@ public abstract partial class BaseImplementationStorage
             return false;
         }
 
+        VideoServerAdded?.Invoke(cfg.ServerId, cfg);
         return true;
     }
 
