@@ -361,9 +361,9 @@ namespace TelreRex.Enterprise.App
             }
             else
             {
-                using var mc = ServiceReportersFactory<AuthService>.Create(loggerFactory).CreateUserOperationReporter(adminName, reportLevel: LogLevel.Error,
-                    scope: "ReadAdminProperties");
-                var userTask = usersRepository.TryGetUserByNameAsync(adminName, mc);
+                using var mc = ServiceReportersFactory<AuthService>.Create(loggerFactory).CreateUserOperationReporter(adminName, logLevel: LogLevel.Error,
+                    method: "ReadAdminProperties");
+                var userTask = usersRepository.TryGetUserByNameAsync(adminName, mc, CancellationToken.None);
                 UserDescription? user = null;
                 try
                 {
@@ -430,9 +430,9 @@ namespace TelreRex.Enterprise.App
                 : TimeSpan.FromMinutes(60);
             var reportersFactory = ServiceReportersFactory<AdUsersRepository>.Create(loggerFactory);
             using var mc = reportersFactory.CreateUserGroupOperationReporter(
-                defaultGroup: domainConfiguration.RootGroup,
-                reportLevel: LogLevel.Error,
-                scope: "CreateStorages");
+                userGroupName: domainConfiguration.RootGroup,
+                logLevel: LogLevel.Error,
+                method: "CreateStorages");
             var ldapLogger = reportersFactory.CreateLdapLogger();
             var adRepository = AdUsersRepository.CreateAsync(domainConfiguration, ldapAttributesNames, tUpdateInterval, mc, ldapLogger: ldapLogger);
             // Blocks on creation; a failure surfaces as an AggregateException from Result.

@@ -7,11 +7,11 @@ namespace Topshelf;
 
 public static class HostFactory
 {
-    public static Host New(Action<HostConfigurator> configure)
+    public static ConsoleHost New(Action<HostConfigurator> configure)
     {
         var configurator = new HostConfigurator();
         configure(configurator);
-        return new Host(configurator);
+        return new ConsoleHost(configurator);
     }
 }
 
@@ -35,11 +35,11 @@ public sealed class HostStartContext
 }
 
 /// <summary>A configured host; <see cref="Run"/> runs the service in the console.</summary>
-public sealed class Host : HostControl
+public sealed class ConsoleHost : HostControl
 {
     private readonly HostConfigurator _configurator;
 
-    internal Host(HostConfigurator configurator)
+    internal ConsoleHost(HostConfigurator configurator)
     {
         _configurator = configurator;
     }
