@@ -331,8 +331,8 @@ namespace TelreRex.Enterprise.App
         private static IPEndPoint ReadDominationListenerEndpoint(IConfigurationSection section)
         {
             // Defaults to all interfaces and port 8000 when the keys are missing; a present but
-            // unparsable value throws from GetValue.
-            var address = section.GetValue<IPAddress?>("Address", IPAddress.Any) ?? IPAddress.Any;
+            // unparsable value throws (the binder has no IPAddress converter, so it is parsed here).
+            var address = section["Address"] is { } text ? IPAddress.Parse(text) : IPAddress.Any;
             var port = section.GetValue("Port", 8000);
             return new IPEndPoint(address, port);
         }
