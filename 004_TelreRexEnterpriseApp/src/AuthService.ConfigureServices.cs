@@ -73,6 +73,10 @@ namespace TelreRex.Enterprise.App
             services.AddSingleton(sp => sp.GetRequiredService<Storages>().EventsHandlingHistoryStorage);
             services.AddSingleton(sp => sp.GetRequiredService<Storages>().FilesStorage);
 
+            services.AddSingleton<IUsersProfilesRepository>(sp => new UsersProfilesRepository(
+                sp.GetRequiredService<IFilesStorage>(), sp.GetRequiredService<IUsersRepository>(),
+                sp.GetRequiredService<IRolesRepository>()));
+
             // Users and authentication
             services.AddSingleton<IAuthenticationService>(sp =>
             {
