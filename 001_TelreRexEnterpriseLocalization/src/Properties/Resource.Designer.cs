@@ -320,6 +320,15 @@ namespace TelreRex.Enterprise.Localization.Properties {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Действие с тревожным событием {0} недоступно: событие уже обработано или захвачено другим оператором, либо не направлено этому оператору.
+        /// </summary>
+        internal static string HandlingEventActionNotAllowed {
+            get {
+                return ResourceManager.GetString("HandlingEventActionNotAllowed", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Тревожное событие {0} не найдено.
         /// </summary>
         internal static string HandlingEventNotFound {

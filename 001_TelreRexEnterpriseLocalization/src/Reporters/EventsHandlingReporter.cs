@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
 using TelreRex.Enterprise.Domain.Reporters;
 using TelreRex.Enterprise.Domain.EventsHandling;
+using TelreRex.Enterprise.Domain.Shared.EventsHandling;
 using TelreRex.Enterprise.Localization.Properties;
 using System;
 
@@ -23,5 +24,17 @@ internal class EventsHandlingReporter
                                       logLevel,
                                       logScope)
     {
+    }
+
+    public void EventNotFound(HandlingEventId eventId)
+    {
+        AddError(string.Format(Resource.HandlingEventNotFound, eventId),
+                 StatusCodes.Status404NotFound);
+    }
+
+    public void ActionNotAllowed(HandlingEventId eventId)
+    {
+        AddError(string.Format(Resource.HandlingEventActionNotAllowed, eventId),
+                 StatusCodes.Status409Conflict);
     }
 }

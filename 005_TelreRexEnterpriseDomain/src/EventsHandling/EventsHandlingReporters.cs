@@ -58,6 +58,12 @@ public interface IEventsHandlingHistoryReporter : IRepositoryReporter
 /// </summary>
 public interface IEventsHandlingReporter : ICommonReporter
 {
+    void EventNotFound(HandlingEventId eventId);
+
+    /// <summary>
+    /// The alarm's state or the operator doesn't allow the action.
+    /// </summary>
+    void ActionNotAllowed(HandlingEventId eventId);
 }
 
 /// <summary>
