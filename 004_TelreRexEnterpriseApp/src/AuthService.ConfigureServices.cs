@@ -33,6 +33,7 @@ using TelreRex.Enterprise.Domain.System;
 using TelreRex.Enterprise.Domain.UserActions;
 using TelreRex.Enterprise.Domain.UsersConfig;
 using TelreRex.Enterprise.Localization;
+using TelreRex.Enterprise.Services.ChannelsReserving;
 using TelreRex.Enterprise.Services.EventsHandling;
 using TelreRex.Enterprise.Services.Servers;
 using TelreRex.Enterprise.Services.Users;
@@ -175,8 +176,40 @@ namespace TelreRex.Enterprise.App
             services.AddSingleton<DiscoveryService>();
             services.AddSingleton<IDiscoveryService>(sp => sp.GetRequiredService<DiscoveryService>());
 
-            // Events handling
-            services.AddSingleton<IEventsHandlingService, EventsHandlingServiceStub>();
+            // Events handling (the idle stub while the feature is off) and channels reserving
+            if (configuration.GetValue<bool>($"FeatureManagement:{FeatureFlags.EventsHandling}"))
+            {
+                services.AddSingleton(sp => new EventsHandlingService(
+                    sp.GetRequiredService<IConnectedAnalyticsServersWatcher>(),
+                    sp.GetRequiredService<ITitlesCache<AnalyticsServerId>>(),
+                    sp.GetRequiredService<IEventsHandlingConfigStorage>(),
+                    (IEventsHandlingHistoryWriter)sp.GetRequiredService<IEventsHandlingHistoryStorage>(),
+                    sp.GetRequiredService<IRolesRepository>(),
+                    getTime,
+                    new HandlingEventsReportersFactory(sp.GetRequiredService<ILoggerFactory>())));
+                services.AddSingleton<IEventsHandlingService>(sp => sp.GetRequiredService<EventsHandlingService>());
+                services.AddHostedService(sp => sp.GetRequiredService<EventsHandlingService>());
+            }
+            else
+                services.AddSingleton<IEventsHandlingService, EventsHandlingServiceStub>();
+            if (configuration.GetValue<bool>($"FeatureManagement:{FeatureFlags.ChannelsReserving}"))
+            {
+                services.AddSingleton(sp => new ChannelsSwitchingRepository(sp.GetRequiredService<IChannelsReservingStateStorage>(),
+                    ServiceReportersFactory<ChannelsSwitchingRepository>.Create(sp.GetRequiredService<ILoggerFactory>())));
+                services.AddSingleton<IChannelsReservingService>(sp => new ChannelsReservingService(
+                    sp.GetRequiredService<ChannelsSwitchingRepository>(),
+                    new ChannelsReservingHistoryWriter(sp.GetRequiredService<IChannelsReservingHistoryStorage>(),
+                        ServiceReportersFactory<ChannelsReservingHistoryWriter>.Create(sp.GetRequiredService<ILoggerFactory>())),
+                    sp.GetRequiredService<ITimesService<VideoServerId>>(),
+                    ServiceReportersFactory<ChannelsReservingService>.Create(sp.GetRequiredService<ILoggerFactory>())));
+                services.AddHostedService(sp => new ChannelsReservingConnector(
+                    sp.GetRequiredService<IChannelsReservingService>(),
+                    sp.GetRequiredService<ChannelsSwitchingRepository>(),
+                    sp.GetRequiredService<IConnectedVideoServersWatcher>(),
+                    sp.GetRequiredService<IVideoServersConfigurationRepository>(),
+                    sp.GetRequiredService<IChannelsReservingConfigStorage>(),
+                    ServiceReportersFactory<ChannelsReservingConnector>.Create(sp.GetRequiredService<ILoggerFactory>())));
+            }
 
             // Hubs and notifications
             services.AddSignalR();
