@@ -37,6 +37,7 @@ using TelreRex.Enterprise.Services.ChannelsReserving;
 using TelreRex.Enterprise.Services.EventsHandling;
 using TelreRex.Enterprise.Services.Servers;
 using TelreRex.Enterprise.Services.Users;
+using TelreRex.Enterprise.Services.UsersActions;
 
 namespace TelreRex.Enterprise.App
 {
@@ -176,8 +177,11 @@ namespace TelreRex.Enterprise.App
             services.AddSingleton<DiscoveryService>();
             services.AddSingleton<IDiscoveryService>(sp => sp.GetRequiredService<DiscoveryService>());
 
-            // Events handling (the idle stub while the feature is off) and channels reserving
-            if (configuration.GetValue<bool>($"FeatureManagement:{FeatureFlags.EventsHandling}"))
+            // Events handling (the idle stub while the feature is off), channels reserving and the user
+            // actions journal run only when both the setting and the hardware key's licence allow them.
+            var licence = GuardantService.Instance;
+            if (configuration.GetValue<bool>($"FeatureManagement:{FeatureFlags.EventsHandling}")
+                && licence.EventConfirmationCachedValue)
             {
                 services.AddSingleton(sp => new EventsHandlingService(
                     sp.GetRequiredService<IConnectedAnalyticsServersWatcher>(),
@@ -192,7 +196,9 @@ namespace TelreRex.Enterprise.App
             }
             else
                 services.AddSingleton<IEventsHandlingService, EventsHandlingServiceStub>();
-            if (configuration.GetValue<bool>($"FeatureManagement:{FeatureFlags.ChannelsReserving}"))
+            services.AddSingleton<IEventHandlingReportBuilder, EventHandlingReportBuilder>();
+            if (configuration.GetValue<bool>($"FeatureManagement:{FeatureFlags.ChannelsReserving}")
+                && licence.ChannelReservingLicensesCachedValue > 0)
             {
                 services.AddSingleton(sp => new ChannelsSwitchingRepository(sp.GetRequiredService<IChannelsReservingStateStorage>(),
                     ServiceReportersFactory<ChannelsSwitchingRepository>.Create(sp.GetRequiredService<ILoggerFactory>())));
@@ -209,6 +215,15 @@ namespace TelreRex.Enterprise.App
                     sp.GetRequiredService<IVideoServersConfigurationRepository>(),
                     sp.GetRequiredService<IChannelsReservingConfigStorage>(),
                     ServiceReportersFactory<ChannelsReservingConnector>.Create(sp.GetRequiredService<ILoggerFactory>())));
+            }
+
+            if (licence.UserActionsLoggingCachedValue)
+            {
+                services.AddHostedService(sp => new UserActionsJournal(
+                    sp.GetRequiredService<ConnectedVideoServersWatcher>(),
+                    sp.GetRequiredService<IUserIdsMatches>(),
+                    (IUserActionsWriter)sp.GetRequiredService<IUserActionsRepository>(),
+                    ServiceReportersFactory<UserActionsJournal>.Create(sp.GetRequiredService<ILoggerFactory>())));
             }
 
             // Hubs and notifications
