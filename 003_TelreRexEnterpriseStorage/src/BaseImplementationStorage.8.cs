@@ -218,12 +218,20 @@ public abstract partial class BaseImplementationStorage : IStorage
             foundUser.Login = userProperties.Login.Name;
         }
 
+        if (userProperties.Properties?.LocalSecurity is { } localSecurity)
+        {
+            (foundUser.PutWatermark, foundUser.ForbidSnapshots, foundUser.ForbidArchiveExport, foundUser.ForbidReports, foundUser.ForbidSettings) =
+                (localSecurity.PutWatermark, localSecurity.ForbidSnapshots, localSecurity.ForbidArchiveExport, localSecurity.ForbidReports, localSecurity.ForbidSettings);
+        }
+
         try
         {
             await updateContext.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
 
             // The event is raised only after a successful save.
             UserPropertiesChanged?.Invoke(foundUser.ToUserDescription());
+            if (userProperties.Properties?.LocalSecurity is not null)
+                UserLocalSecurityChanged?.Invoke(new UserLocalSecurity(foundUser.ToUserIdentity(), foundUser.ToUserDescription().Properties.LocalSecurity));
 
             return true;
         }

@@ -187,10 +187,13 @@ public abstract partial class BaseImplementationStorage
         var iv = new IV(dto.Salt);
         if (!GuardantService.TryEncode(publicKey, iv, reporter, out var encoded))
             return false;
+        var converted = TryConvert(dto, serverId, reporter, out var oldCfg);
         dto.PublicKey = encoded.Value;
         dto.EncryptMethod = encoded.Method;
 
         await context.SaveChangesAsync(cancellationToken);
+        if (converted)
+            VideoServerUpdated?.Invoke(serverId, oldCfg!, oldCfg! with { PublicKey = publicKey });
         return true;
     }
 
@@ -214,10 +217,13 @@ public abstract partial class BaseImplementationStorage
         // public key is read back.
         if (!GuardantService.TryEncodeString(password, iv, reporter, out var encoded))
             return false;
+        var converted = TryConvert(dto, serverId, reporter, out var oldCfg);
         dto.Password = encoded.Value;
         dto.EncryptMethod = encoded.Method;
 
         await context.SaveChangesAsync(cancellationToken);
+        if (converted)
+            VideoServerUpdated?.Invoke(serverId, oldCfg!, oldCfg! with { Password = password });
         return true;
     }
 
@@ -236,9 +242,12 @@ public abstract partial class BaseImplementationStorage
             return false;
         }
 
+        var converted = TryConvert(dto, serverId, reporter, out var oldCfg);
         dto.LastKnowTitle = title;
         
         await context.SaveChangesAsync(cancellationToken);
+        if (converted)
+            VideoServerUpdated?.Invoke(serverId, oldCfg!, oldCfg! with { LastKnownTitle = title });
         return true;
     }
 

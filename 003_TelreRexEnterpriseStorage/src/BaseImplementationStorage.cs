@@ -196,12 +196,15 @@ public abstract partial class BaseImplementationStorage
             return false;
         }
 
+        bool converted = TryConvert(serverId, analyticsServer, reporter, out AnalyticsServerConfiguration? oldCfg);
         analyticsServer.Password = encryptedValue.Value;
         analyticsServer.EncryptMethod = encryptedValue.Method;
         // The IV is kept in the Salt column.
         analyticsServer.Salt = iv.Value;
 
         await readContext.SaveChangesAsync(cancellationToken);
+        if (converted)
+            AnalyticsServerUpdated?.Invoke(serverId, oldCfg!, oldCfg! with { Password = password });
         return true;
     }
 
@@ -227,9 +230,12 @@ public abstract partial class BaseImplementationStorage
             ? newServerAddress.Uri.AbsoluteUri
             : newServerAddress.Uri.ToString();
 
+        bool converted = TryConvert(serverId, analyticsServer, reporter, out AnalyticsServerConfiguration? oldCfg);
         analyticsServer.Url = addressStr;
 
         await readContext.SaveChangesAsync(cancellationToken);
+        if (converted)
+            AnalyticsServerUpdated?.Invoke(serverId, oldCfg!, oldCfg! with { Address = newServerAddress });
         return true;
     }
 
@@ -249,9 +255,12 @@ public abstract partial class BaseImplementationStorage
             return false;
         }
 
+        bool converted = TryConvert(serverId, analyticsServer, reporter, out AnalyticsServerConfiguration? oldCfg);
         analyticsServer.LastKnowTitle = title;
 
         await readContext.SaveChangesAsync(cancellationToken);
+        if (converted)
+            AnalyticsServerUpdated?.Invoke(serverId, oldCfg!, oldCfg! with { LastKnownTitle = title });
         return true;
     }
 
@@ -427,9 +436,15 @@ public abstract partial class BaseImplementationStorage
 
         // A duplicate id and a broken foreign key are both reported as AlreadyExist and return
         // false.
-        return await SaveChangesAnd(ex => CheckUniqueViolation(ex) || CheckForeignKeyViolation(ex),
-            writeContext,
-            reporter.ConfigurationAlreadyExist, cancellationToken);
+        if (!await SaveChangesAnd(ex => CheckUniqueViolation(ex) || CheckForeignKeyViolation(ex),
+                writeContext,
+                reporter.ConfigurationAlreadyExist, cancellationToken))
+        {
+            return false;
+        }
+
+        AnalyticsServerAdded?.Invoke(cfg.ServerId, cfg);
+        return true;
     }
 
     #endregion

@@ -149,6 +149,25 @@ public class StorageTests(StorageFixture fixture) : IClassFixture<StorageFixture
     }
 
     [Fact]
+    public async Task ServerConfigurationChanges_RaiseTheirEvents()
+    {
+        IAnalyticsServersConfigurationRepository analytics = _storage;
+        AnalyticsServerConfiguration? added = null;
+        analytics.ServerAdded += (_, cfg) => added = cfg;
+        var analyticsCfg = new AnalyticsServerConfiguration(new AnalyticsServerId(Guid.NewGuid()), new ServerAddress(new Uri("http://127.0.0.1:8085/")), "analytics-password");
+        Assert.True(await analytics.TryAddServerConfigurationAsync(analyticsCfg, Reporter<IAddConfigurationReporter>(out _), None));
+        Assert.Equal(analyticsCfg, added);
+
+        IVideoServersConfigurationRepository video = _storage;
+        var serverId = new VideoServerId(Guid.NewGuid());
+        Assert.True(await video.TryAddServerConfigurationAsync(new VideoServerConfiguration(serverId, [1, 2, 3], "old-password", "Server 2"), Reporter<IAddConfigurationReporter>(out _), None));
+        (VideoServerConfiguration Old, VideoServerConfiguration New)? updated = null;
+        video.ServerUpdated += (_, old, cfg) => updated = (old, cfg);
+        Assert.True(await video.TryUpdatePasswordAsync(serverId, "new-password", Reporter<IServerConfigurationReporter>(out _), None));
+        Assert.Equal(("old-password", "new-password", "Server 2"), (updated?.Old.Password, updated?.New.Password, updated?.New.LastKnownTitle));
+    }
+
+    [Fact]
     public async Task TriggerGroup_HoldsItsTrigger()
     {
         var group = await _storage.TryAddGroupAsync(new AddGroupRequest("alarms", [], []), Reporter<IAddConfigGroupReporter>(out _), None);
