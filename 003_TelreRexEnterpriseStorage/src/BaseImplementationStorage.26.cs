@@ -190,8 +190,8 @@ public abstract partial class BaseImplementationStorage : IStorage,
                 return false;
             }
 
-            // Each helper call receives one of two flags by ref. Name and profile go to
-            // propertiesChanged, and the export, watermark, reports, settings and snapshot flags
+            // Each helper call receives one of two flags by ref. Name, profile and the auth-server
+            // flag go to propertiesChanged, and the export, watermark, reports, settings and snapshot flags
             // go to localSecurityChanged. This keeps the two events separate.
             roleDto.Name = MethodsHelper.ChangedOrNotValueMethod(ref propertiesChanged, roleDto.Name, properties.RoleName);
             if (properties.Properties != null)
@@ -199,6 +199,8 @@ public abstract partial class BaseImplementationStorage : IStorage,
                 SubjectLocalSecurity? securityRequest = properties.Properties.LocalSecurity;
                 roleDto.ProfileName = MethodsHelper.ChangedOrNotNullableValueMethod(ref propertiesChanged,
                     roleDto.ProfileName, properties.Properties.ProfileName);
+                roleDto.UseAuthServer = MethodsHelper.ChangedOrNotValueMethod(ref propertiesChanged,
+                    roleDto.UseAuthServer, properties.Properties.UseAuthServer);
                 roleDto.ForbidArchiveExport = MethodsHelper.ChangedOrNotValueMethod(ref localSecurityChanged,
                     roleDto.ForbidArchiveExport, securityRequest?.ForbidArchiveExport);
                 roleDto.PutWatermark = MethodsHelper.ChangedOrNotValueMethod(ref localSecurityChanged,

@@ -40,7 +40,7 @@ public abstract partial class BaseImplementationStorage : IStorage,
 
 	#region Properties
 
-	UserRepositoryCapabilities IUsersRepository.Capabilities { get; }
+	UserRepositoryCapabilities IUsersRepository.Capabilities { get; } = new(true);
 
 	#endregion
 

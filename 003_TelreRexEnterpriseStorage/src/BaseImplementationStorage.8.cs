@@ -149,7 +149,7 @@ public abstract partial class BaseImplementationStorage : IStorage
 
         var userDTO = new UserDTO(name.Name, passwordHash, foundGroup)
         {
-            DisplayName = profileName ?? "",
+            ProfileName = profileName ?? "",
         };
 
         var result = userDTO.ToUserDescription();
@@ -211,6 +211,11 @@ public abstract partial class BaseImplementationStorage : IStorage
         if (userProperties.Properties?.ProfileName is not null)
         {
             foundUser.ProfileName = userProperties.Properties.ProfileName;
+        }
+
+        if (userProperties.Properties?.UseAuthServer is { } useAuthServer)
+        {
+            foundUser.UseAuthServer = useAuthServer;
         }
 
         if (userProperties.Login is not null)

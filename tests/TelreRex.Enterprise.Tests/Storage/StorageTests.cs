@@ -96,6 +96,25 @@ public class StorageTests(StorageFixture fixture) : IClassFixture<StorageFixture
     }
 
     [Fact]
+    public async Task UserAndRole_KeepTheProfileAndAuthServerFlagTheyAreGiven()
+    {
+        Assert.True(((IUsersRepository)_storage).Capabilities.CanWrite);
+        var user = await _storage.TryAddUserAsync(new UserName(string.Empty, "profiled"), "secret", null, "night-shift",
+            Reporter<ICreateOrUpdateUserReporter>(out _), None);
+        Assert.Equal("night-shift", user?.Properties.ProfileName);
+        Assert.True(await _storage.TryUpdateUserAsync(user!.UserIdentity.Id, new UserPropertiesUpdateRequest(null, null,
+            new SubjectPropertiesUpdateRequest(null, true)), Reporter<ICreateOrUpdateUserReporter>(out _), None));
+        var read = await _storage.TryGetUserByIdAsync(user.UserIdentity.Id, Reporter<IUserOperationReporter>(out _), None);
+        Assert.Equal(("night-shift", true), (read?.Properties.ProfileName, read!.Properties.UseAuthServer));
+
+        var role = await _storage.TryAddRoleAsync("auth-server-role", Reporter<ICreateOrUpdateRoleReporter>(out _), None);
+        Assert.True(await _storage.TryUpdateRolePropertiesAsync(role!.Id, new RolePropertiesUpdateRequest(null,
+            new SubjectPropertiesUpdateRequest(null, true)), Reporter<ICreateOrUpdateRoleReporter>(out _), None));
+        var readRole = await _storage.TryGetRoleAsync(role.Id, Reporter<IRoleOperationReporter>(out _), None);
+        Assert.True(readRole?.Properties.UseAuthServer);
+    }
+
+    [Fact]
     public async Task Role_KeepsItsVideoServerPermissions()
     {
         var role = await _storage.TryAddRoleAsync("operators", Reporter<ICreateOrUpdateRoleReporter>(out _), None);
