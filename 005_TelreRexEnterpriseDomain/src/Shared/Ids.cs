@@ -17,7 +17,7 @@ public interface IServerId
 /// </summary>
 [JsonConverter(typeof(ParsableJsonConverter<VideoServerId>))]
 [TypeConverter(typeof(ParsableTypeConverter<VideoServerId>))]
-public sealed record VideoServerId : IServerId, IParsable<VideoServerId>
+public sealed record VideoServerId : IServerId, IParsable<VideoServerId>, IComparable<VideoServerId>
 {
     private VideoServerId(string internalId) => InternalId = internalId;
 
@@ -45,6 +45,11 @@ public sealed record VideoServerId : IServerId, IParsable<VideoServerId>
 
     public static bool TryParse([NotNullWhen(true)] string? s, IFormatProvider? provider, [MaybeNullWhen(false)] out VideoServerId result) =>
         TryCreate(s, out result);
+
+    /// <summary>
+    /// Ordinal order of the ids, for the sorted maps of connected users.
+    /// </summary>
+    public int CompareTo(VideoServerId? other) => string.CompareOrdinal(InternalId, other?.InternalId);
 
     public override string ToString() => InternalId;
 }
@@ -105,7 +110,7 @@ public sealed record NvrServerId(Guid Id) : IServerId, IParsable<NvrServerId>
 
 [JsonConverter(typeof(ParsableJsonConverter<UserId>))]
 [TypeConverter(typeof(ParsableTypeConverter<UserId>))]
-public readonly record struct UserId(Guid InternalId) : IParsable<UserId>
+public readonly record struct UserId(Guid InternalId) : IParsable<UserId>, IComparable<UserId>
 {
     public static UserId Parse(string s, IFormatProvider? provider = null) => new(Guid.Parse(s));
 
@@ -115,6 +120,8 @@ public readonly record struct UserId(Guid InternalId) : IParsable<UserId>
         result = new UserId(guid);
         return parsed;
     }
+
+    public int CompareTo(UserId other) => InternalId.CompareTo(other.InternalId);
 
     public override string ToString() => InternalId.ToString();
 }

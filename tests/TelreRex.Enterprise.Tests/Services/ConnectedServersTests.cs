@@ -42,6 +42,11 @@ public class ConnectedServersTests
         using var watcher = new ConnectedVideoServersWatcher(new IPEndPoint(IPAddress.Loopback, port), repository,
             new Lazy<ILicenseInformer>(licenseInformer), () => DateTime.UtcNow, Fake.Create<IReportersFactory>());
         await watcher.StartAsync(CancellationToken.None);
+        var onlineUsers = new ConnectedUsersWatcher(watcher, watcher.UsersMap,
+            Fake.Create<IApprovedUsersMap<AnalyticsServerId, AnalyticsServerPermissions>>(),
+            Fake.Create<IApprovedUsersMap<NvrServerId, NvrServerPermissions>>(), new UserIdsMatches(watcher), false,
+            Fake.Create<IReportersFactory>());
+        await onlineUsers.StartAsync(CancellationToken.None);
 
         using var standIn = new StandInVideoServer(ServerInn, "Stand-in", "masterkey", ["Gate", "Yard", "Hall"], ["operator"]);
         await standIn.ConnectAsync(new IPEndPoint(IPAddress.Loopback, port), CancellationToken.None);
@@ -78,6 +83,9 @@ public class ConnectedServersTests
             CancellationToken.None));
         Assert.True(standIn.ExternalPermissions.ContainsKey(users.User.UserIdentity.Id.InternalId));
         Assert.True(watcher.UsersMap.TryGetPermissions(users.User.UserIdentity.Id, serverId, out _));
+        // Online, the user is listed with the server it was let in to.
+        onlineUsers.OnUserConnected(users.User.UserIdentity.Id);
+        await WaitFor(() => onlineUsers.GetUsersMap().EnterpriseUsers.SingleOrDefault(u => u.VideoServers.Contains(serverId)));
         Assert.False(await watcher.TrySendApproveUnsafeAsync(serverId, token, users.User.UserIdentity, permissions,
             CancellationToken.None));
     }
