@@ -1,6 +1,7 @@
 using TelreRex.Enterprise.Api.Servers.Converters;
 using TelreRex.Enterprise.Api.UsersConfig;
 using TelreRex.Enterprise.Domain.Infrastructure;
+using TelreRex.Enterprise.Domain.Servers.Permissions;
 using TelreRex.Enterprise.Domain.Servers.Connection;
 using TelreRex.Enterprise.Domain.Shared;
 using TelreRex.Enterprise.Domain.Shared.Security;
@@ -27,6 +28,8 @@ public class PermissionsConvertersTests
 
         // The channels reach the highest requested index; unset ones between stay empty.
         Assert.Equal([Watch, Watch, Watch, null, null, Full], result.Channels);
+        // Saved normalized, the unset ones grant nothing.
+        Assert.Equal([Watch, Watch, Watch, ChannelPermissions.Empty, ChannelPermissions.Empty, Full], result.Normalize().Channels);
         Assert.Equal(new Permissions(true, true, true, true), result.Server);
         Assert.Equal(old.Log, result.Log);
         Assert.Equal(3, result.AccessLevelForEvents.ToUserFriendlyValue());

@@ -51,8 +51,8 @@ public static class ServerPermissionsNormalizer {
 
     private static ChannelPermissions Normalize(
         this IChannelPermissions original, bool serverCanPlayArchive) {
-        // A channel without connect loses every right, audio included.
-        if (!original.CanConnect) return ChannelPermissions.Empty;
+        // A channel left unset (null) or without connect loses every right, audio included.
+        if (original is not { CanConnect: true }) return ChannelPermissions.Empty;
 
         // Audio archive needs audio connect, channel archive and server archive; setup and control
         // are always false for audio.
