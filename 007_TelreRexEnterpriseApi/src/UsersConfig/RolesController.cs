@@ -90,7 +90,7 @@ namespace TelreRex.Enterprise.Api.UsersConfig
         /// <param name="limit">Количество элементов на странице</param>
         /// <returns>Страница ролей.</returns>
         [HttpGet]
-        public async Task<ActionResult<RolesPage>> GetRolesPageAsync([FromQuery] string filter,
+        public async Task<ActionResult<RolesPage>> GetRolesPageAsync([FromQuery] string? filter,
             [FromQuery] int? page, [FromQuery] int? limit)
         {
             var errors = new ErrorsList(ErrorsCount);
