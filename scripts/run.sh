@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Starts the throwaway PostgreSQL on 127.0.0.1:55432 and runs the server (004) with
 # 004_TelreRexEnterpriseApp/appsettings.linux.json (StorageScheme DB, Kestrel on http://127.0.0.1:8001).
-# Settings can be overridden with environment variables, e.g. StorageScheme__Users=Debug.
+# The settings file is read after environment variables, so change settings in that file.
 set -euo pipefail
 cd "$(dirname "$0")/.."
 bash scripts/start-postgres.sh
