@@ -20,10 +20,9 @@ internal class ServerConverter<TServerId>(IReadOnlyList<ServerDescription<TServe
         ServerIdentity<TServerId> identity,
         TryGetLastErrorHandler tryGetLastError)
     {
-        // Both ids are cast to IServerId before comparing, so == compares by reference unless
-        // IServerId supplies its own equality.
+        // The ids are compared by value (records), not by reference.
         var connected = _serversSnapshot
-            .FirstOrDefault(s => (IServerId)s.Id == (IServerId)identity.ServerId) != null;
+            .FirstOrDefault(s => s.Id.Equals(identity.ServerId)) != null;
 
         string? error = null;
 
