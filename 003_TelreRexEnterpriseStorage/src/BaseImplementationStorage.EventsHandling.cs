@@ -232,7 +232,10 @@ public abstract partial class BaseImplementationStorage : IStorage,
         {
             var dto = await readContext.EventsHandlingHistory.FirstOrDefaultAsync(e => e.Id == eventId.InternalId, cancellationToken);
             if (dto == null)
+            {
+                reporter.EventNotFound(eventId);
                 return null;
+            }
 
             // All triggers are loaded even for a single event, because the event row stores only
             // the trigger id.
