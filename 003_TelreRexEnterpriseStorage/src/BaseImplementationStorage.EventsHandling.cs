@@ -230,7 +230,7 @@ public abstract partial class BaseImplementationStorage : IStorage,
         var readContext = GetContext();
         try
         {
-            var dto = await readContext.EventsHandlingHistory.FirstOrDefaultAsync(e => e.Id == eventId.InternalId, cancellationToken);
+            var dto = await readContext.EventsHandlingHistory.Include(e => e.Actions).FirstOrDefaultAsync(e => e.Id == eventId.InternalId, cancellationToken);
             if (dto == null)
             {
                 reporter.EventNotFound(eventId);

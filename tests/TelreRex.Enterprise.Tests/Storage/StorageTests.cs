@@ -249,8 +249,9 @@ public class StorageTests(StorageFixture fixture) : IClassFixture<StorageFixture
         Assert.Empty((await _storage.TryGetHistoryAsync(f => f.FilterByTrigger([trigger.Id]).FilterByAction(a => a.IncludeHandled()),
             Reporter<IQueryBuilderReporter>(out _), None))!);
 
-        // One event is read by its id; an unknown id is told as not found (the history API answers 404).
-        Assert.NotNull(await _storage.TryGetEvent(description.Id, Reporter<IEventsHandlingHistoryReporter>(out _), None));
+        // One event is read by its id with its actions; an unknown id is told as not found (the history API answers 404).
+        var one = Assert.IsType<HandlingEventHistory<AnalyticsServerId, IAnalyticsEventArgs>>(await _storage.TryGetEvent(description.Id, Reporter<IEventsHandlingHistoryReporter>(out _), None));
+        Assert.IsType<EventCapturedAction>(Assert.Single(one.Actions));
         Assert.Null(await _storage.TryGetEvent(new HandlingEventId(Guid.NewGuid()), Reporter<IEventsHandlingHistoryReporter>(out var unknownCalls), None));
         Assert.Contains(nameof(IEventsHandlingHistoryReporter.EventNotFound), unknownCalls);
     }
