@@ -65,3 +65,8 @@ public record UserGotServersLogAction(DateTime Timestamp, VideoServerId ServerId
 public record UserTookSnapshootAction(DateTime Timestamp, VideoServerId ServerId, string? ServerTitle, UserId? UserId, string UserName, string UserAddress,
                                       uint Channel, string? ChannelTitle, DateTime SnapshotTime, string? Description)
     : UserAction(Timestamp, ServerId, ServerTitle, UserId, UserName, UserAddress);
+
+/// <summary>
+/// Journal filter; every criterion left null is not applied.
+/// </summary>
+public record GetUserActionsRequest(DateTime? Start, DateTime? End, VideoServerId? ServerId, UserId? UserId, string? UserName, string? Address);
