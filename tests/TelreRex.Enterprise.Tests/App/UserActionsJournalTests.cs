@@ -48,8 +48,8 @@ public sealed class UserActionsJournalTests
             using var reporter = ServiceReportersFactory<UserActionsJournalTests>.Create(host.Services.GetRequiredService<ILoggerFactory>()).CreateCommonReporter();
             var server = new VideoServerId(Guid.NewGuid());
             var user = "operator-" + Guid.NewGuid().ToString("N");
-            await repository.WriteAsync(new UserLoggedInAction(DateTime.Now, server, null, user, "10.1.2.3"), reporter, CancellationToken.None);
-            await repository.WriteAsync(new UserLoggedInAction(DateTime.Now, server, null, "other-" + user[9..], "10.1.2.4"), reporter, CancellationToken.None);
+            await repository.WriteAsync(new UserLoggedInAction(DateTime.Now, server, null, user, "127.0.0.3"), reporter, CancellationToken.None);
+            await repository.WriteAsync(new UserLoggedInAction(DateTime.Now, server, null, "other-" + user[9..], "127.0.0.4"), reporter, CancellationToken.None);
 
             var address = host.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.Single();
             using var client = new HttpClient { BaseAddress = new Uri(address) };
@@ -62,7 +62,7 @@ public sealed class UserActionsJournalTests
             var action = Assert.Single(JsonNode.Parse(await response.Content.ReadAsStringAsync())!.AsArray())!;
             Assert.Equal("UserLoggedInAction", (string?)action["$type"]);
             Assert.Equal(user, (string?)action["userName"]);
-            Assert.Equal("10.1.2.3", (string?)action["userAddress"]);
+            Assert.Equal("127.0.0.3", (string?)action["userAddress"]);
         }
         finally
         {
