@@ -389,9 +389,12 @@ public sealed class ConnectedUsersWatcher : IConnectedUsersWatcher, IHostedServi
     }
 
 
-    private interface IUserWithIp
+    private interface IUserWithIp : IComparable<IUserWithIp>
     {
         string GetStringPresentation();
+
+        // The sorted sets and maps of local users need an order; the records' text holds all their fields.
+        int IComparable<IUserWithIp>.CompareTo(IUserWithIp? other) => string.CompareOrdinal(ToString(), other?.ToString());
     }
 
     private sealed class ServerWatcher : IDisposable
