@@ -231,8 +231,8 @@ namespace TelreRex.Enterprise.App
             services.AddSingleton<IHandlingEventsHubConnectionsManager>(sp =>
                 new HandlingEventsHubConnectionsManager(sp.GetRequiredService<IUsersRepository>()));
             services.AddSingleton<INotificationsHubConnectionsManager, NotificationsHubConnectionsManager>();
-            services.AddSingleton(sp => new HandlingEventsHubReportersFactory(sp.GetRequiredService<ILoggerFactory>()));
-            services.AddSingleton<IHandlingEventsHubReportersFactory>(sp => sp.GetRequiredService<HandlingEventsHubReportersFactory>());
+            services.AddSingleton<IHandlingEventsHubReportersFactory>(sp =>
+                new HandlingEventsHubReportersFactory(sp.GetRequiredService<ILoggerFactory>()));
             services.AddSingleton<INotificationsHubReportersFactory>(sp =>
                 new NotificationsHubReportersFactory(sp.GetRequiredService<ILoggerFactory>()));
             services.AddSingleton(sp => new NotificationsSendersManager(
