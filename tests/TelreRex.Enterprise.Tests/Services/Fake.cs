@@ -5,7 +5,7 @@ namespace TelreRex.Enterprise.Tests.Services;
 
 /// <summary>
 /// Interface fakes: a handler answers the calls it knows (by method name); other calls get an
-/// empty answer (completed task, false, nested fake for interfaces). Every call is recorded.
+/// empty answer (completed task, true, nested fake for interfaces). Every call is recorded.
 /// </summary>
 public class Fake : DispatchProxy
 {
