@@ -23,35 +23,30 @@ public sealed class GuardantService : IGuardantService
     private static readonly byte[] DemoKey = SHA256.HashData(Encoding.UTF8.GetBytes("Guardant demo mode key"));
     private static readonly byte[] DemoSalt = SHA256.HashData(Encoding.UTF8.GetBytes("Guardant demo mode salt"));
 
-    private readonly object _sync = new();
-    private IReadOnlyList<string> _errors = Array.Empty<string>();
-
     private GuardantService()
     {
-        CheckKey(null);
     }
 
     public static GuardantService Instance { get; } = new();
 
+    // No key is ever attached to the stand-in: demo mode, no licences.
+
     /// <summary>Demo mode: true while no key is attached.</summary>
-    public bool IsDemo { get; private set; } = true;
+    public bool IsDemo => true;
 
-    public uint AuthLicensesCachedValue { get; private set; }
+    public uint AuthLicensesCachedValue => 0;
 
-    public uint ChannelReservingLicensesCachedValue { get; private set; }
+    public uint ChannelReservingLicensesCachedValue => 0;
 
-    public bool UserActionsLoggingCachedValue { get; private set; }
+    public bool UserActionsLoggingCachedValue => false;
 
-    public bool EventConfirmationCachedValue { get; private set; }
+    public bool EventConfirmationCachedValue => false;
 
     /// <summary>Errors of the last key check.</summary>
-    public IReadOnlyList<string> Errors
-    {
-        get { lock (_sync) return _errors; }
-    }
+    public IReadOnlyList<string> Errors { get; } = new[] { NoKeyError };
 
-    /// <summary>Looks for the key again and re-reads the licence limits from it.</summary>
-    public void UpdateLicenseMaxNum(IGuardantErrorReporter reporter) => CheckKey(reporter);
+    /// <summary>Looks for the key again: there is none, so the licence limits stay 0.</summary>
+    public void UpdateLicenseMaxNum(IGuardantErrorReporter reporter) => reporter.GuardantError(NoKeyError);
 
     /// <summary>Random bytes; without a key they come from the software generator.</summary>
     public byte[] GetRandomBytes(int count, IGuardantErrorReporter reporter) => RandomNumberGenerator.GetBytes(count);
@@ -113,21 +108,6 @@ public sealed class GuardantService : IGuardantService
     public bool TryDecode(EncryptedValue<byte[]> buffer, IV iv, IGuardantDecodeErrorReporter reporter,
         [NotNullWhen(true)] out byte[]? result) =>
         TryDecrypt(buffer.Value, buffer.Method, iv, reporter, out result);
-
-    private void CheckKey(IGuardantErrorReporter? reporter)
-    {
-        // No key is ever attached to the stand-in: demo mode, no licences.
-        lock (_sync)
-        {
-            IsDemo = true;
-            AuthLicensesCachedValue = 0;
-            ChannelReservingLicensesCachedValue = 0;
-            UserActionsLoggingCachedValue = false;
-            EventConfirmationCachedValue = false;
-            _errors = new[] { NoKeyError };
-        }
-        reporter?.GuardantError(NoKeyError);
-    }
 
     private static byte[] DemoHash(string password) =>
         Rfc2898DeriveBytes.Pbkdf2(password, DemoSalt, HashIterations, HashAlgorithmName.SHA256, HashLength);
