@@ -24,8 +24,6 @@ public sealed class SsdpCommunicationsServer : IDisposable
         _socketFactory = socketFactory;
     }
 
-    internal IPAddress? LocalAddress { get; private set; }
-
     internal bool MulticastEnabled => _multicastSocket is not null;
 
     /// <summary>Binds to the factory's address, or to <paramref name="defaultAddress"/> when it has none.</summary>
@@ -33,7 +31,6 @@ public sealed class SsdpCommunicationsServer : IDisposable
     {
         if (_unicastSocket is not null) return;
         var address = _socketFactory.LocalAddress ?? defaultAddress;
-        LocalAddress = address;
         _unicastSocket = _socketFactory.CreateUdpSocket(new IPEndPoint(address, SsdpPort));
         if (address.AddressFamily == AddressFamily.InterNetwork && SupportsMulticast(address))
         {
