@@ -9,7 +9,8 @@ using System;
 namespace TelreRex.Enterprise.Localization.Reporters;
 
 /// <summary>
-/// Failures of an operator's action on one alarm: the common errors only.
+/// Failures of an operator's action on one alarm: a missing alarm, a refused action and the
+/// common errors.
 /// </summary>
 internal class EventsHandlingReporter
         : CommonReporter,
