@@ -70,9 +70,7 @@ public abstract partial class BaseImplementationStorage: IStorage
             return false;
         }
 
-        string? oldPassword = string.Empty;
-        if (!string.IsNullOrEmpty(cfgRow.Password) &&
-            !GuardantService.TryDecodeString(new EncryptedValue<string>(cfgRow.Password, cfgRow.EncryptMethod), new IV(cfgRow.Salt), reporter, out oldPassword))
+        if (!TryConvert(serverId, cfgRow, reporter, out var stored))
             return false;
 
         var iv = cfgRow.Salt.Length == 0
@@ -91,7 +89,7 @@ public abstract partial class BaseImplementationStorage: IStorage
         
         var oldCfg =  newCfg with
         {
-            Password = oldPassword
+            Password = stored.Password
         };
         
         NvrServerUpdated?.Invoke(serverId, oldCfg, newCfg);
