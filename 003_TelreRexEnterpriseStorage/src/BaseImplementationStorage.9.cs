@@ -87,17 +87,15 @@ public abstract partial class BaseImplementationStorage
         // An empty or null stored password is not decoded and becomes an empty string. Only a
         // nonempty value that fails to decode rejects the row.
         var password = string.Empty;
-        string? decoded = null;
         if (!string.IsNullOrEmpty(dto.Password) &&
             !GuardantService.TryDecodeString(new EncryptedValue<string>(dto.Password, dto.EncryptMethod),
                                              iv,
                                              reporter,
-                                             out decoded))
+                                             out password))
         {
             result = null;
             return false;
         }
-        password = decoded ?? password;
 
         result = new VideoServerConfiguration(serverId, publicKey, password, dto.LastKnowTitle);
         return true;

@@ -330,14 +330,12 @@ public abstract partial class BaseImplementationStorage
         if (!string.IsNullOrEmpty(dto.Password))
         {
             if (!GuardantService.TryDecodeString(new EncryptedValue<string>(dto.Password, dto.EncryptMethod),
-                    new IV(dto.Salt), reporter, out string? decoded))
+                    new IV(dto.Salt), reporter, out password))
             {
                 result = null;
 
                 return false;
             }
-
-            password = decoded;
         }
 
         if (!TryConvertToAddress(dto, reporter, out ServerAddress? address))
