@@ -9,16 +9,9 @@ namespace TelreRex.Enterprise.Domain.Shared;
 /// </summary>
 [JsonConverter(typeof(ParsableJsonConverter<AnalyticsEventId>))]
 [TypeConverter(typeof(ParsableTypeConverter<AnalyticsEventId>))]
-public readonly record struct AnalyticsEventId(Guid InternalId) : IParsable<AnalyticsEventId>
+public readonly record struct AnalyticsEventId(Guid InternalId) : IGuidId<AnalyticsEventId>
 {
-    public static AnalyticsEventId Parse(string s, IFormatProvider? provider = null) => new(Guid.Parse(s));
-
-    public static bool TryParse([NotNullWhen(true)] string? s, IFormatProvider? provider, out AnalyticsEventId result)
-    {
-        var parsed = Guid.TryParse(s, out var guid);
-        result = new AnalyticsEventId(guid);
-        return parsed;
-    }
+    static AnalyticsEventId IGuidId<AnalyticsEventId>.Create(Guid id) => new(id);
 
     public override string ToString() => InternalId.ToString();
 }

@@ -12,6 +12,23 @@ public interface IServerId
 }
 
 /// <summary>
+/// An id that wraps a Guid: its text form is the Guid's, parsed here once for all such ids.
+/// </summary>
+public interface IGuidId<TSelf> : IParsable<TSelf> where TSelf : struct, IGuidId<TSelf>
+{
+    static abstract TSelf Create(Guid id);
+
+    static TSelf IParsable<TSelf>.Parse(string s, IFormatProvider? provider) => TSelf.Create(Guid.Parse(s));
+
+    static bool IParsable<TSelf>.TryParse([NotNullWhen(true)] string? s, IFormatProvider? provider, out TSelf result)
+    {
+        var parsed = Guid.TryParse(s, out var guid);
+        result = TSelf.Create(guid);
+        return parsed;
+    }
+}
+
+/// <summary>
 /// Id of a video server: the hexadecimal identification number the server reports, kept in upper
 /// case (for example 01801019009B54D84DFC46).
 /// </summary>
@@ -110,16 +127,9 @@ public sealed record NvrServerId(Guid Id) : IServerId, IParsable<NvrServerId>
 
 [JsonConverter(typeof(ParsableJsonConverter<UserId>))]
 [TypeConverter(typeof(ParsableTypeConverter<UserId>))]
-public readonly record struct UserId(Guid InternalId) : IParsable<UserId>, IComparable<UserId>
+public readonly record struct UserId(Guid InternalId) : IGuidId<UserId>, IComparable<UserId>
 {
-    public static UserId Parse(string s, IFormatProvider? provider = null) => new(Guid.Parse(s));
-
-    public static bool TryParse([NotNullWhen(true)] string? s, IFormatProvider? provider, out UserId result)
-    {
-        var parsed = Guid.TryParse(s, out var guid);
-        result = new UserId(guid);
-        return parsed;
-    }
+    static UserId IGuidId<UserId>.Create(Guid id) => new(id);
 
     public int CompareTo(UserId other) => InternalId.CompareTo(other.InternalId);
 
@@ -128,32 +138,18 @@ public readonly record struct UserId(Guid InternalId) : IParsable<UserId>, IComp
 
 [JsonConverter(typeof(ParsableJsonConverter<RoleId>))]
 [TypeConverter(typeof(ParsableTypeConverter<RoleId>))]
-public readonly record struct RoleId(Guid InternalId) : IParsable<RoleId>
+public readonly record struct RoleId(Guid InternalId) : IGuidId<RoleId>
 {
-    public static RoleId Parse(string s, IFormatProvider? provider = null) => new(Guid.Parse(s));
-
-    public static bool TryParse([NotNullWhen(true)] string? s, IFormatProvider? provider, out RoleId result)
-    {
-        var parsed = Guid.TryParse(s, out var guid);
-        result = new RoleId(guid);
-        return parsed;
-    }
+    static RoleId IGuidId<RoleId>.Create(Guid id) => new(id);
 
     public override string ToString() => InternalId.ToString();
 }
 
 [JsonConverter(typeof(ParsableJsonConverter<UserGroupId>))]
 [TypeConverter(typeof(ParsableTypeConverter<UserGroupId>))]
-public readonly record struct UserGroupId(Guid InternalId) : IParsable<UserGroupId>
+public readonly record struct UserGroupId(Guid InternalId) : IGuidId<UserGroupId>
 {
-    public static UserGroupId Parse(string s, IFormatProvider? provider = null) => new(Guid.Parse(s));
-
-    public static bool TryParse([NotNullWhen(true)] string? s, IFormatProvider? provider, out UserGroupId result)
-    {
-        var parsed = Guid.TryParse(s, out var guid);
-        result = new UserGroupId(guid);
-        return parsed;
-    }
+    static UserGroupId IGuidId<UserGroupId>.Create(Guid id) => new(id);
 
     public override string ToString() => InternalId.ToString();
 }

@@ -24,10 +24,12 @@ public class IdsAndNamesTests
     {
         Assert.False(AnalyticsServerId.TryCreate("deadc0de", out _));
         Assert.False(NvrServerId.TryCreate("not a guid", out _));
-        Assert.False(UserId.TryParse("x", null, out _));
+        Assert.False(TryParse<UserId>("x"));
         Assert.True(AnalyticsServerId.TryCreate("deadc0de-4f4c-4550-5244-4f4d35444556", out var analytics));
         Assert.Equal("deadc0de-4f4c-4550-5244-4f4d35444556", analytics.ToString());
     }
+
+    private static bool TryParse<T>(string text) where T : IParsable<T> => T.TryParse(text, null, out _);
 
     [Fact]
     public void Ids_TravelAsPlainJsonStrings_DictionaryKeys_AndRouteValues()

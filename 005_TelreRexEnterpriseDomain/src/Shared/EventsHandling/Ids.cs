@@ -1,5 +1,4 @@
 using System.ComponentModel;
-using System.Diagnostics.CodeAnalysis;
 using System.Text.Json.Serialization;
 
 namespace TelreRex.Enterprise.Domain.Shared.EventsHandling;
@@ -9,16 +8,9 @@ namespace TelreRex.Enterprise.Domain.Shared.EventsHandling;
 /// </summary>
 [JsonConverter(typeof(ParsableJsonConverter<HandlingEventId>))]
 [TypeConverter(typeof(ParsableTypeConverter<HandlingEventId>))]
-public readonly record struct HandlingEventId(Guid InternalId) : IParsable<HandlingEventId>
+public readonly record struct HandlingEventId(Guid InternalId) : IGuidId<HandlingEventId>
 {
-    public static HandlingEventId Parse(string s, IFormatProvider? provider = null) => new(Guid.Parse(s));
-
-    public static bool TryParse([NotNullWhen(true)] string? s, IFormatProvider? provider, out HandlingEventId result)
-    {
-        var parsed = Guid.TryParse(s, out var guid);
-        result = new HandlingEventId(guid);
-        return parsed;
-    }
+    static HandlingEventId IGuidId<HandlingEventId>.Create(Guid id) => new(id);
 
     public override string ToString() => InternalId.ToString();
 }
@@ -28,16 +20,9 @@ public readonly record struct HandlingEventId(Guid InternalId) : IParsable<Handl
 /// </summary>
 [JsonConverter(typeof(ParsableJsonConverter<ConfigGroupId>))]
 [TypeConverter(typeof(ParsableTypeConverter<ConfigGroupId>))]
-public readonly record struct ConfigGroupId(Guid InternalId) : IParsable<ConfigGroupId>
+public readonly record struct ConfigGroupId(Guid InternalId) : IGuidId<ConfigGroupId>
 {
-    public static ConfigGroupId Parse(string s, IFormatProvider? provider = null) => new(Guid.Parse(s));
-
-    public static bool TryParse([NotNullWhen(true)] string? s, IFormatProvider? provider, out ConfigGroupId result)
-    {
-        var parsed = Guid.TryParse(s, out var guid);
-        result = new ConfigGroupId(guid);
-        return parsed;
-    }
+    static ConfigGroupId IGuidId<ConfigGroupId>.Create(Guid id) => new(id);
 
     public override string ToString() => InternalId.ToString();
 }
@@ -47,16 +32,9 @@ public readonly record struct ConfigGroupId(Guid InternalId) : IParsable<ConfigG
 /// </summary>
 [JsonConverter(typeof(ParsableJsonConverter<TriggerId>))]
 [TypeConverter(typeof(ParsableTypeConverter<TriggerId>))]
-public readonly record struct TriggerId(Guid InternalId) : IParsable<TriggerId>
+public readonly record struct TriggerId(Guid InternalId) : IGuidId<TriggerId>
 {
-    public static TriggerId Parse(string s, IFormatProvider? provider = null) => new(Guid.Parse(s));
-
-    public static bool TryParse([NotNullWhen(true)] string? s, IFormatProvider? provider, out TriggerId result)
-    {
-        var parsed = Guid.TryParse(s, out var guid);
-        result = new TriggerId(guid);
-        return parsed;
-    }
+    static TriggerId IGuidId<TriggerId>.Create(Guid id) => new(id);
 
     public override string ToString() => InternalId.ToString();
 }
@@ -66,16 +44,9 @@ public readonly record struct TriggerId(Guid InternalId) : IParsable<TriggerId>
 /// </summary>
 [JsonConverter(typeof(ParsableJsonConverter<ToDoListId>))]
 [TypeConverter(typeof(ParsableTypeConverter<ToDoListId>))]
-public readonly record struct ToDoListId(Guid InternalId) : IParsable<ToDoListId>
+public readonly record struct ToDoListId(Guid InternalId) : IGuidId<ToDoListId>
 {
-    public static ToDoListId Parse(string s, IFormatProvider? provider = null) => new(Guid.Parse(s));
-
-    public static bool TryParse([NotNullWhen(true)] string? s, IFormatProvider? provider, out ToDoListId result)
-    {
-        var parsed = Guid.TryParse(s, out var guid);
-        result = new ToDoListId(guid);
-        return parsed;
-    }
+    static ToDoListId IGuidId<ToDoListId>.Create(Guid id) => new(id);
 
     public override string ToString() => InternalId.ToString();
 }
