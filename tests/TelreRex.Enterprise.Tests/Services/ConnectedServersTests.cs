@@ -5,6 +5,7 @@ using TelreRex.Enterprise.Domain.Reporters;
 using TelreRex.Enterprise.Domain.Servers.Config;
 using TelreRex.Enterprise.Domain.Servers.Connection;
 using TelreRex.Enterprise.Domain.Shared;
+using TelreRex.Enterprise.Domain.Shared.EventsHandling;
 using TelreRex.Enterprise.Domain.Shared.Security;
 using TelreRex.Enterprise.Domain.System;
 using TelreRex.Enterprise.Domain.UsersConfig;
@@ -174,6 +175,51 @@ public class ConnectedServersTests
         Assert.Equal("Role", role.Identity.Name);
         Assert.Null(await roles.TryGetDirectRolesForUserAsync(added.UserIdentity.Id, Fake.Create<IUserOperationReporter>(),
             CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task AnalyticsEventsStreamThatEndsIsOpenedAgain()
+    {
+        var serverId = new AnalyticsServerId(Guid.NewGuid());
+        var address = new ServerAddress(new Uri($"http://127.0.0.1:{FreePort()}/"));
+        using var http = new HttpListener();
+        http.Prefixes.Add(address.Uri.ToString());
+        http.Start();
+        // The analytics server: each events stream gives one event and ends.
+        _ = Task.Run(async () =>
+        {
+            while (http.IsListening)
+            {
+                var context = await http.GetContextAsync();
+                var body = context.Request.Url!.AbsolutePath switch
+                {
+                    "/api/auth" => """{"token":"t"}""",
+                    "/api/info" => $$"""{"id":"{{serverId}}","apiVersion":"1.0","title":"A","channels":[{"index":1,"title":"Gate"}]}""",
+                    "/api/key" => """{"key":"AQID"}""",
+                    _ => $$"""{"id":"{{Guid.NewGuid()}}","time":"2026-01-01T00:00:00","channel":1,"kind":"Motion"}""" + "\n",
+                };
+                await context.Response.OutputStream.WriteAsync(System.Text.Encoding.UTF8.GetBytes(body));
+                context.Response.Close();
+            }
+        });
+        var configuration = new AnalyticsServerConfiguration(serverId, address, "secret");
+        var repository = Fake.Create<IAnalyticsServersConfigurationRepository>((name, _) => name switch
+        {
+            "GetAllAsync" => Task.FromResult<IReadOnlyList<AnalyticsServerIdentity>>([new(serverId, address, "")]),
+            "TryGetServerConfigurationAsync" => Task.FromResult<AnalyticsServerConfiguration?>(configuration),
+            _ => null,
+        });
+        using var watcher = new ConnectedAnalyticsServersWatcher(repository, () => DateTime.UtcNow, Fake.Create<IReportersFactory>());
+        await watcher.StartAsync(CancellationToken.None);
+        await WaitFor(() => watcher.GetSnapshot().SingleOrDefault());
+
+        var request = new EventsSubscribeRequest();
+        request.Add(1, new AnalyticsEventKind("Motion"));
+        var events = new BlockingCollection<AnalyticsEvent<AnalyticsServerId>>();
+        using var source = watcher.SubscribeForEvents(serverId, request, Fake.Create<IEventsSourceLogger>());
+        source.NewEvent += events.Add;
+        Assert.True(events.TryTake(out _, TimeSpan.FromSeconds(10)));
+        Assert.True(events.TryTake(out _, TimeSpan.FromSeconds(10)));
     }
 
     private static int FreePort()
