@@ -286,7 +286,7 @@ public abstract partial class BaseImplementationStorage : IStorage,
         var readContext = GetContext();
         try
         {
-            var query = readContext.EventsHandlingHistory.AsQueryable();
+            var query = readContext.EventsHandlingHistory.Include(e => e.Actions).AsQueryable();
             // Newest events come first, and only the most recent count rows are read.
             var results = await query.OrderByDescending(e => e.TimeStamp).Take(findCount).ToListAsync(cancellationToken);
 

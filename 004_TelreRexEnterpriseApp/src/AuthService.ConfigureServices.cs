@@ -188,6 +188,7 @@ namespace TelreRex.Enterprise.App
                     sp.GetRequiredService<ITitlesCache<AnalyticsServerId>>(),
                     sp.GetRequiredService<IEventsHandlingConfigStorage>(),
                     (IEventsHandlingHistoryWriter)sp.GetRequiredService<IEventsHandlingHistoryStorage>(),
+                    sp.GetRequiredService<IEventsHandlingHistoryStorage>(),
                     sp.GetRequiredService<IRolesRepository>(),
                     getTime,
                     new HandlingEventsReportersFactory(sp.GetRequiredService<ILoggerFactory>())));

@@ -24,12 +24,14 @@ namespace TelreRex.Enterprise.Services.EventsHandling;
 /// release it, or mark it false or double; an alarm captured by another operator or already closed
 /// (false, double, handled) refuses the action. Each action is written to the history and sent
 /// through the caller's notify delegate; escalations and push-outs go to the notifications streams.
+/// At start the newest stored alarms come back with the handling their history tells.
 /// </summary>
 public sealed class EventsHandlingService(
     IConnectedAnalyticsServersWatcher serversWatcher,
     ITitlesCache<AnalyticsServerId> titles,
     IEventsHandlingConfigStorage configStorage,
     IEventsHandlingHistoryWriter historyWriter,
+    IEventsHandlingHistoryStorage historyStorage,
     IRolesRepository rolesRepository,
     Func<DateTime> getTime,
     IHandlingEventsReportersFactory reportersFactory) : IEventsHandlingService, IHostedService, IDisposable
@@ -55,14 +57,14 @@ public sealed class EventsHandlingService(
 
     #region IHostedService
 
-    public Task StartAsync(CancellationToken cancellationToken)
+    public async Task StartAsync(CancellationToken cancellationToken)
     {
+        await LoadInitialHistoryAsync(cancellationToken);
         configStorage.ConfigGroupRolesChanged += OnConfigChanged;
         configStorage.ConfigGroupTriggersChanged += OnConfigChanged;
         serversWatcher.ServersListChanged += OnServersListChanged;
         _escalationTimer = new Timer(_ => Escalate(), null, EscalationCheckInterval, EscalationCheckInterval);
         OnConfigChanged();
-        return Task.CompletedTask;
     }
 
     public Task StopAsync(CancellationToken cancellationToken)
@@ -210,14 +212,7 @@ public sealed class EventsHandlingService(
     private async Task RaiseAsync(AnalyticsEvent<AnalyticsServerId> @event, ConfigGroup group,
         AnalyticsEventTrigger trigger, CancellationToken cancellationToken)
     {
-        var levels = new List<RoleLevel>();
-        foreach (var role in group.Roles.OrderBy(r => r.Priority))
-        {
-            using var searchReporter = reportersFactory.CreateSearchAllUsersForRoleReporter(role.RoleId);
-            var users = await rolesRepository.GetAllUsersForRoleAsync(role.RoleId, searchReporter, cancellationToken);
-            levels.Add(new RoleLevel(GetEscalateTime(role.EscalateTimes, trigger.Severity),
-                users?.Select(u => u.Id).ToList() ?? []));
-        }
+        var levels = await GetLevelsAsync(group, trigger, cancellationToken);
 
         // A group with no roles has nobody to handle its alarms.
         if (levels.Count == 0)
@@ -246,6 +241,20 @@ public sealed class EventsHandlingService(
         }
     }
 
+    private async Task<List<RoleLevel>> GetLevelsAsync(ConfigGroup group, Trigger trigger,
+        CancellationToken cancellationToken)
+    {
+        var levels = new List<RoleLevel>();
+        foreach (var role in group.Roles.OrderBy(r => r.Priority))
+        {
+            using var searchReporter = reportersFactory.CreateSearchAllUsersForRoleReporter(role.RoleId);
+            var users = await rolesRepository.GetAllUsersForRoleAsync(role.RoleId, searchReporter, cancellationToken);
+            levels.Add(new RoleLevel(GetEscalateTime(role.EscalateTimes, trigger.Severity), users ?? []));
+        }
+
+        return levels;
+    }
+
     private static TimeSpan? GetEscalateTime(EscalateTimes times, HandlingEventSeverity severity) => severity switch
     {
         HandlingEventSeverity.Low => times.Low,
@@ -264,11 +273,11 @@ public sealed class EventsHandlingService(
         var (escalateTime, users) = handlingEvent.Levels[level];
         handlingEvent.Level = level;
         handlingEvent.EscalateAt = getTime() + escalateTime;
-        foreach (var userId in users.Where(u => !handlingEvent.Receivers.ContainsKey(u)))
+        foreach (var user in users.Where(u => !handlingEvent.Receivers.ContainsKey(u.Id)))
         {
             var copy = handlingEvent.Description.Clone(escalateTime);
-            handlingEvent.Receivers[userId] = copy;
-            Publish(_newEventsReaders, userId, (NewEventDescription)copy);
+            handlingEvent.Receivers[user.Id] = copy;
+            Publish(_newEventsReaders, user.Id, (NewEventDescription)copy);
         }
     }
 
@@ -310,6 +319,92 @@ public sealed class EventsHandlingService(
             Publish(_notificationsReaders, userId, notification);
         if (write)
             WriteInBackground(notification, (_, _, _) => Task.CompletedTask, []);
+    }
+
+    #endregion
+
+    #region Initial history
+
+    /// <summary>
+    /// The newest stored alarms of the triggers a group holds come back, oldest first, offered to the
+    /// group's roles as they are now and replayed through their stored actions (escalated, captured,
+    /// released, closed). An alarm whose trigger no group holds stays in the storage only.
+    /// </summary>
+    private async Task LoadInitialHistoryAsync(CancellationToken cancellationToken)
+    {
+        using var reporter = reportersFactory.CreateRepositoryReporter();
+        try
+        {
+            var config = await configStorage.TryGetEventsHandlingConfigAsync(reporter, cancellationToken) ?? new Config([]);
+            var history = await historyStorage.TryGetInitialHistoryAsync(MaxCachedEvents, reporter, cancellationToken);
+            foreach (var stored in history.OfType<HandlingEventHistory<AnalyticsServerId, IAnalyticsEventArgs>>().Reverse())
+            {
+                var (group, trigger) = config.Groups
+                    .SelectMany(g => g.Triggers.OfType<AnalyticsEventTrigger>().Select(t => (g, t)))
+                    .FirstOrDefault(pair => pair.t.Id == stored.Trigger.Id);
+                var levels = trigger is null ? [] : await GetLevelsAsync(group, trigger, cancellationToken);
+                if (levels.Count == 0)
+                    continue;
+
+                var description = new EventFullDescription(stored.Id, stored.TimeStamp,
+                    new SourceDescription(stored.ChannelId.ServerId, stored.ChannelId.Index, titles.GetChannelTitle(stored.ChannelId)),
+                    stored.EventId, stored.EventKind, stored.EventArgs, stored.Trigger, stored.TriggerSeverity,
+                    levels[0].EscalateTime, trigger!.ToDoList?.Id);
+                lock (_syncRoot)
+                {
+                    var handlingEvent = new HandlingEvent(description, levels);
+                    _events.Add(handlingEvent);
+                    _eventsById[description.Id] = handlingEvent;
+                    Offer(handlingEvent, 0);
+                    foreach (var action in stored.Actions)
+                        Replay(handlingEvent, action);
+                }
+            }
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            reporter.UnknownError(ex);
+        }
+    }
+
+    /// <summary>
+    /// An operator no longer among the group's users is named by id only, as the history API does.
+    /// </summary>
+    private void Replay(HandlingEvent handlingEvent, HistoryActionBase action)
+    {
+        var description = handlingEvent.Description;
+        UserIdentity User(UserId id) => handlingEvent.Levels.SelectMany(l => l.Users).FirstOrDefault(u => u.Id == id)
+                                        ?? new UserIdentity(id, UserName.Empty);
+        HandlingEventNotification? notification = action switch
+        {
+            EventMarkedAsFalseAction a => description.MarkedAsFalse(a.TimeStamp, User(a.Operator), a.OperatorComment),
+            EventMarkedAsDoubleAction a => description.MarkedAsDouble(a.TimeStamp, User(a.Operator), a.OperatorComment),
+            EventCapturedAction a => description.Captured(a.TimeStamp, User(a.Operator)),
+            EventReleasedAction a => description.Released(a.TimeStamp, User(a.Operator), a.OperatorComment),
+            EventProcessingAction a => description.Processing(a.TimeStamp, User(a.Operator), a.OperatorComment),
+            EventHandledAction a => description.Handled(a.TimeStamp, User(a.Operator), a.OperatorComment),
+            EventReleasedBecauseOfExpiredAction a => description.ReleasedBecauseOfExpired(a.TimeStamp),
+            EventEscalatedAction a => description.Escalated(a.TimeStamp),
+            _ => null,
+        };
+        switch (notification)
+        {
+            case EventMarkedAsFalse or EventMarkedAsDouble or EventHandled:
+                handlingEvent.IsClosed = true;
+                break;
+            case EventCaptured captured:
+                handlingEvent.CapturedBy = captured.Operator;
+                break;
+            case EventReleased or EventReleasedBecauseOfExpired:
+                handlingEvent.CapturedBy = null;
+                break;
+            case EventEscalated when handlingEvent.Level + 1 < handlingEvent.Levels.Count:
+                Offer(handlingEvent, handlingEvent.Level + 1);
+                break;
+        }
+
+        if (notification is not null)
+            description.AddNotification(notification);
     }
 
     #endregion
@@ -486,7 +581,7 @@ public sealed class EventsHandlingService(
 
     #endregion
 
-    private sealed record RoleLevel(TimeSpan? EscalateTime, IReadOnlyList<UserId> Users);
+    private sealed record RoleLevel(TimeSpan? EscalateTime, IReadOnlyList<UserIdentity> Users);
 
     /// <summary>
     /// An alarm and its handling state; changed under the service's lock only.

@@ -70,7 +70,8 @@ public class EventsHandlingServiceTests
             : null);
         var titles = Fake.Create<ITitlesCache<AnalyticsServerId>>((method, _) => method == "GetChannelTitle" ? "Gate camera" : null);
 
-        _service = new EventsHandlingService(watcher, titles, configStorage, writer, roles, () => DateTime.Now,
+        _service = new EventsHandlingService(watcher, titles, configStorage, writer,
+            Fake.Create<IEventsHandlingHistoryStorage>((_, _) => Task.FromResult<IReadOnlyList<HandlingEventHistoryBase>>([])), roles, () => DateTime.Now,
             Fake.Create<IHandlingEventsReportersFactory>());
         _service.StartAsync(CancellationToken.None).Wait();
     }

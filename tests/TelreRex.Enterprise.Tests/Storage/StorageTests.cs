@@ -3,13 +3,17 @@ using Microsoft.Extensions.Logging.Abstractions;
 using Npgsql;
 using TelreRex.Enterprise.Domain.ChannelsReserving;
 using TelreRex.Enterprise.Domain.EventsHandling;
+using TelreRex.Enterprise.Domain.Infrastructure;
 using TelreRex.Enterprise.Domain.Reporters;
 using TelreRex.Enterprise.Domain.Servers.Config;
+using TelreRex.Enterprise.Domain.Servers.Connection;
 using TelreRex.Enterprise.Domain.Shared;
 using TelreRex.Enterprise.Domain.Shared.EventsHandling;
 using TelreRex.Enterprise.Domain.Shared.Security;
 using TelreRex.Enterprise.Domain.UsersConfig;
+using TelreRex.Enterprise.Services.EventsHandling;
 using TelreRex.Enterprise.Storage;
+using TelreRex.Enterprise.Tests.Services;
 using Xunit;
 
 namespace TelreRex.Enterprise.Tests.Storage;
@@ -254,5 +258,42 @@ public class StorageTests(StorageFixture fixture) : IClassFixture<StorageFixture
         Assert.IsType<EventCapturedAction>(Assert.Single(one.Actions));
         Assert.Null(await _storage.TryGetEvent(new HandlingEventId(Guid.NewGuid()), Reporter<IEventsHandlingHistoryReporter>(out var unknownCalls), None));
         Assert.Contains(nameof(IEventsHandlingHistoryReporter.EventNotFound), unknownCalls);
+    }
+
+    [Fact]
+    public async Task EventsHandlingService_BringsBackTheStoredAlarmsAtStart()
+    {
+        // The group's role holds one operator; of two stored alarms one was captured by it, the other handled.
+        var user = (await _storage.TryAddUserAsync(new UserName(string.Empty, "restart-operator"), "secret", null, "p",
+            Reporter<ICreateOrUpdateUserReporter>(out _), None)).UserIdentity;
+        var role = await _storage.TryAddRoleAsync("restart-operators", Reporter<ICreateOrUpdateRoleReporter>(out _), None);
+        Assert.True(await _storage.TryUpdateRoleRelationsAsync(role.Id, new RoleRelations([], [user.Id]), Reporter<IRoleOperationReporter>(out _), None));
+        var minute = TimeSpan.FromMinutes(1);
+        var group = await _storage.TryAddGroupAsync(new AddGroupRequest("restart",
+            [new RoleEntry(role.Id, 0, new EscalateTimes(minute, minute, minute, minute))], []), Reporter<IAddConfigGroupReporter>(out _), None);
+        var channel = new AnalyticsServerChannelId(new AnalyticsServerId(Guid.NewGuid()), 0);
+        var trigger = await _storage.TryAddTriggerToGroupAsync(group!.Id, new AddAnalyticsEventTriggerRequest("restart", [channel],
+            new AnalyticsEventKind("Line"), null, HandlingEventSeverity.High, TimeSpan.Zero, null), Reporter<IAddTriggerReporter>(out _), None);
+        var alarms = new List<EventFullDescription>();
+        for (var i = 0; i < 2; i++)
+            alarms.Add(await _storage.TryAddEvent(DateTime.Now, new AnalyticsEvent<AnalyticsServerId>(new AnalyticsEventId(Guid.NewGuid()),
+                DateTime.Now, channel, new AnalyticsEventKind("Line"), new LineEventArgs("north", "in", "car")), trigger!, minute, "Gate",
+                Reporter<IRepositoryReporter>(out _), None));
+        Assert.True(await _storage.TryAddNotification(alarms[0].Captured(DateTime.Now, user), Reporter<IRepositoryReporter>(out _), None));
+        Assert.True(await _storage.TryAddNotification(alarms[1].Handled(DateTime.Now, user, "done"), Reporter<IRepositoryReporter>(out _), None));
+
+        using var service = new EventsHandlingService(
+            Fake.Create<IConnectedAnalyticsServersWatcher>((name, _) => name == "GetSnapshot" ? new List<ServerDescription<AnalyticsServerId>>() : null),
+            Fake.Create<ITitlesCache<AnalyticsServerId>>((_, _) => "Gate"), _storage, _storage, _storage, _storage, () => DateTime.Now,
+            Fake.Create<IHandlingEventsReportersFactory>());
+        await service.StartAsync(None);
+
+        var open = Assert.Single(await service.GetUnhandledEventsAsync(user.Id, DateTime.MinValue, 10, None));
+        Assert.Equal(alarms[0].Id, open.Id);
+        Assert.Equal(user, Assert.IsType<EventCaptured>(Assert.Single(open.GetNotifications())).Operator);
+        Assert.True(service.TryGetCachedHistory(alarms[1].Id, out var handled));
+        Assert.IsType<EventHandled>(Assert.Single(handled.GetNotifications()));
+        // The capture stands: its operator may close the alarm.
+        Assert.True(service.SetEventHandled(open.Id, user, "done", (_, _, _) => Task.CompletedTask, Fake.Create<IEventsHandlingReporter>()));
     }
 }
