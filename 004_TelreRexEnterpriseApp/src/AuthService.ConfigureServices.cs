@@ -177,11 +177,9 @@ namespace TelreRex.Enterprise.App
             services.AddSingleton<DiscoveryService>();
             services.AddSingleton<IDiscoveryService>(sp => sp.GetRequiredService<DiscoveryService>());
 
-            // Events handling (the idle stub while the feature is off), channels reserving and the user
-            // actions journal run only when both the setting and the hardware key's licence allow them.
-            var licence = GuardantService.Instance;
-            if (configuration.GetValue<bool>($"FeatureManagement:{FeatureFlags.EventsHandling}")
-                && licence.EventConfirmationCachedValue)
+            // Events handling (the idle stub while the feature is off) and channels reserving, each on
+            // its setting; the user actions journal always
+            if (configuration.GetValue<bool>($"FeatureManagement:{FeatureFlags.EventsHandling}"))
             {
                 services.AddSingleton(sp => new EventsHandlingService(
                     sp.GetRequiredService<IConnectedAnalyticsServersWatcher>(),
@@ -198,8 +196,7 @@ namespace TelreRex.Enterprise.App
             else
                 services.AddSingleton<IEventsHandlingService, EventsHandlingServiceStub>();
             services.AddSingleton<IEventHandlingReportBuilder, EventHandlingReportBuilder>();
-            if (configuration.GetValue<bool>($"FeatureManagement:{FeatureFlags.ChannelsReserving}")
-                && licence.ChannelReservingLicensesCachedValue > 0)
+            if (configuration.GetValue<bool>($"FeatureManagement:{FeatureFlags.ChannelsReserving}"))
             {
                 services.AddSingleton(sp => new ChannelsSwitchingRepository(sp.GetRequiredService<IChannelsReservingStateStorage>(),
                     ServiceReportersFactory<ChannelsSwitchingRepository>.Create(sp.GetRequiredService<ILoggerFactory>())));
@@ -218,14 +215,11 @@ namespace TelreRex.Enterprise.App
                     ServiceReportersFactory<ChannelsReservingConnector>.Create(sp.GetRequiredService<ILoggerFactory>())));
             }
 
-            if (licence.UserActionsLoggingCachedValue)
-            {
-                services.AddHostedService(sp => new UserActionsJournal(
-                    sp.GetRequiredService<ConnectedVideoServersWatcher>(),
-                    sp.GetRequiredService<IUserIdsMatches>(),
-                    (IUserActionsWriter)sp.GetRequiredService<IUserActionsRepository>(),
-                    ServiceReportersFactory<UserActionsJournal>.Create(sp.GetRequiredService<ILoggerFactory>())));
-            }
+            services.AddHostedService(sp => new UserActionsJournal(
+                sp.GetRequiredService<ConnectedVideoServersWatcher>(),
+                sp.GetRequiredService<IUserIdsMatches>(),
+                (IUserActionsWriter)sp.GetRequiredService<IUserActionsRepository>(),
+                ServiceReportersFactory<UserActionsJournal>.Create(sp.GetRequiredService<ILoggerFactory>())));
 
             // Hubs and notifications
             services.AddSignalR();

@@ -1,6 +1,7 @@
 // Stand-in for the Guardant hardware-key library (licence dongle), which can't be had here.
-// It answers as with no key attached: demo mode, every licence count 0, licensed features off,
-// and the "no key" error listed. Hashing and encryption use the demo method, done in software
+// It answers as with no key attached: demo mode, every licence count 0, licensed features
+// reported off (the program's services start on their settings all the same) and the "no key"
+// error listed. Hashing and encryption use the demo method, done in software
 // (PBKDF2-SHA256 and AES-256-CBC from System.Security.Cryptography). Values made by the key
 // (EncryptMethod.Key) can't be read or made without it. Nothing here unlocks a licence.
 using System.Diagnostics.CodeAnalysis;

@@ -16,9 +16,10 @@ namespace TelreRex.Enterprise.Tests.App;
 internal static class AppHost
 {
     /// <summary>
-    /// Starts the host, runs the test with it and a client of its address, then stops it.
+    /// Starts the host, runs the test with it and a client of its address, then stops it. The given
+    /// settings sections are added to (or replace) the ones here.
     /// </summary>
-    public static async Task RunAsync(string dataBaseName, Func<IHost, HttpClient, Task> test)
+    public static async Task RunAsync(string dataBaseName, Func<IHost, HttpClient, Task> test, JsonObject? sections = null)
     {
         var db = new NpgsqlConnectionStringBuilder(Environment.GetEnvironmentVariable("TELREREX_TEST_DB")
             ?? "Host=127.0.0.1;Port=55432;Username=postgres;Database=telrerex_tests");
@@ -35,6 +36,8 @@ internal static class AppHost
             ["DominationListener"] = new JsonObject { ["Address"] = "127.0.0.1", ["Port"] = 0 },
             ["ProfilesStorage"] = new JsonObject { ["Folder"] = Path.GetTempPath() },
         };
+        foreach (var (name, section) in sections ?? [])
+            settings[name] = section?.DeepClone();
         using var host = AuthService.CreateWebHostBuilderForTests(settings.ToJsonString()).Build();
         await host.StartAsync();
         try

@@ -1,6 +1,9 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
+using Microsoft.Extensions.DependencyInjection;
+using TelreRex.Enterprise.Domain.EventsHandling;
+using TelreRex.Enterprise.Services.EventsHandling;
 using Xunit;
 
 namespace TelreRex.Enterprise.Tests.App;
@@ -29,4 +32,12 @@ public sealed class AppStartTests
             Assert.False((bool)licence["userActionsLogging"]!);
             Assert.NotEmpty(licence["errors"]!.AsArray());
         });
+
+    [Fact]
+    public Task With_events_handling_on_the_program_hands_over_the_events_handling_service() =>
+        AppHost.RunAsync("telrerex_app_tests", (host, _) =>
+        {
+            Assert.IsType<EventsHandlingService>(host.Services.GetRequiredService<IEventsHandlingService>());
+            return Task.CompletedTask;
+        }, new JsonObject { ["FeatureManagement"] = new JsonObject { ["EventsHandling"] = true } });
 }
