@@ -158,7 +158,7 @@ namespace TelreRex.Enterprise.App
                 sp.GetRequiredService<ConnectedAnalyticsServersWatcher>().UsersMap,
                 sp.GetRequiredService<ConnectedNvrServersWatcher>().UsersMap,
                 sp.GetRequiredService<IUserIdsMatches>(),
-                configuration.GetValue<bool>("ShowLocalUsers"),
+                configuration.GetValue<bool>($"FeatureManagement:{FeatureFlags.ShowServersLocalUsers}"),
                 ServiceReportersFactory<ConnectedUsersWatcher>.Create(sp.GetRequiredService<ILoggerFactory>())));
             services.AddSingleton<IConnectedUsersWatcher>(sp => sp.GetRequiredService<ConnectedUsersWatcher>());
             services.AddSingleton(sp => new RolesPermissionsWatcherForVideoServers(
