@@ -218,6 +218,7 @@ namespace TelreRex.Enterprise.App
             services.AddHostedService(sp => new UserActionsJournal(
                 sp.GetRequiredService<ConnectedVideoServersWatcher>(),
                 sp.GetRequiredService<IUserIdsMatches>(),
+                sp.GetRequiredService<ConnectedUsersWatcher>(),
                 (IUserActionsWriter)sp.GetRequiredService<IUserActionsRepository>(),
                 ServiceReportersFactory<UserActionsJournal>.Create(sp.GetRequiredService<ILoggerFactory>())));
 

@@ -113,6 +113,17 @@ public sealed class ConnectedUsersWatcher : IConnectedUsersWatcher, IHostedServi
         return new ConnectedUsersInfo(list, locals);
     }
 
+    /// <summary>
+    /// The address a connected server reports for a session of its user (the user's id on that
+    /// server): the one it last reported, or, for a user not in that report (just logged in), the
+    /// one it reports next. Null when the server doesn't report the user.
+    /// </summary>
+    public Task<IPAddress?> TryGetUserAddressAsync(VideoServerId serverId, int serverUserId,
+        CancellationToken cancellationToken) =>
+        _serversWatchers.TryGetValue(serverId, out var serverWatcher)
+            ? serverWatcher.TryGetAddressAsync(serverUserId, cancellationToken)
+            : Task.FromResult<IPAddress?>(null);
+
     private IReadOnlyList<VideoServerId> GetServersFor(UserId userId)
     {
         lock (_enterpriseUsersSyncRoot)
@@ -410,6 +421,11 @@ public sealed class ConnectedUsersWatcher : IConnectedUsersWatcher, IHostedServi
 
         private IReadOnlyList<UserWithIp<string>> _prevLocalUsersNames = Array.Empty<UserWithIp<string>>();
 
+        private IReadOnlyDictionary<int, IPAddress> _addresses = new Dictionary<int, IPAddress>();
+
+        // Completed when a read that started after it was taken ends.
+        private TaskCompletionSource _nextRead = new(TaskCreationOptions.RunContinuationsAsynchronously);
+
         public ServerWatcher(
             UplinkedServer server,
             Action<VideoServerId, IReadOnlyList<UserWithIp<uint>>> enterpriseUsersListChanged,
@@ -432,6 +448,17 @@ public sealed class ConnectedUsersWatcher : IConnectedUsersWatcher, IHostedServi
         {
             _server.UserAction -= OnLogMessage;
             _getConnectedUsersAction.DisposeAsync();
+            _nextRead.TrySetResult();
+        }
+
+        public async Task<IPAddress?> TryGetAddressAsync(int userId, CancellationToken cancellationToken)
+        {
+            var nextRead = _nextRead.Task;
+            if (_addresses.TryGetValue(userId, out var address))
+                return address;
+
+            await nextRead.WaitAsync(cancellationToken);
+            return _addresses.GetValueOrDefault(userId);
         }
 
         public void Refresh()
@@ -442,6 +469,7 @@ public sealed class ConnectedUsersWatcher : IConnectedUsersWatcher, IHostedServi
         private async Task GetConnectedUsers(DelayedAsyncAction<int> __, int ___, CancellationToken cancellationToken)
         {
             IReadOnlyList<ConnectedClientInfo> clients;
+            var read = Interlocked.Exchange(ref _nextRead, new(TaskCreationOptions.RunContinuationsAsynchronously));
 
             try
             {
@@ -453,8 +481,12 @@ public sealed class ConnectedUsersWatcher : IConnectedUsersWatcher, IHostedServi
                 // raised until a later poll succeeds.
                 using var logger = _reportersFactory.CreateConnectedUsersWatcherLogger(_server.Inn);
                 logger.GetConnectedClientsError(ex);
+                read.TrySetResult();
                 return;
             }
+
+            _addresses = clients.DistinctBy(x => x.UserID).ToDictionary(x => x.UserID, x => ToIpAddress(x.HostIP));
+            read.TrySetResult();
 
             var enterpriseUsers = clients.Where(x => x.IsExternal)
                 .Select(x => new UserWithIp<uint>((uint)x.UserID, ToIpAddress(x.HostIP))).ToList();

@@ -5,17 +5,20 @@ using TelreRex.Enterprise.Domain.Servers.Connection;
 using TelreRex.Enterprise.Domain.Shared;
 using TelreRex.Enterprise.Domain.UserActions;
 using TelreRex.Enterprise.Services.Servers;
+using TelreRex.Enterprise.Services.Users;
 using TelreRex.Messaging;
 
 namespace TelreRex.Enterprise.Services.UsersActions;
 
 /// <summary>
 /// Writes the logins and logouts that connected video servers journal into the user actions
-/// journal. A session of an approved external user is written under the enterprise user's id.
+/// journal, with the user's address as the server reports it. A session of an approved external
+/// user is written under the enterprise user's id.
 /// </summary>
 public sealed class UserActionsJournal(
     ConnectedVideoServersWatcher serversWatcher,
     IUserIdsMatches idsMatches,
+    ConnectedUsersWatcher usersWatcher,
     IUserActionsWriter writer,
     IReportersFactory reportersFactory) : IHostedService
 {
@@ -56,27 +59,30 @@ public sealed class UserActionsJournal(
 
     private void OnLogMessage(VideoServerId serverId, LogMessage message)
     {
-        UserAction? action = message switch
+        var (action, serverUserId) = message switch
         {
-            UserLoginLogMessage login => new UserLoggedInAction(login.Time, serverId,
-                FindUser(serverId, login.UserId), login.Login, string.Empty),
-            UserLogoutLogMessage logout => new UserLoggedOutAction(logout.Time, serverId,
-                FindUser(serverId, logout.UserId), logout.Login, string.Empty),
-            _ => null,
+            UserLoginLogMessage login => (new UserLoggedInAction(login.Time, serverId,
+                FindUser(serverId, login.UserId), login.Login, string.Empty) as UserAction, login.UserId),
+            UserLogoutLogMessage logout => (new UserLoggedOutAction(logout.Time, serverId,
+                FindUser(serverId, logout.UserId), logout.Login, string.Empty), logout.UserId),
+            _ => (null, 0),
         };
         if (action == null)
             return;
 
+        // Asked at once: a user logging out is still in the sessions the server last reported.
+        var address = usersWatcher.TryGetUserAddressAsync(serverId, serverUserId, _lifeTime.Token);
         _ = Task.Run(async () =>
         {
             using var reporter = reportersFactory.CreateCommonReporter();
+            var userAddress = (await address)?.ToString() ?? string.Empty;
             switch (action)
             {
                 case UserLoggedInAction loggedIn:
-                    await writer.WriteAsync(loggedIn, reporter, _lifeTime.Token);
+                    await writer.WriteAsync(loggedIn with { UserAddress = userAddress }, reporter, _lifeTime.Token);
                     break;
                 case UserLoggedOutAction loggedOut:
-                    await writer.WriteAsync(loggedOut, reporter, _lifeTime.Token);
+                    await writer.WriteAsync(loggedOut with { UserAddress = userAddress }, reporter, _lifeTime.Token);
                     break;
             }
         });
