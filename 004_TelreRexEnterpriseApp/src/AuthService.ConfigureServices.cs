@@ -59,9 +59,16 @@ namespace TelreRex.Enterprise.App
             var domainConfiguration = new Lazy<DomainConfiguration>(() => GetDomainConfiguration(configuration, startupLogger));
             var ldapAttributesNames = new Lazy<LDAPAttributesNames>(() => GetLDAPAttributesNames(configuration, startupLoggerFactory));
 
-            // Storages
-            services.AddSingleton(sp => CreateStorages(configuration, domainConfiguration, ldapAttributesNames,
-                sp.GetRequiredService<ILoggerFactory>()));
+            // Storages, with the archives' depths (days) of the user actions and the alarms history
+            services.AddSingleton(sp =>
+            {
+                var storages = CreateStorages(configuration, domainConfiguration, ldapAttributesNames,
+                    sp.GetRequiredService<ILoggerFactory>());
+                var depths = configuration.GetSection("ArchiveDepthDays");
+                storages.UserActionsRepository.UpdateSettings(TimeSpan.FromDays(depths.GetValue<double>("UserActions")));
+                storages.EventsHandlingHistoryStorage.UpdateSettings(TimeSpan.FromDays(depths.GetValue<double>("EventsHandling")));
+                return storages;
+            });
             services.AddSingleton(sp => sp.GetRequiredService<Storages>().UsersRepository);
             services.AddSingleton(sp => sp.GetRequiredService<Storages>().RolesRepository);
             services.AddSingleton(sp => sp.GetRequiredService<Storages>().VideoServersRepository);
@@ -249,6 +256,14 @@ namespace TelreRex.Enterprise.App
             services.AddHostedService(sp => sp.GetRequiredService<RolesPermissionsWatcherForVideoServers>());
             services.AddHostedService(sp => sp.GetRequiredService<NotificationsSendersManager>());
             services.AddHostedService(sp => sp.GetRequiredService<DiscoveryService>());
+            services.AddHostedService(sp => new StorageUpkeep(
+                sp.GetRequiredService<IUserActionsRepository>(),
+                sp.GetRequiredService<IEventsHandlingHistoryStorage>(),
+                sp.GetRequiredService<IEventsHandlingConfigStorage>(),
+                sp.GetRequiredService<IVideoServersConfigurationRepository>(),
+                sp.GetRequiredService<IAnalyticsServersConfigurationRepository>(),
+                sp.GetRequiredService<ILocalTimeService>(),
+                ServiceReportersFactory<StorageUpkeep>.Create(sp.GetRequiredService<ILoggerFactory>())));
 
             // Web API
             services.AddHttpContextAccessor();
