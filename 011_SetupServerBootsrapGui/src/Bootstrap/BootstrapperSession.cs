@@ -50,9 +50,19 @@ namespace SetupServerBootsrapGui.Bootstrap
             get => (this.Bootstrapper.Command.Display != Display.Passive) && (this.Bootstrapper.Command.Display != Display.Full);
         }
 
-        public Result SetupExitState { get; set; }
+        private Result setupExitState;
+        public Result SetupExitState
+        {
+            get => this.setupExitState;
+            set => this.RaisePropertyChanged(ref this.setupExitState, value);
+        }
 
-        public SetupState SetupState { get; set; }
+        private SetupState setupState;
+        public SetupState SetupState
+        {
+            get => this.setupState;
+            set => this.RaisePropertyChanged(ref this.setupState, value);
+        }
 
         public LaunchAction LaunchAction { get; set; }
 
@@ -573,8 +583,8 @@ namespace SetupServerBootsrapGui.Bootstrap
                     ea.Result = Result.Cancel;
                 }
 
-                // CurrentAction is computed from SetupState and LaunchAction, which raise no
-                // change notification themselves, so the change is raised here by hand.
+                // CurrentAction is computed from SetupState and LaunchAction and raises no
+                // change of its own, so the change is raised here by hand.
                 OnPropertyChanged(nameof(this.CurrentAction));
 
 

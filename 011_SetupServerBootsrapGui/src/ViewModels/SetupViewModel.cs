@@ -58,13 +58,6 @@ namespace SetupServerBootsrapGui.ViewModels
         {
             if (e.PropertyName == "SetupState")
             {
-                // Entering the Install state moves the wizard off the page that started it onto
-                // the next page.
-                if (_session.SetupState == SetupState.Install)
-                {
-                    Next();
-                }
-
                 CloseCommand.RaiseCanExecuteChanged();
                 // CanExit is a method, not a property, so this name only serves bindings that
                 // listen for it.

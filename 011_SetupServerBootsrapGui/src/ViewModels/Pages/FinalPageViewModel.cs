@@ -27,8 +27,9 @@ namespace SetupServerBootsrapGui.ViewModels.Pages
             {
                 if (a.PropertyName == "SetupState")
                 {
-                    // Any state other than Finish is treated as a failure.
-                    if (this.Session.SetupState != SetupState.Finish)
+                    // Install is the run going on (all pages are made before it starts); any other
+                    // state than Finish is treated as a failure.
+                    if (this.Session.SetupState != SetupState.Finish && this.Session.SetupState != SetupState.Install)
                     {
                         this.IsHasError = true;
                     }
