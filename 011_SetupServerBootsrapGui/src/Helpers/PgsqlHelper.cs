@@ -14,7 +14,7 @@ namespace SetupServerBootsrapGui.Helpers
         /// Connects to the "postgres" database with a 3-second timeout and reads the role's rights;
         /// every failure is returned in the result instead of thrown.
         /// </summary>
-        public static async Task<PGUserInfo> CheckConnection(string host, string user, string pass)
+        public static async Task<PGUserInfo> CheckConnection(string host, string port, string user, string pass)
         {
             PGUserInfo uerInfo = new PGUserInfo();
             uerInfo.User = user;
@@ -23,6 +23,7 @@ namespace SetupServerBootsrapGui.Helpers
             {
                 var connectionConfig = new NpgsqlConnectionStringBuilder();
                 connectionConfig.Host = host;
+                connectionConfig.Port = int.Parse(port);
                 connectionConfig.Username = user;
                 connectionConfig.Password = pass;
                 connectionConfig.Database = "postgres";

@@ -200,7 +200,7 @@ namespace SetupServerBootsrapGui.ViewModels.Pages
                     {
                         // Runs on a worker and blocks on the result so the UI thread is not the
                         // one the awaited call resumes on.
-                        return PgsqlHelper.CheckConnection(this.HostDb, this.UserDb, this.PasswordDB).ConfigureAwait(false).GetAwaiter().GetResult();
+                        return PgsqlHelper.CheckConnection(this.HostDb, Session.GetResource("PGPORT"), this.UserDb, this.PasswordDB).ConfigureAwait(false).GetAwaiter().GetResult();
                     });
               
                     tasks_connection.Wait();
@@ -320,7 +320,7 @@ namespace SetupServerBootsrapGui.ViewModels.Pages
         async Task<bool> CheckConnection(string host, string user, string pass)
         {
             this.Status =  ConnectionStatus.Connecting;
-            var check = await PgsqlHelper.CheckConnection(host, user, pass);
+            var check = await PgsqlHelper.CheckConnection(host, Session.GetResource("PGPORT"), user, pass);
             if (!check.Result)
             {
                 ConnectionError = check.ErrorMessage;
