@@ -32,7 +32,6 @@ public abstract partial class BaseImplementationStorage
 {
     #region CHANNELS RESERVING HISTORY ACCESS
     
-#if STORAGE_REPEATS // repeat of ReadNearbyHistoryAsync
     /// <inheritdoc/>
     public async Task<IReadOnlyList<ChannelReservingRecord>> GetReservationsForServer(VideoServerId serverId, IReadOnlyList<uint> channelsIndexes, DateTime time, DateTime serverCurrentTime, IRepositoryReporter? reporter, CancellationToken cancellationToken)
     {
@@ -101,7 +100,6 @@ public abstract partial class BaseImplementationStorage
 
         return records.ToList();
     }
-#endif
     
     /// <inheritdoc/>
     public async Task RemoveBackupsAsync(VideoServerId serverId, ICommonReporter reporter, CancellationToken cancellationToken)

@@ -86,9 +86,8 @@ namespace TelreRex.Enterprise.Storage
         {
             await using var context = GetContext();
 
-            // Every existing assignment is removed. Channels of servers missing below are
-            // therefore dropped, not kept. The removal and the inserts are saved together by one
-            // SaveChanges call.
+            // Every existing assignment is removed. The removal and the inserts are saved together
+            // by one SaveChanges call, which a missing server below skips.
             context.ReservingChannels.RemoveRange(context.ReservingChannels.ToArray());
             
             var groups = reservingChannelsDescriptions.GroupBy(r => r.Channel.ServerId);
@@ -100,10 +99,10 @@ namespace TelreRex.Enterprise.Storage
 
                 if (serverConfig is null)
                 {
-                    // Channels in this group are not saved.
+                    // Nothing is saved.
                     reporter.ServerNotFound(group.Key);
 
-                    continue;
+                    return;
                 }
 
                 foreach (var item in group)

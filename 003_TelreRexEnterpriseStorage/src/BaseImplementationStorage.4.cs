@@ -70,16 +70,14 @@ public abstract partial class BaseImplementationStorage: IStorage
             return false;
         }
 
-        if (!TryConvert(serverId, cfgRow, reporter, out var stored))
-            return false;
+        var oldPassword = string.IsNullOrEmpty(cfgRow.Password)
+            ? string.Empty
+            : GuardantService.Decode(new EncryptedValue<string>(cfgRow.Password, cfgRow.EncryptMethod), new IV(cfgRow.Salt));
 
-        var iv = cfgRow.Salt.Length == 0
-            ? GuardantService.GetRandomIV(reporter) // create new with random init vector
-            : new IV(cfgRow.Salt); // use existing init vector
-        if (!GuardantService.TryEncodeString(password, iv, reporter, out var encryptedPassword))
-            return false;
-
-        cfgRow.Salt = iv.Value;
+        var encryptedPassword = cfgRow.Salt == default 
+            ? GuardantService.Encrypt(password) // create new with non random init vector
+            : GuardantService.Encrypt(password, new IV(cfgRow.Salt), false); // use existing with random init vector
+        
         cfgRow.Password = encryptedPassword.Value;
         cfgRow.EncryptMethod = encryptedPassword.Method;
         
@@ -89,7 +87,7 @@ public abstract partial class BaseImplementationStorage: IStorage
         
         var oldCfg =  newCfg with
         {
-            Password = stored.Password
+            PasswordHash = NvrServerConfiguration.ComputePasswordHash(oldPassword)
         };
         
         NvrServerUpdated?.Invoke(serverId, oldCfg, newCfg);
@@ -201,15 +199,12 @@ public abstract partial class BaseImplementationStorage: IStorage
             return false;
         }
 
-        var iv = GuardantService.GetRandomIV(reporter);
-        if (!GuardantService.TryEncodeString(cfg.Password, iv, reporter, out var encryptedPassword))
-            return false;
+        var encryptedPassword = GuardantService.Encrypt(cfg.Password); // create new with non-random init vector
         
         cfgRow = new()
         {
             InternalId = cfg.ServerId.InternalId,
             Username = string.Empty,
-            Salt = iv.Value,
             Password = encryptedPassword.Value,
             EncryptMethod = encryptedPassword.Method,
             LastKnowTitle = cfg.LastKnownTitle,
@@ -217,7 +212,10 @@ public abstract partial class BaseImplementationStorage: IStorage
         await updateContext.NvrServerConfigurations.AddAsync(cfgRow, cancellationToken);
         await updateContext.SaveChangesAsync(cancellationToken);
 
-        var result = cfg;
+        var result = cfg with
+        {
+            PasswordHash = NvrServerConfiguration.ComputePasswordHash(cfg.Password)
+        };
         
         NvrServerAdded?.Invoke(cfg.ServerId, result);
         

@@ -47,8 +47,7 @@ public abstract partial class BaseImplementationStorage
         IServerConfigurationReporter reporter,
         CancellationToken cancellationToken)
     {
-        await using DBContext context = GetContext();
-        var dto = await context.ServerConfigurations
+        var dto = await Set.Video
                            .AsNoTracking()
                            .FirstOrDefaultAsync(s => s.InternalId == serverId.InternalId, cancellationToken);
         if (dto == null)
@@ -106,7 +105,6 @@ public abstract partial class BaseImplementationStorage
         IAddConfigurationReporter reporter,
         CancellationToken cancellationToken)
     {
-        await using DBContext context = GetContext();
         // The entity is still attached when saving fails, so a later save on the same context
         // would try to insert it again.
         var dto = new Entities.ServerConfigurationDTO(cfg);
@@ -115,15 +113,15 @@ public abstract partial class BaseImplementationStorage
             !GuardantService.TryEncodeString(cfg.Password, iv, reporter, out var encodedPassword, encodedKey.Method))
             return false;
         (dto.Salt, dto.PublicKey, dto.Password, dto.EncryptMethod) = (iv.Value, encodedKey.Value, encodedPassword.Value, encodedKey.Method);
-        context.ServerConfigurations.Add(dto);
+        Set.Video.Add(dto);
         
         try
         {
-            await context.SaveChangesAsync(cancellationToken);
+            await Set.SaveChangesAsync(cancellationToken);
         }
         catch (DbUpdateException e) when (e.InnerException is PostgresException { SqlState: "23505" } pe)
         {
-            reporter.ConfigurationAlreadyExist();
+            pe.Demystify(reporter);
             return false;
         }
 
@@ -137,12 +135,11 @@ public abstract partial class BaseImplementationStorage
         IUpdateIdOnExistingConfigurationReporter reporter,
         CancellationToken cancellationToken)
     {
-        await using DBContext context = GetContext();
-        var dto = await context.ServerConfigurations.FirstOrDefaultAsync(x => x.InternalId == oldServerId.InternalId,
+        var dto = await Set.Video.FirstOrDefaultAsync(x => x.InternalId == oldServerId.InternalId,
                                                       cancellationToken);
         if (dto == null)
         {
-            reporter.ServerNotFound();
+            reporter.UpdateFailed<IUpdateIdOnExistingConfigurationReporter.Reasons.SourceNotFound>();
             return false;
         }
 
@@ -152,11 +149,11 @@ public abstract partial class BaseImplementationStorage
 
         try
         {
-            await context.SaveChangesAsync(cancellationToken);
+            await Set.SaveChangesAsync(cancellationToken);
         }
         catch (DbUpdateException e) when (e.InnerException is PostgresException { SqlState: "23505" } pe)
         {
-            reporter.IdIsBusy();
+            pe.Demystify(reporter);
             return false;
         }
         return true;
@@ -168,10 +165,9 @@ public abstract partial class BaseImplementationStorage
         IServerConfigurationReporter reporter,
         CancellationToken cancellationToken)
     {
-        await using DBContext context = GetContext();
         // SingleOrDefault throws if two rows share the id, while the other lookups here take the
         // first row.
-        var dto = await context.ServerConfigurations
+        var dto = await Set.Video
                            .SingleOrDefaultAsync(x => x.InternalId == serverId.InternalId, cancellationToken);
         if (dto == null)
         {
@@ -183,13 +179,12 @@ public abstract partial class BaseImplementationStorage
         // The stored password was encoded under the previous method, so it is not decoded again
         // here.
         var iv = new IV(dto.Salt);
-        if (!GuardantService.TryEncode(publicKey, iv, reporter, out var encoded))
-            return false;
         var converted = TryConvert(dto, serverId, reporter, out var oldCfg);
-        dto.PublicKey = encoded.Value;
-        dto.EncryptMethod = encoded.Method;
+        var (value, method) = GuardantService.Encode(publicKey, iv);
+        dto.PublicKey = value;
+        dto.EncryptMethod = method;
 
-        await context.SaveChangesAsync(cancellationToken);
+        await Set.SaveChangesAsync(cancellationToken);
         if (converted)
             VideoServerUpdated?.Invoke(serverId, oldCfg!, oldCfg! with { PublicKey = publicKey });
         return true;
@@ -201,8 +196,7 @@ public abstract partial class BaseImplementationStorage
         IServerConfigurationReporter reporter,
         CancellationToken cancellationToken)
     {
-        await using DBContext context = GetContext();
-        var dto = await context.ServerConfigurations
+        var dto = await Set.Video
                            .SingleOrDefaultAsync(x => x.InternalId == serverId.InternalId, cancellationToken);
         if (dto == null)
         {
@@ -211,15 +205,14 @@ public abstract partial class BaseImplementationStorage
         }
 
         var iv = new IV(dto.Salt);
+        var converted = TryConvert(dto, serverId, reporter, out var oldCfg);
         // The same shared EncryptMethod column is overwritten, which also affects how the stored
         // public key is read back.
-        if (!GuardantService.TryEncodeString(password, iv, reporter, out var encoded))
-            return false;
-        var converted = TryConvert(dto, serverId, reporter, out var oldCfg);
-        dto.Password = encoded.Value;
-        dto.EncryptMethod = encoded.Method;
+        var (value, method) = GuardantService.EncodeString(password, iv);
+        dto.Password = value;
+        dto.EncryptMethod = method;
 
-        await context.SaveChangesAsync(cancellationToken);
+        await Set.SaveChangesAsync(cancellationToken);
         if (converted)
             VideoServerUpdated?.Invoke(serverId, oldCfg!, oldCfg! with { Password = password });
         return true;
@@ -231,8 +224,7 @@ public abstract partial class BaseImplementationStorage
         IServerConfigurationReporter reporter,
         CancellationToken cancellationToken)
     {
-        await using DBContext context = GetContext();
-        var dto = await context.ServerConfigurations.FirstOrDefaultAsync(x => x.InternalId == serverId.InternalId,
+        var dto = await Set.Video.FirstOrDefaultAsync(x => x.InternalId == serverId.InternalId,
                                                       cancellationToken);
         if (dto == null)
         {
@@ -243,7 +235,7 @@ public abstract partial class BaseImplementationStorage
         var converted = TryConvert(dto, serverId, reporter, out var oldCfg);
         dto.LastKnowTitle = title;
         
-        await context.SaveChangesAsync(cancellationToken);
+        await Set.SaveChangesAsync(cancellationToken);
         if (converted)
             VideoServerUpdated?.Invoke(serverId, oldCfg!, oldCfg! with { LastKnownTitle = title });
         return true;
@@ -254,8 +246,7 @@ public abstract partial class BaseImplementationStorage
         IServerConfigurationReporter reporter,
         CancellationToken cancellationToken)
     {
-        await using DBContext context = GetContext();
-        var dto = await context.ServerConfigurations.FirstOrDefaultAsync(x => x.InternalId == serverId.InternalId,
+        var dto = await Set.Video.FirstOrDefaultAsync(x => x.InternalId == serverId.InternalId,
                                                       cancellationToken);
         if (dto == null)
         {
@@ -263,9 +254,14 @@ public abstract partial class BaseImplementationStorage
             return false;
         }
 
-        context.Remove(dto);
-        await context.SaveChangesAsync(cancellationToken);
+        // Whether the server held reserving channels is read before they go with it.
+        var heldReservingChannels = await Set.ReservingChannels.AnyAsync(c => c.ServerConfiguration.InternalId == serverId.InternalId, cancellationToken);
+        Set.Remove(dto);
+        await Set.SaveChangesAsync(cancellationToken);
         VideoServerRemoved?.Invoke(serverId);
+        if (heldReservingChannels)
+            ReservingChannelsChanged?.Invoke(ConvertToChannels(await Set.ReservingChannels.AsNoTracking()
+                .Include(static r => r.ServerConfiguration).ToListAsync(cancellationToken), reporter));
         return true;
     }
     #endregion

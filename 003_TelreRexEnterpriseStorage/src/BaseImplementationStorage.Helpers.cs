@@ -2,6 +2,8 @@ using System.Diagnostics.CodeAnalysis;
 using System.Security.Cryptography;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
+using Npgsql;
+using TelreRex.Enterprise.Domain.ChannelsReserving;
 using TelreRex.Enterprise.Domain.EventsHandling;
 using TelreRex.Enterprise.Domain.Reporters;
 using TelreRex.Enterprise.Domain.Servers.Config;
@@ -31,6 +33,61 @@ public abstract partial class BaseImplementationStorage
         Action<AnalyticsServerId>? LastServerConfigurationRemoved);
 
     private EventsHandlingConfigHandlers? _eventsHandlingConfigHandlers = null;
+
+    /// <summary>
+    /// The history of the given channels over a time range: GetHistorical in .14.
+    /// </summary>
+    public Task<IReadOnlyList<ChannelReservingRecord>> ReadHistoryAsync(VideoServerId serverId,
+        IReadOnlyList<uint> channelsIndexes, TimeRange timeRange, DateTime serverCurrentTime,
+        IRepositoryReporter reporter, CancellationToken cancellationToken) =>
+        ((IChannelsReservingHistoryStorage)this).GetHistorical(serverId, channelsIndexes, timeRange, serverCurrentTime,
+            reporter, cancellationToken);
+
+    /// <summary>
+    /// The records of the given channels before, at and after an instant: GetReservationsForServer
+    /// in .15.
+    /// </summary>
+    public Task<IReadOnlyList<ChannelReservingRecord>> ReadNearbyHistoryAsync(VideoServerId serverId,
+        IReadOnlyList<uint> channelsIndexes, DateTime time, DateTime serverCurrentTime,
+        IRepositoryReporter reporter, CancellationToken cancellationToken) =>
+        GetReservationsForServer(serverId, channelsIndexes, time, serverCurrentTime, reporter, cancellationToken);
+
+    /// <summary>
+    /// The tables of the calls that read and save through one context: each call into the storage
+    /// (each async flow) opens its own context on first use, and saving closes it.
+    /// </summary>
+    protected StorageSet Set => _set ??= new StorageSet(this);
+
+    private StorageSet? _set;
+
+    protected sealed class StorageSet(BaseImplementationStorage storage)
+    {
+        private readonly AsyncLocal<DBContext?> _context = new();
+
+        private DBContext Context => _context.Value ??= storage.GetContext();
+
+        public DbSet<ServerConfigurationDTO> Video => Context.ServerConfigurations;
+
+        public DbSet<ReservingChannelDTO> ReservingChannels => Context.ReservingChannels;
+
+        public void Remove<TEntity>(TEntity entity) where TEntity : class => Context.Remove(entity);
+
+        /// <summary>
+        /// Saves the call's changes; the next use opens a new context.
+        /// </summary>
+        public Task<int> SaveChangesAsync(CancellationToken cancellationToken)
+        {
+            DBContext context = Context;
+            _context.Value = null;
+            return SaveAndDisposeAsync(context, cancellationToken);
+        }
+
+        private static async Task<int> SaveAndDisposeAsync(DBContext context, CancellationToken cancellationToken)
+        {
+            await using (context)
+                return await context.SaveChangesAsync(cancellationToken);
+        }
+    }
 
     public event Action<UserIdentity>? UserAdded;
 
@@ -157,6 +214,28 @@ internal delegate bool TryConvertToIdentity<in TDto, TIdentity>(TDto dto, IRepos
 
 internal static class ServerConfigurationsExtensions
 {
+    /// <summary>
+    /// A unique violation on adding a configuration: one is already stored for the server.
+    /// </summary>
+    public static void Demystify(this PostgresException exception, IAddConfigurationReporter reporter)
+    {
+        if (exception.SqlState == PostgresErrorCodes.UniqueViolation)
+            reporter.ConfigurationAlreadyExist();
+        else
+            reporter.DatabaseIntegrityViolated(exception.MessageText);
+    }
+
+    /// <summary>
+    /// A unique violation on moving a configuration to a new id: the new id is taken.
+    /// </summary>
+    public static void Demystify(this PostgresException exception, IUpdateIdOnExistingConfigurationReporter reporter)
+    {
+        if (exception.SqlState == PostgresErrorCodes.UniqueViolation)
+            reporter.IdIsBusy();
+        else
+            reporter.DatabaseIntegrityViolated(exception.MessageText);
+    }
+
     /// <summary>
     /// Moves a stored configuration to a new server id. An unknown old id and a new id that is
     /// already taken are reported and give false.

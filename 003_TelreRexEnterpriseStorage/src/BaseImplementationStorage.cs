@@ -782,6 +782,7 @@ public abstract partial class BaseImplementationStorage
         return Convert(dtos, dtos.Length, reporter);
     }
 
+#if STORAGE_REPEATS // repeats of GetHistorical in .14 and GetReservationsForServer in .15, without their channel filter
     /// <summary>
     /// The requested range is first clamped to the archive window [serverCurrentTime -
     /// _archiveDepth, serverCurrentTime). Example: with now at 12:00 and a depth of 24h, a request
@@ -886,6 +887,7 @@ public abstract partial class BaseImplementationStorage
 
         return convertedResult;
     }
+#endif
 
     #endregion
 }

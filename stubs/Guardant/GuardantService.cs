@@ -110,6 +110,19 @@ public sealed class GuardantService : IGuardantService
         [NotNullWhen(true)] out byte[]? result) =>
         TryDecrypt(buffer.Value, buffer.Method, iv, reporter, out result);
 
+    public EncryptedValue<string> EncodeString(string input, IV iv) =>
+        TryEncodeString(input, iv, Throwing.Reporter, out var result) ? result : throw Throwing.Failed();
+
+    public EncryptedValue<byte[]> Encode(byte[] buffer, IV iv) =>
+        TryEncode(buffer, iv, Throwing.Reporter, out var result) ? result : throw Throwing.Failed();
+
+    public string Decode(EncryptedValue<string> input, IV iv) =>
+        TryDecodeString(input, iv, Throwing.Reporter, out var result) ? result : throw Throwing.Failed();
+
+    public EncryptedValue<string> Encrypt(string input) => EncodeString(input, new IV([]));
+
+    public EncryptedValue<string> Encrypt(string input, IV iv, bool randomIV) => EncodeString(input, iv);
+
     private static byte[] DemoHash(string password) =>
         Rfc2898DeriveBytes.Pbkdf2(password, DemoSalt, HashIterations, HashAlgorithmName.SHA256, HashLength);
 
@@ -127,7 +140,7 @@ public sealed class GuardantService : IGuardantService
             reporter.GuardantError($"Unknown encrypt method {(int)method}.");
             return false;
         }
-        if (!IsValid(iv, reporter)) return false;
+        if (!IsValid(ref iv, reporter)) return false;
 
         using var aes = Aes.Create();
         aes.Key = DemoKey;
@@ -139,7 +152,7 @@ public sealed class GuardantService : IGuardantService
         [NotNullWhen(true)] out byte[]? plain)
     {
         plain = null;
-        if (!CanRead(method, reporter) || !IsValid(iv, reporter)) return false;
+        if (!CanRead(method, reporter) || !IsValid(ref iv, reporter)) return false;
         try
         {
             using var aes = Aes.Create();
@@ -170,10 +183,48 @@ public sealed class GuardantService : IGuardantService
         }
     }
 
-    private static bool IsValid(IV iv, IGuardantErrorReporter reporter)
+    // The fixed IV, stored as an empty one.
+    private static readonly IV FixedIV = new(new byte[IvLength]);
+
+    private static bool IsValid(ref IV iv, IGuardantErrorReporter reporter)
     {
-        if (iv?.Value is { Length: IvLength }) return true;
+        if (iv?.Value is null or { Length: 0 }) iv = FixedIV;
+        if (iv.Value is { Length: IvLength }) return true;
         reporter.GuardantError($"The initialization vector must be {IvLength} bytes long.");
         return false;
+    }
+
+    /// <summary>
+    /// The reporter of the throwing forms: it keeps the last error for the exception they raise.
+    /// </summary>
+    private sealed class Throwing : IGuardantDecodeErrorReporter
+    {
+        [ThreadStatic] private static string? _lastError;
+
+        public static Throwing Reporter { get; } = new();
+
+        public static CryptographicException Failed() => new(_lastError);
+
+        public void GuardantError(string error) => _lastError = error;
+
+        public void DemoModeDataDetected() => _lastError = "Demo mode data detected.";
+
+        public void KeyModeDataDetected() => _lastError = NoKeyError;
+
+        public void UnknownEncodeMethod(int methodCode) => _lastError = $"Unknown encrypt method {methodCode}.";
+
+        public void OperationCanceled() => _lastError = "Operation canceled.";
+
+        public void UnknownError(Exception ex) => _lastError = ex.Message;
+
+        public void NotImplemented(string operationDescription = "") => _lastError = $"{operationDescription} is not implemented.";
+
+        public void UnsupportedType(Type type) => _lastError = $"Unsupported type {type}.";
+
+        public void UnsupportedEnumValue(object value) => _lastError = $"Unsupported value {value}.";
+
+        public void Dispose()
+        {
+        }
     }
 }

@@ -26,6 +26,18 @@ public interface IChannelsReservingHistoryStorage
         CancellationToken cancellationToken);
 
     /// <summary>
+    /// The records of the given channels of serverId that overlap timeRange; records still open
+    /// end at serverCurrentTime.
+    /// </summary>
+    Task<IReadOnlyList<ChannelReservingRecord>> GetHistorical(
+        VideoServerId serverId,
+        IReadOnlyList<uint> channelsIndexes,
+        TimeRange timeRange,
+        DateTime serverCurrentTime,
+        IRepositoryReporter reporter,
+        CancellationToken cancellationToken);
+
+    /// <summary>
     /// Takes a single instant instead of a range; the rest of the arguments match the range
     /// overload.
     /// </summary>

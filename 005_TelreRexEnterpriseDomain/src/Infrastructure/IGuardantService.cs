@@ -45,4 +45,24 @@ public interface IGuardantService
     /// This has no Try form, so failures go only to the reporter.
     /// </summary>
     IV GetRandomIV(IGuardantErrorReporter reporter);
+
+    /// <summary>
+    /// Throwing forms: a failure raises an exception instead of being reported. An empty IV
+    /// stands for the fixed one that Encrypt(input) uses.
+    /// </summary>
+    EncryptedValue<string> EncodeString(string input, IV iv);
+
+    EncryptedValue<byte[]> Encode(byte[] buffer, IV iv);
+
+    string Decode(EncryptedValue<string> input, IV iv);
+
+    /// <summary>
+    /// Encrypts with the fixed (non-random) IV, which is stored as an empty one.
+    /// </summary>
+    EncryptedValue<string> Encrypt(string input);
+
+    /// <summary>
+    /// Encrypts with iv, which randomIV tells was made at random rather than fixed.
+    /// </summary>
+    EncryptedValue<string> Encrypt(string input, IV iv, bool randomIV);
 }

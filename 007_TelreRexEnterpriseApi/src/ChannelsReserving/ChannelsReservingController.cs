@@ -220,7 +220,7 @@ public sealed class ChannelsReservingController : ControllerBase
         
         foreach (var server in reservableServers)
         {
-            // A server that is not currently
+            // Before its channels are listed and its entry is built, a server that is not currently
             // connected is skipped: without its channel count its channels cannot be listed.
             if (!_connectedServers.TryGetServerInfo(server.ServerId, out var serverInfo)) continue;
 
@@ -282,9 +282,9 @@ public sealed class ChannelsReservingController : ControllerBase
                                                                                                       HttpContext.RequestAborted);
 
         if (!checkResult.Success) return checkResult.ErrorResult;
-        // Server time is taken only after the permission check passes. Its absence means the
-        // server is unknown to the time service and is reported as not found.
-        if (!_timesService.TryGetServerTime(serverId, out DateTime nowTime)) return ErrorsFactory.ServerNotFound(_reportersFactory.Localization);
+        // Server time is taken only after the permission check passes. A server that is away
+        // has none known, and the program's own time stands in for it.
+        if (!_timesService.TryGetServerTime(serverId, out DateTime nowTime)) nowTime = _timesService.GetOwnTime();
         
         // A new error list is used for the storage read, so only errors from the history read
         // decide the result below.
@@ -324,7 +324,7 @@ public sealed class ChannelsReservingController : ControllerBase
 
         if (!checkResult.Success) return checkResult.ErrorResult;
         
-        if (!_timesService.TryGetServerTime(serverId, out DateTime nowTime)) return ErrorsFactory.ServerNotFound(_reportersFactory.Localization);
+        if (!_timesService.TryGetServerTime(serverId, out DateTime nowTime)) nowTime = _timesService.GetOwnTime();
         
         errors                            = new ErrorsList();
         using REPORTERS.IRepositoryReporter repositoryReporter = _reportersFactory.CreateRepositoryReporter(errors: errors);
@@ -358,7 +358,7 @@ public sealed class ChannelsReservingController : ControllerBase
 
         if (!checkResult.Success) return checkResult.ErrorResult;
         
-        if (!_timesService.TryGetServerTime(serverId, out DateTime nowTime)) return ErrorsFactory.ServerNotFound(_reportersFactory.Localization);
+        if (!_timesService.TryGetServerTime(serverId, out DateTime nowTime)) nowTime = _timesService.GetOwnTime();
         
         errors                            = new ErrorsList();
         using REPORTERS.IRepositoryReporter repositoryReporter = _reportersFactory.CreateRepositoryReporter(errors: errors);

@@ -1,3 +1,5 @@
+using System.Security.Cryptography;
+using System.Text;
 using TelreRex.Enterprise.Domain.Reporters;
 using TelreRex.Enterprise.Domain.Shared;
 
@@ -20,7 +22,19 @@ public record AnalyticsServerConfiguration(AnalyticsServerId ServerId, ServerAdd
 /// Stored settings of a recorder server, which connects in by itself.
 /// </summary>
 public record NvrServerConfiguration(NvrServerId ServerId, string Password, string LastKnownTitle)
-    : IServerConfiguration<NvrServerId>;
+    : IServerConfiguration<NvrServerId>
+{
+    /// <summary>
+    /// The hash of the password, by ComputePasswordHash unless given.
+    /// </summary>
+    public string PasswordHash { get; init; } = ComputePasswordHash(Password);
+
+    /// <summary>
+    /// SHA-256 of the password's UTF-8 bytes, in hex.
+    /// </summary>
+    public static string ComputePasswordHash(string password) =>
+        Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(password)));
+}
 
 public record AnalyticsServerIdentity(AnalyticsServerId ServerId, ServerAddress Address, string LastKnownTitle)
     : ServerIdentity<AnalyticsServerId>(ServerId, LastKnownTitle);
@@ -47,6 +61,33 @@ public interface IUpdateIdOnExistingConfigurationReporter : IRepositoryReporter
     /// A configuration is already stored for the new id.
     /// </summary>
     void IdIsBusy();
+
+    /// <summary>
+    /// Why moving a configuration failed.
+    /// </summary>
+    public static class Reasons
+    {
+        /// <summary>
+        /// No configuration is stored for the old id: ServerNotFound.
+        /// </summary>
+        public sealed class SourceNotFound;
+
+        /// <summary>
+        /// A configuration is already stored for the new id: IdIsBusy.
+        /// </summary>
+        public sealed class IdIsBusy;
+    }
+
+    /// <summary>
+    /// Reports the failure named by TReason, one of Reasons.
+    /// </summary>
+    void UpdateFailed<TReason>()
+    {
+        if (typeof(TReason) == typeof(Reasons.SourceNotFound))
+            ServerNotFound();
+        else
+            IdIsBusy();
+    }
 }
 
 /// <summary>
