@@ -33,10 +33,10 @@ namespace TelreRex.Enterprise.Storage
         /// <summary>
         /// Closes or deletes the one open reservation record held by the backup channel.
         /// </summary>
-        public async Task EndReservingRecordAsync(ChannelId<VideoServerId> reservedChannel,
-            ChannelId<VideoServerId> backupChannel,
-            DateTime ownTime,
+        private async Task TrimBackupChannelHistoryAsync(ChannelId<VideoServerId> backupChannel,
             IChannelReservingReporter reporter,
+            ChannelId<VideoServerId> reservedChannel,
+            DateTime ownTime,
             CancellationToken cancellationToken)
         {
             await using var context = GetContext();
@@ -52,7 +52,7 @@ namespace TelreRex.Enterprise.Storage
             switch (all.Count)
             {
                 case 0:
-                    reporter.NoOneReservingRecordFoundError();
+                    reporter.NoOneReservingRecordFoundError(reservedChannel);
                     break;
                 case 1:
                     var last = all[0];
@@ -74,7 +74,7 @@ namespace TelreRex.Enterprise.Storage
                     break;
                 // With several open records, none is trimmed; the ambiguity is only reported.
                 default:
-                    reporter.ManyReservingRecordsFoundError();
+                    reporter.ManyReservingRecordsFoundError(reservedChannel);
                     break;
             }
             // Runs in every branch. Only the single-record branch changes tracked entities, so the

@@ -107,9 +107,9 @@ public abstract partial class BaseImplementationStorage : IStorage,
             analyticsEventTriggerDto.Channels.AddRange(upaddCh);
         }
 
-        if (request.EventKind != null && analyticsEventTriggerDto.EventKind != request.EventKind.Value.Name)
+        if (request.EventKind != null && analyticsEventTriggerDto.EventKind != request.EventKind.InternalName)
         {
-            analyticsEventTriggerDto.EventKind = request.EventKind.Value.Name;
+            analyticsEventTriggerDto.EventKind = request.EventKind.InternalName;
         }
 
         if (request.Expression.IsDefined)

@@ -61,7 +61,7 @@ public abstract partial class BaseImplementationStorage
 
         var channels = Convert(request.Channels, reporter);
         var triggerDto = AnalyticsEventTriggerDTO.Create(groupDto, channels,
-            request.EventKind.Name, Convert(request.Expression),
+            request.EventKind.InternalName, Convert(request.Expression),
             request.Name, request.Severity, NodaTime.Duration.FromTimeSpan(request.SilenceTime));
 
         // Read through writeContext so the list is tracked and only linked, not inserted again.

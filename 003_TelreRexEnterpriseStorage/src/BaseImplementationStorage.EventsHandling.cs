@@ -183,7 +183,7 @@ public abstract partial class BaseImplementationStorage : IStorage,
         // serialized payload.
         var eventHistory = AnalyticsServerHandlingEventHistoryDTO.Create(LocalDateTime.FromDateTime(now),
                                                                          @event.ChannelId.ServerId.ToString(), @event.ChannelId.Index,
-                                                                         @event.Id.InternalId, @event.EventKind.Name,
+                                                                         @event.Id.InternalId, @event.EventKind.InternalName,
                                                                          @event.EventArgs is EmptyAnalyticsEventArgs ? null : @event.EventArgs,
                                                                          trigger.Id.InternalId);
         // Each call uses its own context and disposes it in finally, even when the save throws or

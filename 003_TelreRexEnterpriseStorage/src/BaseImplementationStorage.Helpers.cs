@@ -89,6 +89,13 @@ public abstract partial class BaseImplementationStorage
         }
     }
 
+    /// <summary>
+    /// Ends the open record of a reservation: TrimBackupChannelHistoryAsync in .11.
+    /// </summary>
+    public Task EndReservingRecordAsync(ChannelId<VideoServerId> reservedChannel, ChannelId<VideoServerId> backupChannel,
+        DateTime ownTime, IChannelReservingReporter reporter, CancellationToken cancellationToken) =>
+        TrimBackupChannelHistoryAsync(backupChannel, reporter, reservedChannel, ownTime, cancellationToken);
+
     public event Action<UserIdentity>? UserAdded;
 
     public event Action<UserGroupId, UserGroupId?>? UserGroupAdded;

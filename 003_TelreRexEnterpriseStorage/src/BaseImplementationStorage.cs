@@ -727,7 +727,7 @@ public abstract partial class BaseImplementationStorage
             {
                 ChannelReplacement item = domainState[itemIndex];
 
-                // Если отличается - поменять InternalId + OwnStartTime
+                // Если отличается - поменять InternalId + StartOwnTime
                 if (item != currentReplacement)
                 {
                     dto.BackupVideoServerInternalId = item.BackupChannel.ServerId.ToString();
@@ -735,9 +735,9 @@ public abstract partial class BaseImplementationStorage
                     dto.BackupChannelIndex = item.BackupChannel.Index;
 
                     // LocalDateTime.FromDateTime copies the clock fields and ignores
-                    // DateTime.Kind, so OwnStartTime is stored exactly as given, in whatever zone
+                    // DateTime.Kind, so StartOwnTime is stored exactly as given, in whatever zone
                     // it is expressed.
-                    dto.OwnStartTime = LocalDateTime.FromDateTime(item.OwnStartTime);
+                    dto.OwnStartTime = LocalDateTime.FromDateTime(item.StartOwnTime);
                 }
 
                 // Вырезаем, т.к. он уже внесён
@@ -758,7 +758,7 @@ public abstract partial class BaseImplementationStorage
             ChannelReplacementDTO dto = new ChannelReplacementDTO(item.ReservedChannel.ServerId.ToString(),
                 item.ReservedChannel.Index,
                 item.BackupChannel.ServerId.ToString(), item.BackupChannel.Index,
-                LocalDateTime.FromDateTime(item.OwnStartTime));
+                LocalDateTime.FromDateTime(item.StartOwnTime));
 
             writeContext.ChannelsReplacement.Add(dto);
         }

@@ -4,6 +4,7 @@ using TelreRex.Enterprise.Domain.Reporters;
 using TelreRex.Enterprise.Domain.ChannelsReserving;
 using TelreRex.Enterprise.Localization.Properties;
 using System;
+using TelreRex.Enterprise.Domain.Shared;
 
 namespace TelreRex.Enterprise.Localization.Reporters;
 
@@ -26,13 +27,13 @@ internal class ChannelReservingReporter
     {
     }
 
-    public void NoOneReservingRecordFoundError()
+    public void NoOneReservingRecordFoundError(ChannelId<VideoServerId> reservedChannel)
     {
         AddError(Resource.NoOneReservingRecordFound,
                  StatusCodes.Status500InternalServerError);
     }
 
-    public void ManyReservingRecordsFoundError()
+    public void ManyReservingRecordsFoundError(ChannelId<VideoServerId> reservedChannel)
     {
         AddError(Resource.ManyReservingRecordsFound,
                  StatusCodes.Status500InternalServerError);

@@ -4,9 +4,9 @@ using TelreRex.Enterprise.Domain.Shared;
 namespace TelreRex.Enterprise.Domain.ChannelsReserving;
 
 /// <summary>
-/// A reserved channel replaced by a backup channel since OwnStartTime (this side's clock).
+/// A reserved channel replaced by a backup channel since StartOwnTime (this side's clock).
 /// </summary>
-public record ChannelReplacement(ChannelId<VideoServerId> ReservedChannel, ChannelId<VideoServerId> BackupChannel, DateTime OwnStartTime);
+public record ChannelReplacement(ChannelId<VideoServerId> ReservedChannel, ChannelId<VideoServerId> BackupChannel, DateTime StartOwnTime);
 
 /// <summary>
 /// Failures while the reserving history is written.
@@ -16,12 +16,12 @@ public interface IChannelReservingReporter : ICommonReporter
     /// <summary>
     /// No open record exists for the channel pair being closed.
     /// </summary>
-    void NoOneReservingRecordFoundError();
+    void NoOneReservingRecordFoundError(ChannelId<VideoServerId> reservedChannel);
 
     /// <summary>
     /// More than one open record exists for the channel pair being closed.
     /// </summary>
-    void ManyReservingRecordsFoundError();
+    void ManyReservingRecordsFoundError(ChannelId<VideoServerId> reservedChannel);
 }
 
 /// <summary>

@@ -19,7 +19,7 @@ namespace TelreRex.Enterprise.Domain.EventsHandling;
 /// <param name="ToDoListId">Идентификатор списка дел. Не задан - не менять </param>
 public record UpdateAnalyticsEventTriggerRequest(string                                              Name,
                                                  IReadOnlyList<IChannelId>                           Channels,
-                                                 AnalyticsEventKind?                                 EventKind,
+                                                 AnalyticsEventKind                                  EventKind,
                                                  Optional<global::System.Linq.Expressions.Expression>        Expression,
                                                  HandlingEventSeverity?                              Severity,
                                                  TimeSpan?                                           SilenceTime,

@@ -21,19 +21,19 @@ public readonly record struct AnalyticsEventId(Guid InternalId) : IGuidId<Analyt
 /// </summary>
 [JsonConverter(typeof(ParsableJsonConverter<AnalyticsEventKind>))]
 [TypeConverter(typeof(ParsableTypeConverter<AnalyticsEventKind>))]
-public readonly record struct AnalyticsEventKind(string Name) : IComparable<AnalyticsEventKind>, IParsable<AnalyticsEventKind>
+public sealed record AnalyticsEventKind(string InternalName) : IComparable<AnalyticsEventKind>, IParsable<AnalyticsEventKind>
 {
     public static AnalyticsEventKind Parse(string s, IFormatProvider? provider = null) => new(s);
 
-    public static bool TryParse([NotNullWhen(true)] string? s, IFormatProvider? provider, out AnalyticsEventKind result)
+    public static bool TryParse([NotNullWhen(true)] string? s, IFormatProvider? provider, [MaybeNullWhen(false)] out AnalyticsEventKind result)
     {
         result = new AnalyticsEventKind(s ?? string.Empty);
         return !string.IsNullOrEmpty(s);
     }
 
-    public int CompareTo(AnalyticsEventKind other) => string.CompareOrdinal(Name, other.Name);
+    public int CompareTo(AnalyticsEventKind? other) => string.CompareOrdinal(InternalName, other?.InternalName);
 
-    public override string ToString() => Name;
+    public override string ToString() => InternalName;
 }
 
 /// <summary>

@@ -9,4 +9,14 @@ public interface IUserLoginReporter : IUserOperationReporter
     /// Регистрирует проблему неправильного пароля.
     /// </summary>
     void InvalidPassword();
+
+    /// <summary>
+    /// The stored password hash was made in demo mode, by the key, or by an unknown method
+    /// (IGuardantDecodeErrorReporter's reports, met while the password is checked).
+    /// </summary>
+    void DemoModeDataDetected();
+
+    void KeyModeDataDetected();
+
+    void UnknownEncodeMethod(int methodCode);
 }

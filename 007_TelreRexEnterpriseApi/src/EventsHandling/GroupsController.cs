@@ -397,7 +397,7 @@ public sealed class GroupsController : ControllerBase
                         kind = trigger.EventKind;
                     }
 
-                    return EventArgsTypeResolversFactory.TryCreateFor(kind.Value);
+                    return EventArgsTypeResolversFactory.TryCreateFor(kind);
                 });
 
                 UpdateAnalyticsEventTriggerRequest domainRequest;

@@ -145,13 +145,13 @@ internal class UserLoginReporterWrapper : RepositoryReporterWrapper, IUserLoginR
         => _loginReporter.GuardantError(error);
 
     public void DemoModeDataDetected()
-        => (_loginReporter as IGuardantDecodeErrorReporter)?.DemoModeDataDetected();
+        => _loginReporter.DemoModeDataDetected();
 
     public void KeyModeDataDetected()
-        => (_loginReporter as IGuardantDecodeErrorReporter)?.KeyModeDataDetected();
+        => _loginReporter.KeyModeDataDetected();
 
     public void UnknownEncodeMethod(int methodCode)
-        => (_loginReporter as IGuardantDecodeErrorReporter)?.UnknownEncodeMethod(methodCode);
+        => _loginReporter.UnknownEncodeMethod(methodCode);
 
     private IUserLoginReporter _loginReporter;
     private Action<IUserLoginReporter> _userNotFound;

@@ -232,6 +232,37 @@ public class StorageTests(StorageFixture fixture) : IClassFixture<StorageFixture
     }
 
     [Fact]
+    public async Task ChannelReservingHistory_IsReadForTheRequestedChannelsOnly()
+    {
+        var server = new VideoServerId(Guid.NewGuid());
+        var backup = new VideoServerChannelId(new VideoServerId(Guid.NewGuid()), 7);
+        var start = DateTime.Now.AddHours(-1);
+        foreach (uint index in new uint[] { 0, 1 })
+            await _storage.StartReservingRecordAsync(new VideoServerChannelId(server, index), backup, start, start, start, Reporter<ICommonReporter>(out _), None);
+
+        var range = await _storage.ReadHistoryAsync(server, [1], new TimeRange(start.AddMinutes(-5), DateTime.Now), DateTime.Now, Reporter<IRepositoryReporter>(out _), None);
+        Assert.Equal(1u, Assert.Single(range).ReservedChannel.Index);
+        var nearby = await _storage.ReadNearbyHistoryAsync(server, [0], start.AddMinutes(1), DateTime.Now, Reporter<IRepositoryReporter>(out _), None);
+        Assert.Equal(0u, Assert.Single(nearby).ReservedChannel.Index);
+    }
+
+    [Fact]
+    public async Task ReservingChannels_StayWhenTheUpdateNamesAnUnknownServer()
+    {
+        IChannelsReservingConfigStorage config = _storage;
+        var serverId = new VideoServerId(Guid.NewGuid());
+        Assert.True(await ((IVideoServersConfigurationRepository)_storage).TryAddServerConfigurationAsync(
+            new VideoServerConfiguration(serverId, [1], "password", "Reserved"), Reporter<IAddConfigurationReporter>(out _), None));
+        ReservingChannelDescription kept = new(new VideoServerChannelId(serverId, 2), 1);
+        await config.UpdateReservingChannelsDescriptionsAsync([kept], Reporter<IServersOperationReporter<VideoServerId>>(out _), None);
+
+        await config.UpdateReservingChannelsDescriptionsAsync([new(new VideoServerChannelId(serverId, 3), 1),
+            new(new VideoServerChannelId(new VideoServerId(Guid.NewGuid()), 0), 1)], Reporter<IServersOperationReporter<VideoServerId>>(out var calls), None);
+        Assert.Contains(nameof(IServersOperationReporter<VideoServerId>.ServerNotFound), calls);
+        Assert.Equal([kept], await config.GetReservingChannelsDescriptionsAsync(Reporter<IRepositoryReporter>(out _), None));
+    }
+
+    [Fact]
     public async Task EventsHistory_IsFilteredByTriggerAndAction()
     {
         var group = await _storage.TryAddGroupAsync(new AddGroupRequest("history", [], []), Reporter<IAddConfigGroupReporter>(out _), None);

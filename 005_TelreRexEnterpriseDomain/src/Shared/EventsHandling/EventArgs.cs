@@ -126,5 +126,5 @@ public static class AnalyticsEventKindMap
     /// Null for a kind with no arguments type.
     /// </summary>
     public static Type? TryGetArgsType(AnalyticsEventKind eventKind) =>
-        eventKind.Name is { } name && ArgsTypes.TryGetValue(name, out var type) ? type : null;
+        eventKind.InternalName is { } name && ArgsTypes.TryGetValue(name, out var type) ? type : null;
 }
