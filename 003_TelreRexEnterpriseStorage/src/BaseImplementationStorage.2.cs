@@ -262,6 +262,7 @@ public abstract partial class BaseImplementationStorage : IStorage, IVideoServer
 
             dto.BackupChannelDateTimeEnd = reservedChannelDateTimeEnd + backupIntervalOffset;
             dto.ReservedChannelDateTimeEnd = reservedChannelDateTimeEnd;
+            yield return dto;
         }
     }
 }

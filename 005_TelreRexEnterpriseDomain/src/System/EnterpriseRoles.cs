@@ -18,11 +18,12 @@ public enum EnterpriseRoles
     ExternalService,
 
     /// <summary>
-    /// A user with no role of the above; it gets no access until its licence is checked.
+    /// A user with no role of the above; signing it in forces a licence check first.
     /// </summary>
     None,
 
-    // Other names the API uses for the same roles.
+    // The same roles under other names: Administrator is Admin, Client and Simple are User,
+    // NvrObserver is ExternalService.
     Administrator = Admin,
     Client = User,
     Simple = User,

@@ -361,7 +361,7 @@ namespace TelreRex.Enterprise.Api.UsersConfig
             var response = await _nvrServersPermissionsRepository.TryGetServerPermissionsCompositionAsync(userId, serverId,
                                                                   reporter, HttpContext.RequestAborted);
             // For a missing NVR server an explicit response is built with the default role and no
-            // access to all devices, instead of a null body.
+            // right to create orders, instead of a null body.
             if (response == null)
                 return serverNotFound
                         ? Ok(new NvrServerPermissions(default(NvrServerRole), CanCreateOrders: false))

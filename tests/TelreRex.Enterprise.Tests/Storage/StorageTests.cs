@@ -235,10 +235,11 @@ public class StorageTests(StorageFixture fixture) : IClassFixture<StorageFixture
     public async Task ChannelReservingHistory_IsReadForTheRequestedChannelsOnly()
     {
         var server = new VideoServerId(Guid.NewGuid());
-        var backup = new VideoServerChannelId(new VideoServerId(Guid.NewGuid()), 7);
+        var backup = new VideoServerId(Guid.NewGuid());
         var start = DateTime.Now.AddHours(-1);
         foreach (uint index in new uint[] { 0, 1 })
-            await _storage.StartReservingRecordAsync(new VideoServerChannelId(server, index), backup, start, start, start, Reporter<ICommonReporter>(out _), None);
+            await _storage.StartReservingRecordAsync(new VideoServerChannelId(server, index), new VideoServerChannelId(backup, index), start, start, start,
+                Reporter<ICommonReporter>(out _), None);
 
         var range = await _storage.ReadHistoryAsync(server, [1], new TimeRange(start.AddMinutes(-5), DateTime.Now), DateTime.Now, Reporter<IRepositoryReporter>(out _), None);
         Assert.Equal(1u, Assert.Single(range).ReservedChannel.Index);

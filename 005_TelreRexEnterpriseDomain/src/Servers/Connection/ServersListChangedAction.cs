@@ -14,7 +14,8 @@ public enum ServersListChangedAction
     UpdateItem,
 
     /// <summary>
-    /// The names the recorder servers watcher uses for the same kinds.
+    /// The same kinds under other names: New is Add, Removed is Remove, Cleared is Clear,
+    /// Updated is UpdateItem.
     /// </summary>
     New = Add,
 
