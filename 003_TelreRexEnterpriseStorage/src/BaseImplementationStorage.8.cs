@@ -202,10 +202,15 @@ public abstract partial class BaseImplementationStorage : IStorage
             return false;
         }
 
-        if (userProperties.Password is not null)
+        if (userProperties.Password.IsSet)
         {
             // A new password is hashed with a fresh salt the same way as on creation.
-            foundUser.PasswordHash = GeneratePasswordHashUsingSalt(userProperties.Password);
+            foundUser.PasswordHash = GeneratePasswordHashUsingSalt(userProperties.Password.Value);
+        }
+
+        if (userProperties.DisplayName.IsSet)
+        {
+            foundUser.DisplayName = userProperties.DisplayName.Value;
         }
 
         if (userProperties.Properties?.ProfileName is not null)
@@ -234,6 +239,7 @@ public abstract partial class BaseImplementationStorage : IStorage
             await updateContext.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
 
             // The event is raised only after a successful save.
+            UserUpdated?.Invoke(foundUser.ToUserIdentity());
             UserPropertiesChanged?.Invoke(foundUser.ToUserDescription());
             if (userProperties.Properties?.LocalSecurity is not null)
                 UserLocalSecurityChanged?.Invoke(new UserLocalSecurity(foundUser.ToUserIdentity(), foundUser.ToUserDescription().Properties.LocalSecurity));
@@ -383,10 +389,11 @@ public abstract partial class BaseImplementationStorage : IStorage
         // ParentGroupId has three states. Unset keeps the parent, set to null moves the group to
         // the root, and set to an id reparents it. When that id is unknown, the method reports and
         // returns before anything is saved.
+        if (properties.ParentGroupId.IsSet)
         {
-            if (properties.ParentGroupId is not null)
+            if (properties.ParentGroupId.Value is not null)
             {
-                var foundParentGroupId = await updateContext.Groups.FirstOrDefaultAsync(r => r.Id == properties.ParentGroupId.Value.InternalId, cancellationToken);
+                var foundParentGroupId = await updateContext.Groups.FirstOrDefaultAsync(r => r.Id == properties.ParentGroupId.Value.Value.InternalId, cancellationToken);
 
                 if (foundParentGroupId is null)
                 {
@@ -403,8 +410,9 @@ public abstract partial class BaseImplementationStorage : IStorage
             }
         }
 
+        if (properties.Name.IsSet)
         {
-            foundGroup.Name = properties.Name;
+            foundGroup.Name = properties.Name.Value;
         }
 
         try

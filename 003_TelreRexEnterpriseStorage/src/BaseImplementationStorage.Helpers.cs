@@ -98,6 +98,8 @@ public abstract partial class BaseImplementationStorage
 
     public event Action<UserIdentity>? UserAdded;
 
+    public event Action<UserIdentity>? UserUpdated;
+
     public event Action<UserGroupId, UserGroupId?>? UserGroupAdded;
 
     public event Action<UserGroupId>? UserGroupUpdated;

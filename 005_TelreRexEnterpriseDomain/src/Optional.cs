@@ -27,6 +27,16 @@ public class Optional<TValue>
     public bool IsNull { get; }
 
     /// <summary>
+    /// Set to a value or to null: IsDefined.
+    /// </summary>
+    public bool IsSet => IsDefined;
+
+    /// <summary>
+    /// The value when set to one; otherwise default.
+    /// </summary>
+    public TValue? Value => _value;
+
+    /// <summary>
     /// Returns false for both null and unset; check IsDefined and IsNull to tell them apart.
     /// </summary>
     public bool TryGetValue([NotNullWhen(true)] out TValue? value)

@@ -14,20 +14,29 @@ public record SubjectProperties(string ProfileName, bool UseAuthServer, SubjectL
 public record SubjectPropertiesUpdateRequest(string? ProfileName, bool? UseAuthServer, SubjectLocalSecurity? LocalSecurity = null);
 
 /// <summary>
-/// Changes of a user; a null member is left as it is.
+/// Changes of a user; a null or unset member is left as it is.
 /// </summary>
 public record UserPropertiesUpdateRequest
 {
+    /// <summary>
+    /// A null password or subject leaves them unset; the subject's profile name is also the
+    /// display name.
+    /// </summary>
     public UserPropertiesUpdateRequest(UserName? userName, string? password, SubjectPropertiesUpdateRequest? subject)
     {
         Login = userName;
-        Password = password;
+        Password = password is null ? Optional<string>.CreateUndefined() : Optional<string>.Create(password);
+        DisplayName = subject?.ProfileName is { } displayName
+            ? Optional<string>.Create(displayName)
+            : Optional<string>.CreateUndefined();
         Properties = subject;
     }
 
     public UserName? Login { get; init; }
 
-    public string? Password { get; init; }
+    public Optional<string> Password { get; init; }
+
+    public Optional<string> DisplayName { get; init; }
 
     public SubjectPropertiesUpdateRequest? Properties { get; init; }
 }
@@ -77,9 +86,18 @@ public static class SubjectPropertiesHelper
 public record UserGroupDescription(UserGroupId Id, string Name);
 
 /// <summary>
-/// New name and parent of a user group; a null parent is the root.
+/// New name and parent of a user group: unset keeps them, a parent set to null is the root.
 /// </summary>
-public record UserGroupProperties(string Name, UserGroupId? ParentGroupId);
+public record UserGroupProperties(Optional<string> Name, Optional<UserGroupId?> ParentGroupId)
+{
+    /// <summary>
+    /// Both set.
+    /// </summary>
+    public UserGroupProperties(string name, UserGroupId? parentGroupId)
+        : this(Optional<string>.Create(name), Optional<UserGroupId?>.Create(parentGroupId))
+    {
+    }
+}
 
 /// <summary>
 /// One level of the users tree: the group (null for the root), its users and its child groups.

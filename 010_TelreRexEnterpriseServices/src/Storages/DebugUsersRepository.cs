@@ -52,12 +52,12 @@ public class DebugUsersRepository : IUsersRepository
                     return Task.FromResult(new UserTreeNode(null, [], []));
                 }
 
-                group = new UserGroupDescription(id, properties.Name);
+                group = new UserGroupDescription(id, properties.Name.Value!);
             }
 
             var users = _users.Values.Where(u => u.GroupId == groupId).Select(u => u.Description).ToList();
-            var groups = _groups.Where(g => g.Value.ParentGroupId == groupId)
-                .Select(g => new UserGroupDescription(g.Key, g.Value.Name)).ToList();
+            var groups = _groups.Where(g => g.Value.ParentGroupId.Value == groupId)
+                .Select(g => new UserGroupDescription(g.Key, g.Value.Name.Value!)).ToList();
             return Task.FromResult(new UserTreeNode(group, users, groups));
         }
     }
@@ -137,7 +137,7 @@ public class DebugUsersRepository : IUsersRepository
             var description = new UserDescription(
                 entry.Description.UserIdentity with { UserName = userProperties.Login ?? entry.Description.UserIdentity.UserName },
                 properties);
-            updated = entry with { Description = description, Password = userProperties.Password ?? entry.Password };
+            updated = entry with { Description = description, Password = userProperties.Password.IsSet ? userProperties.Password.Value! : entry.Password };
             _users[userId] = updated;
         }
 
@@ -205,8 +205,18 @@ public class DebugUsersRepository : IUsersRepository
     {
         lock (_syncRoot)
         {
+            if (!_groups.TryGetValue(groupId, out var current))
+            {
+                reporter.UserGroupNotFound();
+                return Task.FromResult(false);
+            }
+
+            // Unset members keep the current ones.
+            properties = new UserGroupProperties(properties.Name.IsSet ? properties.Name : current.Name,
+                properties.ParentGroupId.IsSet ? properties.ParentGroupId : current.ParentGroupId);
+
             // A group can't move under itself or its own subgroups.
-            var parent = properties.ParentGroupId;
+            var parent = properties.ParentGroupId.Value;
             while (parent is { } p)
             {
                 if (p == groupId || !_groups.TryGetValue(p, out var parentProperties))
@@ -215,13 +225,7 @@ public class DebugUsersRepository : IUsersRepository
                     return Task.FromResult(false);
                 }
 
-                parent = parentProperties.ParentGroupId;
-            }
-
-            if (!_groups.ContainsKey(groupId))
-            {
-                reporter.UserGroupNotFound();
-                return Task.FromResult(false);
+                parent = parentProperties.ParentGroupId.Value;
             }
 
             _groups[groupId] = properties;
@@ -251,7 +255,7 @@ public class DebugUsersRepository : IUsersRepository
                 added = false;
                 foreach (var (id, properties) in _groups)
                 {
-                    if (properties.ParentGroupId is { } p && removedGroups.Contains(p))
+                    if (properties.ParentGroupId.Value is { } p && removedGroups.Contains(p))
                         added |= removedGroups.Add(id);
                 }
             } while (added);
