@@ -189,18 +189,18 @@ public abstract partial class BaseImplementationStorage
 
         // Ciphertext, method and IV are written together below. TryConvert needs all three to
         // decrypt, so they must never change separately.
-        IV iv = GuardantService.GetRandomIV(reporter);
-        if (!GuardantService.TryEncodeString(password, iv, reporter,
-                out EncryptedValue<string>? encryptedValue))
+        if (!GuardantService.TryEncryptString(password,
+                out EncryptedValue<string> encryptedValue,
+                out IV iv))
         {
             return false;
         }
 
         bool converted = TryConvert(serverId, analyticsServer, reporter, out AnalyticsServerConfiguration? oldCfg);
         analyticsServer.Password = encryptedValue.Value;
-        analyticsServer.EncryptMethod = encryptedValue.Method;
+        analyticsServer.EncryptMethod = encryptedValue.EncryptMethod;
         // The IV is kept in the Salt column.
-        analyticsServer.Salt = iv.Value;
+        analyticsServer.Salt = iv;
 
         await readContext.SaveChangesAsync(cancellationToken);
         if (converted)
@@ -412,21 +412,21 @@ public abstract partial class BaseImplementationStorage
     {
         // The password is encrypted before a context is opened, so an encryption failure returns
         // without touching the database.
-        IV iv = GuardantService.GetRandomIV(reporter);
-        if (!GuardantService.TryEncodeString(cfg.Password, iv, reporter, out EncryptedValue<string>? encrypted))
+        if (!GuardantService.TryEncryptString(cfg.AccessConfiguration.Password, out EncryptedValue<string> encrypted,
+                out IV iv))
         {
             return false;
         }
 
-        string urlStr = cfg.Address.Uri.IsAbsoluteUri
-            ? cfg.Address.Uri.AbsoluteUri
-            : cfg.Address.Uri.ToString();
+        string urlStr = cfg.AccessConfiguration.Address.Uri.IsAbsoluteUri
+            ? cfg.AccessConfiguration.Address.Uri.AbsoluteUri
+            : cfg.AccessConfiguration.Address.Uri.ToString();
 
         AnalyticsServerConfigurationDTO dto = new(
-            cfg.ServerId.ToString(),
+            cfg.Id.ToString(),
             encrypted.Value,
-            iv, encrypted.Method,
-            urlStr, cfg.LastKnownTitle);
+            iv, encrypted.EncryptMethod,
+            urlStr, cfg.State.LastKnownTitle);
 
         await using DBContext writeContext = GetContext();
 

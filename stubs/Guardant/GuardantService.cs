@@ -110,6 +110,12 @@ public sealed class GuardantService : IGuardantService
         [NotNullWhen(true)] out byte[]? result) =>
         TryDecrypt(buffer.Value, buffer.Method, iv, reporter, out result);
 
+    public bool TryEncryptString(string input, [NotNullWhen(true)] out EncryptedValue<string>? result, out IV iv)
+    {
+        iv = GetRandomIV(Throwing.Reporter);
+        return TryEncodeString(input, iv, Throwing.Reporter, out result);
+    }
+
     public EncryptedValue<string> EncodeString(string input, IV iv) =>
         TryEncodeString(input, iv, Throwing.Reporter, out var result) ? result : throw Throwing.Failed();
 

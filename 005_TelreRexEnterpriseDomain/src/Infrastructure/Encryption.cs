@@ -14,7 +14,13 @@ public enum EncryptMethod
 /// <summary>
 /// Initialization vector (salt) of an encrypted value.
 /// </summary>
-public sealed record IV(byte[] Value);
+public sealed record IV(byte[] Value)
+{
+    /// <summary>
+    /// The bytes, as the Salt columns keep them.
+    /// </summary>
+    public static implicit operator byte[](IV iv) => iv.Value;
+}
 
 /// <summary>
 /// A password hash with the method that made it.
@@ -30,4 +36,7 @@ public readonly record struct Hash(byte[] Value, EncryptMethod EncryptMethod)
 /// <summary>
 /// An encrypted value of type T with the method that encrypted it.
 /// </summary>
-public sealed record EncryptedValue<T>(T Value, EncryptMethod Method);
+public sealed record EncryptedValue<T>(T Value, EncryptMethod Method)
+{
+    public EncryptMethod EncryptMethod => Method;
+}

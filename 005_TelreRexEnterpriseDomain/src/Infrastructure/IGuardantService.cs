@@ -47,6 +47,12 @@ public interface IGuardantService
     IV GetRandomIV(IGuardantErrorReporter reporter);
 
     /// <summary>
+    /// Encrypts with a new random IV, given back with the value; false when that fails (nothing is
+    /// reported).
+    /// </summary>
+    bool TryEncryptString(string input, [NotNullWhen(true)] out EncryptedValue<string>? result, out IV iv);
+
+    /// <summary>
     /// Throwing forms: a failure raises an exception instead of being reported. An empty IV
     /// stands for the fixed one that Encrypt(input) uses.
     /// </summary>

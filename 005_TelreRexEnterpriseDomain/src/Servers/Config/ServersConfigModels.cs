@@ -16,7 +16,24 @@ public record VideoServerConfiguration(VideoServerId ServerId, byte[] PublicKey,
 /// Stored settings of an analytics server, which is reached at Address.
 /// </summary>
 public record AnalyticsServerConfiguration(AnalyticsServerId ServerId, ServerAddress Address, string Password, string LastKnownTitle = "")
-    : IServerConfiguration<AnalyticsServerId>;
+    : IServerConfiguration<AnalyticsServerId>
+{
+    public AnalyticsServerId Id => ServerId;
+
+    /// <summary>
+    /// How the server is reached: Address and Password.
+    /// </summary>
+    public AnalyticsServerAccessConfiguration AccessConfiguration => new(Address, Password);
+
+    /// <summary>
+    /// What is known of the server: LastKnownTitle.
+    /// </summary>
+    public AnalyticsServerState State => new(LastKnownTitle);
+}
+
+public record AnalyticsServerAccessConfiguration(ServerAddress Address, string Password);
+
+public record AnalyticsServerState(string LastKnownTitle);
 
 /// <summary>
 /// Stored settings of a recorder server, which connects in by itself.
