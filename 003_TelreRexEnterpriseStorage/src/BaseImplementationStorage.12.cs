@@ -104,7 +104,7 @@ public abstract partial class BaseImplementationStorage : IStorage //-V3073
         }
         catch (Exception ex)
         {
-            _logger?.LogError(ex, "Users read exception");
+            m_logger.LogError(ex, "Users read exception");
             throw;
         }
     }

@@ -111,8 +111,8 @@ public abstract partial class BaseImplementationStorage : IStorage,
 
     #region IChannelsReservingHistoryStorage
 
-    public async Task<IReadOnlyList<DaysOfChannelHistory>> ReadDaysHistoryAsync(VideoServerId serverId, IReadOnlyList<uint> channelsIndexes,
-                                                                                                DateTime serverCurrentTime, ICommonReporter reporter, CancellationToken cancellationToken)
+    public async Task<IReadOnlyList<DaysOfChannelHistory>> GetDaysOfChannelHistoryReservedAsync(VideoServerId serverId, IReadOnlyList<uint> channelsIndexes,
+                                                                                                DateTime serverCurrentTime, CancellationToken cancellationToken = default)
     {
         try
         {
@@ -163,7 +163,7 @@ public abstract partial class BaseImplementationStorage : IStorage,
             // Logged from finally, so it appears on both success and failure. Exceptions still
             // propagate to the caller.
             _logger?.LogInformation("{Method}({serverId}) execution was finished",
-                                    nameof(ReadDaysHistoryAsync), serverId);
+                                    nameof(GetDaysOfChannelHistoryReservedAsync), serverId);
         }
     }
 

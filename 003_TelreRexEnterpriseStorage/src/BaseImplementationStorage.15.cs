@@ -102,7 +102,7 @@ public abstract partial class BaseImplementationStorage
     }
     
     /// <inheritdoc/>
-    public async Task RemoveBackupsAsync(VideoServerId serverId, ICommonReporter reporter, CancellationToken cancellationToken)
+    public async Task DeleteReservationHistoryAsync(VideoServerId serverId, CancellationToken cancellationToken)
     {
         await using var db = this.GetContext();
 

@@ -37,7 +37,7 @@ namespace TelreRex.Enterprise.Storage
         /// Deletes the given server's reservation history entries whose backup channel started
         /// before trimTime, all in one save.
         /// </summary>
-        public async Task TrimAsync(VideoServerId serverId, DateTime trimTime, ICommonReporter reporter, CancellationToken cancellationToken)
+        public async Task TrimReservationHistoryAsync(VideoServerId serverId, DateTime trimTime, CancellationToken cancellationToken = default)
         {
             // trimTime is converted as a local date-time without zone or offset, so its
             // DateTimeKind is not applied to the comparison.
@@ -82,7 +82,7 @@ namespace TelreRex.Enterprise.Storage
         /// Returns null after reporting when the name is blank or already taken; otherwise saves
         /// the group, its roles and found triggers together.
         /// </summary>
-        public async Task<ConfigGroup?> TryAddGroupAsync(AddGroupRequest request, IAddConfigGroupReporter reporter, CancellationToken cancellationToken)
+        public async Task<ConfigGroup?> AddGroupAsync(AddGroupRequest request, IAddConfigGroupReporter reporter, CancellationToken cancellationToken = default)
         {
             // Checked before opening a context, so blank or whitespace-only names cost no database
             // round trip.

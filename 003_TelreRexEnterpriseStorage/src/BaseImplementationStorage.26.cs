@@ -65,7 +65,7 @@ public abstract partial class BaseImplementationStorage : IStorage,
 
     #region IEventsHandlingConfigStorage
 
-    public async Task<AnalyticsEventTrigger?> TryUpdateTriggerAsync(
+    public async Task<AnalyticsEventTrigger?> UpdateTriggerAsync(
         TriggerId triggerId,
         UpdateAnalyticsEventTriggerRequest request,
         ITriggerOperationReporter reporter,
@@ -166,10 +166,10 @@ public abstract partial class BaseImplementationStorage : IStorage,
 
     #region IRolesRepository
 
-    public async Task<bool> TryUpdateRolePropertiesAsync(
+    public async Task<bool> UpdateRolePropertiesAsync(
         RoleId id,
-        RolePropertiesUpdateRequest properties,
         ICreateOrUpdateRoleReporter reporter,
+        RolePropertiesUpdateRequest properties,
         CancellationToken cancellationToken)
     {
         bool localSecurityChanged = false;

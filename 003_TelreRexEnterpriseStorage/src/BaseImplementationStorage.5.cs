@@ -87,7 +87,7 @@ public abstract partial class BaseImplementationStorage :
         return true;
     }
 
-#if STORAGE_REPEATS // repeat of TryUpdateRolePropertiesAsync in .26
+#if STORAGE_REPEATS // repeat of UpdateRolePropertiesAsync in .26
     public async Task<bool> TryUpdateRolePropertiesAsync(
         RoleId id,
         RolePropertiesUpdateRequest properties,

@@ -270,17 +270,17 @@ public abstract partial class BaseImplementationStorage : IStorage,
 				userAction = new UserLoggedOutAction(timestamp, videoServerId, userId, dto.UserName, dto.UserAddress);
 				return true;
 			case WatchedChannelsInRealtime watchedInRealtime:
-				Convert(watchedInRealtime.Details, out List<ChannelIndexWithAudio>? realtimeChannels);
+				TryRestore(watchedInRealtime.Details, out List<ChannelIndexWithAudio>? realtimeChannels);
 				userAction = new UserWatchedChannelsInRealtimeAction(timestamp, videoServerId, userId, dto.UserName,
 				                                                     dto.UserAddress, realtimeChannels);
 				return true;
 			case WatchedChannelsInArchive watchedInArchive:
-				Convert(watchedInArchive.Details, out List<ChannelIndexWithAudio>? archiveChannels, out var archiveRange);
+				TryRestore(watchedInArchive.Details, out List<ChannelIndexWithAudio>? archiveChannels, out var archiveRange);
 				userAction = new UserWatchedChannelsInArchiveAction(timestamp, videoServerId, userId, dto.UserName,
 				                                                     dto.UserAddress, archiveRange, archiveChannels);
 				return true;
 			case ExportedChannels exportedChannels:
-				Convert(exportedChannels.Details, out List<ChannelIndexWithAudio>? exportedChannelList, out var exportedRange);
+				TryRestore(exportedChannels.Details, out List<ChannelIndexWithAudio>? exportedChannelList, out var exportedRange);
 				userAction = new UserExportedChannelsAction(timestamp, videoServerId, userId, dto.UserName,
 				                                                     dto.UserAddress, exportedRange, exportedChannelList);
 				return true;

@@ -2,6 +2,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Security.Cryptography;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.Extensions.Logging;
 using Npgsql;
 using TelreRex.Enterprise.Domain.ChannelsReserving;
 using TelreRex.Enterprise.Domain.EventsHandling;
@@ -9,8 +10,11 @@ using TelreRex.Enterprise.Domain.Reporters;
 using TelreRex.Enterprise.Domain.Servers.Config;
 using TelreRex.Enterprise.Domain.Shared;
 using TelreRex.Enterprise.Domain.Shared.EventsHandling;
+using TelreRex.Enterprise.Domain.UserActions;
+using TelreRex.Enterprise.Domain.UsersConfig;
 using TelreRex.Enterprise.Storage.Entities;
 using TelreRex.Enterprise.Storage.Entities.EventsHandling;
+using TelreRex.Enterprise.Storage.Entities.UserActions;
 
 namespace TelreRex.Enterprise.Storage;
 
@@ -95,6 +99,62 @@ public abstract partial class BaseImplementationStorage
     public Task EndReservingRecordAsync(ChannelId<VideoServerId> reservedChannel, ChannelId<VideoServerId> backupChannel,
         DateTime ownTime, IChannelReservingReporter reporter, CancellationToken cancellationToken) =>
         TrimBackupChannelHistoryAsync(backupChannel, reporter, reservedChannel, ownTime, cancellationToken);
+
+    /// <summary>
+    /// UpdateTriggerAsync in .26.
+    /// </summary>
+    public Task<AnalyticsEventTrigger?> TryUpdateTriggerAsync(TriggerId triggerId, UpdateAnalyticsEventTriggerRequest request,
+        ITriggerOperationReporter reporter, CancellationToken cancellationToken) =>
+        UpdateTriggerAsync(triggerId, request, reporter, cancellationToken);
+
+    /// <summary>
+    /// UpdateRolePropertiesAsync in .26.
+    /// </summary>
+    public Task<bool> TryUpdateRolePropertiesAsync(RoleId id, RolePropertiesUpdateRequest properties,
+        ICreateOrUpdateRoleReporter reporter, CancellationToken cancellationToken) =>
+        UpdateRolePropertiesAsync(id, reporter, properties, cancellationToken);
+
+    /// <summary>
+    /// GetDaysOfChannelHistoryReservedAsync in .13.
+    /// </summary>
+    public Task<IReadOnlyList<DaysOfChannelHistory>> ReadDaysHistoryAsync(VideoServerId serverId,
+        IReadOnlyList<uint> channelsIndexes, DateTime serverCurrentTime, ICommonReporter reporter,
+        CancellationToken cancellationToken) =>
+        GetDaysOfChannelHistoryReservedAsync(serverId, channelsIndexes, serverCurrentTime, cancellationToken);
+
+    /// <summary>
+    /// TrimReservationHistoryAsync in .17.
+    /// </summary>
+    public Task TrimAsync(VideoServerId serverId, DateTime trimTime, ICommonReporter reporter,
+        CancellationToken cancellationToken) =>
+        TrimReservationHistoryAsync(serverId, trimTime, cancellationToken);
+
+    /// <summary>
+    /// DeleteReservationHistoryAsync in .15.
+    /// </summary>
+    public Task RemoveBackupsAsync(VideoServerId serverId, ICommonReporter reporter, CancellationToken cancellationToken) =>
+        DeleteReservationHistoryAsync(serverId, cancellationToken);
+
+    /// <summary>
+    /// AddGroupAsync in .17.
+    /// </summary>
+    public Task<ConfigGroup?> TryAddGroupAsync(AddGroupRequest request, IAddConfigGroupReporter reporter,
+        CancellationToken cancellationToken) =>
+        AddGroupAsync(request, reporter, cancellationToken);
+
+    /// <summary>
+    /// The user action details' channels (and range), as .7 reads them: Convert in .9.
+    /// </summary>
+    internal static void TryRestore(ChannelsAndRangeDetails details, out List<ChannelIndexWithAudio> channels,
+        out TimeRange range) => Convert(details, out channels, out range);
+
+    internal static void TryRestore(ChannelsDetails details, out List<ChannelIndexWithAudio> channels) =>
+        Convert(details, out channels);
+
+    /// <summary>
+    /// The logger under the name .12 uses.
+    /// </summary>
+    private ILogger m_logger => _logger!;
 
     public event Action<UserIdentity>? UserAdded;
 
