@@ -3,7 +3,8 @@
 // reported off (the program's services start on their settings all the same) and the "no key"
 // error listed. Hashing and encryption use the demo method, done in software
 // (PBKDF2-SHA256 and AES-256-CBC from System.Security.Cryptography). Values made by the key
-// (EncryptMethod.Key) can't be read or made without it. Nothing here unlocks a licence.
+// (EncryptMethod.Key) can't be read or made without it. An empty IV stands for a fixed one; the
+// Try forms report failures, the others throw. Nothing here unlocks a licence.
 using System.Diagnostics.CodeAnalysis;
 using System.Security.Cryptography;
 using System.Text;
