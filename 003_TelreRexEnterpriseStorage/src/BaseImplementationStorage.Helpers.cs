@@ -24,11 +24,6 @@ namespace TelreRex.Enterprise.Storage;
 public abstract partial class BaseImplementationStorage
 {
     /// <summary>
-    /// No setting names how far back the channels reservation history is read; one year is.
-    /// </summary>
-    private readonly TimeSpan _archiveDepth = TimeSpan.FromDays(365);
-
-    /// <summary>
     /// Handlers of the alarm handling configuration that follow analytics server ids; nothing in
     /// the program sets them yet, so the calls to them do nothing.
     /// </summary>
