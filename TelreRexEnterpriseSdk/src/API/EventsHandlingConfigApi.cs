@@ -109,3 +109,13 @@ public record UpdateAnalyticsServerEventTriggerRequest : UpdateEventTriggerReque
 
     public ToDoListId? ToDoListId { get; init; } = UndefinedToDoList;
 }
+
+/// <summary>
+/// New to-do list: its name and the actions an operator goes through.
+/// </summary>
+public record AddToDoListRequest(string Name, IReadOnlyList<string> Actions);
+
+/// <summary>
+/// Changes of a to-do list; null values are kept as they are.
+/// </summary>
+public record UpdateToDoListRequest(string? Name, IReadOnlyList<string>? Actions);

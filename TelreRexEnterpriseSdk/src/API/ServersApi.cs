@@ -27,6 +27,16 @@ namespace TelreRex.Enterprise.SDK.API.VideoServersApi
 namespace TelreRex.Enterprise.SDK.API.AnalyticsServersApi
 {
     public record ServersListEntry(AnalyticsServerId ServerId, ServerAddress? Address, string? Title, bool Connected, string? LastError);
+
+    /// <summary>
+    /// Analytics server to connect: its address and the password it lets this service in with.
+    /// </summary>
+    public record ConnectServerRequest(Uri Address, string? Password);
+
+    /// <summary>
+    /// New address of a configured analytics server.
+    /// </summary>
+    public record ChangeAddressRequest(Uri Address);
 }
 
 namespace TelreRex.Enterprise.SDK.API.NvrServersApi
