@@ -111,9 +111,9 @@ public record UpdateAnalyticsServerEventTriggerRequest : UpdateEventTriggerReque
 }
 
 /// <summary>
-/// New to-do list: its name and the actions an operator goes through.
+/// New to-do list: its name and the actions an operator goes through (left out: none).
 /// </summary>
-public record AddToDoListRequest(string Name, IReadOnlyList<string> Actions);
+public record AddToDoListRequest(string Name, IReadOnlyList<string>? Actions);
 
 /// <summary>
 /// Changes of a to-do list; null values are kept as they are.
