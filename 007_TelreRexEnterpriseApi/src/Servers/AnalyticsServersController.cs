@@ -33,7 +33,8 @@ public sealed class AnalyticsServersController : ControllerBase {
 
 	/// <summary>
 	/// Logs in to the server at the address, which names its own id and title, and stores its
-	/// configuration; a server whose configuration can't be stored is disconnected again.
+	/// configuration; a server whose configuration can't be stored, and none was before, is
+	/// disconnected again.
 	/// </summary>
 	[HttpPost]
 	public async Task<ActionResult<AnalyticsServerDescription>> ConnectAsync([FromBody, BindRequired] ConnectServerRequest request, CancellationToken cancellationToken) {
@@ -48,7 +49,12 @@ public sealed class AnalyticsServersController : ControllerBase {
 
 		using IAddConfigurationReporter addServerReporter = _reportersFactory.CreateAddConfigurationReporter(server.Id, errors);
 		if (!await _serversRepository.TryAddServerConfigurationAsync(new AnalyticsServerConfiguration(server.Id, address, password, server.Title), addServerReporter, cancellationToken)) {
-			_connectedServers.TryDisconnect(server.Id);
+			// A server configured before stays connected.
+			using IServerConfigurationReporter configurationReporter = _reportersFactory.CreateServerConfigurationReporter(server.Id, errors);
+			if (await _serversRepository.TryGetServerConfigurationAsync(server.Id, configurationReporter, cancellationToken) == null) {
+				_connectedServers.TryDisconnect(server.Id);
+			}
+
 			return errors.BuildResult();
 		}
 

@@ -32,6 +32,9 @@ public sealed class ConfigurationActionsTests
             connected.EnsureSuccessStatusCode();
             Assert.Equal(serverId.ToString(), (string?)JsonNode.Parse(await connected.Content.ReadAsStringAsync())!["id"]);
             Assert.Contains(serverId.ToString(), await client.GetStringAsync("api/availableAnalyticsServers"));
+            var again = await client.PostAsJsonAsync("api/analyticsServers", new { address = analytics.Urls.Single(), password = "secret" });
+            Assert.Equal(HttpStatusCode.Conflict, again.StatusCode);
+            Assert.Contains(serverId.ToString(), await client.GetStringAsync("api/availableAnalyticsServers"));
 
             var moved = await client.PatchAsJsonAsync($"api/analyticsServers/{serverId}/address", new { address = analytics.Urls.Single() });
             Assert.Equal(HttpStatusCode.NoContent, moved.StatusCode);
