@@ -221,6 +221,7 @@ public abstract partial class BaseImplementationStorage
 
         if (analyticsServer is null)
         {
+            reporter.ServerNotFound();
             return false;
         }
 

@@ -41,6 +41,8 @@ public sealed class ConfigurationActionsTests
 
             Assert.Equal(HttpStatusCode.NoContent, (await client.DeleteAsync($"api/analyticsServers/{serverId}")).StatusCode);
             Assert.DoesNotContain(serverId.ToString(), await client.GetStringAsync("api/availableAnalyticsServers"));
+            var unknown = await client.PatchAsJsonAsync($"api/analyticsServers/{serverId}/address", new { address = analytics.Urls.Single() });
+            Assert.Equal(HttpStatusCode.NotFound, unknown.StatusCode);
 
             // A row deleted in the database is followed by the watcher's next check (every 30 s).
             (await client.PostAsJsonAsync("api/analyticsServers", new { address = analytics.Urls.Single(), password = "secret" })).EnsureSuccessStatusCode();
