@@ -3,6 +3,7 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.ModelBinding;
 using TelreRex.Enterprise.Api.Infrastructure;
+using TelreRex.Enterprise.Domain;
 using TelreRex.Enterprise.Domain.Reporters;
 using TelreRex.Enterprise.Domain.Shared;
 using TelreRex.Enterprise.Domain.UsersConfig;
@@ -48,9 +49,10 @@ namespace TelreRex.Enterprise.Api.UsersConfig
         {
             var errors = new ErrorsList(16);
             using var reporter = _reportersFactory.CreateCreateOrUpdateUserGroupReporter(groupId, errors);
-            var result = await _usersRepository.TryUpdateUserGroupAsync(groupId,
-                                                     new UserGroupProperties(request.Name, request.ParentGroupId),
-                                                     reporter, HttpContext.RequestAborted);
+            var properties = new UserGroupProperties(
+                request.Name != null ? Optional<string>.Create(request.Name) : Optional<string>.CreateUndefined(),
+                Optional<UserGroupId?>.Create(request.ParentGroupId, UpdateUserGroupRequest.UndefinedParentGroup));
+            var result = await _usersRepository.TryUpdateUserGroupAsync(groupId, properties, reporter, HttpContext.RequestAborted);
             return result ? NoContent() : errors.BuildResult();
         }
 

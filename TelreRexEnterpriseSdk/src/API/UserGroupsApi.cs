@@ -13,6 +13,14 @@ public record FilteredUsersGroup(Guid Id, string Name, string? ProfileName, IRea
 public record AddUserGroupRequest(string Name, UserGroupId? ParentGroupId);
 
 /// <summary>
-/// New name and parent of a user group; a null parent puts it at the root.
+/// Changes of a user group. A name or parent left out is kept; a parent set to null puts the group
+/// at the root ("left out" is told by the undefined value below).
 /// </summary>
-public record UpdateUserGroupRequest(string Name, UserGroupId? ParentGroupId);
+public record UpdateUserGroupRequest
+{
+    public static readonly UserGroupId UndefinedParentGroup = default;
+
+    public string? Name { get; init; }
+
+    public UserGroupId? ParentGroupId { get; init; } = UndefinedParentGroup;
+}

@@ -66,26 +66,29 @@ public sealed class ConfigurationActionsTests
             await AppHost.LogInAdminAsync(client);
             var suffix = Guid.NewGuid().ToString("N");
 
-            var added = await client.PostAsJsonAsync("api/userGroups", new { name = "Guards " + suffix, parentGroupId = (Guid?)null });
+            var parent = await client.PostAsJsonAsync("api/userGroups", new { name = "Guards " + suffix, parentGroupId = (Guid?)null });
+            var parentId = (string)JsonNode.Parse(await parent.Content.ReadAsStringAsync())!["id"]!;
+            var added = await client.PostAsJsonAsync("api/userGroups", new { name = "Shift " + suffix, parentGroupId = parentId });
             added.EnsureSuccessStatusCode();
             var groupId = (string)JsonNode.Parse(await added.Content.ReadAsStringAsync())!["id"]!;
-            var renamed = await client.PatchAsJsonAsync($"api/userGroups/{groupId}", new { name = "Night guards " + suffix, parentGroupId = (Guid?)null });
+            // A rename leaves the group where it is.
+            var renamed = await client.PatchAsJsonAsync($"api/userGroups/{groupId}", new { name = "Night shift " + suffix });
             Assert.Equal(HttpStatusCode.NoContent, renamed.StatusCode);
+            Assert.Contains("Night shift " + suffix, await client.GetStringAsync($"api/users/tree?objectGuid={parentId}"));
 
             var user = await client.PostAsJsonAsync("api/users", new { userName = "guard" + suffix, password = "pw" });
             user.EnsureSuccessStatusCode();
             var userId = (string)JsonNode.Parse(await user.Content.ReadAsStringAsync())!["id"]!;
             var moved = await client.PatchAsync($"api/users/{userId}/group?groupId={groupId}", null);
             Assert.Equal(HttpStatusCode.NoContent, moved.StatusCode);
-            var tree = await client.GetStringAsync($"api/users/tree?objectGuid={groupId}");
-            Assert.Contains("Night guards " + suffix, await client.GetStringAsync("api/users/tree"));
-            Assert.Contains(userId, tree);
+            Assert.Contains(userId, await client.GetStringAsync($"api/users/tree?objectGuid={groupId}"));
 
             // A group that holds a user can't be deleted; once the user is gone it can.
             Assert.Equal(HttpStatusCode.BadRequest, (await client.DeleteAsync($"api/userGroups/{groupId}")).StatusCode);
             Assert.Equal(HttpStatusCode.NoContent, (await client.DeleteAsync($"api/users/{userId}")).StatusCode);
             Assert.Equal(HttpStatusCode.NoContent, (await client.DeleteAsync($"api/userGroups/{groupId}")).StatusCode);
-            Assert.DoesNotContain("Night guards " + suffix, await client.GetStringAsync("api/users/tree"));
+            Assert.DoesNotContain("Night shift " + suffix, await client.GetStringAsync($"api/users/tree?objectGuid={parentId}"));
+            Assert.Equal(HttpStatusCode.NoContent, (await client.DeleteAsync($"api/userGroups/{parentId}")).StatusCode);
         });
 
     [Fact]
