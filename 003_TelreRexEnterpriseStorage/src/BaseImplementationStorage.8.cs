@@ -433,6 +433,7 @@ public abstract partial class BaseImplementationStorage : IStorage
 
     /// <summary>
     /// Deletes a group only when it has no direct users; subgroups are not checked here.
+    /// The database refuses a group that still has subgroups.
     /// </summary>
     public async Task<bool> TryDeleteUserGroupAsync(UserGroupId groupId, IDeleteUserGroupReporter reporter, CancellationToken cancellationToken)
     {
@@ -456,7 +457,16 @@ public abstract partial class BaseImplementationStorage : IStorage
 
         deleteContext.Remove(foundGroup);
 
-        await deleteContext.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
+        try
+        {
+            await deleteContext.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
+        }
+        catch (DbUpdateException)
+        {
+            reporter.UserGroupContainsChildren();
+
+            return false;
+        }
 
         UserGroupRemoved?.Invoke(foundGroup.ToUserGroupIdentity());
 
