@@ -78,6 +78,8 @@ public abstract partial class BaseImplementationStorage : IStorage,
             .Where(dto => dto.Id == triggerId.InternalId && dto.GroupId != null)
             .OfType<AnalyticsEventTriggerDTO>()
             .Include(t => t.Channels)
+            // The answer shows the trigger's to-do list, changed or not.
+            .Include(t => t.ToDoList)
             .FirstOrDefaultAsync(cancellationToken);
 
         if (analyticsEventTriggerDto == null)

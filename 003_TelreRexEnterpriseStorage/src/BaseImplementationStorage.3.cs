@@ -314,8 +314,8 @@ public abstract partial class BaseImplementationStorage
     }
 
     /// <summary>
-    /// Lists only triggers with a null GroupId, the ones detached from their group and waiting for
-    /// removal. Non-analytics rows are still reported as Analytics, with a suffix marking the
+    /// Lists every trigger, those detached from their group and waiting for removal included.
+    /// Non-analytics rows are still reported as Analytics, with a suffix marking the
     /// configuration as faulty.
     /// </summary>
     public async Task<IReadOnlyList<TriggerIdentity>?> TryGetAllTriggersAsync(
@@ -325,7 +325,6 @@ public abstract partial class BaseImplementationStorage
         await using var readContext = GetContext();
         var dTOs = await readContext.EventsHandlingTriggers
             .AsNoTracking()
-            .Where(dto => dto.GroupId == null)
             .ToArrayAsync(cancellationToken);
 
         return dTOs.Select(

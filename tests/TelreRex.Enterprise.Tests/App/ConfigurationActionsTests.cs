@@ -83,8 +83,9 @@ public sealed class ConfigurationActionsTests
             Assert.Equal(HttpStatusCode.NoContent, moved.StatusCode);
             Assert.Contains(userId, await client.GetStringAsync($"api/users/tree?objectGuid={groupId}"));
 
-            // A group that holds a user can't be deleted; once the user is gone it can.
+            // A group that holds a user or a subgroup can't be deleted; once they are gone it can.
             Assert.Equal(HttpStatusCode.BadRequest, (await client.DeleteAsync($"api/userGroups/{groupId}")).StatusCode);
+            Assert.Equal(HttpStatusCode.BadRequest, (await client.DeleteAsync($"api/userGroups/{parentId}")).StatusCode);
             Assert.Equal(HttpStatusCode.NoContent, (await client.DeleteAsync($"api/users/{userId}")).StatusCode);
             Assert.Equal(HttpStatusCode.NoContent, (await client.DeleteAsync($"api/userGroups/{groupId}")).StatusCode);
             Assert.DoesNotContain("Night shift " + suffix, await client.GetStringAsync($"api/users/tree?objectGuid={parentId}"));
@@ -114,6 +115,12 @@ public sealed class ConfigurationActionsTests
             });
             trigger.EnsureSuccessStatusCode();
             Assert.Equal("Fire", (string?)JsonNode.Parse(await trigger.Content.ReadAsStringAsync())!["toDoList"]!["name"]);
+            // A rename keeps the list, and the history offers the trigger.
+            var triggerId = (string)JsonNode.Parse(await trigger.Content.ReadAsStringAsync())!["id"]!["id"]!;
+            var renamed = await client.PatchAsJsonAsync($"api/eventsHandling/config/groups/{groupId}/triggers/{triggerId}",
+                new JsonObject { ["$type"] = "UpdateAnalyticsServerEventTriggerRequest", ["name"] = "Smoke 2" });
+            Assert.Equal("Fire", (string?)JsonNode.Parse(await renamed.Content.ReadAsStringAsync())!["toDoList"]!["name"]);
+            Assert.Contains(triggerId, await client.GetStringAsync("api/eventsHandling/history/availableTriggers"));
 
             // Removing a list in use takes it from the trigger.
             Assert.Equal(HttpStatusCode.NoContent, (await client.DeleteAsync($"api/eventsHandling/config/toDoLists/{listId}")).StatusCode);
