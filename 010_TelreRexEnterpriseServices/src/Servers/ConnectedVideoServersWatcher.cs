@@ -50,6 +50,7 @@ public sealed class ConnectedVideoServersWatcher :
     private readonly ConcurrentDictionary<VideoServerId, UplinkConnection> _waitingServers = [];
     private readonly ConcurrentDictionary<VideoServerId, ConnectedServer> _connectedServers = [];
     private readonly ConcurrentDictionary<VideoServerId, UplinkConnection> _knownServers = [];
+    private readonly ConcurrentDictionary<UplinkConnection, DateTime> _greetingTimes = [];
     private readonly object _licenseSyncRoot = new();
 
     private UplinkListener? _listener;
@@ -172,11 +173,13 @@ public sealed class ConnectedVideoServersWatcher :
                 continue;
             }
 
-            _ = Task.Run(() => OnServerAcceptedAsync(server, cancellationToken));
+            var greetingTime = _getTime();
+            _ = Task.Run(() => OnServerAcceptedAsync(server, greetingTime, cancellationToken));
         }
     }
 
-    private async Task OnServerAcceptedAsync(UplinkConnection server, CancellationToken cancellationToken)
+    private async Task OnServerAcceptedAsync(UplinkConnection server, DateTime greetingTime,
+        CancellationToken cancellationToken)
     {
         var host = server.RemoteEndPoint.Address.ToString();
         var port = (ushort)server.RemoteEndPoint.Port;
@@ -189,6 +192,7 @@ public sealed class ConnectedVideoServersWatcher :
         }
 
         _logger.ConnectionReceived(serverId, host, port, server.Title);
+        _greetingTimes[server] = greetingTime;
         server.Disconnected += (_, _) => OnServerDisconnected(serverId, server);
 
         try
@@ -279,7 +283,7 @@ public sealed class ConnectedVideoServersWatcher :
         }
 
         var connected = new ConnectedServer(new UplinkedServer(serverId, server), ToAddress(server.RemoteEndPoint),
-            Interlocked.Increment(ref _connectionsCounter), server.Time, _getTime());
+            Interlocked.Increment(ref _connectionsCounter), server.Time, _greetingTimes[server]);
         if (!_connectedServers.TryAdd(serverId, connected))
         {
             _logger.ConnectionConflict(serverId, host, port, server.Title);
@@ -311,6 +315,7 @@ public sealed class ConnectedVideoServersWatcher :
     private void OnServerDisconnected(VideoServerId serverId, UplinkConnection server)
     {
         _waitingServers.TryRemove(new KeyValuePair<VideoServerId, UplinkConnection>(serverId, server));
+        _greetingTimes.TryRemove(server, out _);
 
         if (!_connectedServers.TryGetValue(serverId, out var connected) || connected.Server != server)
             return;
@@ -575,7 +580,8 @@ public sealed class ConnectedVideoServersWatcher :
     }
 
     /// <summary>
-    /// The server's clock runs on from the time it gave at its greeting.
+    /// The server's clock runs on from the time it gave at its greeting, paired with the own time the
+    /// greeting was received.
     /// </summary>
     private bool TryGetServerTime(VideoServerId serverId, out DateTime time)
     {

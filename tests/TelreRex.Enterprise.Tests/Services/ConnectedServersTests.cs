@@ -55,13 +55,17 @@ public class ConnectedServersTests
         var request = await WaitFor(() => watcher.GetRequests().SingleOrDefault(r => r.Id == serverId));
         Assert.Empty(watcher.GetSnapshot());
 
-        // The administrator approves the request: the configuration is stored with the server's key.
+        // The administrator approves the request a while later: the configuration is stored with the server's key.
+        await Task.Delay(1000);
         var configuration = new VideoServerConfiguration(serverId, request.PublicKey, "masterkey", request.Title);
         configurations[serverId] = configuration;
         serverAdded!(serverId, configuration);
 
         await WaitFor(() => watcher.GetSnapshot().SingleOrDefault(s => s.Id == serverId));
         Assert.Empty(watcher.GetRequests());
+        // The server's clock (the stand-in's is this machine's) does not lag by the wait for approval.
+        Assert.True(watcher.TimesService.TryGetServerTime(serverId, out var serverTime));
+        Assert.InRange(DateTime.UtcNow - serverTime, TimeSpan.FromMilliseconds(-500), TimeSpan.FromMilliseconds(500));
         Assert.True(watcher.TryGetServerInfo(serverId, out var info));
         Assert.Equal(3, info.ChannelsCount);
         Assert.Equal("Yard", watcher.GetChannelTitle(new ChannelId<VideoServerId>(serverId, 1)));
