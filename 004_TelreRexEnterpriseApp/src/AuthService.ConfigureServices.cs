@@ -203,6 +203,9 @@ namespace TelreRex.Enterprise.App
             else
                 services.AddSingleton<IEventsHandlingService, EventsHandlingServiceStub>();
             services.AddSingleton<IEventHandlingReportBuilder, EventHandlingReportBuilder>();
+            // Hosted services stop in reverse order: the video servers watcher stops (and drops its servers)
+            // after the channels reserving connector and the user actions journal have stopped following it
+            services.AddHostedService(sp => sp.GetRequiredService<ConnectedVideoServersWatcher>());
             if (configuration.GetValue<bool>($"FeatureManagement:{FeatureFlags.ChannelsReserving}"))
             {
                 services.AddSingleton(sp => new ChannelsSwitchingRepository(sp.GetRequiredService<IChannelsReservingStateStorage>(),
@@ -249,7 +252,6 @@ namespace TelreRex.Enterprise.App
             services.AddSingleton<MetricOnlineAnalyticsServersService>();
 
             // Hosted services, started in this order
-            services.AddHostedService(sp => sp.GetRequiredService<ConnectedVideoServersWatcher>());
             services.AddHostedService(sp => sp.GetRequiredService<ConnectedAnalyticsServersWatcher>());
             services.AddHostedService(sp => sp.GetRequiredService<ConnectedNvrServersWatcher>());
             services.AddHostedService(sp => sp.GetRequiredService<ConnectedUsersWatcher>());

@@ -2,8 +2,11 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using TelreRex.Enterprise.Domain.EventsHandling;
+using TelreRex.Enterprise.Services.ChannelsReserving;
 using TelreRex.Enterprise.Services.EventsHandling;
+using TelreRex.Enterprise.Services.Servers;
 using Xunit;
 
 namespace TelreRex.Enterprise.Tests.App;
@@ -40,4 +43,15 @@ public sealed class AppStartTests
             Assert.IsType<EventsHandlingService>(host.Services.GetRequiredService<IEventsHandlingService>());
             return Task.CompletedTask;
         }, new JsonObject { ["FeatureManagement"] = new JsonObject { ["EventsHandling"] = true } });
+
+    [Fact]
+    public Task With_channels_reserving_on_the_video_servers_watcher_stops_after_the_reserving_connector() =>
+        AppHost.RunAsync("telrerex_app_tests", (host, _) =>
+        {
+            // Hosted services stop in reverse order: servers dropped at shutdown must take no backup channels.
+            var hosted = host.Services.GetServices<IHostedService>().ToList();
+            Assert.InRange(hosted.FindIndex(s => s is ConnectedVideoServersWatcher), 0,
+                hosted.FindIndex(s => s is ChannelsReservingConnector) - 1);
+            return Task.CompletedTask;
+        }, new JsonObject { ["FeatureManagement"] = new JsonObject { ["ChannelsReserving"] = true } });
 }
