@@ -377,7 +377,10 @@ public abstract partial class BaseImplementationStorage : IStorage
     {
         using var updateContext = GetContext();
 
-        var foundGroup = await updateContext.Groups.FirstOrDefaultAsync(r => r.Id == groupId.InternalId, cancellationToken);
+        // ParentGroup is included so that clearing it on the null path is tracked as a change.
+        var foundGroup = await updateContext.Groups
+            .Include(g => g.ParentGroup)
+            .FirstOrDefaultAsync(r => r.Id == groupId.InternalId, cancellationToken);
 
         if (foundGroup is null)
         {

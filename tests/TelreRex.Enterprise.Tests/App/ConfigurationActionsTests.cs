@@ -87,9 +87,13 @@ public sealed class ConfigurationActionsTests
             Assert.Equal(HttpStatusCode.BadRequest, (await client.DeleteAsync($"api/userGroups/{groupId}")).StatusCode);
             Assert.Equal(HttpStatusCode.BadRequest, (await client.DeleteAsync($"api/userGroups/{parentId}")).StatusCode);
             Assert.Equal(HttpStatusCode.NoContent, (await client.DeleteAsync($"api/users/{userId}")).StatusCode);
-            Assert.Equal(HttpStatusCode.NoContent, (await client.DeleteAsync($"api/userGroups/{groupId}")).StatusCode);
+            // Moved to the root, the subgroup leaves its parent.
+            var toRoot = await client.PatchAsJsonAsync($"api/userGroups/{groupId}", new { parentGroupId = (Guid?)null });
+            Assert.Equal(HttpStatusCode.NoContent, toRoot.StatusCode);
+            Assert.Contains("Night shift " + suffix, await client.GetStringAsync("api/users/tree"));
             Assert.DoesNotContain("Night shift " + suffix, await client.GetStringAsync($"api/users/tree?objectGuid={parentId}"));
             Assert.Equal(HttpStatusCode.NoContent, (await client.DeleteAsync($"api/userGroups/{parentId}")).StatusCode);
+            Assert.Equal(HttpStatusCode.NoContent, (await client.DeleteAsync($"api/userGroups/{groupId}")).StatusCode);
         });
 
     [Fact]
