@@ -60,7 +60,7 @@ internal class AnalyticsServersWatcherLogger : IAnalyticsServersWatcherLogger
     {
         var m = $"{Resource.AnalyticsServersWatcher_JwtAuthError} ({serverId}): {message}";
         _getErrorsCollector(serverId).Add(m);
-        _logger.LogWarning(m + " ({serverId})", serverId);
+        _logger.LogWarning("{Message} ({serverId})", m, serverId);
     }
 
     public void GetServerInfoError(AnalyticsServerId serverId,
@@ -74,7 +74,7 @@ internal class AnalyticsServersWatcherLogger : IAnalyticsServersWatcherLogger
         {
             _getErrorsCollector(serverId).Add(m);
         }
-        _logger.LogWarning(m + " ({serverId})", serverId);
+        _logger.LogWarning("{Message} ({serverId})", m, serverId);
     }
 
     public void GetServerIdInvalidFormat(AnalyticsServerId serverId,
@@ -86,7 +86,7 @@ internal class AnalyticsServersWatcherLogger : IAnalyticsServersWatcherLogger
         {
             _getErrorsCollector(serverId).Add(m);
         }
-        _logger.LogWarning(m + " ({serverId})", serverId);
+        _logger.LogWarning("{Message} ({serverId})", m, serverId);
     }
 
     public void GetApiVersionInvalidFormat(AnalyticsServerId serverId,
@@ -98,7 +98,7 @@ internal class AnalyticsServersWatcherLogger : IAnalyticsServersWatcherLogger
         {
             _getErrorsCollector(serverId).Add(m);
         }
-        _logger.LogWarning(m + " ({serverId})", serverId);
+        _logger.LogWarning("{Message} ({serverId})", m, serverId);
     }
 
     public void GetKeyError(AnalyticsServerId serverId,
@@ -108,7 +108,7 @@ internal class AnalyticsServersWatcherLogger : IAnalyticsServersWatcherLogger
         var m = $"{Resource.AnalyticsServersWatcher_GetKeyError} ({serverId}): {message}";
         // No null check here: the collector lookup is always called with serverId.
         _getErrorsCollector(serverId).Add(m);
-        _logger.LogWarning(m + " ({serverId})", serverId);
+        _logger.LogWarning("{Message} ({serverId})", m, serverId);
     }
 
     public void AuthKeyIsNullError(AnalyticsServerId serverId,
@@ -126,7 +126,7 @@ internal class AnalyticsServersWatcherLogger : IAnalyticsServersWatcherLogger
         var m = string.Format(Resource.AnalyticsServersWatcher_UpdateTitlesError, serverId) + ": " + message;
         _getErrorsCollector(serverId).Add(m);
         // Title update failures are collected but logged only at Trace level.
-        _logger.LogTrace(m + " ({serverId})", serverId);
+        _logger.LogTrace("{Message} ({serverId})", m, serverId);
     }
 
     public void IdConflict(AnalyticsServerId serverId,
@@ -143,7 +143,7 @@ internal class AnalyticsServersWatcherLogger : IAnalyticsServersWatcherLogger
     {
         var m = Resource.AnalyticsServersWatcher_CheckStatusError+ ": " +message;
         _getErrorsCollector(serverId).Add(m);
-        _logger.LogWarning(m + " ({serverId})", serverId);
+        _logger.LogWarning("{Message} ({serverId})", m, serverId);
     }
 
     #endregion IAnalyticsServersWatcherLogger

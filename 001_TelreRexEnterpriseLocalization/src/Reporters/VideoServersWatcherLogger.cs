@@ -144,7 +144,7 @@ namespace TelreRex.Enterprise.Localization.Reporters
         // The server's reported version string fills the warning template.
         var m = string.Format(Resource.OutdatedVersionWarning, serverVersion);
         getErrorsCollector(serverId).Add(m);
-        logger.LogTrace(m + " ({serverId})", serverId);
+        logger.LogTrace("{Message} ({serverId})", m, serverId);
 
     }
  }
