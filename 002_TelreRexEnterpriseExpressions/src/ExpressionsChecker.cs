@@ -1,5 +1,6 @@
 using Microsoft.Extensions.Caching.Memory;
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 
@@ -81,13 +82,22 @@ namespace TelreRex.Enterprise.Expressions
             {
                 // A name "A.B" becomes ["B","A"]; Property then builds args.A.B, with the first
                 // element as the outermost property.
-                var properties = node.Member
-                    .Name
-                    .Split(".")
-                    .Reverse()
-                    .ToArray();
+                var properties = new List<string>();
+                Expression current = node;
+                while (current is MemberExpression member)
+                {
+                    properties.AddRange(member.Member
+                        .Name
+                        .Split(".")
+                        .Reverse());
+                    current = member.Expression;
+                    if (current is MemberExpression inner && inner.Expression is ConstantExpression)
+                    {
+                        break;
+                    }
+                }
 
-                return Property(properties);
+                return Property(properties.ToArray());
             }
 
             private Expression Property(ArraySegment<string> properties)
