@@ -266,7 +266,7 @@ public class ExpressionsSerializer
     ) ReadMethodInfo(JsonObject callNode)
     {
         var instanceNode = GetInstanceOrNull(callNode);
-        var instance = instanceNode is not null ? FromJson(instanceNode) : null;
+        var instance = instanceNode is not null ? FromJson(instanceNode, () => null) : null;
 
         var declaringTypeName = GetDeclaringTypeNameOrNull(callNode);
         var declaringType = declaringTypeName is not null
@@ -275,7 +275,7 @@ public class ExpressionsSerializer
 
         var methodName = GetName(callNode);
         var args = ParseArgs(GetArgsOrNull(callNode));
-        var memberInfo = GetMemberInfo(declaringType, methodName, args);
+        var memberInfo = GetMemberInfo(declaringType, methodName, args, instance);
         return (instance, memberInfo, args);
     }
 
@@ -491,12 +491,12 @@ public class ExpressionsSerializer
     );
 
     internal static MethodInfo GetMemberInfo(Type? declaringType, string methodName,
-        IReadOnlyList<Expression>? args)
+        IReadOnlyList<Expression>? args, Expression? instance)
     {
         // declaringType can be null for 'Enumerable.Any(Func<...'
         declaringType ??= ResolveType(methodName);
 
-        return declaringType.GetMethods(BindingFlags.Public | BindingFlags.Static)
+        return declaringType.GetMethods(BindingFlags.Public | (instance is null ? BindingFlags.Static : BindingFlags.Instance))
             .FirstOrDefault(mi => mi.Name == methodName && mi.GetParameters().Length == (args?.Count ?? 0)) ??
                throw new ExpressionsException($"No method with name '{methodName}' has been found");
     }

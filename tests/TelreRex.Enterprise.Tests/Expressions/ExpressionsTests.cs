@@ -10,7 +10,7 @@ public class ExpressionsTests
 {
     public sealed class Inner { public int Count { get; init; } }
 
-    public sealed class Args { public Inner Inner { get; init; } = new(); public bool Flag { get; init; } }
+    public sealed class Args { public Inner Inner { get; init; } = new(); public bool Flag { get; init; } public string Name { get; init; } = ""; }
 
     private sealed class Resolver : ITypeResolver
     {
@@ -18,6 +18,7 @@ public class ExpressionsTests
         {
             "Inner.Count" => typeof(int),
             "Flag" => typeof(bool),
+            "Name" => typeof(string),
             _ => null,
         };
     }
@@ -46,6 +47,20 @@ public class ExpressionsTests
         Assert.True(checker.Run(condition, new Args { Inner = new Inner { Count = 5 } }));
         Assert.False(checker.Run(condition, new Args { Inner = new Inner { Count = 5 }, Flag = true }));
         Assert.False(checker.Run(condition, new Args { Inner = new Inner { Count = 4 } }));
+    }
+
+    [Fact]
+    public void ChecksAnInstanceMethodCalledOnAProperty()
+    {
+        var condition = ExpressionsSerializer.FromJson(JsonNode.Parse("""
+            {"$type":"Equal",
+             "left":{"$type":"Call","name":"ToUpper","instance":{"$type":"MemberAccess","name":"Name"}},
+             "right":{"$type":"Constant","value":"CAM 1"}}
+            """)!.AsObject(), new Resolver());
+        var readBack = ExpressionsSerializer.FromJson(ExpressionsSerializer.ToJson(condition));
+
+        Assert.True(new Checker().Run(readBack, new Args { Name = "cam 1" }));
+        Assert.False(new Checker().Run(readBack, new Args { Name = "cam 2" }));
     }
 
     [Fact]
