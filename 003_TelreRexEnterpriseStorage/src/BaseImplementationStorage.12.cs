@@ -109,7 +109,7 @@ public abstract partial class BaseImplementationStorage : IStorage //-V3073
         }
     }
     
-#if STORAGE_REPEATS // repeat of IEventsHandlingHistoryStorage.RemoveByServer
+#if STORAGE_REPEATS // a history no interface declares
     async Task IServersConfigurationRepository<VideoServerId, VideoServerConfiguration, VideoServerIdentity>.DeleteHistory(IServerId serverId,
         CancellationToken cancellationToken)
     {
@@ -119,7 +119,7 @@ public abstract partial class BaseImplementationStorage : IStorage //-V3073
         {
             // ExecuteDeleteAsync issues one DELETE directly, bypassing the change tracker, so no
             // SaveChanges is needed.
-            await context.EventsHandlingHistory
+            await context.VideoServersConfigHistory
                 .Where(dto => dto.ServerId == serverId.ToString())
                 .ExecuteDeleteAsync(cancellationToken);
         }
