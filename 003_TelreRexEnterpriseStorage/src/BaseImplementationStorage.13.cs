@@ -139,10 +139,10 @@ public abstract partial class BaseImplementationStorage : IStorage,
                               ? LocalDateTime.FromDateTime(serverCurrentTime)
                               : reserve.ReservedChannelDateTimeEnd;
 
-                // Steps in whole days from the start's own time of day while staying at or before
-                // the end. For example, a start of 1 Mar 08:00 and an end of 3 Mar 10:00 visit 1,
+                // Steps in whole calendar days from the start's date through the end's date.
+                // For example, a start of 1 Mar 08:00 and an end of 3 Mar 10:00 visit 1,
                 // 2 and 3 Mar.
-                for (var day = reserve.ReservedChannelDateTimeStart; day <= end; day = day.PlusDays(1))
+                for (var day = reserve.ReservedChannelDateTimeStart.Date; day <= end.Date; day = day.PlusDays(1))
                 {
                     if (!days.TryGetValue(reserve.ReservedChannelIndex, out var channelDays))
                     {
@@ -152,7 +152,7 @@ public abstract partial class BaseImplementationStorage : IStorage,
 
                     // Only the date is kept, with DateTimeKind Unspecified. The SortedSet drops
                     // days repeated across overlapping intervals and keeps them ascending.
-                    channelDays.Add(day.Date.ToDateTimeUnspecified());
+                    channelDays.Add(day.ToDateTimeUnspecified());
                 }
             }
 

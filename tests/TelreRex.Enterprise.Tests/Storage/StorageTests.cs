@@ -245,6 +245,13 @@ public class StorageTests(StorageFixture fixture) : IClassFixture<StorageFixture
         Assert.Equal(1u, Assert.Single(range).ReservedChannel.Index);
         var nearby = await _storage.ReadNearbyHistoryAsync(server, [0], start.AddMinutes(1), DateTime.Now, Reporter<IRepositoryReporter>(out _), None);
         Assert.Equal(0u, Assert.Single(nearby).ReservedChannel.Index);
+
+        // A reservation from 23:00, still open at 01:00 by the server's clock, is listed on both dates.
+        var overnight = new VideoServerChannelId(new VideoServerId(Guid.NewGuid()), 0);
+        await _storage.StartReservingRecordAsync(overnight, new VideoServerChannelId(backup, 5), DateTime.Today.AddHours(-1), DateTime.Today.AddHours(-1),
+            DateTime.Today.AddHours(-1), Reporter<ICommonReporter>(out _), None);
+        var days = await _storage.GetDaysOfChannelHistoryReservedAsync(overnight.ServerId, [0], DateTime.Today.AddHours(1), None);
+        Assert.Equal([DateTime.Today.AddDays(-1), DateTime.Today], Assert.Single(days).Days);
     }
 
     [Fact]
