@@ -91,10 +91,11 @@ public abstract partial class BaseImplementationStorage :
 		await using var context = GetContext();
 		if (groupId is not null) {
 			var group = context.Groups.FirstOrDefault(r => r.Id == groupId.Value.InternalId);
-			if (group == null) 
+			if (group == null) {
 				reporter.UserGroupNotFound();
-			else
-				user.Group = group;
+				return null;
+			}
+			user.Group = group;
 		}
 		await context.Users.AddAsync(user, cancellationToken);
 		if (!await SaveChangesAnd(CheckUniqueViolation, context, () => reporter.UserDuplicate(name.Name), cancellationToken)) return null;
