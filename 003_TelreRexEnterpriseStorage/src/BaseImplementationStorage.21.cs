@@ -113,6 +113,10 @@ namespace TelreRex.Enterprise.Storage
             await using var context = GetContext();
 
             var role = await context.Roles.AsNoTracking()
+                .Include(r => r.VideoServerStreamPermissions)
+                .Include(r => r.VideoServerArchivePermissions)
+                .Include(r => r.VideoServerPtzPermissions)
+                .Include(r => r.VideoServerHandlerPermissions)
                 .FirstOrDefaultAsync(r => r.Id == roleId.InternalId, cancellationToken);
 
             // A missing role gives defaults without calling the reporter, unlike the analytics
