@@ -206,11 +206,10 @@ public abstract partial class BaseImplementationStorage : IStorage
                 serverState.NvrServerConfigurationDTOId = null;
                 if (state.NvrState is NvrState.Authorized authorized) {
                     serverState.NvrServerConfigurationDTOId = legacy.ServerId;
-                    // Only a configuration already tracked by this context (Local) gets the
-                    // password from the authorized state. No query is issued for it. In this
-                    // method nothing else loads configurations into this context.
-                    if (state.Parameters != null && context.NvrServerConfigurations.Local.FirstOrDefault(
-                            r => r.NvrId == legacy.ServerId) is { } cachedServer) {
+                    // The configuration of this server is queried through this context and gets
+                    // the password from the authorized state.
+                    if (state.Parameters != null && await context.NvrServerConfigurations.FirstOrDefaultAsync(
+                            r => r.NvrId == legacy.ServerId, cancellationToken) is { } cachedServer) {
                         cachedServer.Salt = authorized.Password.Salt.Value;
                         cachedServer.Password = authorized.Password.Value.Value;
                         cachedServer.EncryptMethod = authorized.Password.Value.Method;
