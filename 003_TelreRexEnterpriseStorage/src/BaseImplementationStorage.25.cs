@@ -152,7 +152,7 @@ namespace TelreRex.Enterprise.Storage
             // The event is raised only after the save. A failed conversion still yields true
             // without notification.
             if (TryConvert(serverEntity, serverId, reporter, out var configuration))
-                VideoServerUpdated?.Invoke(serverId, configuration, configuration with { PublicKey = encryptedPublicKey.Value });
+                VideoServerUpdated?.Invoke(serverId, configuration, configuration with { PublicKey = publicKey });
 
             return true;
         }
