@@ -37,6 +37,7 @@ public abstract partial class BaseImplementationStorage
         CancellationToken cancellationToken)
     {
         AnalyticsServerConfigurationDTO? serverConfig;
+        string? oldUrl;
 
         await using (var db = GetContext())
         {
@@ -54,6 +55,7 @@ public abstract partial class BaseImplementationStorage
                 return true;
             }
 
+            oldUrl = serverConfig.Url;
             serverConfig.Url = newServerAddress.ToString();
 
             await db.SaveChangesAsync(cancellationToken);
@@ -61,6 +63,7 @@ public abstract partial class BaseImplementationStorage
 
         // By this point the new URL is already saved. If TryConvert fails, no event is raised, but
         // the call still returns true.
+        serverConfig.Url = oldUrl;
         if (TryConvert(serverId, serverConfig, reporter, out var oldConfiguration))
         {
             // The second configuration is the first one with only Address replaced by the
