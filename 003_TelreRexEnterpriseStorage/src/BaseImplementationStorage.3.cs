@@ -88,6 +88,7 @@ public abstract partial class BaseImplementationStorage
         await using var updateContext = GetContext();
         var dto = await updateContext.EventsHandlingTriggers
             .Where(dto => dto.Id == triggerId.InternalId)
+            .Include(t => t.Channels)
             .FirstOrDefaultAsync(cancellationToken);
 
         if (dto == null)
@@ -220,7 +221,8 @@ public abstract partial class BaseImplementationStorage
             // channel of the same kind.
             var outdatedOldChannels = nonMatchingOldChannels.Where(oldNotifyChannel =>
                     !newChannelsList.Any(newNotifyChannel => newNotifyChannel.Kind == oldNotifyChannel.ChannelKind
-                    && newNotifyChannel.NotifyJSON().Equals(oldNotifyChannel.ChannelJSON)));
+                    && newNotifyChannel.NotifyJSON().Equals(oldNotifyChannel.ChannelJSON)))
+                .ToList();
 
             foreach (var channelDB in outdatedOldChannels)
             {
@@ -309,7 +311,7 @@ public abstract partial class BaseImplementationStorage
             .Where(c => c.TriggerId == triggerId.InternalId)
             .ExecuteDeleteAsync(cancellationToken);
 
-        ConfigGroupRolesChanged?.Invoke();
+        ConfigGroupTriggersChanged?.Invoke();
         return true;
     }
 
