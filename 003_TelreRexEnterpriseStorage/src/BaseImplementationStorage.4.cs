@@ -343,6 +343,9 @@ public abstract partial class BaseImplementationStorage: IStorage
 
         await deleteContext.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
 
+        var roleIdentity = new RoleIdentity(roleId, rolesDto.Name);
+        AnalyticsServerPermissionsChanged?.Invoke(roleIdentity, serverId, new ());
+
         return true;
     }
 
@@ -395,7 +398,7 @@ public abstract partial class BaseImplementationStorage: IStorage
             return null;
         }
         
-        var maxOrder = context.Roles.Max(r => (uint?)r.Order) ?? 0;
+        var maxOrder = context.Roles.Max(r => (uint?)r.Order + 1) ?? 0;
 
         roleDto = new ()
         {
