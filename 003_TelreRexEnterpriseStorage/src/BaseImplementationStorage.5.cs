@@ -47,6 +47,7 @@ public abstract partial class BaseImplementationStorage :
             RoleDTO? roleDto = updateContext.Roles
                 .Include(r => r.Users)
                 .Include(r => r.ParentRoles)
+                .Include(r => r.Roles)
                 .FirstOrDefault(r => r.Id == id.InternalId);
             if (roleDto == null) {
                 reporter.RoleNotFound();
@@ -75,8 +76,7 @@ public abstract partial class BaseImplementationStorage :
             await updateContext.SaveChangesAsync(cancellationToken)
                 .ConfigureAwait(false);
             // Built from the tracked entity after saving, so the entry reflects the replaced
-            // users. Roles is not included in this query, so the child-role list comes from
-            // whatever the context already tracks.
+            // users. Roles is included in this query, so the child-role list is complete.
             roleInfo = CreateRoleGraphEntry(roleDto);
         }
 

@@ -119,6 +119,21 @@ public class StorageTests(StorageFixture fixture) : IClassFixture<StorageFixture
     }
 
     [Fact]
+    public async Task RoleRelations_ChangeTellsTheRoleWithItsChildRoles()
+    {
+        var parent = await _storage.TryAddRoleAsync("shift-leads", Reporter<ICreateOrUpdateRoleReporter>(out _), None);
+        var child = await _storage.TryAddRoleAsync("shift-members", Reporter<ICreateOrUpdateRoleReporter>(out _), None);
+        Assert.True(await _storage.TryUpdateRoleRelationsAsync(child!.Id, new RoleRelations([parent!.Id], null), Reporter<IRoleOperationReporter>(out _), None));
+
+        RoleGraphEntry? told = null;
+        void OnChanged(RoleGraphEntry entry) => told = entry;
+        _storage.RoleRelationsChanged += OnChanged;
+        Assert.True(await _storage.TryUpdateRoleRelationsAsync(parent.Id, new RoleRelations(null, []), Reporter<IRoleOperationReporter>(out _), None));
+        _storage.RoleRelationsChanged -= OnChanged;
+        Assert.Equal([child], told!.ChildRoles);
+    }
+
+    [Fact]
     public async Task Role_KeepsItsVideoServerPermissions()
     {
         var role = await _storage.TryAddRoleAsync("operators", Reporter<ICreateOrUpdateRoleReporter>(out _), None);
