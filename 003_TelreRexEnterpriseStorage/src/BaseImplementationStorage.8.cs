@@ -426,11 +426,26 @@ public abstract partial class BaseImplementationStorage : IStorage
 
             return true;
         }
-        catch (DbUpdateException _)
+        catch (DbUpdateException ex)
         {
-            reporter.UserGroupNotFound();
+            var message = ex.InnerException?.Message ?? ex.Message;
 
-            return false;
+            // The schema names the unique index on the group name IX_Groups_Name.
+            if (message.Contains("IX_Groups_Name"))
+            {
+                reporter.UserGroupWithTheSameNameAlreadyExist(foundGroup.Name);
+
+                return false;
+            }
+
+            if (ex is DbUpdateConcurrencyException)
+            {
+                reporter.UserGroupNotFound();
+
+                return false;
+            }
+
+            throw;
         }
     }
 

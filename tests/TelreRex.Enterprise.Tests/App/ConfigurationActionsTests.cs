@@ -75,6 +75,9 @@ public sealed class ConfigurationActionsTests
             var renamed = await client.PatchAsJsonAsync($"api/userGroups/{groupId}", new { name = "Night shift " + suffix });
             Assert.Equal(HttpStatusCode.NoContent, renamed.StatusCode);
             Assert.Contains("Night shift " + suffix, await client.GetStringAsync($"api/users/tree?objectGuid={parentId}"));
+            // A name another group holds is refused as taken.
+            var taken = await client.PatchAsJsonAsync($"api/userGroups/{groupId}", new { name = "Guards " + suffix });
+            Assert.Equal(HttpStatusCode.Conflict, taken.StatusCode);
 
             var user = await client.PostAsJsonAsync("api/users", new { userName = "guard" + suffix, password = "pw" });
             user.EnsureSuccessStatusCode();
