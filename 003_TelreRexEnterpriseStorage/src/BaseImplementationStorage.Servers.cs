@@ -31,9 +31,11 @@ public abstract partial class BaseImplementationStorage
             if (serverDTO.LastKnowTitle == title)
                 return true;
 
+            var oldTitle = serverDTO.LastKnowTitle;
             serverDTO.LastKnowTitle = title;
 
             await context.SaveChangesAsync(cancellationToken);
+            serverDTO.LastKnowTitle = oldTitle;
         }
 
         // The event fires after the context is disposed and the save has committed. If the row
@@ -64,9 +66,11 @@ public abstract partial class BaseImplementationStorage
             if (serverDTO.LastKnowTitle == title)
                 return true;
 
+            var oldTitle = serverDTO.LastKnowTitle;
             serverDTO.LastKnowTitle = title;
 
             await context.SaveChangesAsync(cancellationToken);
+            serverDTO.LastKnowTitle = oldTitle;
         }
 
         if (TryConvert(serverId, serverDTO, reporter, out var serverConfig))
@@ -101,10 +105,16 @@ public abstract partial class BaseImplementationStorage
 
             // Salt, password and method must change together; a row with a mismatched set cannot
             // be decrypted.
+            var oldSalt = serverDTO.Salt;
+            var oldPassword = serverDTO.Password;
+            var oldMethod = serverDTO.EncryptMethod;
             serverDTO.Salt = salt.Value;
             serverDTO.Password = encryptedValue.Value;
             serverDTO.EncryptMethod = encryptedValue.Method;
             await context.SaveChangesAsync(cancellationToken);
+            serverDTO.Salt = oldSalt;
+            serverDTO.Password = oldPassword;
+            serverDTO.EncryptMethod = oldMethod;
         }
 
         if (TryConvert(serverId, serverDTO, reporter, out var serverConfig)) {
