@@ -29,9 +29,9 @@ namespace TelreRex.Enterprise.App.Infrastructure
 
 		private static AuthenticationBuilder AddJwtScheme(this AuthenticationBuilder builder, IM.TokenValidationParameters tokenValidationParameters)
 		{
-			// This makes IdentityModel exceptions and logs include personal data, such as token
-			// contents.
-			IdentityModelEventSource.ShowPII = true;
+			// This keeps personal data, such as token contents, out of IdentityModel exceptions
+			// and logs.
+			IdentityModelEventSource.ShowPII = false;
 
 			builder.AddJwtBearer(
 				options =>
