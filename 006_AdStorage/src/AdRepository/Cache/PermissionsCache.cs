@@ -102,7 +102,7 @@ abstract class PermissionsCache<TId, TServerPermissionsDTO> : IDisposable
       {
         if (MemoryCache.TryGetValue(roleId, out TServerPermissionsDTO? permissions))
         {
-          MemoryCache.Set(roleId, this.RemoveServer(permissions, serverId));
+          MemoryCache.Set(roleId, this.RemoveServer(permissions, serverId), PermissionsCacheEntryOptions);
         }
       }
     }
