@@ -274,7 +274,7 @@ namespace AdStorage.AdRepository {
                 return new RoleDescription(identity, subjectProperties, roles);
             }
 
-            public string[] ReadRoleFullInfoAttributes => new[] { LDAPAttributesNames.AccountName, LDAPAttributesNames.ObjectGuid, LDAPAttributesNames.MemberOf, LDAPAttributesNames.Member, LDAPAttributesNames.DomProfile, LDAPAttributesNames.DomUseAuthServer };
+            public string[] ReadRoleFullInfoAttributes => new[] { LDAPAttributesNames.AccountName, LDAPAttributesNames.ObjectGuid, LDAPAttributesNames.MemberOf, LDAPAttributesNames.Member, LDAPAttributesNames.DomProfile, LDAPAttributesNames.DomUseAuthServer, LDAPAttributesNames.DomSubjectProperties };
 
             public RoleGraphEntry ReadRoleFullInfo(LdapEntry ldapEntry, LdapConnection ldapConnection, string domainName) {
                 var readRoleDescription = ReadRoleDescription(ldapEntry, ldapConnection);
@@ -926,9 +926,10 @@ namespace AdStorage.AdRepository {
                     return Array.Empty<TreeItem<Entity>>();
                 }
                 var treeObjects = await GetTreeEntities(rootGroup.DistinguishedName, entities, reporter, cancellationToken);
-                // Items are linked to parents by cutting off the first RDN of their DN. The root
-                // DN itself is the top of the tree and is not included as an item.
-                return TreeHelpers.GenerateTree<Entity, string>(treeObjects, o => o.DistinguishedName, o => GetParentDn(o.DistinguishedName), rootGroup.DistinguishedName);
+                // Items are linked to parents by cutting off the first RDN of their DN, ignoring
+                // letter case. The root DN itself is the top of the tree and is not included as an
+                // item.
+                return TreeHelpers.GenerateTree<Entity, string>(treeObjects, o => o.DistinguishedName.ToLowerInvariant(), o => GetParentDn(o.DistinguishedName).ToLowerInvariant(), rootGroup.DistinguishedName.ToLowerInvariant());
             }
 
             return RequestWithExceptionsHandling(GenerateTreeAsync, Array.Empty<TreeItem<Entity>>, reporter, cancellationToken);
@@ -949,13 +950,13 @@ namespace AdStorage.AdRepository {
         /// Walks up from the entity by removing one RDN at a time until the root DN is reached,
         /// collecting the entity and every level between, but not the root. For
         /// "CN=u,OU=a,DC=x,DC=y" with root "DC=x,DC=y", this gives "CN=u,OU=a,DC=x,DC=y" and
-        /// "OU=a,DC=x,DC=y". The entity must lie under the root with exactly the same DN text, or
-        /// the loop never meets it.
+        /// "OU=a,DC=x,DC=y". The entity must lie under the root with the same DN text, ignoring
+        /// letter case, or the loop never meets it.
         /// </summary>
         private static IReadOnlyList<string> GetAllParents(string root, string entity) {
             var distinguishedName = entity;
             var entities = new List<string>();
-            while (distinguishedName != root) {
+            while (!string.Equals(distinguishedName, root, StringComparison.OrdinalIgnoreCase)) {
                 entities.Add(distinguishedName);
                 distinguishedName = GetParentDn(distinguishedName);
             }
@@ -970,10 +971,19 @@ namespace AdStorage.AdRepository {
 
         /// <summary>
         /// Splits at the first comma only. For "CN=u,OU=a,DC=x" this gives "OU=a,DC=x". An escaped
-        /// comma inside an RDN is split as well.
+        /// comma inside an RDN is skipped.
         /// </summary>
         private static string GetParentDn(string distinguishedName) {
-            return distinguishedName.Split(",", 2).Last();
+            for (var i = 0; i < distinguishedName.Length; i++) {
+                if (distinguishedName[i] == '\\') {
+                    i++;
+                    continue;
+                }
+                if (distinguishedName[i] == ',') {
+                    return distinguishedName.Substring(i + 1);
+                }
+            }
+            return distinguishedName;
         }
 
         /// <summary>

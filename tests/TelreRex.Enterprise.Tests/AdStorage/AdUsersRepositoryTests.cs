@@ -20,11 +20,11 @@ public class AdUsersRepositoryTests
     private static readonly RoleId VideoOperators = new(Guid.Parse("1a2b3c4d-5e6f-4a7b-8c9d-0e1f2a3b4c10"));
     private static readonly VideoServerId SeededServer = VideoServerId.Parse("A1B2C3D4E5F60718293A4B5C6D7E8F90");
 
-    private static Task<AdUsersRepository> CreateAsync(int port)
+    private static Task<AdUsersRepository> CreateAsync(int port, string root = "DC=telrerex,DC=local")
     {
         Environment.SetEnvironmentVariable("LDAP_STANDIN_LDIF", Path.Combine(AppContext.BaseDirectory, "AdStorage", "seed.ldif"));
         var configuration = DomainConfiguration.Create("127.0.0.1", port, "svc-telrerex", "Svc-Pass-1", "TELREREX",
-            "DC=telrerex,DC=local", string.Empty);
+            root, string.Empty);
         return AdUsersRepository.CreateAsync(configuration, LDAPAttributesNames.CreateForAD(), TimeSpan.FromMinutes(5),
             Recorder.Create<IUserGroupOperationReporter>(out _), Recorder.Create<ILdapLogger>(out _));
     }
@@ -55,6 +55,16 @@ public class AdUsersRepositoryTests
         var role = await repository.TryGetRoleFullInfoAsync(VideoOperators, Recorder.Create<IRoleOperationReporter>(out _), default);
         Assert.Equal(Ivan, Assert.Single(role!.Users).Id);
         Assert.Equal("Shift Leaders", Assert.Single(role.ChildRoles).Name);
+    }
+
+    [Fact]
+    public async Task UsersAreFoundByNameUnderARootWrittenInOtherLetterCase()
+    {
+        using var repository = await CreateAsync(10389, "dc=TELREREX,dc=LOCAL");
+
+        var found = Assert.Single(await repository.GetUsersByNameAsync("petr", Recorder.Create<IMoveUserToGroupReporter>(out _), default));
+        Assert.Equal("Operators", Assert.IsType<Group>(found.Item).Name);
+        Assert.Equal(Ivan, Assert.IsType<User>(Assert.Single(found.Children!).Item).UserIdentity.Id);
     }
 
     [Fact]
@@ -103,6 +113,25 @@ public class AdUsersRepositoryTests
             Assert.Equal(permissions.Channels, read.Channels);
             Assert.Equal((permissions.AccessLevelForEvents, permissions.TxLimit), (read.AccessLevelForEvents, read.TxLimit));
             Assert.Equal([newServer], await repository.TryGetVideoServersAsync(VideoOperators, Recorder.Create<IRoleOperationReporter>(out _), default));
+        }
+    }
+
+    [Fact]
+    public async Task RoleLocalSecurityIsWrittenAndReadBackWithTheRoleFullInfo()
+    {
+        var localSecurity = new SubjectLocalSecurity(true, false, true, false, false);
+        using (var repository = await CreateAsync(10392))
+        {
+            Assert.True(await repository.TryUpdateRolePropertiesAsync(VideoOperators,
+                new RolePropertiesUpdateRequest("Video Operators", new SubjectPropertiesUpdateRequest(null, null, localSecurity)),
+                Recorder.Create<ICreateOrUpdateRoleReporter>(out _), default));
+        }
+
+        // A second repository has empty caches, so it reads what the directory now holds.
+        using (var repository = await CreateAsync(10392))
+        {
+            var role = await repository.TryGetRoleFullInfoAsync(VideoOperators, Recorder.Create<IRoleOperationReporter>(out _), default);
+            Assert.Equal(localSecurity, role!.Description.Properties.LocalSecurity);
         }
     }
 
