@@ -37,14 +37,14 @@ internal class ErrorsList : IErrorsCollector
         => IsOperationCanceled = true;
 
     /// <summary>
-    /// The code of the latest Add always replaces the earlier one, and the list keeps only the
+    /// A nonzero code of the latest Add replaces the earlier one, and the list keeps only the
     /// newest maxLength entries, so the oldest are dropped first.
     /// </summary>
     public void Add(string error, int code = 0)
     {
         _errors.Add(error);
 
-        _lastStatusCode = code;
+        if (code != 0) _lastStatusCode = code;
 
         while (_errors.Count > _maxLength) _errors.RemoveAt(0);
     }
