@@ -8,8 +8,8 @@ static class LocalizationHelper
 {
     public static CultureInfo? DetectCultureOrNull(this HttpRequest request)
     {
-        // Only the first Accept-Language header value is used, as a whole.
-        var clientCulture = request.Headers.AcceptLanguage.FirstOrDefault();
+        // Only the first language tag of the first Accept-Language header value is used, without its quality weight.
+        var clientCulture = request.Headers.AcceptLanguage.FirstOrDefault()?.Split(',')[0].Split(';')[0].Trim();
 
         var cultureInfo = GetSpecificCultureOrNull();
 
