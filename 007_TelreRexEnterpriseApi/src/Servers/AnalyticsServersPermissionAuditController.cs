@@ -43,7 +43,7 @@ public sealed class AnalyticsServersPermissionAuditController : ControllerBase
 
         // Disposed at the end of the request. It sends composition errors and role search errors
         // into the shared list.
-        using var compositionReporterWrapper = new ServerPermissionsCompositionReporterWrapper<VideoServerId>(
+        using var compositionReporterWrapper = new ServerPermissionsCompositionReporterWrapper<AnalyticsServerId>(
             _reportersFactory.CreateServerPermissionsCompositionReporter(userId, serverId, errors),
             _reportersFactory.CreateSearchAllRolesForUserReporter(errors),
             serverNotFound: _ => serverNotFound = true);
