@@ -836,7 +836,7 @@ namespace TelreRex.Enterprise.Api.UsersConfig
             var serverNotFound = false;
             var errors = new ErrorsList(ErrorsCount);
 
-            using var reporter = new ServerPermissionsOperationReporterWrapper<AnalyticsServerId>(
+            using var reporter = new ServerPermissionsOperationReporterWrapper<NvrServerId>(
                 _reportersFactory.CreateServerPermissionsOperationReporter(serverId, errors),
                 _ => serverNotFound = true);
 
