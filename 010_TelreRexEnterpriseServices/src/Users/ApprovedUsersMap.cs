@@ -32,7 +32,10 @@ public class ApprovedUsersMap<TId, TPermissions> : IApprovedUsersMap<TId, TPermi
             }, 
             (_, dict) =>
             {
-                dict.AddOrUpdate(serverId, permissions, (_, _) => permissions);
+                lock (dict)
+                {
+                    dict.AddOrUpdate(serverId, permissions, (_, _) => permissions);
+                }
                 return dict;
             });
     }
@@ -84,9 +87,13 @@ public class ApprovedUsersMap<TId, TPermissions> : IApprovedUsersMap<TId, TPermi
     {
         // An inner map that becomes empty is removed, so that GetConnectedServers returns an empty
         // list and TryUpdate ignores the user.
-        if (permissionsMap.TryRemove(serverId, out _) && permissionsMap.Count == 0)
+        if (permissionsMap.TryRemove(serverId, out _))
         {
-            _map.TryRemove(userId, out _);
+            lock (permissionsMap)
+            {
+                if (permissionsMap.Count == 0)
+                    _map.TryRemove(new KeyValuePair<UserId, ConcurrentDictionary<TId, TPermissions>>(userId, permissionsMap));
+            }
         }
     }
 }
