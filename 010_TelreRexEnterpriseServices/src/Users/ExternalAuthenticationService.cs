@@ -1,4 +1,5 @@
 using System.Net;
+using System.Text;
 using System.Text.Json;
 using TelreRex.Enterprise.Domain.Reporters;
 using TelreRex.Enterprise.Domain.Shared;
@@ -17,7 +18,8 @@ public class ExternalAuthenticationService(Uri uri) : IExternalAuthenticationSer
         var jsonContent = JsonSerializer.Serialize(new Credentials(name.Name, password));
         try
         {
-            var response = await client.PostAsync(uri, new StringContent(jsonContent), cancellationToken);
+            var response = await client.PostAsync(uri,
+                new StringContent(jsonContent, Encoding.UTF8, "application/json"), cancellationToken);
             // A 401 response means the password was wrong, and any other non-success status is
             // reported as a service error. Both give false with no exception.
             if (!response.IsSuccessStatusCode)

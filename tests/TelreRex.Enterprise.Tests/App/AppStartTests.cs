@@ -37,6 +37,13 @@ public sealed class AppStartTests
         });
 
     [Fact]
+    public Task With_an_external_authentication_service_the_admin_logs_in_once_it_accepts_the_password() =>
+        // The directory is a second host of the program: its login takes the credentials as JSON.
+        AppHost.RunAsync("telrerex_app_tests", (_, directory) =>
+            AppHost.RunAsync("telrerex_app_tests", (_, client) => AppHost.LogInAdminAsync(client),
+                new JsonObject { ["ExternalAuthenticationService"] = new Uri(directory.BaseAddress!, "api/auth/login").ToString() }));
+
+    [Fact]
     public Task With_events_handling_on_the_program_hands_over_the_events_handling_service() =>
         AppHost.RunAsync("telrerex_app_tests", (host, _) =>
         {
