@@ -344,6 +344,15 @@ namespace SetupServerBootsrapGui.Bootstrap
                 {
                     if (this.Bootstrapper.Command.Display != Display.Full)
                     {
+                        if (this.SetupState == SetupState.FailedOnDowngrade)
+                        {
+                            if (this.Bootstrapper.Command.Display == Display.None)
+                            {
+                                ManagedBA.CloseUIAndExit();
+                            }
+                            return;
+                        }
+
                         Bootstrapper.Engine.Log(LogLevel.Verbose, $"Invoking automatic plan for {this.LaunchAction}");
                         Bootstrapper.Engine.Plan(this.LaunchAction);
                     }
@@ -458,18 +467,21 @@ namespace SetupServerBootsrapGui.Bootstrap
                         {
                             List<string> data = ea.Data.ToList();
 
-                            int progressState = 0;
-                            int.TryParse(data[2], out progressState);
-
-                            RunOnUIThread(() =>
+                            if (data.Count > 2)
                             {
-                                CurrentStage = data[1];
-                                // Field 2 is divided by the number of packages in the bundle.
-                                // Example: with 3 packages and field 2 equal to "1", the bar shows
-                                // (1 / 3) * 100 = 33.
-                                var progress = ((double)progressState / this.bootstrapperBundleData.Data.Packages.Length) * 100;
-                                GlobalProgress = (int)progress;
-                            });
+                                int progressState = 0;
+                                int.TryParse(data[2], out progressState);
+
+                                RunOnUIThread(() =>
+                                {
+                                    CurrentStage = data[1];
+                                    // Field 2 is divided by the number of packages in the bundle.
+                                    // Example: with 3 packages and field 2 equal to "1", the bar shows
+                                    // (1 / 3) * 100 = 33.
+                                    var progress = ((double)progressState / this.bootstrapperBundleData.Data.Packages.Length) * 100;
+                                    GlobalProgress = (int)progress;
+                                });
+                            }
 
                             // Progress Data fields
                             // 0: 2 means action data. 3 means changing progress phase.
@@ -523,7 +535,7 @@ namespace SetupServerBootsrapGui.Bootstrap
                             && id == MessageId.MessageBox
                             && data.Count == 2)
                         {
-                            System.Windows.MessageBox.Show(ManagedBA.view, data[1]);
+                            RunOnUIThread(() => { System.Windows.MessageBox.Show(ManagedBA.view, data[1]); });
                         }
                     }
                 }
