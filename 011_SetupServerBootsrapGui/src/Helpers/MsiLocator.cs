@@ -84,8 +84,8 @@ namespace SetupServerBootsrapGui.Helpers
         {
             var capacity = sbBuffer.Capacity;
             sbBuffer.Length = 0;
-            // "LocalPackage" is the cached .msi path; its result code is returned unchanged when
-            // no component sits in INSTALLDIR.
+            // "LocalPackage" is the cached .msi path; an error code is returned when no
+            // component in INSTALLDIR can be resolved.
             int result = NativeMethods.MsiGetProductInfo(productCode, "LocalPackage", sbBuffer, ref capacity);
 
             // This runs even when the previous call failed and left the buffer empty, so opening
@@ -93,6 +93,7 @@ namespace SetupServerBootsrapGui.Helpers
             using (Database database = new Database(sbBuffer.ToString(), DatabaseOpenMode.ReadOnly))
             {
                 var components = GetComponents(database);
+                result = NativeMethods.ErrorUnknownProperty;
 
                 foreach (var component in components)
                 {
