@@ -34,7 +34,7 @@ namespace SetupServerBootsrapGui.Helpers
         /// <summary>
         /// Метод для обратного преобразования значения в исходный тип.
         /// </summary>
-        /// <param name="value">Значение для обратного преобразования (не используется).</param>
+        /// <param name="value">Значение для обратного преобразования (состояние RadioButton).</param>
         /// <param name="targetType">Целевой тип для обратного преобразования (не используется).</param>
         /// <param name="parameter">Параметр, который возвращается как результат.</param>
         /// <param name="culture">Информация о культуре (не используется).</param>
@@ -42,7 +42,7 @@ namespace SetupServerBootsrapGui.Helpers
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
         {
             // В XAML в ConverterParameter передается значение 1, 2, 3 и т.д., его и возвращаем.
-            return parameter;
+            return true.Equals(value) ? parameter : Binding.DoNothing;
         }
     }
 }
