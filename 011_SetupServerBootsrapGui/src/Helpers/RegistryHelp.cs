@@ -95,10 +95,8 @@ namespace SetupServerBootsrapGui.Helpers
 
                     if (displayName != null && displayName.Contains(c_name))
                     {
-                        // Returns the registry key's full name, e.g.
-                        // "HKEY_LOCAL_MACHINE\SOFTWARE\...\Uninstall\{id}", not the folder stored
-                        // in InstallLocation.
-                        path = keyName.ToString();
+                        // Returns the folder stored in InstallLocation.
+                        path = displayName;
                         return true;
                     }
                 }
@@ -119,7 +117,7 @@ namespace SetupServerBootsrapGui.Helpers
 
                     if (displayName != null && displayName.Contains(c_name))
                     {
-                        path = keyName.ToString();
+                        path = displayName;
                         return true;
                     }
                 }
