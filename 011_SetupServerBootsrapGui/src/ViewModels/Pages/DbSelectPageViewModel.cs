@@ -253,10 +253,8 @@ namespace SetupServerBootsrapGui.ViewModels.Pages
                 if (IsPostgresFound)
                 {
                     DisplayDB = Session.GetResource("PostgresName") + ":";
-                    // The lambda is async, so Wait only covers the start up to its first await,
-                    // not the finished check.
-                    Task.Factory.StartNew(async () => await CheckConnection( HostDb,UserDb, PasswordDB)).Wait();
-                    Mode = DbInstallStatus.Manual;
+                    // The check runs on the calling thread and Mode is set once it has finished.
+                    CheckFoundServerConnection();
                 }
                 else
                 {
@@ -339,6 +337,13 @@ namespace SetupServerBootsrapGui.ViewModels.Pages
             ConnectionError = "";
             Status = ConnectionStatus.Connected;
             return true;
+        }
+
+
+        private async void CheckFoundServerConnection()
+        {
+            await CheckConnection(HostDb, UserDb, PasswordDB);
+            Mode = DbInstallStatus.Manual;
         }
 
 
