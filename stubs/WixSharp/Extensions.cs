@@ -1,5 +1,5 @@
 // Stand-in for the WixSharp package (not served here): only the collection extension the setup
-// wizard (011) calls.
+// wizard (SetupServerBootsrapGui) calls.
 namespace WixSharp;
 
 public static class Extensions

@@ -9,7 +9,7 @@ using Xunit;
 namespace TelreRex.Enterprise.Tests.AdStorage;
 
 /// <summary>
-/// AdUsersRepository on the LDAP directory stand-in, seeded from 006_AdStorage/ldap/seed.ldif.
+/// AdUsersRepository on the LDAP directory stand-in, seeded from AdStorage/ldap/seed.ldif.
 /// Each test that writes uses a port of its own, so it starts from a fresh copy of the seed.
 /// </summary>
 public class AdUsersRepositoryTests
