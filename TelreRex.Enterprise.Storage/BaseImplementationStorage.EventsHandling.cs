@@ -483,7 +483,7 @@ public abstract partial class BaseImplementationStorage : IStorage,
     }
 
     #region INvrServersConfigurationRepository(new)
-#if STORAGE_REPEATS // repeat of the NVR ServerAdded in .4
+#if STORAGE_REPEATS // repeat of the NVR ServerAdded in .NvrServersAndAnalyticsPermissions.cs
     /// <summary>
     /// The generic ServerAdded for NVR servers forwards subscriptions to NvrServerAdded, so both
     /// interfaces share one set of handlers.

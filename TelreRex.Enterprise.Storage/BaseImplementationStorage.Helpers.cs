@@ -34,7 +34,7 @@ public abstract partial class BaseImplementationStorage
     private EventsHandlingConfigHandlers? _eventsHandlingConfigHandlers = null;
 
     /// <summary>
-    /// The history of the given channels over a time range: GetHistorical in .14.
+    /// The history of the given channels over a time range: GetHistorical in .ChannelsReservingHistory.cs.
     /// </summary>
     public Task<IReadOnlyList<ChannelReservingRecord>> ReadHistoryAsync(VideoServerId serverId,
         IReadOnlyList<uint> channelsIndexes, TimeRange timeRange, DateTime serverCurrentTime,
@@ -44,7 +44,7 @@ public abstract partial class BaseImplementationStorage
 
     /// <summary>
     /// The records of the given channels before, at and after an instant: GetReservationsForServer
-    /// in .15.
+    /// in .NearbyReservationsAndRemoval.cs.
     /// </summary>
     public Task<IReadOnlyList<ChannelReservingRecord>> ReadNearbyHistoryAsync(VideoServerId serverId,
         IReadOnlyList<uint> channelsIndexes, DateTime time, DateTime serverCurrentTime,
@@ -89,28 +89,28 @@ public abstract partial class BaseImplementationStorage
     }
 
     /// <summary>
-    /// Ends the open record of a reservation: TrimBackupChannelHistoryAsync in .11.
+    /// Ends the open record of a reservation: TrimBackupChannelHistoryAsync in .BackupChannelTrim.cs.
     /// </summary>
     public Task EndReservingRecordAsync(ChannelId<VideoServerId> reservedChannel, ChannelId<VideoServerId> backupChannel,
         DateTime ownTime, IChannelReservingReporter reporter, CancellationToken cancellationToken) =>
         TrimBackupChannelHistoryAsync(backupChannel, reporter, reservedChannel, ownTime, cancellationToken);
 
     /// <summary>
-    /// UpdateTriggerAsync in .26.
+    /// UpdateTriggerAsync in .TriggerAndRoleUpdates.cs.
     /// </summary>
     public Task<AnalyticsEventTrigger?> TryUpdateTriggerAsync(TriggerId triggerId, UpdateAnalyticsEventTriggerRequest request,
         ITriggerOperationReporter reporter, CancellationToken cancellationToken) =>
         UpdateTriggerAsync(triggerId, request, reporter, cancellationToken);
 
     /// <summary>
-    /// UpdateRolePropertiesAsync in .26.
+    /// UpdateRolePropertiesAsync in .TriggerAndRoleUpdates.cs.
     /// </summary>
     public Task<bool> TryUpdateRolePropertiesAsync(RoleId id, RolePropertiesUpdateRequest properties,
         ICreateOrUpdateRoleReporter reporter, CancellationToken cancellationToken) =>
         UpdateRolePropertiesAsync(id, reporter, properties, cancellationToken);
 
     /// <summary>
-    /// GetDaysOfChannelHistoryReservedAsync in .13.
+    /// GetDaysOfChannelHistoryReservedAsync in .DaysOfChannelHistory.cs.
     /// </summary>
     public Task<IReadOnlyList<DaysOfChannelHistory>> ReadDaysHistoryAsync(VideoServerId serverId,
         IReadOnlyList<uint> channelsIndexes, DateTime serverCurrentTime, ICommonReporter reporter,
@@ -118,27 +118,27 @@ public abstract partial class BaseImplementationStorage
         GetDaysOfChannelHistoryReservedAsync(serverId, channelsIndexes, serverCurrentTime, cancellationToken);
 
     /// <summary>
-    /// TrimReservationHistoryAsync in .17.
+    /// TrimReservationHistoryAsync in .ReservationTrimAndGroupAdding.cs.
     /// </summary>
     public Task TrimAsync(VideoServerId serverId, DateTime trimTime, ICommonReporter reporter,
         CancellationToken cancellationToken) =>
         TrimReservationHistoryAsync(serverId, trimTime, cancellationToken);
 
     /// <summary>
-    /// DeleteReservationHistoryAsync in .15.
+    /// DeleteReservationHistoryAsync in .NearbyReservationsAndRemoval.cs.
     /// </summary>
     public Task RemoveBackupsAsync(VideoServerId serverId, ICommonReporter reporter, CancellationToken cancellationToken) =>
         DeleteReservationHistoryAsync(serverId, cancellationToken);
 
     /// <summary>
-    /// AddGroupAsync in .17.
+    /// AddGroupAsync in .ReservationTrimAndGroupAdding.cs.
     /// </summary>
     public Task<ConfigGroup?> TryAddGroupAsync(AddGroupRequest request, IAddConfigGroupReporter reporter,
         CancellationToken cancellationToken) =>
         AddGroupAsync(request, reporter, cancellationToken);
 
     /// <summary>
-    /// The user action details' channels (and range), as .7 reads them: Convert in .9.
+    /// The user action details' channels (and range), as .UserActionsWriting.cs reads them: Convert in .VideoServersAndEventsFilter.cs.
     /// </summary>
     internal static void TryRestore(ChannelsAndRangeDetails details, out List<ChannelIndexWithAudio> channels,
         out TimeRange range) => Convert(details, out channels, out range);
@@ -147,7 +147,7 @@ public abstract partial class BaseImplementationStorage
         Convert(details, out channels);
 
     /// <summary>
-    /// The logger under the name .12 uses.
+    /// The logger under the name .UsersByName.cs uses.
     /// </summary>
     private ILogger m_logger => _logger!;
 

@@ -542,7 +542,7 @@ public abstract partial class BaseImplementationStorage
         return ConvertToDescriptions(dtos, reporter);
     }
 
-#if STORAGE_REPEATS // repeat of UpdateReservingChannelsDescriptionsAsync in .28
+#if STORAGE_REPEATS // repeat of UpdateReservingChannelsDescriptionsAsync in .ChannelsReservingConfig.cs
     /// <summary>
     /// Servers unknown to the database are reported and skipped rather than failing the whole
     /// update. Existing channel and backup rows are reused, missing ones are added, and everything
@@ -783,7 +783,7 @@ public abstract partial class BaseImplementationStorage
         return Convert(dtos, dtos.Length, reporter);
     }
 
-#if STORAGE_REPEATS // repeats of GetHistorical in .14 and GetReservationsForServer in .15, without their channel filter
+#if STORAGE_REPEATS // repeats of GetHistorical in .ChannelsReservingHistory.cs and GetReservationsForServer in .NearbyReservationsAndRemoval.cs, without their channel filter
     /// <summary>
     /// The requested range is first clamped to the archive window [serverCurrentTime -
     /// _archiveDepth, serverCurrentTime). Example: with now at 12:00 and a depth of 24h, a request

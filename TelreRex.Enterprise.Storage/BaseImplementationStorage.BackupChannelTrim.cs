@@ -104,7 +104,7 @@ namespace TelreRex.Enterprise.Storage
 
         #region IUsersRepository, IRolesRepository
 
-#if STORAGE_REPEATS // repeat of GetRolesAsync in .5
+#if STORAGE_REPEATS // repeat of GetRolesAsync in .RolesAndNvrPermissions.cs
         async Task<IReadOnlyList<RoleDescription>> IRolesRepository.GetRolesAsync(string? filter, CancellationToken cancellationToken)
         {
             var s = Normal(filter);

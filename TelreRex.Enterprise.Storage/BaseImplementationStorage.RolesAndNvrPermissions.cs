@@ -87,7 +87,7 @@ public abstract partial class BaseImplementationStorage :
         return true;
     }
 
-#if STORAGE_REPEATS // repeat of UpdateRolePropertiesAsync in .26
+#if STORAGE_REPEATS // repeat of UpdateRolePropertiesAsync in .TriggerAndRoleUpdates.cs
     public async Task<bool> TryUpdateRolePropertiesAsync(
         RoleId id,
         RolePropertiesUpdateRequest properties,

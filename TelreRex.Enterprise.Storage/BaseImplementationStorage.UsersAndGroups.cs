@@ -507,7 +507,7 @@ public abstract partial class BaseImplementationStorage : IStorage
         return Task.CompletedTask;
     }
 
-#if STORAGE_REPEATS // repeat of GetUsersByNameAsync in .12, whose tree items are the domain's User and Group
+#if STORAGE_REPEATS // repeat of GetUsersByNameAsync in .UsersByName.cs, whose tree items are the domain's User and Group
     /// <summary>
     /// Returns users whose login contains the filter. Root users come first, then group nodes built
     /// from the groups of the matched users. Every group is loaded once and scanned in memory.

@@ -15,7 +15,7 @@ namespace TelreRex.Enterprise.Storage;
 
 public abstract partial class BaseImplementationStorage : IStorage //-V3073
 {
-#if STORAGE_REPEATS // repeat of GetRolesAsync in .5
+#if STORAGE_REPEATS // repeat of GetRolesAsync in .RolesAndNvrPermissions.cs
     async Task<IReadOnlyList<RoleDescription>> IRolesRepository.Read(string? filter)
     {
         await using var context = GetContext();

@@ -78,7 +78,7 @@ public abstract partial class BaseImplementationStorage
         return trigger;
     }
 
-#if STORAGE_REPEATS // repeat of UpdateTriggerAsync in .26
+#if STORAGE_REPEATS // repeat of UpdateTriggerAsync in .TriggerAndRoleUpdates.cs
     public async Task<AnalyticsEventTrigger?> TryUpdateTriggerAsync(
         TriggerId triggerId,
         UpdateAnalyticsEventTriggerRequest request,
