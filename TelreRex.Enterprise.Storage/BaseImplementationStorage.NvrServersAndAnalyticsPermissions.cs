@@ -398,12 +398,12 @@ public abstract partial class BaseImplementationStorage: IStorage
             return null;
         }
         
-        var maxOrder = context.Roles.Max(r => (uint?)r.Order + 1) ?? 0;
+        var nextOrder = context.Roles.Max(r => (uint?)r.Order + 1) ?? 0;
 
         roleDto = new ()
         {
             Name = name,
-            Order = maxOrder,
+            Order = nextOrder,
         };
             
         roleDto = (await context.AddAsync(roleDto, cancellationToken)).Entity;

@@ -209,10 +209,10 @@ public abstract partial class BaseImplementationStorage : IStorage
                     // The configuration of this server is queried through this context and gets
                     // the password from the authorized state.
                     if (state.Parameters != null && await context.NvrServerConfigurations.FirstOrDefaultAsync(
-                            r => r.NvrId == legacy.ServerId, cancellationToken) is { } cachedServer) {
-                        cachedServer.Salt = authorized.Password.Salt.Value;
-                        cachedServer.Password = authorized.Password.Value.Value;
-                        cachedServer.EncryptMethod = authorized.Password.Value.Method;
+                            r => r.NvrId == legacy.ServerId, cancellationToken) is { } storedServer) {
+                        storedServer.Salt = authorized.Password.Salt.Value;
+                        storedServer.Password = authorized.Password.Value.Value;
+                        storedServer.EncryptMethod = authorized.Password.Value.Method;
                     }
                 }
                 continue;
