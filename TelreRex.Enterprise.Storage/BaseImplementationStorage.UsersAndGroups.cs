@@ -152,8 +152,6 @@ public abstract partial class BaseImplementationStorage : IStorage
             ProfileName = profileName ?? "",
         };
 
-        var result = userDTO.ToUserDescription();
-
         readContext.Users.Add(userDTO);
 
         try
