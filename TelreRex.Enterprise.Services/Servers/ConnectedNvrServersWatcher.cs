@@ -73,7 +73,7 @@ public class ConnectedNvrServersWatcher : IConnectedNvrServersWatcher, IHostedSe
 
     #endregion
 
-    #region IConnectedNvrsWatcher
+    #region IConnectedNvrServersWatcher
 
     public async Task<bool> TryProcessLoginRequestAsync(NvrServerLoginRequest loginRequest, IServerLoginReporter reporter, Func<IReadOnlyList<string>> getReporterErrors, CancellationToken cancellationToken)
     {
@@ -197,7 +197,7 @@ public class ConnectedNvrServersWatcher : IConnectedNvrServersWatcher, IHostedSe
 
     #endregion
 
-    #region IConnectedServersWatcher<TImageProcessId>
+    #region IConnectedServersWatcher<NvrServerId>
 
     public void OnConnect(NvrServerId serverId)
     {
