@@ -135,7 +135,7 @@ namespace AdStorage.AdRepository {
             return TryGetPermissionsAsync(roleId, CreateReader().ReadRolePermissionsForNvrServersAttributes, CreateReader().ReadRolePermissionsForNvrServers, reporter, cancellationToken);
         }
 
-        private async Task<TRolePermissionsDTO?> TryGetPermissionsAsync<TRolePermissionsDTO>(RoleId roleId, string[] attibutes, Func<LdapEntry, TRolePermissionsDTO> read, IRepositoryReporter reporter, CancellationToken cancellationToken) where TRolePermissionsDTO : class {
+        private async Task<TRolePermissionsDTO?> TryGetPermissionsAsync<TRolePermissionsDTO>(RoleId roleId, string[] attributes, Func<LdapEntry, TRolePermissionsDTO> read, IRepositoryReporter reporter, CancellationToken cancellationToken) where TRolePermissionsDTO : class {
             // The id bytes are escaped as an octet-string filter value, because objectGuid is
             // compared as binary and not as text.
             var objectGuidFilter = StringHelper.BuildFilterOctetString(roleId.ToByteArray());
@@ -144,7 +144,7 @@ namespace AdStorage.AdRepository {
                         .And(LDAPAttributesNames.ObjectGuid, OperatorLdap.Equal, objectGuidFilter);
             // Scope 2 searches the whole subtree, and the first match wins. A GUID filter is
             // expected to match at most one role.
-            var result = await EnumerateEntries(RootDistinguishedName, filter, attibutes, read, 2, reporter, cancellationToken).FirstOrDefaultAsync(cancellationToken);
+            var result = await EnumerateEntries(RootDistinguishedName, filter, attributes, read, 2, reporter, cancellationToken).FirstOrDefaultAsync(cancellationToken);
             if (result is null) {
                 reporter.DatabaseIntegrityViolated($"TryGetPermissionsAsync: Role '{roleId}' not found.");
                 return null;

@@ -893,12 +893,12 @@ namespace SetupServerBootsrapGui.Bootstrap
         {
             var logfile = GetResource("WixBundleLog");
 
-            using (Process myProcess = new Process())
+            using (Process process = new Process())
             {
-                myProcess.StartInfo.FileName = "explorer";
+                process.StartInfo.FileName = "explorer";
                 // The log path is quoted so a path with spaces reaches explorer as one argument.
-                myProcess.StartInfo.Arguments = "\"" + logfile + "\"";
-                myProcess.Start();
+                process.StartInfo.Arguments = "\"" + logfile + "\"";
+                process.Start();
             }
         }
 

@@ -117,7 +117,7 @@ namespace SetupServerBootsrapGui.Dialogs
         internal OpenFolderResult(string selectedPath, bool isCanceled)
         {
             this.SelectedPath = selectedPath;
-            this.IsCancled = isCanceled;
+            this.IsCanceled = isCanceled;
         }
 
         /// <summary>
@@ -128,6 +128,6 @@ namespace SetupServerBootsrapGui.Dialogs
         /// <summary>
         /// True only when the dialog returned Cancel.
         /// </summary>
-        public bool IsCancled { get; }
+        public bool IsCanceled { get; }
     }
 }

@@ -153,7 +153,7 @@ namespace SetupServerBootsrapGui.Helpers
         {
             using (View view = database.OpenView("SELECT ComponentId, Directory_ FROM `Component`"))
             {
-                var componets = new List<ComponentRecord>();
+                var components = new List<ComponentRecord>();
                 view.Execute();
 
                 for (Record record = view.Fetch();
@@ -161,15 +161,15 @@ namespace SetupServerBootsrapGui.Helpers
                     record = view.Fetch())
                 {
                     var id = record.GetString(1);
-                    var dirctinory = record.GetString(2);
-                    componets.Add(new ComponentRecord
+                    var directory = record.GetString(2);
+                    components.Add(new ComponentRecord
                     {
                         Id = id,
-                        Directory = dirctinory,
+                        Directory = directory,
                     });
                 }
 
-                return componets;
+                return components;
             }
         }
 

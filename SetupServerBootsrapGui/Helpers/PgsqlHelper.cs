@@ -16,8 +16,8 @@ namespace SetupServerBootsrapGui.Helpers
         /// </summary>
         public static async Task<PGUserInfo> CheckConnection(string host, string port, string user, string pass)
         {
-            PGUserInfo uerInfo = new PGUserInfo();
-            uerInfo.User = user;
+            PGUserInfo userInfo = new PGUserInfo();
+            userInfo.User = user;
 
             try
             {
@@ -54,16 +54,16 @@ namespace SetupServerBootsrapGui.Helpers
                             var isCreateDb = (bool)Reader["rolcreatedb"];
                             var isCanLogin = (bool)Reader["rolcanlogin"];
 
-                            uerInfo.IsSuperUser = isSuperUser;
-                            uerInfo.IsCreateDb = isCreateDb;
-                            uerInfo.IsCanLogin = isCanLogin;
+                            userInfo.IsSuperUser = isSuperUser;
+                            userInfo.IsCreateDb = isCreateDb;
+                            userInfo.IsCanLogin = isCanLogin;
                             break;
                         }
                     }
                     con.Close();
                 }
-                uerInfo.Result = true;
-                return uerInfo;
+                userInfo.Result = true;
+                return userInfo;
             }
             catch (PostgresException ex)
             {
@@ -73,24 +73,24 @@ namespace SetupServerBootsrapGui.Helpers
                 {
                     case PostgresErrorCodes.InvalidAuthorizationSpecification:
                     case PostgresErrorCodes.InvalidPassword:
-                        uerInfo.ErrorMessage = "Не удалось авторизоваться с данными именем пользоваля и паролем";
+                        userInfo.ErrorMessage = "Не удалось авторизоваться с данными именем пользоваля и паролем";
                         break;
                     case PostgresErrorCodes.InvalidCatalogName:
-                        uerInfo.ErrorMessage = "Недействительное имя каталога";
+                        userInfo.ErrorMessage = "Недействительное имя каталога";
                         break;
                     default:
                         break;
                 }
 
-                uerInfo.Result = false;
-                return uerInfo;
+                userInfo.Result = false;
+                return userInfo;
             }
             catch(Exception ex)
             {
-                uerInfo.ErrorMessage = ex.Message;
+                userInfo.ErrorMessage = ex.Message;
 
-                uerInfo.Result = false;
-                return uerInfo;
+                userInfo.Result = false;
+                return userInfo;
             }
         }
     }

@@ -38,7 +38,7 @@ namespace SetupServerBootsrapGui.Helpers
         private static void OnChanged(DependencyObject d,
           DependencyPropertyChangedEventArgs e)
         {
-            string pakName = @"pack://application:,,,/Resources/#Material Design Icons";
+            string fontUri = @"pack://application:,,,/Resources/#Material Design Icons";
 
             var richTextBox = d as RichTextBox;
             if (richTextBox != null)
@@ -51,7 +51,7 @@ namespace SetupServerBootsrapGui.Helpers
 
                     // The icon font is applied over the whole loaded text after loading, replacing
                     // fonts set in the RTF.
-                    range.ApplyPropertyValue(TextElement.FontFamilyProperty, new FontFamily(new Uri(pakName), "Material Design Icons"));
+                    range.ApplyPropertyValue(TextElement.FontFamilyProperty, new FontFamily(new Uri(fontUri), "Material Design Icons"));
                     range.ApplyPropertyValue(TextElement.FontSizeProperty, 14d);
 
                     richTextBox.Document = document2;

@@ -32,10 +32,10 @@ namespace SetupServerBootsrapGui.Helpers
             // string is then null.
             FormatMessage(dwFlags, IntPtr.Zero, messageId, languageId, out msgPtr, 0, IntPtr.Zero);
 
-            string rt = Marshal.PtrToStringUni(msgPtr);
+            string message = Marshal.PtrToStringUni(msgPtr);
             Marshal.FreeHGlobal(msgPtr);
 
-            return rt;
+            return message;
         }
     }
 }

@@ -112,7 +112,7 @@ namespace SetupServerBootsrapGui.ViewModels
             get => currentPageIndex;
             set
             {
-                var oldvValue = currentPageIndex;
+                var previousIndex = currentPageIndex;
                 // RaisePropertyChanged stores the value first, so CurrentPage below already points
                 // at the new page.
                 RaisePropertyChanged(ref currentPageIndex, value);
@@ -122,7 +122,7 @@ namespace SetupServerBootsrapGui.ViewModels
 
                 OnPropertyChanged(nameof(PageProgress));                
                 // PrevIndex lets the page tell whether it was reached going forward or backward.
-                CurrentPage.PrevIndex = oldvValue;
+                CurrentPage.PrevIndex = previousIndex;
                 CurrentPage.PageIndex = currentPageIndex;
 
                 // Requery runs before and after Open because Open may change CanNext or move the

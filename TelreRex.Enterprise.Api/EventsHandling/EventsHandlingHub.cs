@@ -16,12 +16,12 @@ using TelreRex.Enterprise.Domain.Shared;
 using TelreRex.Enterprise.Domain.Shared.EventsHandling;
 using TelreRex.Enterprise.Domain.System;
 using IEventsHandlingMarkersService = TelreRex.Enterprise.Domain.EventsHandling.IEventsHandlingService;
-using EnterpriceHandlingEventDescription = TelreRex.Enterprise.Domain.EventsHandling.EventFullDescription;
-using EnterpriceHandlingEventNotification = TelreRex.Enterprise.Domain.EventsHandling.HandlingEventNotification;
-using EnterpriceNewEventDescription = TelreRex.Enterprise.Domain.EventsHandling.NewEventDescription;
-using EnterpriceSourceDescription = TelreRex.Enterprise.Domain.EventsHandling.SourceDescription;
-using EnterpriceAnalyticsServerId = TelreRex.Enterprise.Domain.Shared.AnalyticsServerId;
-using EnterpriceVideoServerId = TelreRex.Enterprise.Domain.Shared.VideoServerId;
+using EnterpriseHandlingEventDescription = TelreRex.Enterprise.Domain.EventsHandling.EventFullDescription;
+using EnterpriseHandlingEventNotification = TelreRex.Enterprise.Domain.EventsHandling.HandlingEventNotification;
+using EnterpriseNewEventDescription = TelreRex.Enterprise.Domain.EventsHandling.NewEventDescription;
+using EnterpriseSourceDescription = TelreRex.Enterprise.Domain.EventsHandling.SourceDescription;
+using EnterpriseAnalyticsServerId = TelreRex.Enterprise.Domain.Shared.AnalyticsServerId;
+using EnterpriseVideoServerId = TelreRex.Enterprise.Domain.Shared.VideoServerId;
 
 
 namespace TelreRex.Enterprise.Api.EventsHandling
@@ -200,11 +200,11 @@ namespace TelreRex.Enterprise.Api.EventsHandling
         /// History events carry their notifications, so one description turns into a sequence
         /// beginning with the event itself.
         /// </summary>
-        private static IEnumerable<TelreRex.Enterprise.SDK.API.EventsHandlingHub.HandlingEventDTO> ConvertWithActions(EnterpriceHandlingEventDescription @event)
+        private static IEnumerable<TelreRex.Enterprise.SDK.API.EventsHandlingHub.HandlingEventDTO> ConvertWithActions(EnterpriseHandlingEventDescription @event)
         {
             // Only the base event part is converted here; the notifications are added separately
             // after it.
-            var convertedEvent = Convert((EnterpriceNewEventDescription)@event);
+            var convertedEvent = Convert((EnterpriseNewEventDescription)@event);
             var notifications = @event.GetNotifications().Select(Convert);
 
             return Enumerable.Repeat(convertedEvent, 1).Concat(notifications);
@@ -213,7 +213,7 @@ namespace TelreRex.Enterprise.Api.EventsHandling
         /// <summary>
         /// Plain events have no operator and no comment, so those two fields are always null.
         /// </summary>
-        private static TelreRex.Enterprise.SDK.API.EventsHandlingHub.HandlingEventDTO Convert(EnterpriceNewEventDescription @event)
+        private static TelreRex.Enterprise.SDK.API.EventsHandlingHub.HandlingEventDTO Convert(EnterpriseNewEventDescription @event)
         {
             var source = Convert(@event.Source);
             var escalate = @event.EscalateTime;
@@ -240,7 +240,7 @@ namespace TelreRex.Enterprise.Api.EventsHandling
         /// only Processing and Handled carry the operator's comment. Any other subtype throws
         /// NotSupportedException, which also ends a stream that meets it.
         /// </summary>
-        private static TelreRex.Enterprise.SDK.API.EventsHandlingHub.HandlingEventDTO Convert(EnterpriceHandlingEventNotification @event)
+        private static TelreRex.Enterprise.SDK.API.EventsHandlingHub.HandlingEventDTO Convert(EnterpriseHandlingEventNotification @event)
         {
             var source = Convert(@event.Source);
             var escalate = @event.EscalateTime;
@@ -399,14 +399,14 @@ namespace TelreRex.Enterprise.Api.EventsHandling
             return result;
         }
 
-        private static TelreRex.Enterprise.SDK.API.EventsHandlingHub.SourceDescriptionDTO Convert(EnterpriceSourceDescription @event)
+        private static TelreRex.Enterprise.SDK.API.EventsHandlingHub.SourceDescriptionDTO Convert(EnterpriseSourceDescription @event)
         {
             // Only analytics and video server ids are accepted; any other id type throws, and so
             // does a null ServerId because no pattern matches it.
             var serverKind = @event.ServerId switch
             {
-                EnterpriceAnalyticsServerId => TelreRex.Enterprise.SDK.API.EventsHandlingHub.ServerKind.AnalyticsServer,
-                EnterpriceVideoServerId => TelreRex.Enterprise.SDK.API.EventsHandlingHub.ServerKind.VideoServer,
+                EnterpriseAnalyticsServerId => TelreRex.Enterprise.SDK.API.EventsHandlingHub.ServerKind.AnalyticsServer,
+                EnterpriseVideoServerId => TelreRex.Enterprise.SDK.API.EventsHandlingHub.ServerKind.VideoServer,
                 _ => throw new NotSupportedException()
             };
 
@@ -469,7 +469,7 @@ namespace TelreRex.Enterprise.Api.EventsHandling
                 => SendAsyncInternal("EventHandled", @event, receivers, cancellationToken);
 
 
-            private async Task SendAsyncInternal(string methodName, EnterpriceHandlingEventNotification @event, IReadOnlyList<UserId> receivers, CancellationToken cancellationToken)
+            private async Task SendAsyncInternal(string methodName, EnterpriseHandlingEventNotification @event, IReadOnlyList<UserId> receivers, CancellationToken cancellationToken)
             {
                 var convertedEvent = Convert(@event);
                 // Each broadcast is limited by the hub timeout as well as the caller's token,

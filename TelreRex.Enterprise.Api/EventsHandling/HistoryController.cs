@@ -91,9 +91,9 @@ namespace TelreRex.Enterprise.Api.EventsHandling {
             using IRepositoryReporter reporter = _reportersFactory.CreateRepositoryReporter(errors);
             // Storage returns null on failure, and the reporter has then written the reason into
             // errors.
-            return await _configStorage.TryGetAllTriggersAsync(reporter, cancellationToken) is not IReadOnlyList<TriggerIdentity> tiggers
+            return await _configStorage.TryGetAllTriggersAsync(reporter, cancellationToken) is not IReadOnlyList<TriggerIdentity> triggers
                 ? errors.BuildResult()
-                : Ok(tiggers);
+                : Ok(triggers);
         }
         [HttpPost]
         public async Task<ActionResult<IReadOnlyList<HandlingEventHistoryBase>>> GetEventsAsync(

@@ -11,7 +11,7 @@ using TelreRex.Enterprise.Domain.Servers.Connection;
 using TelreRex.Enterprise.Domain.Servers.Permissions;
 using TelreRex.Enterprise.Domain.Shared;
 using TelreRex.Enterprise.Domain.UsersConfig;
-using DNVAA = TelreRex.Enterprise.SDK.API.AcquireApproveApi;
+using AcquireApproveApi = TelreRex.Enterprise.SDK.API.AcquireApproveApi;
 
 namespace TelreRex.Enterprise.Api.General;
 
@@ -50,7 +50,7 @@ public sealed class AcquireApproveController : ControllerBase
     /// </summary>
     /// <param name="connectionRequest">Запрос на подключение видеосервера.</param>
     [HttpPost]
-    public async Task<ActionResult<DNVAA.ApproveConnectionResult>> AcquireApprove([FromBody] [BindRequired] DNVAA.Request connectionRequest)
+    public async Task<ActionResult<AcquireApproveApi.ApproveConnectionResult>> AcquireApprove([FromBody] [BindRequired] AcquireApproveApi.Request connectionRequest)
     {
         // Collects errors only until the caller's identity is resolved. Later steps each get their
         // own list, so each failure response carries just that step's errors.
@@ -78,8 +78,8 @@ public sealed class AcquireApproveController : ControllerBase
         // Replaces the identity-step list, so a missing-permissions result carries only errors
         // from the composition lookup.
         errorsCollector = new ErrorsList(16);
-        using var permissionsComposistionReporter = _reportersFactory.CreateServerPermissionsCompositionReporter(userIdentity.Id, serverId, errorsCollector);
-        var permissions = await _permissionsRepository.TryGetServerPermissionsCompositionAsync(userIdentity.Id, serverId, permissionsComposistionReporter, HttpContext.RequestAborted);
+        using var permissionsCompositionReporter = _reportersFactory.CreateServerPermissionsCompositionReporter(userIdentity.Id, serverId, errorsCollector);
+        var permissions = await _permissionsRepository.TryGetServerPermissionsCompositionAsync(userIdentity.Id, serverId, permissionsCompositionReporter, HttpContext.RequestAborted);
         // No permissions means the server is sent a refusal, not left waiting. The response still
         // reports the lookup errors, not the refusal outcome.
         if (permissions is null)
@@ -113,7 +113,7 @@ public sealed class AcquireApproveController : ControllerBase
         }
 
         approveReporter.TraceSendApproveSuccess();
-        return Ok(new DNVAA.ApproveConnectionResult(serverId, permissions));
+        return Ok(new AcquireApproveApi.ApproveConnectionResult(serverId, permissions));
 
         #endregion Отправляем одобрение подключения
     }

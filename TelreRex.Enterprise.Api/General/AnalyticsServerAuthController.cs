@@ -11,7 +11,7 @@ using TelreRex.Enterprise.Domain.Servers.Connection;
 using TelreRex.Enterprise.Domain.Servers.Permissions;
 using TelreRex.Enterprise.Domain.Shared;
 using TelreRex.Enterprise.Domain.System;
-using DNVAS = TelreRex.Enterprise.SDK.API.AnalyticsServerAuthenticationApi;
+using AnalyticsServerAuthenticationApi = TelreRex.Enterprise.SDK.API.AnalyticsServerAuthenticationApi;
 
 namespace TelreRex.Enterprise.Api.General;
 
@@ -55,7 +55,7 @@ public sealed class AnalyticsServerAuthController : ControllerBase
     /// Операция предоставления доступа к аналитическим серверам.
     /// </summary>
     [HttpPost]
-    public async Task<ActionResult<DNVAS.AcquireAccessResult>> AcquireAccessToAnalyticsServer([FromBody] [BindRequired] AnalyticsServerId serverId)
+    public async Task<ActionResult<AnalyticsServerAuthenticationApi.AcquireAccessResult>> AcquireAccessToAnalyticsServer([FromBody] [BindRequired] AnalyticsServerId serverId)
     {
         // Holds only identity-extraction errors; failing here yields 401.
         ErrorsList errorsCollector = new (16);
@@ -67,8 +67,8 @@ public sealed class AnalyticsServerAuthController : ControllerBase
 
         // Fresh list so a missing-permissions response lists only the composition lookup's errors.
         errorsCollector = new ErrorsList(16);
-        using var permissionsComposistionReporter = _reportersFactory.CreateServerPermissionsCompositionReporter(userIdentity.Id, serverId, errorsCollector);
-        var permissions = await _analyticsServersPermissionsRepository.TryGetServerPermissionsCompositionAsync(userIdentity.Id, serverId, permissionsComposistionReporter, HttpContext.RequestAborted);
+        using var permissionsCompositionReporter = _reportersFactory.CreateServerPermissionsCompositionReporter(userIdentity.Id, serverId, errorsCollector);
+        var permissions = await _analyticsServersPermissionsRepository.TryGetServerPermissionsCompositionAsync(userIdentity.Id, serverId, permissionsCompositionReporter, HttpContext.RequestAborted);
         if (!permissions.HasValue)
             return errorsCollector.BuildResult();
 
@@ -90,6 +90,6 @@ public sealed class AnalyticsServerAuthController : ControllerBase
 
         #endregion Формируем токен
 
-        return Ok(new DNVAS.AcquireAccessResult(serverId, permissions.Value, token));
+        return Ok(new AnalyticsServerAuthenticationApi.AcquireAccessResult(serverId, permissions.Value, token));
     }
 }

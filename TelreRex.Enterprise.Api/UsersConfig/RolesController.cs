@@ -151,13 +151,13 @@ namespace TelreRex.Enterprise.Api.UsersConfig
             // this step. A user whose roles cannot be read is skipped, and the whole request still
             // fails if any lookup reported an error.
             errors = new ErrorsList(ErrorsCount);
-            using var miscRolesLookupReporter = _reportersFactory.CreateSearchAllRolesForUserReporter(errors);
+            using var userRolesLookupReporter = _reportersFactory.CreateSearchAllRolesForUserReporter(errors);
             var users = new List<UserRelations>(role.Users.Count);
 
             foreach (var user in role.Users)
             {
                 var roles = await RoleHelper.TryGetAllRolesForUserAsync(_rolesRepository, user.Id,
-                    miscRolesLookupReporter, cancellationToken);
+                    userRolesLookupReporter, cancellationToken);
 
                 if (roles == null)
                 {

@@ -31,12 +31,12 @@ namespace SetupServerBootsrapGui.ViewModels.Pages
 
         public override void Open(INavigate navigate)
         {
-            var path_insalled = string.Empty;
+            var installedPath = string.Empty;
             Version ver = null;
             try
             {
                 // Any lookup failure is swallowed so the user-chosen folder stays.
-                path_insalled = MsiLocator.GetLocation(this.Session.GetResource("UPGRADECODE"));
+                installedPath = MsiLocator.GetLocation(this.Session.GetResource("UPGRADECODE"));
                 ver = MsiLocator.GetVersion(this.Session.GetResource("UPGRADECODE"));
              
             }
@@ -47,9 +47,9 @@ namespace SetupServerBootsrapGui.ViewModels.Pages
             {
                 // A previous install's folder is reused only when its version is at least
                 // MinVersion; a null version fails the comparison.
-                if (!string.IsNullOrEmpty(path_insalled) && ver >= SetupShared.Const.MinVersion)
+                if (!string.IsNullOrEmpty(installedPath) && ver >= SetupShared.Const.MinVersion)
                 {
-                    this.InstallDir = path_insalled;
+                    this.InstallDir = installedPath;
                 }
             }
            
