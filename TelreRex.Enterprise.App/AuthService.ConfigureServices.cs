@@ -229,7 +229,7 @@ namespace TelreRex.Enterprise.App
                 sp.GetRequiredService<ConnectedVideoServersWatcher>(),
                 sp.GetRequiredService<IUserIdsMatches>(),
                 sp.GetRequiredService<ConnectedUsersWatcher>(),
-                (IUserActionsWriter)sp.GetRequiredService<IUserActionsRepository>(),
+                sp.GetRequiredService<IUserActionsRepository>(),
                 ServiceReportersFactory<UserActionsJournal>.Create(sp.GetRequiredService<ILoggerFactory>())));
 
             // Hubs and notifications

@@ -94,7 +94,7 @@ public class Optional<TValue>
             return Optional<TValue>.CreateUndefined();
         }
 
-        return new((TValue)arg.Value);
+        return new(arg.Value);
     }
     
     /// <summary>

@@ -34,7 +34,7 @@ namespace SetupServerBootsrapGui.Helpers
                     await con.OpenAsync();
 
                     var sqlCommand = "SELECT r.rolname, r.rolsuper, r.rolcreatedb, r.rolcanlogin FROM pg_catalog.pg_roles r WHERE r.rolname=@rolname";
-                    DbCommand cmd = (DbCommand)con.CreateCommand();
+                    DbCommand cmd = con.CreateCommand();
                     cmd.CommandText = sqlCommand;
 
                     var roleParameter = cmd.CreateParameter();

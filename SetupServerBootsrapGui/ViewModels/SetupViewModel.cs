@@ -139,7 +139,7 @@ namespace SetupServerBootsrapGui.ViewModels
         /// Percent through the wizard, for example index 2 of 5 pages gives 2/4*100 = 50; a single
         /// page always shows 100.
         /// </summary>
-        public double PageProgress => ((PagesCount == 1) ? 1 : (double)CurrentPageIndex / (double)(PagesCount - 1)) * 100;
+        public double PageProgress => ((PagesCount == 1) ? 1 : (double)CurrentPageIndex / (PagesCount - 1)) * 100;
         public PageWizardBase CurrentPage => (_pages.Length != 0) ? _pages?[CurrentPageIndex] : null;
         #endregion
 

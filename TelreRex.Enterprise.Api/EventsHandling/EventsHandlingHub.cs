@@ -204,7 +204,7 @@ namespace TelreRex.Enterprise.Api.EventsHandling
         {
             // Only the base event part is converted here; the notifications are added separately
             // after it.
-            var convertedEvent = Convert((EnterpriseNewEventDescription)@event);
+            var convertedEvent = Convert(@event);
             var notifications = @event.GetNotifications().Select(Convert);
 
             return Enumerable.Repeat(convertedEvent, 1).Concat(notifications);

@@ -101,7 +101,7 @@ public abstract class AvailableServersControllerBase<TServerId> : ControllerBase
 
         // No error collector is passed, so permission lookup problems are only logged at Warning
         // and never turn into an error response.
-        using var serverOpReporter = _reportersFactory.CreateServersPermissionsCompositionReporter<TServerId>((IErrorsCollector?)null, LogLevel.Warning);
+        using var serverOpReporter = _reportersFactory.CreateServersPermissionsCompositionReporter<TServerId>(null, LogLevel.Warning);
 
         var allowedServersIds = await _permissionsRepository.FilterAllowedServersAsync(user.Identity.Id, servers.Select(desc => desc.Id).ToList(), serverOpReporter, HttpContext.RequestAborted);
         // Keeps the snapshot order and the full descriptions. Ids allowed by the filter but absent

@@ -277,7 +277,7 @@ public sealed class EventsHandlingService(
         {
             var copy = handlingEvent.Description.Clone(escalateTime);
             handlingEvent.Receivers[user.Id] = copy;
-            Publish(_newEventsReaders, user.Id, (NewEventDescription)copy);
+            Publish(_newEventsReaders, user.Id, copy);
         }
     }
 

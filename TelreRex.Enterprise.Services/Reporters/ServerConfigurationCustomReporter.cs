@@ -18,10 +18,6 @@ public class ServerConfigurationCustomReporter : IServerConfigurationReporter
     /// </summary>
     private readonly Action<IServerConfigurationReporter> serverNotFound;
 
-    /// <summary>
-    /// The casts in the forwarding methods require the wrapped reporter to also implement the
-    /// common, repository and Guardant reporter interfaces.
-    /// </summary>
     public ServerConfigurationCustomReporter(
         IServerConfigurationReporter reporter
         , Action<IServerConfigurationReporter> serverNotFound)
@@ -47,56 +43,56 @@ public class ServerConfigurationCustomReporter : IServerConfigurationReporter
         => serverNotFound(reporter);
 
     ///<inheritdoc />
-    public void OperationCanceled() => ((ICommonReporter)reporter).OperationCanceled();
+    public void OperationCanceled() => reporter.OperationCanceled();
 
     ///<inheritdoc />
-    public void UnknownError(Exception ex) => ((ICommonReporter)reporter).UnknownError(ex);
+    public void UnknownError(Exception ex) => reporter.UnknownError(ex);
 
     ///<inheritdoc />
     public void NotImplemented(string operationDescription = "")
-        => ((ICommonReporter)reporter).NotImplemented(operationDescription);
+        => reporter.NotImplemented(operationDescription);
 
     ///<inheritdoc />
-    public void UnsupportedType(Type type) => ((ICommonReporter)reporter).UnsupportedType(type);
+    public void UnsupportedType(Type type) => reporter.UnsupportedType(type);
 
     ///<inheritdoc />
-    public void UnsupportedEnumValue(object value) => ((ICommonReporter)reporter).UnsupportedEnumValue(value);
+    public void UnsupportedEnumValue(object value) => reporter.UnsupportedEnumValue(value);
 
     ///<inheritdoc />
     public void DatabaseIntegrityViolated(string message)
-        => ((IRepositoryReporter)reporter).DatabaseIntegrityViolated(message);
+        => reporter.DatabaseIntegrityViolated(message);
 
     ///<inheritdoc />
-    public void ConnectionClosed(Exception ex) => ((IRepositoryReporter)reporter).ConnectionClosed(ex);
+    public void ConnectionClosed(Exception ex) => reporter.ConnectionClosed(ex);
 
     ///<inheritdoc />
     public void InsufficientAccessRights(Exception ex)
-        => ((IRepositoryReporter)reporter).InsufficientAccessRights(ex);
+        => reporter.InsufficientAccessRights(ex);
 
     /// <summary>
     /// Обнаружены данные демонстративного режима
     /// </summary>
     public void DemoModeDataDetected()
-        => ((IGuardantDecodeErrorReporter)reporter)
+        => reporter
             .DemoModeDataDetected();
 
     /// <summary>
     /// Обнаружены данные ключевого режима
     /// </summary>
     public void KeyModeDataDetected()
-        => ((IGuardantDecodeErrorReporter)reporter)
+        => reporter
             .KeyModeDataDetected();
 
     /// <summary>
     /// Неизвестный метод кодирования
     /// </summary>
-    public void UnknownEncodeMethod(int methodCode) => ((IGuardantDecodeErrorReporter)reporter)
+    public void UnknownEncodeMethod(int methodCode) => reporter
         .UnknownEncodeMethod(methodCode);
 
     /// <summary>
     /// Ошибка Guardant
     /// </summary>
     public void GuardantError(string error)
-        => ((IGuardantErrorReporter)reporter)
+        => reporter
             .GuardantError(error);
 }

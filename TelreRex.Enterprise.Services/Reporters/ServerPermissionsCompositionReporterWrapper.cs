@@ -11,10 +11,6 @@ internal sealed class ServerPermissionsCompositionReporterWrapper<TServerId>
     : ServerPermissionsOperationReporterWrapper<TServerId>,
     IServerPermissionsCompositionReporter where TServerId : IServerId
 {
-    /// <summary>
-    /// Each method casts this field to a narrower reporter interface, so the object must implement
-    /// every one of them, or the call throws InvalidCastException.
-    /// </summary>
     private IServersPermissionsCompositionReporter<TServerId> reporter;
 
     public ServerPermissionsCompositionReporterWrapper(TServerId serverId,
@@ -28,32 +24,32 @@ internal sealed class ServerPermissionsCompositionReporterWrapper<TServerId>
     /// Ошибка Guardant
     /// </summary>
     public void GuardantError(string error)
-        => ((IGuardantErrorReporter)reporter)
+        => reporter
             .GuardantError(error);
 
     /// <summary>
     /// Обнаружены данные демонстративного режима
     /// </summary>
     public void DemoModeDataDetected()
-        => ((IGuardantDecodeErrorReporter)reporter)
+        => reporter
             .DemoModeDataDetected();
 
     /// <summary>
     /// Обнаружены данные ключевого режима
     /// </summary>
     public void KeyModeDataDetected()
-        => ((IGuardantDecodeErrorReporter)reporter)
+        => reporter
             .KeyModeDataDetected();
 
     /// <summary>
     /// Неизвестный метод кодирования
     /// </summary>
-    public void UnknownEncodeMethod(int methodCode) => ((IGuardantDecodeErrorReporter)reporter)
+    public void UnknownEncodeMethod(int methodCode) => reporter
         .UnknownEncodeMethod(methodCode);
 
     /// <summary>
     /// Пользователь не найден
     /// </summary>
-    public void UserNotFound() => ((IUserOperationReporter)reporter)
+    public void UserNotFound() => reporter
         .UserNotFound();
 }

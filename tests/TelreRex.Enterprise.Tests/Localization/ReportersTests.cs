@@ -32,7 +32,7 @@ public class ReportersTests
             reporter.UserGroupWithTheSameNameAlreadyExist("Операторы");
         // The login reporter answers a missing server with its own template naming the server.
         using (var reporter = factory.CreateServerLoginReporter(new NvrServerId(Guid.NewGuid()), "NVR-7", errors))
-            ((IServerConfigurationReporter)reporter).ServerNotFound();
+            reporter.ServerNotFound();
         using (var reporter = factory.CreateUserLoginReporter("ivanov", errors))
         {
             reporter.ConnectionClosed(new IOException("reset"));
