@@ -207,8 +207,7 @@ namespace AdStorage.AdRepository {
 
             internal static string SerializeSubjectLocalSecurity(SubjectLocalSecurity localSecurity) {
                 var dto = new SubjectPropertiesDTO(localSecurity);
-                var result = JsonSerializer.Serialize(dto, JsonSerializerOptions);
-                return result;
+                return JsonSerializer.Serialize(dto, JsonSerializerOptions);
             }
 
             private string ReadProfileName(LdapEntry ldapEntry) {
@@ -320,8 +319,7 @@ namespace AdStorage.AdRepository {
 
             private bool ReadEntryIsRole(LdapEntry memberEntry) {
                 var objectClass = memberEntry.GetAttribute(LDAPAttributesNames.ObjectClass);
-                var result = objectClass.StringValueArray.Contains("group");
-                return result;
+                return objectClass.StringValueArray.Contains("group");
             }
 
             /// <summary>
@@ -333,8 +331,7 @@ namespace AdStorage.AdRepository {
                 try {
                     var lastAttrValue = ldapEntry.GetAttribute(LDAPAttributesNames.UserAccountControl);
                     var isLastAttrValueParsed = int.TryParse(lastAttrValue.StringValue, out var lastAttrValueParsed);
-                    var disabled = isLastAttrValueParsed && (lastAttrValueParsed & 0x2) != 0;
-                    return disabled;
+                    return isLastAttrValueParsed && (lastAttrValueParsed & 0x2) != 0;
                 } catch (KeyNotFoundException) {
                     return true;
                 }
@@ -344,8 +341,7 @@ namespace AdStorage.AdRepository {
 
             public UserIdentity ReadUserIdentity(LdapEntry ldapEntry, string domainName) {
                 var userName = ldapEntry.GetAttribute(LDAPAttributesNames.AccountName).StringValue;
-                var result = new UserIdentity(new(ReadGuid(ldapEntry.GetAttribute(LDAPAttributesNames.ObjectGuid))), new(domainName, userName));
-                return result;
+                return new UserIdentity(new(ReadGuid(ldapEntry.GetAttribute(LDAPAttributesNames.ObjectGuid))), new(domainName, userName));
             }
 
             public string[] ReadUserDescriptionAttributes => new[] {
@@ -434,8 +430,7 @@ namespace AdStorage.AdRepository {
 
             [return: NotNullIfNotNull(nameof(permissions))]
             internal static string? SerializePermissions<TServerPermissionsDTO>(TServerPermissionsDTO? permissions) where TServerPermissionsDTO : IServerPermissionsDTO {
-                var result = JsonSerializer.Serialize(permissions, JsonSerializerOptions);
-                return result;
+                return JsonSerializer.Serialize(permissions, JsonSerializerOptions);
             }
 
             public string[] ReadUserOrGroupAttributes => new[] { LDAPAttributesNames.ObjectGuid, LDAPAttributesNames.AccountName, LDAPAttributesNames.GroupName, LDAPAttributesNames.ObjectClass, LDAPAttributesNames.ObjectCategory };
@@ -606,8 +601,7 @@ namespace AdStorage.AdRepository {
 
         private string? GetDistinguishedName(LdapFilter filter) {
             var searchResults = LdapConnection.Search(RootDistinguishedName, LdapConnection.ScopeSub, filter.ToString(), new[] { LDAPAttributesNames.DistinguishedName }, false);
-            var result = SafeEnumerable(searchResults).Select(entry => entry.Dn).FirstOrDefault();
-            return result;
+            return SafeEnumerable(searchResults).Select(entry => entry.Dn).FirstOrDefault();
         }
 
         public bool TryModifyPermissions(Guid objectId, IReadOnlyList<VideoServerPermissionsDTO> serverPermissions, IRepositoryReporter reporter, CancellationToken cancellationToken) {
@@ -965,8 +959,7 @@ namespace AdStorage.AdRepository {
 
         private List<string> GetDistinguishedNameList(LdapFilter filter, string @base) {
             var searchResults = LdapConnection.Search(@base, LdapConnection.ScopeSub, filter.ToString(), new[] { LDAPAttributesNames.DistinguishedName }, false);
-            var result = SafeEnumerable(searchResults).Select(entry => entry.Dn).ToList();
-            return result;
+            return SafeEnumerable(searchResults).Select(entry => entry.Dn).ToList();
         }
 
         /// <summary>

@@ -490,8 +490,6 @@ namespace SetupServerBootsrapGui.Bootstrap
                             // 3: progress bar direction: 0 means forward 1 means backward.
                             if (data.Count <= 3)
                             {
-                                Guid tmp;
-
                                 if (data.Count > 1)
                                 {
                                     // The stage text changes only when the field is neither a
@@ -499,8 +497,8 @@ namespace SetupServerBootsrapGui.Bootstrap
                                     // codes never replace the shown stage. Empty fields keep the
                                     // previous stage.
                                     if (!this.IsValidPath(data[1])
-                                        && !Guid.TryParse(data[0], out tmp)
-                                        && !Guid.TryParse(data[1], out tmp))
+                                        && !Guid.TryParse(data[0], out Guid _)
+                                        && !Guid.TryParse(data[1], out Guid _))
 
                                     {
                                         this.CurrentStage = string.IsNullOrEmpty(data[1]) ? this.CurrentStage : data[1];
@@ -509,7 +507,7 @@ namespace SetupServerBootsrapGui.Bootstrap
                                 else if (data.Count == 1)
                                 {
                                     if (!this.IsValidPath(data[0])
-                                        && !Guid.TryParse(data[0], out tmp))
+                                        && !Guid.TryParse(data[0], out Guid _))
                                     {
                                         this.CurrentStage = string.IsNullOrEmpty(data[0]) ? this.CurrentStage : data[0];
                                     }

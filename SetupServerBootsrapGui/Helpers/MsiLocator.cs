@@ -145,8 +145,7 @@ namespace SetupServerBootsrapGui.Helpers
 
             }
 
-            var parh = pathBuilder.ToString();
-            return parh;
+            return pathBuilder.ToString();
         }
 
         private static IEnumerable<ComponentRecord> GetComponents(Database database)

@@ -74,14 +74,12 @@ namespace TelreRex.Enterprise.Api.Infrastructure
         {
             // A disconnected server is reported as 404, the same status as an unknown one; only
             // the message differs.
-            var result = new NotFoundObjectResult(new List<string> { localization.ServerDisconnected });
-            return result;
+            return new NotFoundObjectResult(new List<string> { localization.ServerDisconnected });
         }
 
         public static ActionResult ServerNotFound(ILocalization localization)
         {
-            var result = new NotFoundObjectResult(new List<string> { localization.ServerNotFound });
-            return result;
+            return new NotFoundObjectResult(new List<string> { localization.ServerNotFound });
         }
     }
 }
