@@ -738,7 +738,7 @@ public partial class AdUsersRepository : IUsersRepository, IRolesRepository, IDi
         {
             reporter.OperationCanceled();
         }
-        catch (LdapException lex) when (lex.ResultCode == 49)
+        catch (LdapException lex) when (lex.ResultCode == LdapException.InvalidCredentials)
         {
             reporter.InvalidPassword();
         }

@@ -144,7 +144,7 @@ namespace AdStorage.AdRepository {
                         .And(LDAPAttributesNames.ObjectGuid, OperatorLdap.Equal, objectGuidFilter);
             // Scope 2 searches the whole subtree, and the first match wins. A GUID filter is
             // expected to match at most one role.
-            var result = await EnumerateEntries(RootDistinguishedName, filter, attributes, read, 2, reporter, cancellationToken).FirstOrDefaultAsync(cancellationToken);
+            var result = await EnumerateEntries(RootDistinguishedName, filter, attributes, read, LdapConnection.ScopeSub, reporter, cancellationToken).FirstOrDefaultAsync(cancellationToken);
             if (result is null) {
                 reporter.DatabaseIntegrityViolated($"TryGetPermissionsAsync: Role '{roleId}' not found.");
                 return null;
@@ -492,8 +492,8 @@ namespace AdStorage.AdRepository {
                 }
                 // Scope 1 returns only the direct children of the group's DN, so this lists one
                 // tree level: active users, plus OUs and containers.
-                var users = await EnumerateEntries(group.DistinguishedName, userFilter, CreateReader().ReadUserDescriptionAttributes, ldapEntry => CreateReader().ReadUserDescription(ldapEntry, DomainName), 1, reporter, cancellationToken).ToListAsync(cancellationToken);
-                var groups = await EnumerateEntries(group.DistinguishedName, groupFilter, CreateReader().ReadGroupDescriptionAttributes, CreateReader().ReadGroupDescription, 1, reporter, cancellationToken).ToListAsync(cancellationToken);
+                var users = await EnumerateEntries(group.DistinguishedName, userFilter, CreateReader().ReadUserDescriptionAttributes, ldapEntry => CreateReader().ReadUserDescription(ldapEntry, DomainName), LdapConnection.ScopeOne, reporter, cancellationToken).ToListAsync(cancellationToken);
+                var groups = await EnumerateEntries(group.DistinguishedName, groupFilter, CreateReader().ReadGroupDescriptionAttributes, CreateReader().ReadGroupDescription, LdapConnection.ScopeOne, reporter, cancellationToken).ToListAsync(cancellationToken);
                 return new(groupId is null ? null : new(group.Id, group.Name), users, groups.Select(g => new UserGroupDescription(g.Id, g.Name)).ToList());
             }
 
@@ -505,7 +505,7 @@ namespace AdStorage.AdRepository {
         private async Task<InternalGroupDescription?> GetGroupByIdAsync(UserGroupId groupId, IUserGroupOperationReporter reporter, CancellationToken cancellationToken) {
             var objectGuidFilter = StringHelper.BuildFilterOctetString(groupId.ToByteArray());
             var filter = new LdapAndFilter().And(LDAPAttributesNames.ObjectGuid, OperatorLdap.Equal, objectGuidFilter);
-            var result = await EnumerateEntries(RootDistinguishedName, filter, CreateReader().ReadGroupDescriptionAttributes, CreateReader().ReadGroupDescription, 2, reporter, cancellationToken).FirstOrDefaultAsync(cancellationToken);
+            var result = await EnumerateEntries(RootDistinguishedName, filter, CreateReader().ReadGroupDescriptionAttributes, CreateReader().ReadGroupDescription, LdapConnection.ScopeSub, reporter, cancellationToken).FirstOrDefaultAsync(cancellationToken);
             if (result == null) {
                 reporter.UserGroupNotFound();
                 return null;
@@ -515,7 +515,7 @@ namespace AdStorage.AdRepository {
 
         internal async Task<UserGroupId?> GetGroupIdByNameAsync(string groupName, IUserGroupOperationReporter reporter, CancellationToken cancellationToken) {
             var filter = new LdapAndFilter().And(LDAPAttributesNames.GroupName, OperatorLdap.Equal, MaskIllegalSymbols(groupName));
-            var readGroupDescription = await EnumerateEntries(RootDistinguishedName, filter, CreateReader().ReadGroupDescriptionAttributes, CreateReader().ReadGroupDescription, 2, reporter, cancellationToken).FirstOrDefaultAsync(cancellationToken);
+            var readGroupDescription = await EnumerateEntries(RootDistinguishedName, filter, CreateReader().ReadGroupDescriptionAttributes, CreateReader().ReadGroupDescription, LdapConnection.ScopeSub, reporter, cancellationToken).FirstOrDefaultAsync(cancellationToken);
             if (readGroupDescription == null) {
                 reporter.UserGroupNotFound();
                 return default;
@@ -552,7 +552,7 @@ namespace AdStorage.AdRepository {
                         .And(LDAPAttributesNames.AccountName, OperatorLdap.Equal, MaskIllegalSymbols(userName.Name));
 
             var result = await EnumerateEntries(RootDistinguishedName, filter, CreateReader().ReadUserDescriptionAttributes, ldapEntry => CreateReader().ReadUserDescription(ldapEntry, DomainName),
-                2, reporter, cancellationToken).FirstOrDefaultAsync(cancellationToken);
+                LdapConnection.ScopeSub, reporter, cancellationToken).FirstOrDefaultAsync(cancellationToken);
             // Not-found is reported, but the caller still receives null.
             if (result == null) {
                 reporter.UserNotFound();
@@ -567,7 +567,7 @@ namespace AdStorage.AdRepository {
                         .BuildActiveAndInactiveUserFilter()
                         .And(LDAPAttributesNames.ObjectGuid, OperatorLdap.Equal, objectGuidFilter);
             var result = await EnumerateEntries(RootDistinguishedName, filter, CreateReader().ReadUserIdentityAttributes, ldapEntry => CreateReader().ReadUserIdentity(ldapEntry, DomainName),
-                2, reporter,cancellationToken).FirstOrDefaultAsync(cancellationToken);
+                LdapConnection.ScopeSub, reporter,cancellationToken).FirstOrDefaultAsync(cancellationToken);
             if (result == null) {
                 reporter.UserNotFound();
             }
@@ -581,7 +581,7 @@ namespace AdStorage.AdRepository {
                               : CreateFiltersBuilder().BuildActiveAndInactiveUserFilter())
                         .And(LDAPAttributesNames.ObjectGuid, OperatorLdap.Equal, objectGuidFilter);
             var result = await EnumerateEntries(RootDistinguishedName, filter, CreateReader().ReadUserDescriptionAttributes, ldapEntry => CreateReader().ReadUserDescription(ldapEntry, DomainName),
-                2, reporter, cancellationToken).FirstOrDefaultAsync(cancellationToken);
+                LdapConnection.ScopeSub, reporter, cancellationToken).FirstOrDefaultAsync(cancellationToken);
             if (result == null) {
                 reporter.UserNotFound();
             }
@@ -681,7 +681,7 @@ namespace AdStorage.AdRepository {
                 filter.And(LDAPAttributesNames.AccountName, OperatorLdap.ContainsSubstring, MaskIllegalSymbols(filterString));
             }
             var res = await EnumerateEntries(RootDistinguishedName, filter, CreateReader().ReadRoleDescriptionAttributes, ldapEntry => CreateReader().ReadRoleDescription(ldapEntry, LdapConnection),
-                2, reporter, cancellationToken).ToListAsync(cancellationToken);
+                LdapConnection.ScopeSub, reporter, cancellationToken).ToListAsync(cancellationToken);
             return res;
         }
 
@@ -691,7 +691,7 @@ namespace AdStorage.AdRepository {
                         .BuildRolesFilter()
                         .And(LDAPAttributesNames.ObjectGuid, OperatorLdap.Equal, objectGuidFilter);
             var result = await EnumerateEntries(RootDistinguishedName, filter, CreateReader().ReadRoleDescriptionAttributes, ldapEntry => CreateReader().ReadRoleDescription(ldapEntry, LdapConnection),
-                2, reporter, cancellationToken).FirstOrDefaultAsync(cancellationToken);
+                LdapConnection.ScopeSub, reporter, cancellationToken).FirstOrDefaultAsync(cancellationToken);
             if (result == null) {
                 reporter.RoleNotFound();
             }
@@ -705,7 +705,7 @@ namespace AdStorage.AdRepository {
                         .BuildRolesFilter()
                         .And(LDAPAttributesNames.ObjectGuid, OperatorLdap.Equal, objectGuidFilter);
             var result = await EnumerateEntries(RootDistinguishedName, filter, CreateReader().ReadRoleFullInfoAttributes, ldapEntry => CreateReader().ReadRoleFullInfo(ldapEntry, LdapConnection, DomainName),
-                2, reporter, cancellationToken).FirstOrDefaultAsync(cancellationToken);
+                LdapConnection.ScopeSub, reporter, cancellationToken).FirstOrDefaultAsync(cancellationToken);
             if (result is null) {
                 reporter.RoleNotFound();
             }
@@ -719,7 +719,7 @@ namespace AdStorage.AdRepository {
                         .BuildActiveAndInactiveUserFilter()
                         .And(LDAPAttributesNames.ObjectGuid, OperatorLdap.Equal, objectGuidFilter);
             var result = await EnumerateEntries(RootDistinguishedName, filter, CreateReader().ReadUserRolesAttributes, ldapEntry => CreateReader().ReadUserRoles(ldapEntry, LdapConnection),
-                2, reporter, cancellationToken).FirstOrDefaultAsync(cancellationToken);
+                LdapConnection.ScopeSub, reporter, cancellationToken).FirstOrDefaultAsync(cancellationToken);
             // null means the user was not found. An existing user with no groups gives an empty
             // list.
             if (result is null) {
@@ -937,7 +937,7 @@ namespace AdStorage.AdRepository {
             // Distinct removes ancestors shared by several matches, so each DN appears in the OR
             // filter only once.
             return await EnumerateEntries(root, CreateFiltersBuilder().BuildGetEntityByDnFilter(expandedEntities.Distinct()), 
-                CreateReader().ReadUserOrGroupAttributes, ldapEntry => CreateReader().ReadUserOrGroup(ldapEntry!, DomainName), 2, reporter, cancellationToken).ToListAsync(cancellationToken);
+                CreateReader().ReadUserOrGroupAttributes, ldapEntry => CreateReader().ReadUserOrGroup(ldapEntry!, DomainName), LdapConnection.ScopeSub, reporter, cancellationToken).ToListAsync(cancellationToken);
         }
 
         /// <summary>

@@ -120,7 +120,7 @@ namespace TelreRex.Enterprise.App.Infrastructure
                 Type = "integer",
                 Format = "int32",
                 Minimum = 0,
-                Maximum = 11
+                Maximum = AccessLevel.MaxUserLevelValue
             });
 
             // One Swagger document per API version, keyed by group name so the UI can list each

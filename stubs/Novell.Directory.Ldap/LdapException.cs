@@ -7,7 +7,7 @@ public class LdapException : Exception
     internal const int OperationsError = 1;
     internal const int NoSuchAttribute = 16;
     internal const int NoSuchObject = 32;
-    internal const int InvalidCredentials = 49;
+    public const int InvalidCredentials = 49;
     internal const int ConnectError = 91;
 
     public LdapException(string message, int resultCode)
