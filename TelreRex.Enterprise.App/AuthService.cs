@@ -361,9 +361,9 @@ namespace TelreRex.Enterprise.App
             }
             else
             {
-                using var mc = ServiceReportersFactory<AuthService>.Create(loggerFactory).CreateUserOperationReporter(adminName, logLevel: LogLevel.Error,
+                using var reporter = ServiceReportersFactory<AuthService>.Create(loggerFactory).CreateUserOperationReporter(adminName, logLevel: LogLevel.Error,
                     method: "ReadAdminProperties");
-                var userTask = usersRepository.TryGetUserByNameAsync(adminName, mc, CancellationToken.None);
+                var userTask = usersRepository.TryGetUserByNameAsync(adminName, reporter, CancellationToken.None);
                 UserDescription? user = null;
                 try
                 {
@@ -374,7 +374,7 @@ namespace TelreRex.Enterprise.App
                 }
                 catch (Exception e)
                 {
-                    mc.UnknownError(e);
+                    reporter.UnknownError(e);
                 }
 
                 // A new random Id is generated on every start when the admin is neither configured
@@ -425,16 +425,16 @@ namespace TelreRex.Enterprise.App
         {
             // The cache interval is in minutes; a missing or non-numeric value gives 60 minutes,
             // and 0 or negative values are passed through unchanged.
-            var tUpdateInterval = int.TryParse(configuration["StorageScheme:UsersCacheUpdateInterval"], out var res)
+            var updateInterval = int.TryParse(configuration["StorageScheme:UsersCacheUpdateInterval"], out var res)
                 ? TimeSpan.FromMinutes(res)
                 : TimeSpan.FromMinutes(60);
             var reportersFactory = ServiceReportersFactory<AdUsersRepository>.Create(loggerFactory);
-            using var mc = reportersFactory.CreateUserGroupOperationReporter(
+            using var reporter = reportersFactory.CreateUserGroupOperationReporter(
                 userGroupName: domainConfiguration.RootGroup,
                 logLevel: LogLevel.Error,
                 method: "CreateStorages");
             var ldapLogger = reportersFactory.CreateLdapLogger();
-            var adRepository = AdUsersRepository.CreateAsync(domainConfiguration, ldapAttributesNames, tUpdateInterval, mc, ldapLogger: ldapLogger);
+            var adRepository = AdUsersRepository.CreateAsync(domainConfiguration, ldapAttributesNames, updateInterval, reporter, ldapLogger: ldapLogger);
             // Blocks on creation; a failure surfaces as an AggregateException from Result.
             var repository = adRepository.Result;
             // One AD repository serves both users and roles.
