@@ -34,8 +34,9 @@ namespace TelreRex.Enterprise.Storage
         INvrServersConfigurationRepository
     {
         /// <summary>
-        /// Deletes the given server's reservation history entries whose backup channel started
-        /// before trimTime, all in one save.
+        /// Of the given server's reservation history entries whose backup channel started before
+        /// trimTime, deletes those that ended by then and starts the others at trimTime, all in one
+        /// save.
         /// </summary>
         public async Task TrimReservationHistoryAsync(VideoServerId serverId, DateTime trimTime, CancellationToken cancellationToken = default)
         {
@@ -53,8 +54,8 @@ namespace TelreRex.Enterprise.Storage
                     && r.BackupVideoServerInternalId == serverId.ToString())
                     .ToArrayAsync(cancellationToken);
 
-                var copiedReservations = histories.Where(r => r.BackupChannelDateTimeStart >= nTrimTime);
-                var actualReservations = histories.Where(r => r.BackupChannelDateTimeStart < nTrimTime);
+                var copiedReservations = histories.Where(r => r.BackupChannelDateTimeEnd > nTrimTime);
+                var actualReservations = histories.Where(r => r.BackupChannelDateTimeEnd <= nTrimTime);
 
                 foreach (var copiedReservation in copiedReservations)
                 {

@@ -244,6 +244,21 @@ public class StorageTests(StorageFixture fixture) : IClassFixture<StorageFixture
 
         await _storage.EndReservingRecordAsync(reserved, backup, DateTime.Now, Reporter<IChannelReservingReporter>(out var endCalls), None);
         Assert.Contains(nameof(IChannelReservingReporter.NoOneReservingRecordFoundError), endCalls);
+
+        // Trimming the backup's history at 23:00 deletes a reservation that ended at 22:00 and starts
+        // the one still running at 23:00.
+        var trimmedServer = new VideoServerId(Guid.NewGuid());
+        var trimmedBackup = new VideoServerId(Guid.NewGuid());
+        var evening = DateTime.Today.AddHours(-3);
+        foreach (uint index in new uint[] { 0, 1 })
+            await _storage.StartReservingRecordAsync(new VideoServerChannelId(trimmedServer, index), new VideoServerChannelId(trimmedBackup, index),
+                evening, evening, evening, Reporter<ICommonReporter>(out _), None);
+        await _storage.EndReservingRecordAsync(new VideoServerChannelId(trimmedServer, 0), new VideoServerChannelId(trimmedBackup, 0), evening.AddHours(1),
+            Reporter<IChannelReservingReporter>(out _), None);
+        await _storage.TrimAsync(trimmedBackup, evening.AddHours(2), Reporter<ICommonReporter>(out _), None);
+        var trimmed = Assert.Single(await _storage.ReadHistoryAsync(trimmedServer, [0, 1], new TimeRange(evening.AddHours(-1), DateTime.Now), DateTime.Now,
+            Reporter<IRepositoryReporter>(out _), None));
+        Assert.Equal((1u, evening.AddHours(2)), (trimmed.ReservedChannel.Index, trimmed.ReservedChannelRange.Start));
     }
 
     [Fact]
