@@ -114,7 +114,7 @@ public abstract partial class BaseImplementationStorage : IStorage,
 
         if (serverId is VideoServerId videoServerId)
         {
-            dto = new AnalyticsServerChannelsDTO
+            dto = new VideoServerChannelsDTO
             {
                 ServerId = videoServerId.ToString(),
                 ChannelIndices = indices,

@@ -226,6 +226,13 @@ public class StorageTests(StorageFixture fixture) : IClassFixture<StorageFixture
 
         Assert.Null(await _storage.TryAddTriggerToGroupAsync(new ConfigGroupId(Guid.NewGuid()), request, Reporter<IAddTriggerReporter>(out var unknownCalls), None));
         Assert.Contains(nameof(IAddTriggerReporter.GroupNotFound), unknownCalls);
+
+        // A video server's channels are read back as that server's.
+        var videoChannel = new VideoServerChannelId(new VideoServerId(Guid.NewGuid()), 2);
+        var videoTrigger = await _storage.TryAddTriggerToGroupAsync(group.Id, request with { Name = "video motion", Channels = [videoChannel] },
+            Reporter<IAddTriggerReporter>(out _), None);
+        var readGroup = await _storage.TryGetGroupAsync(group.Id, Reporter<IConfigGroupOperationReporter>(out _), None);
+        Assert.Equal([videoChannel], Assert.IsType<AnalyticsEventTrigger>(readGroup!.Triggers.Single(t => t.Id == videoTrigger!.Id)).Channels);
     }
 
     [Fact]
