@@ -150,12 +150,11 @@ public sealed class ConnectedUsersWatcher : IConnectedUsersWatcher, IHostedServi
 
     public void OnUserDisconnected(UserId userId)
     {
-        // If the user is absent, the count is created at 0 and the cleanup below runs. The remove
-        // after that is a separate step, so a connect that lands in between can be lost.
-        if (_counters.AddOrUpdate(userId, 0, (_, count) => count - 1) == 0)
+        // If the user is absent, the count is created at 0 and the cleanup below runs. The count is
+        // removed only while it is still 0, so a connect that lands in between keeps the user.
+        if (_counters.AddOrUpdate(userId, 0, (_, count) => count - 1) == 0
+            && _counters.TryRemove(KeyValuePair.Create(userId, 0)))
         {
-            _counters.TryRemove(userId, out _);
-
             IdsMatches.OnUserDisconnected(userId);
             VideoServersMap.OnUserDisconnected(userId);
             AnalyticsServersMap.OnUserDisconnected(userId);
