@@ -27,6 +27,12 @@ public sealed class EventsSubscriptionController : ControllerBase
     private const int KeepAliveIntervalMin = 10;
     private const int KeepAliveIntervalMax = 300;
 
+    /// <summary>
+    /// Notifications queued for a client before the oldest are dropped, as in the other
+    /// notification queues.
+    /// </summary>
+    private const int NotificationsQueueCapacity = 100;
+
     private readonly IConnectedVideoServersWatcher _connectedVideoServers;
     private readonly IConnectedAnalyticsServersWatcher _connectedAnalyticsServers;
     private readonly IConnectedNvrServersWatcher _connectedNvrServers;
@@ -138,7 +144,7 @@ public sealed class EventsSubscriptionController : ControllerBase
         // becomes 300.
         keepAliveInterval = Math.Min(Math.Max(keepAliveInterval, KeepAliveIntervalMin), KeepAliveIntervalMax);
         var sseSender = new ServerSentEventSender(
-            KeepAliveIntervalMin, TimeSpan.FromSeconds(keepAliveInterval));
+            NotificationsQueueCapacity, TimeSpan.FromSeconds(keepAliveInterval));
         try
         {
             // The subscription is created before streaming starts so that it can use the sender to
